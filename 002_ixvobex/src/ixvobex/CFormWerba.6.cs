@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+using Microsoft.Win32;
+using geniefndmdlgx;
+using geniesmtp;
+
+namespace ixvobex
+{
+	/// <summary>
+	/// Описание класса CFormWerba.
+	/// </summary>
+	internal partial class CFormWerba:Form
+	{
+
+	}
+}
