@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 
 
-using AgentCore;
+using RcTranCore;
 
 namespace BrateTor
 {

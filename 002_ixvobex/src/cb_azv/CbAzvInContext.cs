@@ -1,6 +1,5 @@
 using rc_tran;
 using ixvobex;
-using SevenZipExtractor;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,9 +1,8 @@
-using AgentCore;
+using RcTranCore;
 using lkcb_workflow;
 using Npgsql;
 using rc_tran;
 using ixvobex;
-using SevenZipExtractor;
 using System;
 using System.Collections.Generic;
 using System.IO;

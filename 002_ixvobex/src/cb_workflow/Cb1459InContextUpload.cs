@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 
 using Npgsql;
-using SevenZipExtractor;
 using ZstdSharp;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Linq;

@@ -1,12 +1,10 @@
 using System;
-using SevenZipExtractor;
 using System.IO;
 using System.Collections.Generic;
 using System.Xml;
 using Npgsql;
 using System.Linq;
 
-using CryptoPro.Sharpei;
 
 using ixvobex;
 namespace cb_workflow

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 
-using SevenZipExtractor;
 using ixvobex;
 
 namespace cb_workflow

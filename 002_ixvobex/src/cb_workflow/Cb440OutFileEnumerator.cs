@@ -10,9 +10,7 @@ using System.Timers;
 using System.Security.Cryptography.X509Certificates;
 
 using ixvobex;
-using cryptoCs;
 using Npgsql;
-using agent_core;
 using cb_workflow;
 
 namespace cb_workflow

@@ -10,9 +10,7 @@ using System.Timers;
 using System.Security.Cryptography.X509Certificates;
 using ixvobex;
 
-using cryptoCs;
 using Npgsql;
-using agent_core;
 
 namespace cb_workflow
 {

@@ -2,10 +2,9 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using AgentCore;
+using RcTranCore;
 using EsodHttpClient;
 using ixvobex;
-using SevenZipExtractor;
 
 // workflow для обработки Транспортных файлов 550
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Collections.Generic;
-using AgentCore;
+using RcTranCore;
 
 namespace cb_workflow
 {

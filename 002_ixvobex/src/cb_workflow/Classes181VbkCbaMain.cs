@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.ServiceProcess;
-using AgentCore;
+using RcTranCore;
 using System.Linq;
 using ixvobex;
 using ICSharpCode.SharpZipLib.BZip2;

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 using ixvobex;
-using AgentCore;
+using RcTranCore;
 using Npgsql;
 
 namespace cb_workflow

@@ -4,7 +4,6 @@ using System.Linq;
 using Npgsql;
 using ixvobex;
 using System.Collections;
-using agentcore;
 
 namespace cb_workflow //127_ixvobexService
 {

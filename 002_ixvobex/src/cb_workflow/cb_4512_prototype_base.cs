@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.IO;
-using SevenZipExtractor;
 using Npgsql;
 
 namespace cb_workflow

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using AgentCore;
+using RcTranCore;
 using System.Xml.Serialization;
 using rc_tran;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using ixvobex;
-using AgentCore;
+using RcTranCore;
 using Npgsql;
 
 namespace epvv_workflow

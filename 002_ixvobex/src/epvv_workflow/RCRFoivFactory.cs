@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using ixvobex;
 using System.Xml;
-using AgentCore;
+using RcTranCore;
 using System.IO;
 using System.Data.SqlTypes;
 

@@ -2,7 +2,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using ixvobex;
 using System;
 using System.Security.Cryptography;
-using vcpia2;
 
 namespace epvv_workflow
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using file_utils = fb_utils.CFileUtils;
 
 
 namespace ixvobex

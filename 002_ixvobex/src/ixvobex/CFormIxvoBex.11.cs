@@ -1,4 +1,4 @@
-using AgentCore;
+using RcTranCore;
 using System.IO.Compression;
 using System.Net;
 using System.Security.AccessControl;
@@ -7,7 +7,6 @@ using System.ServiceProcess;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
-using static AgentCore.HLP2;
 using static System.Net.WebRequestMethods;
 
 namespace ixvobex

@@ -80,7 +80,6 @@ namespace ixvobex
         private System.Windows.Forms.SplitContainer split_main;
 
         private System.Windows.Forms.Button BtnTimeRuleAddTimeSpacing;
-        private CRuleEdtS rule_selected = null;
 
 		public void rule_save()
 		{

@@ -47,8 +47,8 @@ namespace ixvobex
             if (redraw_all || redraw_rules)
             {
                 System.Windows.Forms.TreeNode sel_item = null;
-                AgentCore.RCRule[] rules_out;
-                AgentCore.RCRule[] rules_in;
+                ixvobex.RCRule[] rules_out;
+                ixvobex.RCRule[] rules_in;
                 // Both rule lists are read under the data lock, so incoming and outgoing lists
                 // come from the same state of the shared data.
                 lock (TrGlobal.f_data_global_locker)
@@ -56,7 +56,7 @@ namespace ixvobex
                     TrGlobal.f_data_global.load_out_rules_list(out rules_out);
                     TrGlobal.f_data_global.load_in_rules_list(out rules_in);
                 }
-                AgentCore.RCRFilter rfilter = TrGlobal.global_options.get_rule_filter();
+                ixvobex.RCRFilter rfilter = TrGlobal.global_options.get_rule_filter();
                 bool s_out = false;
                 bool s_in = false;
                 // s_out and s_in say which section, outgoing or incoming, the user last had
@@ -196,7 +196,7 @@ namespace ixvobex
                         rfilter.set_section_selected_out();
                         TrGlobal.global_options.set_new_rule_filter(rfilter);
 
-                        AgentCore.RCRFilter new_rfilter = TrGlobal.global_options.get_rule_s_filter();
+                        ixvobex.RCRFilter new_rfilter = TrGlobal.global_options.get_rule_s_filter();
                         new_rfilter.set_section_selected_out();
                         TrGlobal.global_options.set_new_rule_s_filter(new_rfilter);
 
@@ -264,7 +264,7 @@ namespace ixvobex
                 // the editor gets a rule and a state stamp that match.
                 if (sel_rule_id >= 0)
                 {
-                    AgentCore.RCRule sel_rule = null;
+                    ixvobex.RCRule sel_rule = null;
                     ulong curr_db_state = 0;
 
                     lock (TrGlobal.f_data_global_locker)
@@ -282,30 +282,30 @@ namespace ixvobex
             // is in use.
             if (redraw_all || redraw_forms)
             {
-                AgentCore.RCMFilter msg_in_filter = TrGlobal.global_options.get_msg_in_filter();
-                AgentCore.RCMFilter msg_out_filter = TrGlobal.global_options.get_msg_out_filter();
-                AgentCore.RCFnsFilter fns_311_in_filter = TrGlobal.global_options.get_fns_311_in_filter();
-                AgentCore.RCFnsFilter fns_311_out_filter = TrGlobal.global_options.get_fns_311_out_filter();
-                AgentCore.RCFnsFilter fns_440_in_filter = TrGlobal.global_options.get_fns_440_in_filter();
-                AgentCore.RCFnsFilter fns_440_out_filter = TrGlobal.global_options.get_fns_440_out_filter();
-                AgentCore.RCPifFilter pif_out_filter = TrGlobal.global_options.get_pif_out_filter();
-                AgentCore.RC4512Filter rfilter4512_presend = TrGlobal.global_options.get_f_4512_presend_filter();
-                AgentCore.RC4512Filter rfilter4512_sending = TrGlobal.global_options.get_f_4512_sending_filter();
-                AgentCore.RC4512Filter rfilter4512_inwork = TrGlobal.global_options.get_f_4512_inwork_filter();
-                AgentCore.RC4512Filter rfilter4512_archive = TrGlobal.global_options.get_f_4512_archive_filter();
-                AgentCore.RC1459Filter rfilter1459_inbox = TrGlobal.global_options.get_f_1459_inbox_filter();
-                AgentCore.RC1459Filter rfilter1459_absout = TrGlobal.global_options.get_f_1459_absout_filter();
-                AgentCore.RC1459Filter rfilter1459_trout = TrGlobal.global_options.get_f_1459_trout_filter();
-                AgentCore.RC1459Filter rfilter1459_archive = TrGlobal.global_options.get_f_1459_archive_filter();
-                AgentCore.RCKycFilter rfilter_kyc_in = TrGlobal.global_options.get_f_kyc_in_filter();
-                AgentCore.RCKycFilter rfilter_kyc_out = TrGlobal.global_options.get_f_kyc_out_filter();
-                AgentCore.RC5930Filter rfilter_5930_in = TrGlobal.global_options.get_5930_in_filter();
-                AgentCore.RC5930Filter rfilter_5930_out = TrGlobal.global_options.get_5930_out_filter();
+                ixvobex.RCMFilter msg_in_filter = TrGlobal.global_options.get_msg_in_filter();
+                ixvobex.RCMFilter msg_out_filter = TrGlobal.global_options.get_msg_out_filter();
+                ixvobex.RCFnsFilter fns_311_in_filter = TrGlobal.global_options.get_fns_311_in_filter();
+                ixvobex.RCFnsFilter fns_311_out_filter = TrGlobal.global_options.get_fns_311_out_filter();
+                ixvobex.RCFnsFilter fns_440_in_filter = TrGlobal.global_options.get_fns_440_in_filter();
+                ixvobex.RCFnsFilter fns_440_out_filter = TrGlobal.global_options.get_fns_440_out_filter();
+                ixvobex.RCPifFilter pif_out_filter = TrGlobal.global_options.get_pif_out_filter();
+                ixvobex.RC4512Filter rfilter4512_presend = TrGlobal.global_options.get_f_4512_presend_filter();
+                ixvobex.RC4512Filter rfilter4512_sending = TrGlobal.global_options.get_f_4512_sending_filter();
+                ixvobex.RC4512Filter rfilter4512_inwork = TrGlobal.global_options.get_f_4512_inwork_filter();
+                ixvobex.RC4512Filter rfilter4512_archive = TrGlobal.global_options.get_f_4512_archive_filter();
+                ixvobex.RC1459Filter rfilter1459_inbox = TrGlobal.global_options.get_f_1459_inbox_filter();
+                ixvobex.RC1459Filter rfilter1459_absout = TrGlobal.global_options.get_f_1459_absout_filter();
+                ixvobex.RC1459Filter rfilter1459_trout = TrGlobal.global_options.get_f_1459_trout_filter();
+                ixvobex.RC1459Filter rfilter1459_archive = TrGlobal.global_options.get_f_1459_archive_filter();
+                ixvobex.RCKycFilter rfilter_kyc_in = TrGlobal.global_options.get_f_kyc_in_filter();
+                ixvobex.RCKycFilter rfilter_kyc_out = TrGlobal.global_options.get_f_kyc_out_filter();
+                ixvobex.RC5930Filter rfilter_5930_in = TrGlobal.global_options.get_5930_in_filter();
+                ixvobex.RC5930Filter rfilter_5930_out = TrGlobal.global_options.get_5930_out_filter();
 
                 // Tags and fund tags are read once under the lock and shared by every section
                 // below.
-                AgentCore.RCTagCollection tags_collect = null;
-                AgentCore.RCPifCollection pif_collect = null;
+                ixvobex.RCTagCollection tags_collect = null;
+                ixvobex.RCPifCollection pif_collect = null;
 
                 lock (TrGlobal.f_data_global_locker)
                 {
@@ -335,8 +335,8 @@ namespace ixvobex
 
                 // These lists are passed to both the 311 and 440 filters, so checked documents add
                 // up across the two. They are reused, never cleared between sections.
-                List<AgentCore.EFnsTagDocType> fns_sel_docs_in = new List<AgentCore.EFnsTagDocType>();
-                List<AgentCore.EFnsTagDocType> fns_sel_docs_out = new List<AgentCore.EFnsTagDocType>();
+                List<ixvobex.EFnsTagDocType> fns_sel_docs_in = new List<ixvobex.EFnsTagDocType>();
+                List<ixvobex.EFnsTagDocType> fns_sel_docs_out = new List<ixvobex.EFnsTagDocType>();
                 // expend_item keeps the folder of the current mode. It is scrolled into view only
                 // after every section has been added to the control.
                 System.Windows.Forms.TreeNode expend_item = null;
@@ -599,8 +599,8 @@ namespace ixvobex
                     fns_311_in_filter.enum_filter_names_n_ids(out filter_names, out filters, out rel_date_pos_in);
                     fns_311_out_filter.enum_filter_names_n_ids(out filter_names_out, out filters_out, out rel_date_pos_out);
 
-                    List<AgentCore.EFnsTagDocType> doc_ids;
-                    List<AgentCore.EFnsTagDocType> doc_ids_out;
+                    List<ixvobex.EFnsTagDocType> doc_ids;
+                    List<ixvobex.EFnsTagDocType> doc_ids_out;
                     // enum_selected_docs fills the shared fns_sel_docs_* lists in place, and
                     // checks are read from those lists below.
                     fns_311_in_filter.enum_selected_docs(out doc_ids, fns_sel_docs_in);
@@ -831,8 +831,8 @@ namespace ixvobex
                     fns_440_in_filter.enum_filter_names_n_ids(out filter_names, out filters, out rel_date_pos_in);
                     fns_440_out_filter.enum_filter_names_n_ids(out filter_names_out, out filters_out, out rel_date_pos_out);
 
-                    List<AgentCore.EFnsTagDocType> doc_ids;
-                    List<AgentCore.EFnsTagDocType> doc_ids_out;
+                    List<ixvobex.EFnsTagDocType> doc_ids;
+                    List<ixvobex.EFnsTagDocType> doc_ids_out;
                     fns_440_in_filter.enum_selected_docs(out doc_ids, fns_sel_docs_in);
                     fns_440_out_filter.enum_selected_docs(out doc_ids_out, fns_sel_docs_out);
 
@@ -2505,8 +2505,8 @@ namespace ixvobex
 
             if (redraw_all || redraw_evt)
             {
-                AgentCore.RCFilter evt_filter = TrGlobal.global_options.get_evt_filter1();
-                AgentCore.RCTagCollection tags_collect = null;
+                ixvobex.RCFilter evt_filter = TrGlobal.global_options.get_evt_filter1();
+                ixvobex.RCTagCollection tags_collect = null;
 
                 lock (TrGlobal.f_data_global_locker)
                 {

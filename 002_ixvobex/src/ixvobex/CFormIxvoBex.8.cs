@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using EsodHttpClient;
-using CryptoPro.Sharpei;
 using System.Security.Cryptography.X509Certificates;
 using Npgsql;
 

@@ -2,12 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using AgentCore;
-using CryptoPro.Sharpei;
-using vcpia2;
+using RcTranCore;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
-using Svk.vcpia2;
 namespace ixvobex
 {
     partial class CFormIxvoBex : Form

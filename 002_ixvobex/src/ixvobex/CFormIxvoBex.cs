@@ -1,4 +1,3 @@
-using AgentCore.spr;
 using ixvobex.Properties;
 using System;
 using System.Collections.Generic;
@@ -18,11 +17,11 @@ namespace ixvobex
 
         protected REventStore main_evt_buffer = new REventStore();
         protected RChData_Indexes main_evt_index;
-        protected bool close_from_outside = false;
 
         private RMessageList msg_out_cache = new RMessageList();
 
         private CRuleEdtS rule_selected = new CRuleEdtS();
+
         private CMsgViewS msg_selected = new CMsgViewS();
         private RCFnsIntTree fns_selected = new RCFnsIntTree();
         private RC4512IntTree tree_4512 = new RC4512IntTree();
@@ -30,16 +29,8 @@ namespace ixvobex
         private RCKycIntTree tree_kyc = new RCKycIntTree();
         private RC5930IntTree tree_5930 = new RC5930IntTree();
 
-        protected CRTreeElem root_rules = null;
 
-        protected CRMsgTreeElem root_messages = null;
-        protected CRMsgTreeElem root_311_messages = null;
-        protected CRMsgTreeElem root_440_messages = null;
-        protected CRMsgTreeElem root_pif_messages = null;
-        protected CRMsgTreeElem root_4512_messages = null;
-        protected CRMsgTreeElem root_1459_messages = null;
         protected CRMsgTreeElem root_kyc_messages = null;
-        protected CRMsgTreeElem root_5930_messages = null;
 
         protected CREvtTreeElem root_events = null;
         protected List<RCBackupedFile> evt_backup_files
@@ -104,12 +95,10 @@ namespace ixvobex
         private ToolStripMenuItem файлToolStripMenuItem;
         private ToolStripMenuItem выйтиToolStripMenuItem;
         private ToolStripMenuItem правилаToolStripMenuItem;
-        private TabWOH tabWOH_right;
         private TabPage tab_main_evts;
         private TabPage tab_main_msgs;
         private TabPage tab_main_rules;
         private ToolStrip tool_strip_main;
-        private TabControl tab_main_tree;
         private TabPage tab_tree_evts;
         private TabPage tab_tree_msgs;
         private TabPage tab_tree_rules;
@@ -120,7 +109,6 @@ namespace ixvobex
         private TabPage tabPage3;
         private TabPage tabPage4;
         private Label label2;
-        private TextBox edtRuleName;
         private Panel panel1;
         private Label label3;
         private ListView listOperations;
@@ -142,7 +130,6 @@ namespace ixvobex
         private ToolStripButton tbtnRuleDown_;
         private ToolStripButton tbtnRuleDel_;
         private ImageList imageListRuleTree;
-        private CheckBox cbRuleActive;
         private ListBox lbRuleAllTags;
         private ListBox lbRuleTags;
         private Button btnRuleCopyTagGlobal;
@@ -189,27 +176,10 @@ namespace ixvobex
         private Button BtnRuleToXML;
         private ToolStripButton tool_btn_out_rules_active;
         private ToolStripButton tool_btn_in_rules_active;
-        private CheckBox cbUseRuleSchedule;
         private GroupBox groupBoxSchedule;
-        private RadioButton rbRuleUseMonth;
-        private RadioButton RbRuleUseWeek;
-        private TextBox edtMonthDays;
-        private CheckBox cbDayVoskr;
-        private CheckBox cbDaySubb;
-        private CheckBox cbDayPiatn;
-        private CheckBox cbDayChet;
-        private CheckBox cbDaySred;
-        private CheckBox cbDayVtor;
-        private CheckBox cbDayPon;
-        private ListBox cbRuleTimeList;
         private GroupBox groupBox1;
         private GroupBox groupBox2;
         private GroupBox groupBox3;
-        private CheckBox cbUseRuleTime;
-        private TextBox tbUseWorkDayLabel;
-        private CheckBox cbUseWorkDays;
-        private Button btnTimeRuleAddTime;
-        private Button btnTimeRuleClearTime;
         private ImageList imageListEvents;
         private ToolStripButton btn_rule_xml_exp;
         private ToolStripButton btn_rule_xml_imp;
@@ -232,7 +202,6 @@ namespace ixvobex
         private ToolStrip toolStripEvtFile;
         private ToolStripButton tbtnEvtFileRestore;
         private ToolStripButton tbtnEvtFileSaveAs;
-        private CheckBox cbRuleUseFBackup;
         private Button BtnHelpUseBackupFiles;
         private ToolStripButton tbtnEvtFileRepeat;
         private ColumnHeader columnHeader7;
@@ -286,7 +255,6 @@ namespace ixvobex
         private ColumnHeader columnHeader9;
         private ColumnHeader columnHeader11;
         private ColumnHeader columnHeader12;
-        private TabWOH tab_main_info;
         private TabPage tabPageInfoMPSO;
         private TabPage tabPageInfoPIF;
         private TabPage tabPageInfoFNS;
@@ -323,10 +291,7 @@ namespace ixvobex
         private ToolStripMenuItem ctxMsgItemSelectAll;
         private GroupBox groupBox5;
         private Label label16;
-        private TextBox edtRuleHolydays;
-        private RadioButton rbRuleUseWorkCal;
         private Label label17;
-        private SplitContainer split_main;
         private ToolStrip tool_strip_main_left;
         private ToolStripButton tool_btn_go_exit;
         private ToolStripButton tool_btn_settings;
@@ -334,7 +299,6 @@ namespace ixvobex
         private ToolStripButton tool_btn_calendar;
         private Label label18;
         private Label label1;
-        private Button BtnTimeRuleAddTimeSpacing;
         private ToolStripMenuItem ctxMsgItemResend;
         public ImageList imageList1459;
         public ImageList imageList1459Tree;

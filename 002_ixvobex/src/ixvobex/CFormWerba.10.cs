@@ -6,23 +6,11 @@ using System.Windows.Forms;
 using Npgsql;  // т.к. используем работу с БД напрямую
 using System.Xml;        // фунции TrXmlDocGeneral
 
-using AgentCore;
-using arch_utils;
+using RcTranCore;
 using cb_workflow;
-using gen_sender;
-using biz_files;
-using biz_rs;
-using biz_ow;
-using TR_EKB_package;
 
-using esod_rest_settings;
 using EsodHttpClient;
-using rep_calendar;   // для кастомных ctrls RCalendarUA
-using day_impact;     // расчитываем
 
-using CryptoPro.Sharpei.Interop;  // RCPrivateCMSContext
-using xsdparser;   // для показа сообщений
-using General_4512;
 
 namespace ixvobex
 {					

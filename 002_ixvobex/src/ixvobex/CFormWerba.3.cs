@@ -3,7 +3,6 @@ namespace ixvobex {
 	using System.Drawing;
 	using System.Collections.Generic;
 	using System.Windows.Forms;
-	using PsBaseOle;
 	using System.Text.Json;
 	using System.Security.Cryptography.X509Certificates;
 

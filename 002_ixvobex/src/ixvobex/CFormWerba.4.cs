@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using Agent47;
-using esodHTTPClient;
 
 using Npgsql;
 

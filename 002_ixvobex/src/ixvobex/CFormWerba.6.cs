@@ -1,7 +1,5 @@
 using System.Windows.Forms;
 using Microsoft.Win32;
-using geniefndmdlgx;
-using geniesmtp;
 
 namespace ixvobex
 {

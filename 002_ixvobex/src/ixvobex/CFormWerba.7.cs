@@ -4,25 +4,9 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using cb_workflow;
 using nbki_workflow;
-using fts_workflow;
-using common;
-using work_Irs4;
-using FNS0400506_axis;
 using System.Security.Policy;
-using excDocTypeNot;
-using FNS0401203_axis;
-using resheniePST;
 using epvv_workflow;
-using FNS861000001_axis;
-using FNS0451203_axis;
-using FNS1172001_axis;
-using FNS0582011_axis;
-using Dadata;
-using FNS0011101_axis;
-using syncWC;
-using FNS371000001_axis;
 using notar_workflow;
-using crypto_util;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -558,15 +542,15 @@ namespace ixvobex
                 }
                 if (selected_type == RCNotifyType.NOTIFY_TYPE_SFR_2207)
                 {
-                    CFormSelFnsNoteType dlg_sel = new CFormSelFnsNoteType(fts_workflow.RCNotifySfr2207.enum_all_sub_types_to_strlist());
+                    CFormSelFnsNoteType dlg_sel = new CFormSelFnsNoteType(ixvobex.RCNotifySfr2207.enum_all_sub_types_to_strlist());
                     if (dlg_sel.ShowDialog() != DialogResult.OK) return;
-                    note_add_subaddr = fts_workflow.RCNotifySfr2207.sub_type_from_str(dlg_sel.get_result());
+                    note_add_subaddr = ixvobex.RCNotifySfr2207.sub_type_from_str(dlg_sel.get_result());
                 }
                 if (selected_type == RCNotifyType.NOTIFY_TYPE_CB_VBK181)
                 {
-                    CFormSelFnsNoteType dlg_sel = new CFormSelFnsNoteType(fts_workflow.RCNotifyVbk181.enum_all_sub_types_to_strlist());
+                    CFormSelFnsNoteType dlg_sel = new CFormSelFnsNoteType(ixvobex.RCNotifyVbk181.enum_all_sub_types_to_strlist());
                     if (dlg_sel.ShowDialog() != DialogResult.OK) return;
-                    note_add_subaddr = fts_workflow.RCNotifyVbk181.sub_type_from_str(dlg_sel.get_result());
+                    note_add_subaddr = ixvobex.RCNotifyVbk181.sub_type_from_str(dlg_sel.get_result());
                 }
                 if (selected_type == RCNotifyType.NOTIFY_TYPE_FNS_211)
                 {

@@ -18,12 +18,9 @@ namespace ixvobex
 		object notify_selected = null;
 
 		protected PsDb db_conn;
-        private CheckBox cbNotifyActive;
-        private TextBox edtNot_name;
         private CheckBox cbNoteIesOk;
         private CheckBox cbNoteIesWarn;
         private CheckBox cbNoteIesError;
-        private TextBox edtNoteAddrTo;
         private NumericUpDown EdtBeforeDays;
         private ComboBox CmbRepeatFormNotes;
         private MaskedTextBox edtPifDailyTime;
@@ -35,7 +32,6 @@ namespace ixvobex
         private CheckBox cb4512CheckTrKvits;
         private NumericUpDown edtFns311440NoteDelay;
         private CheckBox cbSendInStatDirectly;
-        private TextBox edtNoteSubject;
         private CheckBox cb440NotSendCbKvitsIncoming;
         private CheckBox cb550_use_on_uv_in;
         private CheckBox cb550_use_on_uv_out;
@@ -45,23 +41,10 @@ namespace ixvobex
         private NumericUpDown edtKycWaitSendStatus;
         private CheckBox cb1459SendOnFtsArchClosing;
         private NumericUpDown edtFns440OutSumOverDelay;
-        private NumericUpDown edtDeltaWaitSendStatus;
-        private CheckBox cbEpvvAttachFiles;
-        private CheckBox cbZbrMd5OnlyErrorNotify;
         private TextBox edt1459AutogenReportPathDT;
         private CheckBox cb1459SendAutogenExtract;
         private TextBox edt1459AutogenReportPathSF;
         private CheckBox cb4512WriteReportAutogen;
-        private CheckBox cbSfr2207GenOnOutSent;
-        private CheckBox cbSfr2207GenOnOutMsg;
-        private CheckBox cbNbkiSendOnKvitError;
-        private CheckBox cbNbkiSendOnProcError;
-        private TextBox edtNbkiAdditionalFilter;
-        private CheckBox cbNbkiUseAdditionalFilter;
-        private NumericUpDown edtNbkiStatusDelayMin;
-        private CheckBox cbNbkiSendT2Reject;
-        private CheckBox cbNbkiSendT2PartAcc;
-        private CheckBox cbNbkiSendT2AccWarn;
 
         private bool ctrls_to_notify(RCNotify target_not, RCNotifyType n_type, out string err_msg)
 		{

@@ -3,17 +3,10 @@ using System.Runtime.InteropServices;
 using System.IO;
 using System.Collections.Generic;
 
-using fb_utils;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using nsFilesRefreshLib;
 using Npgsql;
-using nsDocSign;
 
-using file_utils = fb_utils.CFileUtils;
-using pg_utils = nsPgUtils.CPgUtils;
-using cat_utils = nsXmlCatUtils.CXmlCatUtils;
-using static ixvobex.DbTransitional;
 
 
 namespace ixvobex

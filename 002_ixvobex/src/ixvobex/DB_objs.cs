@@ -6,7 +6,6 @@ using System.Linq;
 using System.Xml;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using ixrivia_svk_02;
 using System.Threading;
 
 

@@ -2,7 +2,6 @@ using cb_workflow;
 using epvv_workflow;
 using lkcb_workflow;
 using Npgsql;
-using rexbase.RuntimeGlobals;
 using System;
 using System.IO;
 using System.Linq;
@@ -18,8 +17,8 @@ namespace ixvobex
     {
         protected PsDb db_conn = null;
 
-        public DbFactory_550(PsDb _db_conn, FnsDbFactoryBase.EFnsVolumeType _vol_type, 
-            FnsDbFactoryBase.EDocIOType _io_type)
+        public DbFactory_550(PsDb _db_conn, EFnsVolumeType _vol_type, 
+            EDocIOType _io_type)
             : base(_vol_type, _io_type)
         {
             db_conn = _db_conn;

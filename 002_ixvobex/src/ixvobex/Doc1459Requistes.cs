@@ -212,7 +212,7 @@ namespace ixvobex
 			else if (short_f_name.Length == 34 && short_f_name.StartsWith("UVKESSF"))
 				doc_type = EDoc1459InternalType.DOC_TYPE_1459_UV_CB_TRAN_SF;
 
-			f_size = AgentCore.file_utils.get_file_size(_full_fname, true, false);
+			f_size = ixvobex.file_utils.get_file_size(_full_fname, true, false);
 		}
 
 		/// <summary>

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Xml;
 using Npgsql;
 
-using esod_ext;
 
 namespace ixvobex
 {

@@ -1,11 +1,7 @@
-using AgentCore;
+using RcTranCore;
 using ICSharpCode.SharpZipLib.Zip;
-using lkcbLogic;
-using lkcb_loaders.RCSoapOcker;
 using lkcb_workflow;
 using Npgsql;
-using SevenZipExtractor;
-using SmevReg;
 using System.Windows.Forms;
 
 namespace ixvobex

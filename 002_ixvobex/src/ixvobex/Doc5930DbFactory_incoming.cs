@@ -1,10 +1,7 @@
-using AgentCore;
+using RcTranCore;
 using ICSharpCode.SharpZipLib.Zip;
-using lkcbLogic;
 using lkcb_workflow;
 using Npgsql;
-using RC_NPGSQL_DBUTILS;
-using SevenZipExtractor;
 using System;
 using System.Collections.Generic;
 using System.IO;

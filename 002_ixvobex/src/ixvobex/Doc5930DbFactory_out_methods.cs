@@ -1,7 +1,6 @@
-using AgentCore;
+using RcTranCore;
 using lkcb_workflow;
 using Npgsql;
-using RC_NPGSQL_DBUTILS;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

@@ -1,12 +1,9 @@
-using lkcb_loaders.RCSoapOcker;
-using lkcbLogic;
 using lkcb_workflow;
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
-using AgentCore;
+using RcTranCore;
 using Npgsql;
-using RC_NPGSQL_DBUTILS;
 
 namespace ixvobex
 {

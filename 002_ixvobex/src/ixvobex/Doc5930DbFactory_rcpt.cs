@@ -1,5 +1,4 @@
-using AgentCore;
-using lkcb_loaders.RCSoapOcker;
+using RcTranCore;
 using lkcb_workflow;
 using Npgsql;
 using System.Collections.Generic;

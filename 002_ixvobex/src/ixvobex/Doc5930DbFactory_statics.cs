@@ -1,5 +1,4 @@
-using AgentCore;
-using lkcb_loaders.RCSoapOcker;
+using RcTranCore;
 
 namespace ixvobex
 {

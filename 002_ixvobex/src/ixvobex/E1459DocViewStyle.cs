@@ -1,11 +1,10 @@
 using System.Windows.Forms;
 
 using ixvobex;
-using AgentCore;
+using RcTranCore;
 
 using System.Security.Cryptography.X509Certificates;
 
-using TarLib;
 
 using Npgsql;
 

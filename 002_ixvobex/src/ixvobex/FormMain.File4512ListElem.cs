@@ -3,7 +3,6 @@ using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
 using Npgsql;
-using rmq_work_flow;
 using lkcb_workflow;
 
 namespace ixvobex

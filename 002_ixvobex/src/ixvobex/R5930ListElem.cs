@@ -274,7 +274,7 @@ namespace ixvobex
             {
                 if (es_element.get_parse_check_error()!="")
                 {
-                    if (es_element.get_io_type == lkcb_workflow.EDocIOType.DOC_IN)
+                    if (es_element.get_io_type == ixvobex.EDocIOType.DOC_IN)
                     {
                         return Color.FromArgb(0xFF, 0xEE, 0xCF);
                     }
@@ -361,7 +361,7 @@ namespace ixvobex
                 // "(Отпр. ...)" for outgoing. The date is left out when it falls on the load day.
                 // For example, a load at 10.03.24 09:15 sent 11:40 the same day shows "10.03.24
                 // 09:15 (Отпр. 11:40)".
-                if(es_element.get_io_type == lkcb_workflow.EDocIOType.DOC_IN &&
+                if(es_element.get_io_type == ixvobex.EDocIOType.DOC_IN &&
                     es_element.get_tr_dt_send != DateTime.MinValue)
                 {
                     if(es_element.get_dt_create().Date == es_element.get_tr_dt_send.Date)
@@ -374,7 +374,7 @@ namespace ixvobex
                     }
                 }
 
-                if (es_element.get_io_type == lkcb_workflow.EDocIOType.DOC_OUT &&
+                if (es_element.get_io_type == ixvobex.EDocIOType.DOC_OUT &&
                     es_element.get_tr_dt_send != DateTime.MinValue)
                 {
                     if (es_element.get_dt_create().Date == es_element.get_tr_dt_send.Date)
@@ -408,7 +408,7 @@ namespace ixvobex
                 // Outgoing messages leave this cell empty. Incoming ones are either initiated by
                 // the other side or a reply, and the related request is shown when it is known.
                 col_val = "";
-                if (es_element.get_io_type == lkcb_workflow.EDocIOType.DOC_IN)
+                if (es_element.get_io_type == ixvobex.EDocIOType.DOC_IN)
                 {
                     if(es_element.get_is_cb_initial())
                     {

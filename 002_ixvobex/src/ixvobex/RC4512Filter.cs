@@ -12,7 +12,6 @@ using System.ServiceProcess;
 using System.Xml;
 using System.Collections.Generic;
 
-using org.esod.lib;
 
 using Microsoft.Win32;
 using System.Resources;
@@ -20,7 +19,6 @@ using System.Resources;
 using System.Security.Cryptography.Pkcs;
 using Npgsql;
 
-using rex;
 
 using System.Linq;
 using ICSharpCode.SharpZipLib.GZip;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Npgsql;
-using ESOD_COMMON_UTILS;
 using System.Xml;
 using System.IO;
 

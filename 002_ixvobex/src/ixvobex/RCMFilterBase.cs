@@ -1,4 +1,3 @@
-using base_utils;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using vcpia2;
 using Npgsql;
 
 using cb_workflow;
@@ -305,7 +304,7 @@ namespace ixvobex
                             // database stops being checked.
                             not_fns440 = null;
                             NpgsqlDataReader dr = null;
-                            cb_workflow.RCFormTagCalendarInfo.check_and_load_initial_opt_work_date(db);
+                            ixvobex.RCFormTagCalendarInfo.check_and_load_initial_opt_work_date(db);
                             // workflow
                             we_notifyes.Clear();
                             db.do_exec_query("SELECT * FROM s_we_notifications WHERE is_active = true ORDER BY not_id"

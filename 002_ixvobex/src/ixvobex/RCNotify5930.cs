@@ -6,7 +6,6 @@ using System.Net.Mail;
 using Npgsql;
 using System.Text;
 using System.IO;
-using static ixvobex.lkcb_protocol_20_00;
 using System.Threading;
 using System.Security;
 using System.Security.Cryptography;

@@ -6,10 +6,8 @@ using System.Net.Mail;
 
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using CryptoPro.Sharpei;
 using Npgsql;
 using cb_workflow;
-using vcpia2;
 
 
 

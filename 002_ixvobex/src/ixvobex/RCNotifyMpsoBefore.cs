@@ -5,7 +5,6 @@ using System.Text;
 
 using Npgsql;
 
-using rtable;
 using System.Net.Mail;
 
 namespace ixvobex

@@ -5,7 +5,6 @@ using System.Threading;
 using Npgsql;
 
 using EsodHttpClient;
-using CryptoPro.Sharpei;
 
 namespace ixvobex
 {

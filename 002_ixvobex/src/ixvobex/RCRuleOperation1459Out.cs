@@ -1,9 +1,5 @@
 using cb_workflow;
-using db_utils_postgro;
-using file_work_workflow;
 using lkcb_workflow;
-using lzma_crypto;
-using myUtils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using cb_workflow;
-using cb_workflow_fns;
-using global_defs;
 
 namespace ixvobex
 {

@@ -1,7 +1,4 @@
 using cb_workflow;
-using file_work_workflow;
-using lzma_crypto;
-using myUtils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -7,7 +7,6 @@ using System.Xml;
 
 using Npgsql;
 using ixvobex;
-using rexbase.RuntimeGlobals;
 using cb_workflow;
 using epvv_workflow;
 using lkcb_workflow;

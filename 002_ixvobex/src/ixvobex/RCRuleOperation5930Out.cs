@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ixvobex.cbcslib.lib_buh_reports_interop;
-using serviceemulatorlib;
 using lkcb_workflow;
 
 namespace ixvobex {

@@ -5,11 +5,9 @@ using System.Xml;
 using System.Windows.Forms;
 
 
-using LKDataHelper;
 
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using ArjUtilsNET;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using ICSharpCode.SharpZipLib.Tar;

@@ -1,7 +1,6 @@
 using cb_workflow;
 using epvv_workflow;
 using lkcb_workflow;
-using global_defs;
 using System.Collections.Generic;
 
 namespace ixvobex

@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows.Forms;
 using lkcb_workflow;
 using Npgsql;
-using base_func;
 using System.Linq;
 using cb_azv;
 

@@ -1,4 +1,4 @@
-using AgentCore;
+using RcTranCore;
 using Npgsql;
 using epvv_workflow;
 using lkcb_workflow;

@@ -1,17 +1,8 @@
 using System;
 using System.IO;
-using ESOD.ClassesFcdOut;
-using ESODHttpClient;
-using ESODHttpClient.SysData;
-using ESODHttpClient.Messages;
-using ESODHttpClient.Messages.DirectoryMessages;
-using ESODHttpClient.Messages.ApplicationMessages;
-using ESODHttpClient.Messages.NavigatorMessages;
 
 using System.Security;
-using CryptoPro.Sharpei.Xml;
 using System.Security.Cryptography;
-using CryptoPro.Sharpei;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 

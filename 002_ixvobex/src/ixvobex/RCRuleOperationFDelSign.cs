@@ -1,13 +1,6 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
-using ESOD.ClassesFcdOut;
-using ESODHttpClient;
-using ESODHttpClient.SysData;
-using ESODHttpClient.Messages;
-using ESODHttpClient.Messages.DirectoryMessages;
-using ESODHttpClient.Messages.ApplicationMessages;
-using ESODHttpClient.Messages.NavigatorMessages;
 
 
 namespace ixvobex

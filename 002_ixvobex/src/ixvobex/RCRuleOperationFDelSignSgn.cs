@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using SevenZipExtractor;
-using vcpia2;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using System.Windows.Forms;

@@ -4,7 +4,6 @@ using System.Xml;
 using System.IO;
 using System.Text.Json;
 
-using Db = PsqlWrap.ManagedPgSqlFuncs;
 using cb_workflow;
 using Npgsql;
 

@@ -456,8 +456,8 @@ namespace ixvobex
                         throw new System.SystemException("Не удаётся идентифицировать получателя в имеющихся СКЗИ.");
                     }
 
-                    Cb440311InContext eofn_archiver = new Cb440311InContext(db_conn, TrGlobal.ProgDataAppDir, cb_workflow.EFnsVolumeType.FNS_VOLUME_440,
-                                                                sorting_type, cb_workflow.EFns311OptInArchSorting.FNS_IN_SORT_311);
+                    Cb440311InContext eofn_archiver = new Cb440311InContext(db_conn, TrGlobal.ProgDataAppDir, ixvobex.EFnsVolumeType.FNS_VOLUME_440,
+                                                                sorting_type, ixvobex.EFns311OptInArchSorting.FNS_IN_SORT_311);
                     eofn_archiver.set_notify_list(notif_list);
 
                     //входящие по СМЭВ 403 и 6952 не зашифрованы - контекст СКЗИ для них не создаётся

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.IO;
 using lkcb_workflow;
-using uchet_doc;
 
 namespace ixvobex
 {

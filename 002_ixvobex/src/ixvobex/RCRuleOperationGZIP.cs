@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using SevenZipExtractor;
 using System.Windows.Forms;
-using vcpia2;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.IO.Compression;

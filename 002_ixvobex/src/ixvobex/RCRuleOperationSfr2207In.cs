@@ -1,4 +1,3 @@
-using FormatComponents;
 using lkcb_workflow;
 using System;
 using System.Collections.Generic;

@@ -3,11 +3,8 @@ using System.IO;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using CryptoPro.Sharpei;
 
 using Npgsql;
- using SevenZipExtractor;
-using RexProc;
 
 namespace ixvobex
 {
@@ -175,13 +172,13 @@ namespace ixvobex
             return true;
         }
 
-        public override bool try_run(RexProc.RCWorkContext context, RexProc.RCStrProcessor s_proc,
-     RexProc.RCFileRecoverer f_recvr, bool is_background_mode)
+        public override bool try_run(ixvobex.RCWorkContext context, ixvobex.RCStrProcessor s_proc,
+     ixvobex.RCFileRecoverer f_recvr, bool is_background_mode)
         {
             bool result = false;
 
             s_proc.reset_for_new_op();
-            RexProc.PsDb db_conn = context.get_db_con();
+            ixvobex.PsDb db_conn = context.get_db_con();
 
             // Must run before get_rt_values, because it resolves the input mask into the runtime
             // file list.
@@ -233,7 +230,7 @@ namespace ixvobex
                     List<RCNotify> notifyes = null;
                     p_data.get_active_notificators(out notifyes, RCNotifyType.NOTIFY_TYPE_SFR_2207);
                     es_out_proc = new Sfr2207OutContext(db_conn,
-                        RexProc.TrGlobal.ProgDataAppDir, context);
+                        ixvobex.TrGlobal.ProgDataAppDir, context);
                     es_out_proc.set_notifyes(notifyes);
 
                     // In a sent-folder run found_files is empty, so the loop below does nothing
@@ -255,7 +252,7 @@ namespace ixvobex
                     // The result mask must resolve to exactly one path; its directory receives the
                     // generated envelopes. Any other count aborts the whole run through the catch
                     // below.
-                    s_proc.fill_res_value(this.result, RexProc.RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, null, false);
+                    s_proc.fill_res_value(this.result, ixvobex.RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, null, false);
                     string[] res_path = null;
                     this.result.get_rt_values(out res_path);
                     if (res_path.Length != 1)
@@ -316,8 +313,8 @@ namespace ixvobex
                             // The backup mask is resolved against the cached envelope's file name
                             // and must give exactly one path. The attachment below is resolved the
                             // same way against its own name.
-                            RexProc.RCRuntimeStore tmp_store = new RexProc.RCRuntimeStore(Path.GetFileName(in_es_info.get_cache_es_f_path()), "", "", DateTime.Now, "");
-                            s_proc.fill_res_value(this.result_secondary, RexProc.RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, tmp_store, false);
+                            ixvobex.RCRuntimeStore tmp_store = new ixvobex.RCRuntimeStore(Path.GetFileName(in_es_info.get_cache_es_f_path()), "", "", DateTime.Now, "");
+                            s_proc.fill_res_value(this.result_secondary, ixvobex.RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, tmp_store, false);
                             string[] tmp_arr_num = null;
                             this.result_secondary.get_rt_values(out tmp_arr_num);
                             if (tmp_arr_num.Length != 1)
@@ -334,9 +331,9 @@ namespace ixvobex
                             if (in_es_info.has_attachment())
                             {
                                 //  получим имя вложения
-                                tmp_store = new RexProc.RCRuntimeStore(
+                                tmp_store = new ixvobex.RCRuntimeStore(
                                     Path.GetFileName(in_es_info.get_cache_att_f_path()), "", "", DateTime.Now, "");
-                                s_proc.fill_res_value(this.result_secondary, RexProc.RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, tmp_store, false);
+                                s_proc.fill_res_value(this.result_secondary, ixvobex.RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, tmp_store, false);
                                 string[] tmp_arr_att = null;
                                 this.result_secondary.get_rt_values(out tmp_arr_att);
                                 if (tmp_arr_att.Length != 1)
@@ -383,7 +380,7 @@ namespace ixvobex
                 {
                     // Only SystemException is caught here. The RexBaseException is created for its
                     // side effects and then dropped.
-                    new RexProc.RexBaseException(base_ex);
+                    new ixvobex.RexBaseException(base_ex);
                     result = false;
                     f_recvr.set_input_rule_files_reason_text(base_ex.Message);
                     context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, base_ex.Message);

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Xml.Xsl;
 using System.Xml.Schema;
 
-using delegate_i.delegate_net;
 
 namespace ixvobex
 {

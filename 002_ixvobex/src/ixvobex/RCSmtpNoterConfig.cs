@@ -3,7 +3,6 @@ using System.Xml;
 
 using Npgsql;
 
-using delegate_i.delegate_net;
 
 namespace ixvobex
 {

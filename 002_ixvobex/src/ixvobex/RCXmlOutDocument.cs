@@ -13,11 +13,8 @@ using ICSharpCode.SharpZipLib.Zip;
 using System.Linq;
 using Npgsql;
 using System.Globalization;
-using ValteRel.Db;
 using EsodHttpClient;
-using SevenZipExtractor;
 using System.Security.Cryptography.Xml;
-using CryptoPro.Sharpei;
 
 namespace ixvobex  
 {

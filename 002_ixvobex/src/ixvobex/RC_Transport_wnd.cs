@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using Npgsql;
 
 using ixvobex;
-using AgentCore;
+using RcTranCore;
 using System.Text.Json;
 
 

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Npgsql;
 
 using ixvobex;
-using AgentCore;
+using RcTranCore;
 using System.Text.Json;
 
 
@@ -19,8 +19,5 @@ namespace ixvobex
     internal delegate void DelegateFormRuleFullReload(ulong temp_hash, PsDb db_conn);
     internal delegate void DelegateFormRuleClearAll();
     internal delegate void DelegateFormRuleFlagsReload();
-    internal delegate void DelegateFormBeforeUpdate();
-    internal delegate void DelegateFormBeforeClose();
     internal delegate void DelegateFormTreeRedraw(List<EnIntRedrawSection> changes);
-    internal delegate void DelegateOnToolBtnClick();
 }

@@ -2,17 +2,11 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 
-using fb_utils;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using nsFilesRefreshLib;
 using Npgsql;
-using nsDocSign;
 using epvv_workflow;
 
-using file_utils = fb_utils.CFileUtils;
-using pg_utils = nsPgUtils.CPgUtils;
-using cat_utils = nsXmlCatUtils.CXmlCatUtils;
 
 
 namespace ixvobex

@@ -8,7 +8,6 @@ using System.Drawing;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Xml.Serialization;
 
-using rr_logger;
 
 namespace ixvobex
 {

@@ -608,7 +608,7 @@ namespace ixvobex
             }
         }
 
-        public void try_send_notify_in_basic_error(RCSmtpNoterConfig smtpc,string err_msg, ixvobex.lkcb_workflow.CbZbrMd5Context.EZBRMd5OpType op_type)
+        public void try_send_notify_in_basic_error(RCSmtpNoterConfig smtpc,string err_msg, lkcb_workflow.CbZbrMd5Context.EZBRMd5OpType op_type)
         {
             if (!smtpc.noter_on)
                 return;
@@ -682,7 +682,7 @@ namespace ixvobex
                 RCSendMail.add_global_queue(mail_q);
         }
 
-        public void try_send_notify_on_new_messages_inc(RCSmtpNoterConfig smtpc, ixvobex.lkcb_workflow.CbZbrOperationInfo operations_info_data)
+        public void try_send_notify_on_new_messages_inc(RCSmtpNoterConfig smtpc, lkcb_workflow.CbZbrOperationInfo operations_info_data)
         {
             if (!smtpc.noter_on)
                 return;

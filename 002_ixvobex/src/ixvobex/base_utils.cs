@@ -1,4 +1,3 @@
-using SevenZipExtractor;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

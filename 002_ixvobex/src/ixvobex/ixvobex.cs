@@ -4,12 +4,9 @@ using System.Drawing;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using rcf;
-using SevenZipExtractor;
 using System.IO.Compression;
 using ICSharpCode.SharpZipLib.Tar;
 using System.Collections.Generic;
-using vatebua_types;
 using ZstdSharp;
 
 namespace ixvobex

@@ -6,8 +6,6 @@ using Npgsql;
 using System.Windows.Forms;
 using EsodHttpClient;
 using System.Xml;
-using vcpia2;
-using vcpia2EDLib;
 using System.Security.Cryptography.X509Certificates;
 
 namespace ixvobex

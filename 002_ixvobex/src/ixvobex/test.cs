@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using lkcb_workflow;
 using cb_workflow;
-using rex_logger;
-using wfd_global;
-using er_flowd_2017;
-using frd_rcp5;
 
 namespace ixvobex
 {

@@ -7,7 +7,7 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using AgentCore;
+using RcTranCore;
 using ICSharpCode.SharpZipLib.Zip;
 using Npgsql;
 using rc_tran;

@@ -1,6 +1,6 @@
 using lkcb_workflow;
 using ixvobex;
-using AgentCore;
+using RcTranCore;
 using Npgsql;
 
 namespace lkcb_workflow

@@ -4,7 +4,7 @@ using System.Linq;
 using Npgsql;
 using NpgsqlTypes;
 using EsodHttpClient;
-using AgentCore;
+using RcTranCore;
 using ixvobex;
 
 namespace lkcb_workflow

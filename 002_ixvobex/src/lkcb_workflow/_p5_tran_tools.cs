@@ -4,7 +4,7 @@ using System.Linq;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using AgentCore;
+using RcTranCore;
 using ixvobex;
 using rc_tran;
 

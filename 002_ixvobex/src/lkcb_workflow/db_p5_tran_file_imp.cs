@@ -106,7 +106,7 @@ namespace lkcb_workflow
                 return false;
             }
 
-            AgentCore.Message2Send msg2send = new AgentCore.Message2Send();
+            RcTranCore.Message2Send msg2send = new RcTranCore.Message2Send();
             msg2send.Title = "Отправка на основе Ежедневное информирование Банка России о составе и объеме клиентской базы (ФПС \"Отчетность\")";
             
             // Order matters to the agent message: the archive comes first, then its signature.

@@ -1,10 +1,9 @@
 using System.Windows.Forms;
 
-using AgentCore;
+using RcTranCore;
 using ixvobex;
 using Npgsql;
 
-using LotusAgent.NotesVpbr;
 using BrateTor;
 
 namespace lkcb_workflow

@@ -1,6 +1,5 @@
 using Npgsql;
 using ixvobex;
-using SevenZipExtractor;
 using System;
 using System.Collections.Generic;
 using System.IO;

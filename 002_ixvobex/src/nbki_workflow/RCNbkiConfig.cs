@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml;
 
 using ixvobex;
-using var_exchange;
 
 namespace nbki_workflow
 {

@@ -9,7 +9,6 @@ using System.Security;
 using ICSharpCode.SharpZipLib.Zip;
 
 using ixvobex;
-using var_exchange;
 using nbki_workflow;
 
 #endregion

@@ -11,7 +11,6 @@ using Npgsql;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using CryptoPro.Sharpei;
 using SevenZipExtractor;
 using ZstdSharp;
 using ICSharpCode.SharpZipLib.Zip;

@@ -7,7 +7,6 @@ using System.IO;
 using cb_workflow;
 using ixvobex;
 using System.Xml.Schema;
-using CryptoPro.Sharpei;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
@@ -48,9 +47,9 @@ namespace notar_workflow
         protected string cache_in_dir = "";
         protected string cache_dir_local = "";
 
-        protected List<ixvobex.RCNotifyNotar234> notifyes_in_errors = new List<ixvobex.RCNotifyNotar234>();
-        protected List<ixvobex.RCNotifyNotar234> notifyes_out_errors = new List<ixvobex.RCNotifyNotar234>();
-        protected List<ixvobex.RCNotifyNotar234> notifyes_in = new List<ixvobex.RCNotifyNotar234>();
+        protected List<notar_workflow.RCNotifyNotar234> notifyes_in_errors = new List<notar_workflow.RCNotifyNotar234>();
+        protected List<notar_workflow.RCNotifyNotar234> notifyes_out_errors = new List<notar_workflow.RCNotifyNotar234>();
+        protected List<notar_workflow.RCNotifyNotar234> notifyes_in = new List<notar_workflow.RCNotifyNotar234>();
 
         protected int new_requests_idx = -1;
 

@@ -1,4 +1,4 @@
-using AgentCore;
+using RcTranCore;
 using ixvobex;
 
 namespace notar_workflow {
