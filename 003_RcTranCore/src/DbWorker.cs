@@ -93,7 +93,7 @@ namespace RcTranCore
                 query.Parameters.AddWithValue("trNodeId", nodeId ?? DbCaller.GetNode());
                 query.Parameters.AddWithValue("evtType", (int)evtType);
                 query.Parameters.AddWithValue("evtMsg", text);
-                query.Parameters.AddWithValue("msgGuid", msgGuid);
+                query.Parameters.AddWithValue("msgGuid", (object)msgGuid ?? DBNull.Value);
                 // A rule or task id of 0 is stored as NULL, the same as a missing one.
                 query.Parameters.AddWithValue("trRuleId", Utils.GetNullIfZero(trRuleId));
                 query.Parameters.AddWithValue("trTaskId", Utils.GetNullIfZero(trTaskId));
@@ -936,7 +936,7 @@ namespace RcTranCore
                     query.Parameters.AddWithValue("timeRecv", receipt.ReceiveTime);
                     query.Parameters.AddWithValue("timeStatus", receipt.StatusTime);
                     query.Parameters.AddWithValue("status", receipt.Status);
-                    query.Parameters.AddWithValue("message", receipt.Message);
+                    query.Parameters.AddWithValue("message", (object)receipt.Message ?? DBNull.Value);
                     query.Parameters.AddWithValue("ordering", ordering);
                     query.Parameters.AddWithValue("updOrdering", ordering);
                     query.ExecuteNonQuery();
@@ -1025,7 +1025,7 @@ namespace RcTranCore
                         query.Parameters.AddWithValue("timeRecv", receipt.ReceiveTime);
                         query.Parameters.AddWithValue("timeStatus", receipt.StatusTime);
                         query.Parameters.AddWithValue("status", receipt.Status);
-                        query.Parameters.AddWithValue("message", receipt.Message);
+                        query.Parameters.AddWithValue("message", (object)receipt.Message ?? DBNull.Value);
                         query.Parameters.AddWithValue("ordering", ordering);
                         query.Parameters.AddWithValue("updOrdering", ordering);
                         query.ExecuteNonQuery();
@@ -1164,10 +1164,10 @@ namespace RcTranCore
                 // is_local is written from HasData, not from IsLocal.
                 query.Parameters.AddWithValue("isLocal", file.HasData);
                 query.Parameters.AddWithValue("size", file.Size);
-                query.Parameters.AddWithValue("crc", file.Crc);
+                query.Parameters.AddWithValue("crc", (object)file.Crc ?? DBNull.Value);
                 query.Parameters.AddWithValue("encrypted", file.Encrypted);
                 // signed_guid is derived from the file and the other files of the same receipt.
-                query.Parameters.AddWithValue("signedGuid", file.GetSignedGuid(receipt.Files));
+                query.Parameters.AddWithValue("signedGuid", (object)file.GetSignedGuid(receipt.Files) ?? DBNull.Value);
                 query.Parameters.AddWithValue("updNameFull", file.NameFull);
                 query.Parameters.AddWithValue("updIsLocal", file.HasData);
                 query.ExecuteNonQuery();
@@ -1214,10 +1214,10 @@ namespace RcTranCore
                 using (NpgsqlCommand query = dbCaller.Command(sqlStr))
                 {
                     query.Parameters.AddWithValue("requestReceipt", message.CheckReceipt);
-                    query.Parameters.AddWithValue("regNumber", message.RegNumber);
-                    query.Parameters.AddWithValue("receiptMessage", lastReceipt?.Message);
+                    query.Parameters.AddWithValue("regNumber", (object)message.RegNumber ?? DBNull.Value);
+                    query.Parameters.AddWithValue("receiptMessage", (object)lastReceipt?.Message ?? DBNull.Value);
                     query.Parameters.AddWithValue("receiptStatus", message.Status);
-                    query.Parameters.AddWithValue("receiptDate", message.UpdatedDate);
+                    query.Parameters.AddWithValue("receiptDate", (object)message.UpdatedDate ?? DBNull.Value);
                     query.Parameters.AddWithValue("receiptCount", message.Receipts.Length);
                     query.Parameters.AddWithValue("msgId", message.DbId);
                     query.ExecuteNonQuery();
@@ -1281,9 +1281,9 @@ namespace RcTranCore
                     query.Parameters.AddWithValue("nameFull", file.NameFull);
                     query.Parameters.AddWithValue("isLocal", file.IsLocal);
                     query.Parameters.AddWithValue("size", file.Size);
-                    query.Parameters.AddWithValue("crc", file.Crc);
+                    query.Parameters.AddWithValue("crc", (object)file.Crc ?? DBNull.Value);
                     query.Parameters.AddWithValue("encrypted", file.Encrypted);
-                    query.Parameters.AddWithValue("signedGuid", file.GetSignedGuid(message.Files));
+                    query.Parameters.AddWithValue("signedGuid", (object)file.GetSignedGuid(message.Files) ?? DBNull.Value);
                     query.ExecuteNonQuery();
                 }
             }
@@ -1324,8 +1324,6 @@ namespace RcTranCore
                         {
                             message.DbId = msgId;
                             messages.Add(message);
-                            if (getFilesInfo)
-                                GetMessageFilesInfo(dbCaller, message);
                         }
                         else
                         {
@@ -1334,6 +1332,9 @@ namespace RcTranCore
                     }
                 }
             }
+            // File info is read after the list reader is closed: a connection runs one command at a time.
+            if (getFilesInfo)
+                messages.ForEach(message => GetMessageFilesInfo(dbCaller, message));
             return messages;
         }
 
@@ -1455,16 +1456,16 @@ namespace RcTranCore
             using (NpgsqlCommand query = dbCaller.Command(commandStr))
             {
                 query.Parameters.AddWithValue("guid", message.Id);
-                query.Parameters.AddWithValue("correlationMessageId", messageCorrelationId);
-                query.Parameters.AddWithValue("correlationMessageGuid", message.CorrelationId);
+                query.Parameters.AddWithValue("correlationMessageId", (object)messageCorrelationId ?? DBNull.Value);
+                query.Parameters.AddWithValue("correlationMessageGuid", (object)message.CorrelationId ?? DBNull.Value);
                 query.Parameters.AddWithValue("trNodeId", DbCaller.GetNode());
                 query.Parameters.AddWithValue("dateMsg", message.CreationDate);
                 query.Parameters.AddWithValue("subj", message.Title);
-                query.Parameters.AddWithValue("body", message.Text);
-                query.Parameters.AddWithValue("regNumber", message.RegNumber);
+                query.Parameters.AddWithValue("body", (object)message.Text ?? DBNull.Value);
+                query.Parameters.AddWithValue("regNumber", (object)message.RegNumber ?? DBNull.Value);
                 query.Parameters.AddWithValue("taskName", message.TaskName);
                 query.Parameters.AddWithValue("source", message.Serialize());
-                query.Parameters.AddWithValue("trRuleId", message.RuleId);
+                query.Parameters.AddWithValue("trRuleId", Utils.GetNullIfZero(message.RuleId));
                 query.Parameters.AddWithValue("id", message.DbId);
                 query.ExecuteNonQuery();
             }
@@ -1481,7 +1482,7 @@ namespace RcTranCore
                 commandStr = "UPDATE " + tabName + " SET local_guid = @local_guid WHERE id = @id";
                 using (NpgsqlCommand query = dbCaller.Command(commandStr))
                 {
-                    query.Parameters.AddWithValue("local_guid", message.LocalGuid);
+                    query.Parameters.AddWithValue("local_guid", (object)message.LocalGuid ?? DBNull.Value);
                     query.Parameters.AddWithValue("id", message.DbId);
                     query.ExecuteNonQuery();
                 }
@@ -1574,7 +1575,7 @@ namespace RcTranCore
                 query.Parameters.AddWithValue("newState", (int)newState);
                 // error_desc is overwritten on every state change, so it is cleared when no
                 // description is given.
-                query.Parameters.AddWithValue("errorDesc", errorDesc);
+                query.Parameters.AddWithValue("errorDesc", (object)errorDesc ?? DBNull.Value);
                 query.Parameters.AddWithValue("id", requestId);
                 query.ExecuteNonQuery();
             }
@@ -1643,8 +1644,8 @@ namespace RcTranCore
                 query.Parameters.AddWithValue("trNodeId", request.NodeId);
                 query.Parameters.AddWithValue("trType", (int)request.Type);
                 query.Parameters.AddWithValue("state", (int)request.State);
-                query.Parameters.AddWithValue("errorDesc", request.ErrorDesc);
-                query.Parameters.AddWithValue("tParams", request.GetTrParamsStr());
+                query.Parameters.AddWithValue("errorDesc", (object)request.ErrorDesc ?? DBNull.Value);
+                query.Parameters.AddWithValue("tParams", (object)request.GetTrParamsStr() ?? DBNull.Value);
                 query.Parameters.AddWithValue("id", request.DbId);
                 query.ExecuteNonQuery();
             }
@@ -1881,13 +1882,13 @@ namespace RcTranCore
         /// <param name="filter">Фильтр для сохранения</param>
         static void SaveCheckupFilter(DbCaller dbCaller, CheckupFilter filter)
         {
-            string sql = "INSERT INTO tr_checkup (tr_node_id, sqlFilter, active, name) VALUES (@trNodeId, @sqlFilter, @active, @name)";
+            string sql = "INSERT INTO tr_checkup (tr_node_id, filter, active, name) VALUES (@trNodeId, @sqlFilter, @active, @name)";
             using (NpgsqlCommand query = dbCaller.Command(sql))
             {
                 query.Parameters.AddWithValue("trNodeId", DbCaller.GetNode());
                 query.Parameters.AddWithValue("sqlFilter", filter.Serialize());
                 query.Parameters.AddWithValue("active", filter.IsActive);
-                query.Parameters.AddWithValue("name", filter.Name);
+                query.Parameters.AddWithValue("name", (object)filter.Name ?? DBNull.Value);
                 query.ExecuteNonQuery();
             }
         }
@@ -1900,6 +1901,7 @@ namespace RcTranCore
         static List<CheckupFilter> GetCheckupFilters(DbCaller dbCaller)
         {
             var filters = new List<CheckupFilter>();
+            var badFilterMsgs = new List<string>();
             // Only active filters of the current node are read.
             using (NpgsqlCommand query = dbCaller.Command("SELECT id, filter, active FROM tr_checkup WHERE active = true AND tr_node_id = @nodeId"))
             {
@@ -1919,8 +1921,8 @@ namespace RcTranCore
                                       $"фильтр: '{filterStr}', ({res})";
                             RctLogger.Error(false, msg);
                             // Invalid filters are skipped, and each one is both logged and stored
-                            // as an Error event so it is seen.
-                            SaveEvent(dbCaller, msg, EventType.Error, null, null, null);
+                            // as an Error event (after the reader is closed) so it is seen.
+                            badFilterMsgs.Add(msg);
                         }
                         else
                         {
@@ -1931,6 +1933,7 @@ namespace RcTranCore
                     }
                 }
             }
+            badFilterMsgs.ForEach(msg => SaveEvent(dbCaller, msg, EventType.Error, null, null, null));
             return filters;
         }
         #endregion
@@ -1958,7 +1961,7 @@ namespace RcTranCore
             using (NpgsqlCommand query = dbCaller.Command(sql))
             {
                 // The parameter is added even when no WHERE clause uses it.
-                query.Parameters.AddWithValue("nodeId", nodeId);
+                query.Parameters.AddWithValue("nodeId", (object)nodeId ?? DBNull.Value);
                 using (var reader = query.ExecuteReader())
                 {
                     while (reader.Read())

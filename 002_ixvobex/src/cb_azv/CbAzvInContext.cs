@@ -98,7 +98,7 @@ internal class CbAzvInContext
         // are dropped without a notice.
         if (Path.GetExtension(to_copy).ToLower() != ".zip")
         {
-            if (DocCbAzvDbFactory.is_es_f_name_valid(to_copy) == EDocAZVInternalType.UNKNOWN)
+            if (DocCbAzvDbFactory.is_es_f_name_valid(to_copy) == EDocAZVInternalType.DOC_TYPE_AZV_NOT_SET)
             {
                 return false;
             }

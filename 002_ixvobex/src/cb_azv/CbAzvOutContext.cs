@@ -238,7 +238,7 @@ internal class CbAzvOutContext
             {
                 string fname = Path.GetFileName(vip_files[i]);
                 string to_copy = Path.Combine(in_container_dir, fname);
-                if(EDocAZVInternalType.UNKNOWN == DocCbAzvDbFactory.is_es_f_name_valid(vip_files[i]))
+                if(EDocAZVInternalType.DOC_TYPE_AZV_NOT_SET == DocCbAzvDbFactory.is_es_f_name_valid(vip_files[i]))
                 {
                     throw new SystemException("Входной файл " + fname+" - не распознан по имени для отчетности ЦБ-АЗВ!");
                 }
@@ -382,7 +382,7 @@ internal class CbAzvOutContext
             {
                 for (var nn = 0; nn < eddocs.Count; nn++)
                 {
-                    eddocs[nn].set_tran_msg_params(tr_file_id, Path.GetFileName(container_file_enc_dest), eddocs.Count);
+                    eddocs[nn].set_tran_msg_params(tr_file_id, Path.GetFileName(container_file_enc_dest), eddocs.Count, msg_dt_send, "", "");
                     eddocs[nn].set_backup_path(backup_file_path);
                 }
             }

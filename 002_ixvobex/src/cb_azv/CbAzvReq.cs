@@ -75,10 +75,10 @@ namespace cb_azv
             cache_full_f_path = cache_es_f_path;
             short_f_name = Path.GetFileName(cache_full_f_path);
             short_f_name_woe = Path.GetFileNameWithoutExtension(cache_full_f_path).ToUpper();
-            f_size = file_utils.get_file_size(cache_full_f_path, hide_error: true);
+            f_size = file_utils.get_file_size(cache_full_f_path, gen_evt_on_exc: false);
 
             doc_int_type = DocCbAzvDbFactory.is_es_f_name_valid(cache_full_f_path);
-            if (doc_int_type == EDocAZVInternalType.DOC_TYPE_UNK)
+            if (doc_int_type == EDocAZVInternalType.DOC_TYPE_AZV_NOT_SET)
             {
                 parse_check_error = "Документ не распознан по названию файла.";
             }
@@ -295,7 +295,7 @@ namespace cb_azv
                 NpgsqlDataReader reader = null;
                 // root_doc_id is a long, so concatenating it into the query text cannot inject SQL
                 // text.
-                db_conn.do_exec_query("SELECT * FROM s_azv_files WHERE file_id = " + root_doc_id, out reader, hide_error: false);
+                db_conn.do_exec_query("SELECT * FROM s_azv_files WHERE file_id = " + root_doc_id, out reader);
                 if (reader.Read())
                 {
                     related_root_doc = new CbAzvReq(reader);

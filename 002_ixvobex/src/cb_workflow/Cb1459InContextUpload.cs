@@ -276,7 +276,7 @@ namespace cb_workflow
                 {
                     db_conn.do_exec_query("SELECT tr_fts_id, tr_fts_count FROM s_1459_files WHERE tr_fts_id IS NOT NULL AND date("+
                         "dt_create)= " +sql_utils.DateTime_ToSqlDateStr(user_req.fts_arch_load_dates[j], true)+
-                        " AND doc_state=" + ((int)EDoc1459AutoProcessState.DOC_STATE_1459_REQ_LOAD_ABS).ToString() + 
+                        " AND doc_state=" + ((int)CE1459DocState.DOC_PROC_STATE_INBOX).ToString() + 
                         " AND " + this.get_doc_table_predicate_to_work() + " ORDER BY tr_fts_id", out reader, 
                         true, true);
                     long check_tr = 0; // Проверка уникальности ID в архиве - т.к. в одном tr_fts_id - получаем несколько записей с кол-во ЭС в каждом файле
@@ -361,7 +361,7 @@ namespace cb_workflow
                 for (int j = 0; j < val_g.Count; j++)
                 {
                     // Check тут на имеющиеся ошибки парсера или контроля формата - если в одном из архивов из набора - есть - то сообщаем об этом - и уходим
-                    if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + val_g[j].ToString() + " AND " + this.get_doc_table_predicate_to_change_state() + " AND (doc_proc_status & " + ((uint)RC1459FilesProcStatus.FILE_ERR_ALL).ToString() + ") > 0",
+                    if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + val_g[j].ToString() + " AND " + this.get_doc_table_predicate_to_change_state() + " AND (doc_proc_status & " + ((uint)CE1459DocProcStatus.PROC_STATUS_MASK_CHECK_ERROR).ToString() + ") > 0",
                         true, true) > 0)
                     {
                         init_error = true;
@@ -383,7 +383,7 @@ namespace cb_workflow
                 for (int j = 0; j < val_g.Count; j++)
                 {
 
-                    db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status | " + ((uint)RC1459FilesProcStatus.FILE_OPER_FLAG_IZV).ToString() +
+                    db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status | " + ((uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED).ToString() +
                         " WHERE tr_fts_id=" + val_g[j].ToString(), true, true);
                     tran_ids_to_upload.Add(val_g[j]);
                 }
@@ -443,7 +443,7 @@ namespace cb_workflow
                 try
                 {
                         db_conn.do_exec_query("SELECT tr_fts_name, f_short_name, f_path_cache, doc_type FROM s_1459_files WHERE tr_fts_id=" + cur_trans_id.ToString() +
-                            " AND " + this.get_doc_table_predicate_to_work() + " AND doc_state=" + ((int)EDoc1459AutoProcessState.DOC_STATE_1459_REQ_LOAD_ABS).ToString() + " ORDER BY file_id", out rd2,
+                            " AND " + this.get_doc_table_predicate_to_work() + " AND doc_state=" + ((int)CE1459DocState.DOC_PROC_STATE_INBOX).ToString() + " ORDER BY file_id", out rd2,
                             true, true);
                         while (rd2.Read())
                         {
@@ -528,7 +528,7 @@ namespace cb_workflow
                 // Runs only when all files of the archive copied; the archive is marked loaded
                 // with the change-state predicate, so the confirm documents of the chosen types
                 // move to the loaded state together with the main ones.
-                db_conn.do_command_query("UPDATE s_1459_files SET doc_state= " + ((int)EDoc1459AutoProcessState.DOC_STATE_1459_LOADED_ABS).ToString() + ", proc_date = " +
+                db_conn.do_command_query("UPDATE s_1459_files SET doc_state= " + ((int)CE1459DocState.DOC_PROC_STATE_ABS_OUT).ToString() + ", proc_date = " +
                     sql_utils.DateTime_ToSqlDateStr(user_req.proc_date, true) + ", upload_date = " + sql_utils.DateTime_ToSqlDateStr( user_req.upload_date, true) + " WHERE tr_fts_id=" + cur_trans_id.ToString() + " AND " + 
                     get_doc_table_predicate_to_change_state(), true, true);
 
@@ -563,7 +563,7 @@ namespace cb_workflow
                 // The operation flag is cleared only after the state update. If the copy threw,
                 // the flag stays set and the id stays at the head of tran_ids_to_upload; clean_up
                 // clears the flag for every id still in the list.
-                db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status & (~" + ((uint)RC1459FilesProcStatus.FILE_OPER_FLAG_IZV).ToString() + " ) WHERE tr_fts_id = " +
+                db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status & (~" + ((uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED).ToString() + " ) WHERE tr_fts_id = " +
                     cur_trans_id.ToString(), true, true);
                 // Removing the head only on success means is_ended() turns true once every archive
                 // has been handled one per oper() call.
@@ -579,7 +579,7 @@ namespace cb_workflow
         {// Сброс флагов операции у необработанных архивов
             for (int i = 0; i < tran_ids_to_upload.Count; i++)
             {
-                db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status & (~" + ((uint)RC1459FilesProcStatus.FILE_OPER_FLAG_IZV).ToString() + ")  WHERE tr_fts_id=" + tran_ids_to_upload[i].ToString(), true, true);
+                db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status & (~" + ((uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED).ToString() + ")  WHERE tr_fts_id=" + tran_ids_to_upload[i].ToString(), true, true);
             }
 
             // The check date is stored only in automatic non-continuous mode, and only after the
@@ -605,16 +605,16 @@ namespace cb_workflow
             if (is_dt == true)
             {
                 NpgsqlTransaction tr_check = db_conn.begin_transaction(false);
-                db_conn.do_command_query("DELETE FROM s_we_events WHERE en_we_type_id=" + ((int)RCWEEventType.WE_PERIODIC_ESDT_PROC).ToString(), true, true);
-                db_conn.do_command_query("INSERT INTO s_we_events(en_we_type_id, last_check_dt) VALUES(" + ((int)RCWEEventType.WE_PERIODIC_ESDT_PROC).ToString() + "," +
+                db_conn.do_command_query("DELETE FROM s_we_events WHERE en_we_type_id=" + ((int)EnWeElType.EN_WE_EL_TYPE_1459_IN_AUTOGEN_CHECK_DT).ToString(), true, true);
+                db_conn.do_command_query("INSERT INTO s_we_events(en_we_type_id, last_check_dt) VALUES(" + ((int)EnWeElType.EN_WE_EL_TYPE_1459_IN_AUTOGEN_CHECK_DT).ToString() + "," +
                     sql_utils.DateTime_ToSqlDateStr(last_work_dat, true) + ")", true, true);
                 db_conn.commit_transaction(tr_check);
             }
             if (is_sf == true)
             {
                 NpgsqlTransaction tr_check = db_conn.begin_transaction(false);
-                db_conn.do_command_query("DELETE FROM s_we_events WHERE en_we_type_id=" + ((int)RCWEEventType.WE_PERIODIC_ESSF_PROC).ToString(), true, true);
-                db_conn.do_command_query("INSERT INTO s_we_events(en_we_type_id, last_check_dt) VALUES(" + ((int)RCWEEventType.WE_PERIODIC_ESSF_PROC).ToString() + "," +
+                db_conn.do_command_query("DELETE FROM s_we_events WHERE en_we_type_id=" + ((int)EnWeElType.EN_WE_EL_TYPE_1459_IN_AUTOGEN_CHECK_SF).ToString(), true, true);
+                db_conn.do_command_query("INSERT INTO s_we_events(en_we_type_id, last_check_dt) VALUES(" + ((int)EnWeElType.EN_WE_EL_TYPE_1459_IN_AUTOGEN_CHECK_SF).ToString() + "," +
                     sql_utils.DateTime_ToSqlDateStr(last_work_dat, true) + ")", true, true);
                 db_conn.commit_transaction(tr_check);
             }

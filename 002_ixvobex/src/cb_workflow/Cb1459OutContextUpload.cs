@@ -123,8 +123,8 @@ namespace cb_workflow {
 			//
 			// нельзя перерегенерировывать сообщение, если по нему есть информационный файл
 			db_conn.do_exec_query("SELECT related_ko_es_fname FROM s_1459_files WHERE tr_kesd_id= " + user_req_reload.tr_kesd_id.ToString() +
-				" AND (doc_type = " + ((UInt32)Ed1459DocType.DT).ToString() + " OR  doc_type = " + ((UInt32)Ed1459DocType.SF).ToString() + 
-				")  AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL AND (doc_proc_status & " + ((UInt32)EDoc1459ProcStatus.T_BANK_KVIT).ToString() + ") > 0", out dr, true, true);
+				" AND (doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " OR  doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + 
+				")  AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL AND (doc_proc_status & " + ((UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_OUT_KVIT).ToString() + ") > 0", out dr, true, true);
 			//
 			if (dr.Read())
 			{
@@ -142,12 +142,12 @@ namespace cb_workflow {
 			// always sets gen_dt_mode. SF rows come from the second query, which leaves both mode
 			// flags unchanged.
 			db_conn.do_exec_query("SELECT file_id, proc_date, doc_type FROM s_1459_files WHERE tr_kesd_id= " + user_req_reload.tr_kesd_id.ToString() + 
-				" AND doc_type = " + ((UInt32)Ed1459DocType.DT).ToString() + " AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL" +
+				" AND doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL" +
 				" ORDER BY ord_num_yy, ord_num", out dr, true, true);
 			//
 			while (dr.Read())
 			{
-				if ((int)dr["doc_type"] == (UInt32)Ed1459DocType.SF) gen_sf_mode = true;
+				if ((int)dr["doc_type"] == (UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF) gen_sf_mode = true;
 				else gen_dt_mode = true;
 				//
 				prc_dt = (DateTime)dr["proc_date"];
@@ -160,7 +160,7 @@ namespace cb_workflow {
 			dr.Close();
 			//
 			db_conn.do_exec_query("SELECT file_id, proc_date FROM s_1459_files WHERE tr_kesd_id= " + user_req_reload.tr_kesd_id.ToString() +
-				" AND doc_type = " + ((UInt32)Ed1459DocType.SF).ToString() + " AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL" +
+				" AND doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + " AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL" +
 				" ORDER BY sf_ord_num_yy, sf_ord_num", out dr, true, true);
 			//
 			while (dr.Read())
@@ -209,14 +209,14 @@ namespace cb_workflow {
 			string add_orderby_clause = "";
 			if (user_req_upload.have_dt)
 			{
-				add_where_clause = " AND doc_type = " + ((UInt32)Ed1459DocType.DT).ToString() + " AND ord_num_yy IS NOT NULL AND ord_num IS NOT NULL";
+				add_where_clause = " AND doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " AND ord_num_yy IS NOT NULL AND ord_num IS NOT NULL";
 				add_orderby_clause = " ORDER BY ord_num_yy, ord_num";
 			}
 			// When both have_dt and have_sf are set, SF overwrites the DT filter, so only SF rows
 			// are selected.
 			if (user_req_upload.have_sf)
 			{
-				add_where_clause = " AND doc_type = " + ((UInt32)Ed1459DocType.SF).ToString() + " AND sf_ord_num_yy IS NOT NULL AND sf_ord_num IS NOT NULL";
+				add_where_clause = " AND doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + " AND sf_ord_num_yy IS NOT NULL AND sf_ord_num IS NOT NULL";
 				add_orderby_clause = " ORDER BY sf_ord_num_yy, sf_ord_num";
 			}
 			//
@@ -227,8 +227,8 @@ namespace cb_workflow {
 				// сначала проверим на возможные типовые ошибки
 				// на кво квитанций и валидных квитанций (БФ, которые прошли шаг проплехова, но ещё не залиты в БД)
 				db_conn.do_exec_query("SELECT related_ko_es_fname FROM s_1459_files WHERE date(proc_date)= " + sql_utils.DateTime_ToSqlDateStr(user_req_upload.fts_arch_proc_dates[i], true) +
-					" AND doc_state= " + ((UInt32)EDoc1459State.EMSG_ACCEPTED).ToString() + add_where_clause +
-					" AND related_ko_es_fname IS NOT NULL AND (doc_proc_status & " + ((UInt32)EDoc1459ProcStatus.T_BANK_KVIT).ToString() + ") > 0", out dr, true, true);
+					" AND doc_state= " + ((UInt32)CE1459DocState.DOC_PROC_STATE_ABS_OUT).ToString() + add_where_clause +
+					" AND related_ko_es_fname IS NOT NULL AND (doc_proc_status & " + ((UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_OUT_KVIT).ToString() + ") > 0", out dr, true, true);
 				//
 				if (dr.Read())
 				{
@@ -244,12 +244,12 @@ namespace cb_workflow {
 				SortedSet<string> k_names = new SortedSet<string>();
 				List<long> v = new List<long>();
 				db_conn.do_exec_query("SELECT file_id, tr_fts_id, doc_type, related_ko_es_fname FROM s_1459_files WHERE date(proc_date)= " + sql_utils.DateTime_ToSqlDateStr(user_req_upload.fts_arch_proc_dates[i], true) +
-					" AND doc_state= " + ((UInt32)EDoc1459State.EMSG_ACCEPTED).ToString() + add_where_clause +
+					" AND doc_state= " + ((UInt32)CE1459DocState.DOC_PROC_STATE_ABS_OUT).ToString() + add_where_clause +
 					" AND related_ko_es_fname IS NOT NULL " + add_orderby_clause, out dr, true, true);
 				//
 				while (dr.Read())
 				{
-					if ((int)dr["doc_type"] == (UInt32)Ed1459DocType.SF) gen_sf_mode = true;
+					if ((int)dr["doc_type"] == (UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF) gen_sf_mode = true;
 					else gen_dt_mode = true;
 					//
 					string s = dr["related_ko_es_fname"] as string;
@@ -304,9 +304,9 @@ namespace cb_workflow {
 					List<long> v = arch_ids[key];
 					for (int k = 0; k < v.Count; k++)
 					{
-						// Sets the FOR_ARCH_FILE bit with OR, so other status bits stay as they
+						// Sets the lock bit with OR, so other status bits stay as they
 						// are. The bit is cleared later by the doc_proc_status & 112 mask in oper.
-						db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status | " + ((UInt32)EDoc1459ProcStatus.FOR_ARCH_FILE).ToString() + " WHERE file_id=" + v[k].ToString(), true, true);
+						db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status | " + ((UInt32)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED).ToString() + " WHERE file_id=" + v[k].ToString(), true, true);
 					}
 				}
 			}
@@ -536,7 +536,7 @@ namespace cb_workflow {
 				// The newest bank acknowledgment file linked to the message is used; both ES and
 				// SF acknowledgment types count.
 				db_conn.do_exec_query("SELECT file_id, f_path_cache,f_short_name FROM s_1459_files WHERE emsg_root_id=" + es_for_tr_tr_ids[i].ToString() +
-					" AND ( doc_type=" + ((UInt32)Ed1459DocType.T_KO_ES).ToString() + " OR doc_type = " + ((UInt32)Ed1459DocType.T_KO_SF).ToString() + ") " +  // 21.09.16 можно кво квит на квит по SF сохранять
+					" AND ( doc_type=" + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_KVIT_FE).ToString() + " OR doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_KVIT_FE_SF).ToString() + ") " +  // 21.09.16 можно кво квит на квит по SF сохранять
 					" ORDER BY file_id DESC", out dr, true, true);
 				//
 				string rel_f_in_cache = "";
@@ -669,7 +669,7 @@ namespace cb_workflow {
 			n = db_conn.get_seq_and_incr("s_1459_files_id_seq", true);
 			db_conn.do_command_query_par("INSERT INTO s_1459_tr_files(tr_file_id, dt_create, dt_otch, f_path_cache, f_short_name, tran_type, cntr, f_size, gen_count, f_count,has_sf_files, epvv_tr_file_name)" +
 				" VALUES(" + n.ToString() + "," + sql_utils.DateTime_ToSqlDateTimeStr(DateTime.Now, true) + "," + sql_utils.DateTime_ToSqlDateStr(cproc_dt, true) +
-				",:param01,:param02," + ((int)EdiFtsType.FT_OUTCOMING).ToString() + "," + new_arch_count.ToString() + "," + no_ko_arch_to_get_svk_file_length.ToString() + "," +
+				",:param01,:param02," + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString() + "," + new_arch_count.ToString() + "," + no_ko_arch_to_get_svk_file_length.ToString() + "," +
 				_next_try_cnt.ToString() + "," + es_files.Count.ToString() + "," + gen_sf_mode.ToString() + "," + sql_utils.StrOrNull(transp_arch_name_to_post_svk) + ")",
 				new string[] { t_arch_to_send, no_ko_arch_name_poor.ToUpper() }, true, true);
 			if (no_ko_arch_backup_path != "")
@@ -716,7 +716,7 @@ namespace cb_workflow {
 			//
 			DateTime now_date = DateTime.Now;
 			//
-			db_conn.do_command_query("UPDATE s_1459_files SET doc_state=" + ((UInt32)EDoc1459State.EMSG_PACKED).ToString() + ", doc_proc_status = " +
+			db_conn.do_command_query("UPDATE s_1459_files SET doc_state=" + ((UInt32)CE1459DocState.DOC_PROC_STATE_TR_OUT).ToString() + ", doc_proc_status = " +
 				"(doc_proc_status & 112), send_time_cb = " +
 				sql_utils.DateTime_ToSqlDateTimeStr(now_date, true) + " , evt_time_cb = NULL " +
 				"  WHERE  tr_kesd_id=" + n.ToString(), true, true);
@@ -744,7 +744,7 @@ namespace cb_workflow {
 				{
 					// нужно откатить ходовой архив, чтобы затем ТП выдала ошибку отсутствия файла в пути квитанций OUT_ABS
 					db_conn.do_command_query("UPDATE s_1459_files SET tr_kesd_id=NULL, tr_kesd_name=NULL, tr_kesd_count=NULL, doc_state = " +
-						((UInt32)EDoc1459State.EMSG_ACCEPTED).ToString() + "  WHERE tr_kesd_id=" + n.ToString(), true, true);
+						((UInt32)CE1459DocState.DOC_PROC_STATE_ABS_OUT).ToString() + "  WHERE tr_kesd_id=" + n.ToString(), true, true);
 					db_conn.do_scalar_query("DELETE FROM s_1459_tr_files WHERE tr_file_id=" + n.ToString(), true, true);
 					//
 					throw new System.SystemException("Ошибка копирования арх.файла на отправку " + no_ko_arch_name_poor + " (" + transp_arch_name_svk + ")");

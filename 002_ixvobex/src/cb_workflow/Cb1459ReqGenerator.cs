@@ -148,7 +148,7 @@ namespace cb_workflow
             {
                 req += " AND _sf_g1 IS NOT NULL AND _sf_n1 IS NOT NULL )";
             }
-            req += " AND  doc_state = " + ((uint)RCEck1459TaskState.DOCTS_REZOLUTION_EXISTS).ToString();
+            req += " AND  doc_state = " + ((uint)CE1459DocState.DOC_PROC_STATE_ABS_OUT).ToString();
             req += " AND date(proc_date) = " + sql_utils.DateTime_ToSqlDateStr(proc_dt);
 
             if (doc_int_type == EDoc1459InternalType.DOC_TYPE_1459_IN_DOC)
@@ -207,7 +207,7 @@ namespace cb_workflow
                 req += " AND _sf_g1 IS NOT NULL AND _sf_n1 IS NOT NULL )";
             }
 
-            req += " AND  doc_state = " + ((uint)RCEck1459TaskState.DOCTS_ASCEP_OK).ToString();
+            req += " AND  doc_state = " + ((uint)CE1459DocState.DOC_PROC_STATE_INBOX).ToString();
             req += " AND date(dt_create) >= " + sql_utils.DateTime_ToSqlDateStr(month_ago);
             req += " AND date(dt_create) <= " + sql_utils.DateTime_ToSqlDateStr(dt_load);
             if (doc_int_type == EDoc1459InternalType.DOC_TYPE_1459_IN_DOC)

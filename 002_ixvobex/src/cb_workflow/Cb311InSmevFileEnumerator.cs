@@ -1,4 +1,5 @@
 using System;
+using SevenZipExtractor;
 using System.IO;
 using System.Collections.Generic;
 using System.Xml;

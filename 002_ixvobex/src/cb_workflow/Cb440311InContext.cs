@@ -3,6 +3,7 @@ namespace cb_workflow
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using SevenZipExtractor;
     using ixvobex;
     /// <summary>
     /// основные контроллёки объекта источника ФНС (запись файл в файл, кэширование файла, запись в БД ссылок на загруженные файлы

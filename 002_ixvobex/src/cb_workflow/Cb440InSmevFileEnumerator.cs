@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 
+using SevenZipExtractor;
 using ixvobex;
 
 namespace cb_workflow

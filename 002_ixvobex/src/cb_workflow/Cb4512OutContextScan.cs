@@ -742,7 +742,7 @@ namespace cb_workflow
                 // The earlier same-name documents are also flagged as duplicates.
                 for (int i = 0; i < newer_doc_ids.Count; i++)
                 {
-                    db_factory.add_doc_proc_stat_flag(newer_doc_ids[i], (uint)Doc4512Requistes.DB_PROCESSED_STATUS.DB_PROCESSED_AS_INERR_DOUBLE, false);
+                    db_factory.add_doc_proc_stat_flag(newer_doc_ids[i], CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR, false);
                 }
                 // A duplicate skips the linked-file check below.
                 return;

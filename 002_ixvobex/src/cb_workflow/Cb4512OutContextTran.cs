@@ -205,7 +205,7 @@ namespace cb_workflow
                 {
                     db_conn.do_command_query(@"UPDATE s_4512_files SET doc_proc_status = doc_proc_status & "
                                                         + del_flag_mask + " WHERE date(dt_create) = " + sql_utils.DateTime_ToSqlDateStr(gen_date, true)
-                                                      + " AND doc_internal_state=" + (uint)EDoc4512InternalState.DOC_IN_4512_STATE_INWORK
+                                                      + " AND doc_internal_state=" + (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND
                                                       + " AND io_type = " + (int)EDocIOType.DOC_OUT
                                                       + " AND doc_type =" + real_gen_types[i]
                                                       + " AND  (doc_proc_status & 3) = 0 AND file_id >= " + min_f_id + " AND file_id <= " + max_f_id +" AND epvv_send_mode = " + epvv_send_mode, true, true);
@@ -267,7 +267,7 @@ namespace cb_workflow
                 // The files are flagged as being processed before they are read. Another run's
                 // filter (doc_proc_status & 3) = 0 then skips them. clear_block_flags removes this
                 // mark when an error occurs.
-                db_conn.do_command_query(@"UPDATE s_4512_files SET doc_proc_status = doc_proc_status | " + (uint)EDoc4512TableProcStatus.DOC_TABLE_STATUS_PROCESSED + @" WHERE _4512_tr_file_id = " + tran_reform_id, true, true);
+                db_conn.do_command_query(@"UPDATE s_4512_files SET doc_proc_status = doc_proc_status | " + CE4512DocProcStatus.DOC4512_IS_FILE_LOCKED + @" WHERE _4512_tr_file_id = " + tran_reform_id, true, true);
                 List<RFile4512Info> tmp_files = new List<RFile4512Info>();
                 db_conn.do_exec_query("SELECT file_id, f_short_name, f_path_cache, f_size FROM s_4512_files WHERE _4512_tr_file_id = " + tran_reform_id + "  ORDER BY file_id ", out dr, true, true);
                 while (dr.Read() && !err_flag)
@@ -313,7 +313,7 @@ namespace cb_workflow
                     // If a newer file than the max_file_id seen by the requester now exists, the
                     // request is stale. This fails at once and does not pack a different set of
                     // files.
-                    long max_q = db_conn.do_scalar_query("SELECT max(file_id)::bigint as c1 FROM s_4512_files WHERE  date(dt_create) = " + sql_utils.DateTime_ToSqlDateStr(gen_date, true) + " AND doc_internal_state=" + (uint)EDoc4512InternalState.DOC_IN_4512_STATE_INWORK + " AND io_type = " + (int)EDocIOType.DOC_OUT + " AND doc_type =" + gen_types_order[i] + " AND epvv_send_mode = " + epvv_send_mode, true, true);
+                    long max_q = db_conn.do_scalar_query("SELECT max(file_id)::bigint as c1 FROM s_4512_files WHERE  date(dt_create) = " + sql_utils.DateTime_ToSqlDateStr(gen_date, true) + " AND doc_internal_state=" + (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND + " AND io_type = " + (int)EDocIOType.DOC_OUT + " AND doc_type =" + gen_types_order[i] + " AND epvv_send_mode = " + epvv_send_mode, true, true);
                     if (max_q > max_f_id)
                     {
                         err_flag = true;
@@ -323,8 +323,8 @@ namespace cb_workflow
 
                     HashSet<string> file_name_set = new HashSet<string>();
 
-                    db_conn.do_command_query(@"UPDATE s_4512_files SET doc_proc_status = doc_proc_status | " + (uint)EDoc4512TableProcStatus.DOC_TABLE_STATUS_PROCESSED +
-                        @" WHERE date(dt_create) = " + sql_utils.DateTime_ToSqlDateStr(gen_date, true) + " AND doc_internal_state=" + (uint)EDoc4512InternalState.DOC_IN_4512_STATE_INWORK
+                    db_conn.do_command_query(@"UPDATE s_4512_files SET doc_proc_status = doc_proc_status | " + CE4512DocProcStatus.DOC4512_IS_FILE_LOCKED +
+                        @" WHERE date(dt_create) = " + sql_utils.DateTime_ToSqlDateStr(gen_date, true) + " AND doc_internal_state=" + (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND
                         + " AND io_type = " + (int)EDocIOType.DOC_OUT + " AND doc_type =" + gen_types_order[i] + " AND  (doc_proc_status & 3) = 0" +
                         " AND file_id >= " + min_f_id + " AND file_id <= " + max_f_id+" AND epvv_send_mode = " + epvv_send_mode, true, true);
                     // This records the types that were actually flagged, so that clear_block_flags
@@ -333,7 +333,7 @@ namespace cb_workflow
                     List<RFile4512Info> tmp_files = new List<RFile4512Info>();
                     db_conn.do_exec_query("SELECT file_id, f_short_name, f_path_cache, f_size FROM s_4512_files WHERE date(dt_create) = "
                         + sql_utils.DateTime_ToSqlDateStr(gen_date, true) + " AND doc_internal_state=" +
-                        (uint)EDoc4512InternalState.DOC_IN_4512_STATE_INWORK
+                        (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND
                         + " AND io_type = " + (int)EDocIOType.DOC_OUT + " AND doc_type =" + gen_types_order[i]
                         + " AND  (doc_proc_status & 3) = 0" +
                         "  AND file_id >= " + min_f_id + " AND file_id <= " + max_f_id
@@ -546,7 +546,7 @@ namespace cb_workflow
             RCSignaConf rc_sign_conf_item = null;
             _rt_last_operation_time = DateTime.Now;
 
-            if (epvv_send_mode != (uint)EVPBRModeType.VPBR_TEST_MODE)
+            if (epvv_send_mode != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST)
             {
                 if (sc_to != null)
                 {
@@ -809,7 +809,7 @@ namespace cb_workflow
                     {
                         gzip_pack(arch_fpathes_uncrypted[i], tmp_fnames[i]);
 
-                        if (epvv_send_mode != (uint)EVPBRModeType.VPBR_TEST_MODE)
+                        if (epvv_send_mode != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST)
                         {
                             sign_cont.encrypt_file(out tmp_pwd, tmp_fnames[i], tmp_fnames[i], sc_to);
                         }
@@ -879,7 +879,7 @@ namespace cb_workflow
                     // For ЭПВВ sending, or when the "tz" chapter is on, the signed ARJ is wrapped
                     // into a ZIP with the transport name. svt_general_size keeps the size of the
                     // inner ARJ for the send metadata.
-                    if (epvv_send_mode   != (uint)EVPBRModeType.VPBR_UNDFINED || enc_flag)
+                    if (epvv_send_mode   != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK || enc_flag)
                     {
                         arch_res_path = dir_doc_tran_outgoing + @"\" + out_tz_arch_name;
                         string zipped_err_msg = "";
@@ -940,7 +940,7 @@ namespace cb_workflow
                 {
                     db_conn.do_command_query_par("UPDATE s_4512_tr_files SET f_path_backup = :param01 WHERE tr_file_id =" + nx_id, new string[] { dir_tran_preview }, true, false);
                 }
-                if (epvv_send_mode != (uint)EVPBRModeType.VPBR_UNDFINED || enc_flag)
+                if (epvv_send_mode != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK || enc_flag)
                 {
                     db_conn.do_command_query_par("UPDATE s_4512_tr_files SET epvv_tr_file_name = :param01 WHERE tr_file_id =" + nx_id, new string[] { out_tz_arch_name }, true, false);
                 }
@@ -952,7 +952,7 @@ namespace cb_workflow
                     // prepare().
                     db_conn.do_command_query_par(@"UPDATE s_4512_files SET tr_f_count = "
                     + arch_files_count + ", tr_short_name = :param01, _4512_tr_file_id = "
-                    + nx_id + ", doc_internal_state = " + (uint)EDoc4512InternalState.DOC_IN_4512_STATE_TRANPORTED + ", doc_proc_status = 0," +
+                    + nx_id + ", doc_internal_state = " + (uint)CE4512DocState.DOC_PROC_STATE_TR_CREATED + ", doc_proc_status = 0," +
     @" str_proc_status = NULL, str_proc_status_long = NULL " +
           @"  WHERE file_id = " + arch_f_ids[i], new string[] { tran_out_type_str }, true, false);
                 }
@@ -965,7 +965,7 @@ namespace cb_workflow
                     string outp_arch_name = Path.Combine(out_tran_dir, tran_out_type_str);
                     file_utils.waitable_del_file_blocking(outp_arch_name, 10);
 
-                    if (epvv_send_mode == (uint)EVPBRModeType.VPBR_UNDFINED)
+                    if (epvv_send_mode == (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
                     {
                         if (enc_flag)
                         {
@@ -975,7 +975,7 @@ namespace cb_workflow
                         File.Copy(arch_file_name, outp_arch_name);
                     }
 
-                    db_conn.do_command_query(@"UPDATE s_4512_files SET doc_internal_state= " + (uint)EDoc4512InternalState.DOC_IN_4512_STATE_PROCESED + @" WHERE _4512_tr_file_id = " + nx_id, true, true);
+                    db_conn.do_command_query(@"UPDATE s_4512_files SET doc_internal_state= " + (uint)CE4512DocState.DOC_PROC_STATE_TR_OUT + @" WHERE _4512_tr_file_id = " + nx_id, true, true);
 
                     string out_file_name = Path.GetFileNameWithoutExtension(tran_out_type_str).ToUpper();
                     string backup_file_path = Cb4512OutContextUpload.backup_tran_file(arch_file_name, out out_file_name, f_conf);
@@ -985,7 +985,7 @@ namespace cb_workflow
                         db_conn.do_command_query_par("UPDATE s_4512_tr_files SET f_path_backup = :param01 WHERE tr_file_id =" + nx_id, new string[] { backup_file_path }, true, true);
                     }
 
-                    if (epvv_send_mode != (uint)EVPBRModeType.VPBR_UNDFINED)
+                    if (epvv_send_mode != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
                     {
                         string res_msg = "";
                         RCRFoivExArchInfo x_info = new RCRFoivExArchInfo();
@@ -994,7 +994,7 @@ namespace cb_workflow
                         x_info.dt_otch          = gen_date;
                         x_info.file_numb        = arch_files_count;
                         x_info.is_test          = false;
-                        if(epvv_send_mode == (uint)EVPBRModeType.VPBR_TEST_MODE) x_info.is_test = true;
+                        if(epvv_send_mode == (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST) x_info.is_test = true;
                         x_info.internal_size    = svt_general_size;
 
 
@@ -1027,7 +1027,7 @@ namespace cb_workflow
                 if (tran_reform_id == 0)
                 {
                     string epvv_pri_str = "";
-                    if (epvv_send_mode   != (uint)EVPBRModeType.VPBR_UNDFINED) epvv_pri_str = @"/" + out_tz_arch_name;
+                    if (epvv_send_mode   != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK) epvv_pri_str = @"/" + out_tz_arch_name;
                     new REventReq(ELogLevel.UA_LOG_INFO, "Сформирован " + tran_out_type_str + epvv_pri_str + " (" + arch_files_count + " файлов, " + svk_epvv_size + " байт)", rguid, false).log();
                     add_info_msg("Сформирован " + tran_out_type_str + epvv_pri_str + " (" + arch_files_count + " файлов, " + svk_epvv_size + " байт)");
                 }

@@ -55,7 +55,7 @@ namespace cb_workflow
             f_code = _f_code;
         }
         /// <summary>
-        /// This is all or nothing. If any archive has no document in UPLOAD_TO_REPO_OK, it returns
+        /// This is all or nothing. If any archive has no document in DOC_PROC_STATE_TR_CREATED, it returns
         /// false before any row is marked as sending.
         /// </summary>
         public bool prepare()
@@ -63,7 +63,7 @@ namespace cb_workflow
             for (int i = 0; i < tran_ids.Count; i++)
             {
                 var cnt_files = db_conn.do_scalar_query("SELECT COUNT(*) FROM s_4512_files  WHERE _4512_tr_file_id =" + tran_ids[i].ToString()
-                    + " AND doc_internal_state = " + ((uint)EDocInternalState.UPLOAD_TO_REPO_OK).ToString(), true,true);
+                    + " AND doc_internal_state = " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_CREATED).ToString(), true,true);
                 if (cnt_files == 0)
                 {
                     return false;
@@ -73,7 +73,7 @@ namespace cb_workflow
             // ones. The masks in upload_next_tran clear it again.
             for (int i = 0; i < tran_ids.Count; i++)
             {
-                db_conn.do_command_query("UPDATE s_4512_files SET doc_proc_status = doc_proc_status | " + ((uint)EDocDInternalProcStatus.D_IS_SENDING).ToString()
+                db_conn.do_command_query("UPDATE s_4512_files SET doc_proc_status = doc_proc_status | " + (CE4512DocProcStatus.DOC4512_IS_FILE_LOCKED).ToString()
                    + " WHERE _4512_tr_file_id = " + tran_ids[i].ToString(), true, true);
             }
             return true;
@@ -264,7 +264,7 @@ namespace cb_workflow
             DateTime send_extract_time = DateTime.MinValue;
             
             db_conn.do_exec_query("SELECT file_id, epvv_send_mode FROM s_4512_files WHERE _4512_tr_file_id =" + tran_file_id.ToString() +
-                " AND doc_internal_state= " + ((uint)EDocInternalState.UPLOAD_TO_REPO_OK).ToString() +
+                " AND doc_internal_state= " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_CREATED).ToString() +
                 " ORDER BY file_id", out dr, true, true);
 
             while (dr.Read())
@@ -345,7 +345,7 @@ namespace cb_workflow
                 // The state is changed before the backups and the channel send. A failure after
                 // this point does not undo the handover.
                 db_conn.do_command_query("UPDATE s_4512_files SET doc_proc_status = doc_proc_status & " + doc_proc_mask.ToString()
-                    + ", doc_internal_state= " + ((uint)EDocInternalState.UPLOAD_TO_CONTROL_OK).ToString()
+                    + ", doc_internal_state= " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_OUT).ToString()
                     + " WHERE _4512_tr_file_id = " + tran_file_id.ToString(), true, true);
 
                 string tr_f_req_name = "";

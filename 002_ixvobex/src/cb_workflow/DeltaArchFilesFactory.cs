@@ -203,7 +203,7 @@ namespace cb_workflow
             else if (elem_state == EDeltaArchElemState.DA_STATE_TYPE_FILE)
             {
                 db_conn.do_command_query_par("UPDATE s_tmp_delta_arch_foiv_in SET arch_file_id = " + arch_file_id.ToString() +
-                    ",arch_short_name = :param01, arch_full_path = :param02, \"state\" = " + ((int)EDeltaArchElemState.DA_STATE_TYPE_IN_WORK).ToString() +
+                    ",arch_short_name = :param01, arch_full_path = :param02, \"state\" = " + ((int)EDeltaArchElemState.DA_STATE_TYPE_MERGE).ToString() +
                     ", source_dir_path = :param03, err_flag_arch_missing=false, dt_create= " +
                     sql_utils.DateTime_ToSqlDateTimeStr(dt_n) + " WHERE file_id =" + file_id.ToString(),
                     new string[] { Path.GetFileName(arch_full_path), arch_full_path, source_dir }, false, false);
@@ -271,7 +271,7 @@ namespace cb_workflow
             { //есть архив без файла
 
                 db_conn.do_command_query_par("UPDATE s_tmp_delta_arch_foiv_in SET es_full_path  = :param01" +
-                    ", \"state\" = " + ((int)EDeltaArchElemState.DA_STATE_TYPE_IN_WORK).ToString() +
+                    ", \"state\" = " + ((int)EDeltaArchElemState.DA_STATE_TYPE_MERGE).ToString() +
                     ", source_dir_path = :param02, err_flag_es_missing = false" +
                     " WHERE file_id =" + file_id.ToString(), new string[] { full_es_cache_path, source_dir }, false, false);
             }
@@ -706,7 +706,7 @@ namespace cb_workflow
 
             NpgsqlDataReader dr = null;
             db_conn.do_exec_query("SELECT * FROM s_tmp_delta_arch_foiv_in " +
-                "WHERE \"state\"=" + ((int)EDeltaArchElemState.DA_STATE_TYPE_IN_WORK).ToString() + " AND " +
+                "WHERE \"state\"=" + ((int)EDeltaArchElemState.DA_STATE_TYPE_MERGE).ToString() + " AND " +
                 " (NOT err_flag_es_missing) AND (NOT err_flag_arch_missing) AND volume_id = " + ((int)volume).ToString() + " AND arch_file_id IS NOT NULL" +
                 " ORDER BY arch_file_id, file_id", out dr, true, true);
 
@@ -1150,7 +1150,7 @@ namespace cb_workflow
             NpgsqlDataReader dr = null;
             DateTime dt_next_warning = DateTime.Now;
             db_conn.do_exec_query("SELECT arch_file_id, arch_short_name, dt_create, dt_warning FROM s_tmp_delta_arch_foiv_in " +
-                " WHERE \"state\"=" + ((int)EDeltaArchElemState.DA_STATE_TYPE_IN_WORK).ToString() +
+                " WHERE \"state\"=" + ((int)EDeltaArchElemState.DA_STATE_TYPE_MERGE).ToString() +
                 " AND dt_warning < " + sql_utils.DateTime_ToSqlDateTimeStr(dt_next_warning) +
                 " AND arch_file_id IS NOT NULL AND arch_short_name IS NOT NULL AND (err_flag_arch_missing OR err_flag_es_missing) AND volume_id=" + ((int)volume).ToString() +
                 " AND warn_try_count < " + conf.max_warning_notify_count.ToString() +

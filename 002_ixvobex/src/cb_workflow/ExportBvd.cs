@@ -335,7 +335,7 @@ namespace cb_workflow //127_ixvobexService
             string st_sql_query =
               "SELECT tr_short_name, _tr_file_id, smev_client_id, smev_zapros_id, smev_send_res, smev_send_fault " +
               " FROM s_fns_files " +
-              " WHERE volume_id = " + ((int)FNS_VARIANT.FNS_VARIANT_311).ToString() +
+              " WHERE volume_id = " + ((int)EFnsVolumeType.FNS_VOLUME_311).ToString() +
               " AND io_type = B'" + ((short)0).ToString() + "'" +
               " AND Date( dt_create ) > " + sql_utils.DateTime_ToSqlDateStr(start_time, true) +
               " AND Date(dt_create ) <= " + sql_utils.DateTime_ToSqlDateStr(dtNow, true) +
@@ -601,17 +601,17 @@ namespace cb_workflow //127_ixvobexService
             }
             else if (out_smev_sorting == EFns440OptOutEsSorting.FNS_OUT_SMEV_SEL_403)
             {
-                sel_db_query = " AND smev_flow_type = " + ((int)FnsOutSmevFlowType.FNS_OUT_SMEV_403).ToString();
+                sel_db_query = " AND smev_flow_type = " + ((int)EFns440OptOutEsSorting.FNS_OUT_SMEV_SEL_403).ToString();
             }
             else if(out_smev_sorting == EFns440OptOutEsSorting.FNS_OUT_SMEV_6952_ONLY)
             {
-                sel_db_query = " AND smev_flow_type = " + ((int)FnsOutSmevFlowType.FNS_OUT_SMEV_6952).ToString();
+                sel_db_query = " AND smev_flow_type = " + ((int)EFns440OptOutEsSorting.FNS_OUT_SMEV_6952_ONLY).ToString();
             }
 
             string st_sql_query =
               "SELECT tr_short_name, _tr_file_id, smev_client_id, smev_zapros_id, smev_send_res, smev_send_fault " +
               " FROM s_fns_files " +
-              " WHERE volume_id = " + ((int)FNS_VARIANT.FNS_VARIANT_440).ToString() +
+              " WHERE volume_id = " + ((int)EFnsVolumeType.FNS_VOLUME_440).ToString() +
               " AND io_type = B'"        + ((short)0).ToString() + "'" +
               " AND Date( dt_create ) > "  + sql_utils.DateTime_ToSqlDateStr(start_time, true ) +
               " AND Date(dt_create ) <= "  + sql_utils.DateTime_ToSqlDateStr(dtNow, true) +

@@ -25,7 +25,7 @@ namespace cb_workflow
             flow_type = new RCVbk181FlowType(_flow_type);
             // 40960 * 128 = 5242880 bytes, so the UKVBK flow packs at most 5 MB per pass instead
             // of 40 MB.
-            if (flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_UKVBK)
+            if (flow_type.val == RCVbk181FlowType.EVBK181_TYPE_UKVBK)
                 max_iter_size_bytes = 40960 * 128; //для УКВБК ограничение 5 мб на итерацию
         }
 
@@ -47,8 +47,8 @@ namespace cb_workflow
             bool flag_ext = false;
             // For the FL and YUL flows the extension must be four characters: ".A" plus two
             // digits, or ".ARJ".
-            if (flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_FL |
-                flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_YUL)
+            if (flow_type.val == RCVbk181FlowType.EVBK181_TYPE_ZVBK |
+                flow_type.val == RCVbk181FlowType.EVBK181_TYPE_PSVBK)
             {//ФЛ
 
                 if (fext.Length == 4)
@@ -60,15 +60,15 @@ namespace cb_workflow
                 }
             }
 
-            if (flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_UKVBK && fext == ".XML")
+            if (flow_type.val == RCVbk181FlowType.EVBK181_TYPE_UKVBK && fext == ".XML")
                 flag_ext = true;
 
             if (!flag_ext)
                 return false;
 
 
-            if ((flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_FL ||
-                flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_YUL) && 
+            if ((flow_type.val == RCVbk181FlowType.EVBK181_TYPE_ZVBK ||
+                flow_type.val == RCVbk181FlowType.EVBK181_TYPE_PSVBK) && 
                 (fname.StartsWith("VBK") || fname.StartsWith("KR") || fname.StartsWith("ZVBK") || fname.StartsWith("ZKR")) )
             {
                 //2)в имени файла префикс VBK,KR,ZVBK,ZKR в любом регистре в самом начале
@@ -77,14 +77,14 @@ namespace cb_workflow
 
             // Only YUL reaches this check, and the check above already accepts the same prefixes
             // for YUL.
-            if ((flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_YUL) && ( 
+            if ((flow_type.val == RCVbk181FlowType.EVBK181_TYPE_PSVBK) && ( 
                 fname.StartsWith("VBK") || fname.StartsWith("KR") || fname.StartsWith("ZVBK") || fname.StartsWith("ZKR")))
             {
                 //2)в имени файла префикс VBK,KR,ZVBK,ZKR в любом регистре в самом начале
                 return true;
             }
 
-            if (flow_type.val == RCVbk181FlowType.VBK181_OUT_FLOW_UKVBK)
+            if (flow_type.val == RCVbk181FlowType.EVBK181_TYPE_UKVBK)
             {
                 //3).xml  файл для УКВБК ( в Upload/UKVBK31080000 01.xml)
                 if (fname.StartsWith("UKVBK") && fname.Length > 13)
@@ -339,7 +339,7 @@ namespace cb_workflow
 
 
             RCVbk181FlowType t_f_flow = new RCVbk181FlowType(input_params[4].get_filled_text());
-            if (t_f_flow.val == RCVbk181FlowType.VBK181_OUT_FLOW_UKVBK)
+            if (t_f_flow.val == RCVbk181FlowType.EVBK181_TYPE_UKVBK)
             {
                 // UKVBK takes plain requests, so the mask needs at least a 20 second delay; the
                 // other flows need a trigger file carrying the report date.
@@ -495,7 +495,7 @@ namespace cb_workflow
 
                     // Only non-UKVBK flows read the report date from the trigger file; for UKVBK
                     // it stays DateTime.MinValue.
-                    if (f_flow.val != RCVbk181FlowType.VBK181_OUT_FLOW_UKVBK)
+                    if (f_flow.val != RCVbk181FlowType.EVBK181_TYPE_UKVBK)
                     {
                         if (s_proc.get_file_rt_error_status(out stub_err))
                             throw new SystemException(stub_err);

@@ -70,7 +70,7 @@ namespace cb_workflow
             if (fns.get_smev_6952_cba_out_xml != "" && !fns.get_smev_6952_zip_transfer)
                 return true;
 
-            RCSmev311Config smev311 = new RCLocalDbConfig(db_conn).get_current_smev_311_config(b_save_pwd_encrypted: false);
+            RCSmev311Config smev311 = new RCLocalDbConfig(db_conn).get_current_smev_311_config(false);
 
             // && binds tighter than ||, so each half is read as "out folder set and not zip" for
             // its own channel.
@@ -113,7 +113,7 @@ namespace cb_workflow
             not_avail_dir = "";
             b_settings_off = false;
 
-            RCSmev311Config cur_311_smev = new RCLocalDbConfig(db_conn).get_current_smev_311_config(b_save_pwd_encrypted: false);
+            RCSmev311Config cur_311_smev = new RCLocalDbConfig(db_conn).get_current_smev_311_config(false);
             RCFnsConfig cur_440_311_fns = new RCLocalDbConfig(db_conn).get_current_fns311440_config();
 
             // Проверим - есть ли рабочие настройки в каждом из 440СМЭВ-режимов...
@@ -227,7 +227,7 @@ namespace cb_workflow
         }
         protected void delete_row(PsDb db_conn)
         {
-            db_conn.do_command_query("DELETE FROM " + RCSqlCmds.S_WE_EVENTS + " WHERE en_we_type_id=" + ((int)EnWeType.EN_WE_TYPE_440ENS_SMEV_CHECK_ADAPTER_DIRS).ToString(), bInTransaction: true, b_raise_sys_exc: true);
+            db_conn.do_command_query("DELETE FROM " + RCSqlCmds.S_WE_EVENTS + " WHERE en_we_type_id=" + ((int)EnWeType.EN_WE_TYPE_440ENS_SMEV_CHECK_ADAPTER_DIRS).ToString(), true, true);
         }
         /// <summary>
         /// State machine over the stored row. With no row, the first failure only stores a
@@ -256,7 +256,7 @@ namespace cb_workflow
             bool was_evt_fired = false;
             db_conn.do_exec_query("SELECT " + RCSqlCmds.WAS_EVT_FIRED + ", last_check_dt FROM " + RCSqlCmds.S_WE_EVENTS + " WHERE  en_we_type_id=" + ((int)EnWeType.EN_WE_TYPE_440ENS_SMEV_CHECK_ADAPTER_DIRS).ToString() +
                 " ORDER BY last_check_dt",
-                out dr, bInTransaction: true, b_raise_sys_exc: true);
+                out dr, true, true);
             // Ordered by last_check_dt, so if several rows exist the newest one wins. delete_row
             // keeps it down to one row afterwards.
             while (dr.Read())
@@ -430,7 +430,7 @@ namespace cb_workflow
             }
             catch (Exception ex)
             {
-                RexBaseException rbe = new RexBaseException(ex.Message, ex.Message, bAddLogOnCreate: true, bLogToSystemLogTbl: false);
+                RexBaseException rbe = new RexBaseException(ex.Message, ex.Message, true, false);
             }
 
             if (!b_send_ok)

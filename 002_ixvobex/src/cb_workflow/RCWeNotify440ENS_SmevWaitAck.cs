@@ -107,8 +107,8 @@ namespace cb_workflow
                 NpgsqlDataReader dr = null;
                 // Compares by date(dt_create), so the five-day window starts at the beginning of
                 // that day. The upper bound is today, which excludes rows dated in the future.
-                db_conn.do_exec_query("SELECT _tr_file_id, tr_short_name FROM s_fns_files WHERE volume_id=" + ((int)EnSfrSmevOrVolume.EN_VOLUME_FNS).ToString()
-					+ " AND io_type = B'" + ((int)EnVerificationDirection.EN_OUTPUT_DIRECTION).ToString()
+                db_conn.do_exec_query("SELECT _tr_file_id, tr_short_name FROM s_fns_files WHERE volume_id=" + ((int)EFnsVolumeType.FNS_VOLUME_440).ToString()
+					+ " AND io_type = B'" + ((int)EDocIOType.DOC_OUT).ToString()
                     + "' AND date(dt_create) >= " + sql_utils.DateTime_ToSqlDateStr(from_date, true)
                     + " AND date(dt_create) <=  " + sql_utils.DateTime_ToSqlDateStr(DateTime.Now, true)
                     + " AND is_smev AND smev_client_id IS NOT NULL AND smev_zapros_id IS NOT NULL "
@@ -134,8 +134,8 @@ namespace cb_workflow
 
             {
                 NpgsqlDataReader dr = null;
-                db_conn.do_exec_query("SELECT _tr_file_id, tr_short_name FROM s_fns_files WHERE volume_id=" + ((int)EnSfrSmevOrVolume.EN_VOLUME_SFR).ToString()
-					+ " AND io_type = B'" + ((int)EnVerificationDirection.EN_OUTPUT_DIRECTION).ToString()
+                db_conn.do_exec_query("SELECT _tr_file_id, tr_short_name FROM s_fns_files WHERE volume_id=" + ((int)EFnsVolumeType.FNS_VOLUME_311).ToString()
+					+ " AND io_type = B'" + ((int)EDocIOType.DOC_OUT).ToString()
                     + "' AND date(dt_create) >= " + sql_utils.DateTime_ToSqlDateStr(from_date, true)
                     + " AND date(dt_create) <=  " + sql_utils.DateTime_ToSqlDateStr(DateTime.Now, true)
                     + " AND is_smev AND smev_client_id IS NOT NULL AND smev_zapros_id IS NOT NULL "

@@ -77,11 +77,11 @@ namespace cb_workflow
                 // Rows are ordered by _tr_file_id so the loop below can drop repeats by comparing
                 // with the previous id only. Rows whose answer-created bit is already set in
                 // proc_status are excluded.
-                db_conn.do_exec_query("SELECT _tr_file_id, tr_short_name FROM s_fns_files WHERE volume_id=" + ((int)EnSfrSmevOrVolume.EN_VOLUME_FNS).ToString()
-					+ " AND io_type = B'" + ((int)EnVerificationDirection.EN_OUTPUT_DIRECTION).ToString()
+                db_conn.do_exec_query("SELECT _tr_file_id, tr_short_name FROM s_fns_files WHERE volume_id=" + ((int)EFnsVolumeType.FNS_VOLUME_440).ToString()
+					+ " AND io_type = B'" + ((int)EDocIOType.DOC_OUT).ToString()
                     + "' AND dt_create >= " + sql_utils.DateTime_ToSqlDateStr(from_date, true)
                     + " AND NOT is_smev AND _tr_file_id IS NOT NULL AND tr_short_name IS NOT NULL "
-					+ " AND (proc_status & " + ((uint)EnProcStatus.EN_PS_434_ANSWER_CREATED).ToString() + ") = 0"
+					+ " AND (proc_status & " + ((uint)(DOC_STATUS_MASK.DOC_MASK_OK | DOC_STATUS_MASK.DOC_MASK_NOT_OK)).ToString() + ") = 0"
 					+ " ORDER BY _tr_file_id", out dr);
 
                 // Starts at 0, so a real id of 0 on the first row would be taken as a repeat and

@@ -75,7 +75,7 @@ namespace cb_workflow
                 " AND smev_flow_type IS NULL " +
                 " AND  is_smev AND " + RCSqlCmds.TR_FILE_ID + " IS NOT NULL AND tr_short_name IS NOT NULL " +
                 " AND (proc_status & " + ((UInt32)(EFnsProcStatusFlag.FNS_PROC_STATUS_ERR_OUT_READ | EFnsProcStatusFlag.FNS_PROC_STATUS_ERR_OUT_IO)).ToString() + ") = 0 " +
-                " ORDER BY " + RCSqlCmds.TR_FILE_ID + "", out dr, bInTransaction: true, b_raise_sys_exc: true);
+                " ORDER BY " + RCSqlCmds.TR_FILE_ID + "", out dr, true, true);
             // Rows come ordered by tr_file_id, so comparing with the previous id is enough to drop
             // duplicates. Starting from 0 assumes real ids are never 0.
             int old_tr_id = 0;
@@ -245,7 +245,7 @@ namespace cb_workflow
             }
             catch (Exception ex)
             {
-                RexBaseException rbe = new RexBaseException(ex.Message, ex.Message, bAddLogOnCreate: true, bLogToSystemLogTbl: false);
+                RexBaseException rbe = new RexBaseException(ex.Message, ex.Message, true, false);
             }
 
             if (!b_send_ok)

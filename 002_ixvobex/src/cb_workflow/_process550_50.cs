@@ -27,7 +27,7 @@ namespace cb_workflow
         public long root_doc_id;     // id корневого документа, по которому нужно отправить в ДБ оповещение, либо id запроса
         public bool _err_parent_doc_id; // наличие ошибки id родителя = проставлен признак HAS_INVALID_LINK по переданному id родительского документа
         public bool _err_root_doc_id;   // наличие ошибки id корневого = проставлен признак HAS_INVALID_LINK по переданному id корневого документа
-        public EDoc550Type doc_type = EDoc550Type.DOC_TYPE_UNKNOWN;
+        public EDoc550Type doc_type = EDoc550Type.DOC_TYPE_NOT_SET;
         public uint doc_status = 0;
         public int fname_hash = 0;
         protected long _db_cache_id = 0;

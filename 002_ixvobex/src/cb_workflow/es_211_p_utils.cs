@@ -22,6 +22,12 @@ namespace cb_workflow
 
     public class Es211pOutSmevReq
     {
+        // es_type в s_211p: запрос пишется с 0, ответ с 1
+        public enum EsTypeEnumerator
+        {
+            RequestOut = 0
+        }
+
         // Данные запроса с ЭС
 
         public string smev_tmp_cahce_path= null;

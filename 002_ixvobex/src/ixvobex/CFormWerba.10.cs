@@ -31,7 +31,7 @@ namespace ixvobex
             string currMarginTypeStr = cmbMarginPeriodType.SelectedItem.ToString();      // запоминаем значение
 
             bool found = false;
-            if (f_circle >= RCFormTagCalendarInfo.EnFormCircle.EN_FORM_CIRCLE_TYPE_MONT_1)
+            if (f_circle >= RCFormTagCalendarInfo.EnFormCircle.FORM_CIRCLE_MONTH)
             {
                 // надо показывать
                 for (int i = 0; i < cmbDaysType.Items.Count; i++)
@@ -67,7 +67,7 @@ namespace ixvobex
 
             // показываем границ
             found = false;
-            if (f_circle <= RCFormTagCalendarInfo.EnFormCircle.EN_FORM_CIRCLE_TYPE_MONT_1)  // или еще раньше 
+            if (f_circle <= RCFormTagCalendarInfo.EnFormCircle.FORM_CIRCLE_MONTH)  // или еще раньше 
             {
                 // надо показывать
                 for (int i = 0; i < cmbMarginPeriodType.Items.Count; i++)
@@ -104,7 +104,7 @@ namespace ixvobex
             }
 
             // для 6 месячной периодичности
-            if (f_circle >= RCFormTagCalendarInfo.EnFormCircle.EN_FORM_CIRCLE_TYPE_MONT_6)
+            if (f_circle >= RCFormTagCalendarInfo.EnFormCircle.FORM_CIRCLE_H_YEAR)
             {
                 // для 6 месячной отчетности нужно добавить доп. пункты границ
                 found = false;
@@ -321,7 +321,7 @@ namespace ixvobex
             if (cmbPeriodicType.SelectedIndex == -1)
                 return;
 
-            if (RCFormTagCalendarInfo.StrToEnFormCircle(cmbPeriodicType.SelectedItem.ToString()) >= RCFormTagCalendarInfo.EnFormCircle.EN_FORM_CIRCLE_TYPE_MONT_1)
+            if (RCFormTagCalendarInfo.StrToEnFormCircle(cmbPeriodicType.SelectedItem.ToString()) >= RCFormTagCalendarInfo.EnFormCircle.FORM_CIRCLE_MONTH)
             {
                 // при включении чека - включаем всем остальным комбоволы - эксклюзивный выбор   
                 cbd_program_change = true;
@@ -610,7 +610,7 @@ namespace ixvobex
                                                                                   new_cfg.user_name_pwd);
             EsodHttpClient.EsodResult res = null;
             // res is assumed to be set by getQuota; if it stays null, isOk throws.
-            cli.getQuota(ref res);
+            cli.getQuota(out res);
             if (res.isOk())
             {
                 base_utils.ShowInfoMessage("Подключение успешное!", "");
@@ -668,8 +668,8 @@ namespace ixvobex
             if (base_utils.ShowUserQuestion("Вы уверены в установке нового значения для счётчика отправляемых файлов?", false) == false)
                 return;
 
-            const int rule_id = (int)RS_RULE_ID_ENUM.RS_EKB_RULE_ID__COUNTERS_ONLY;
-            const int counter_id = (int)F112_COUTER_ID_ENUM.F112_SND_440P__FILE_OUT_ID;
+            const int rule_id = TrGlobal.seq_id_section;
+            const int counter_id = TrGlobal.seq_id440p_out;
             string f112_seq_name = RCRule.get_seq_IRD_name(rule_id, counter_id);
 
             // читаем из хранилища дату
@@ -730,8 +730,8 @@ namespace ixvobex
             if (base_utils.ShowUserQuestion("Вы уверены в установке нового значения для счётчика отправляемых файлов?", false) == false)
                 return;
 
-            const int rule_id = (int)RS_RULE_ID_ENUM.RS_EKB_RULE_ID__COUNTERS_ONLY;
-            const int counter_id = (int)F112_COUTER_ID_ENUM.F112_SND_311P__FILE_OUT_ID;
+            const int rule_id = TrGlobal.seq_id_section;
+            const int counter_id = TrGlobal.seq_id311p_out;
             string f112_seq_name = RCRule.get_seq_IRD_name(rule_id, counter_id);
 
 
@@ -914,7 +914,7 @@ namespace ixvobex
             }
             else
             {
-                set_counter_new_val((int)F112_COUTER_ID_ENUM.F112_SND_452U_PSEI_ID, Convert.ToInt32(ud4512_psei_val.Value));
+                set_counter_new_val(TrGlobal.seq_id4512psei_out, Convert.ToInt32(ud4512_psei_val.Value));
             }
             msg = "Значение счётчика для отправляемых архивов PSEI обновлено";
             REvent ev = new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_USER, msg);
@@ -933,7 +933,7 @@ namespace ixvobex
         {
             NpgsqlDataReader reader = null;
 
-            const int rule_id = (int)RS_RULE_ID_ENUM.RS_EKB_RULE_ID__COUNTERS_ONLY;
+            const int rule_id = TrGlobal.seq_id_section;
             int counter_id = id_counter;
             string f112_seq_name = RCRule.get_seq_IRD_name(rule_id, counter_id);
 
@@ -991,7 +991,7 @@ namespace ixvobex
             }
             else
             {
-                set_counter_new_val((int)F112_COUTER_ID_ENUM.F112_SND_452U_PSKR_ID, Convert.ToInt32(ud4512_pskr_val.Value));
+                set_counter_new_val(TrGlobal.seq_id4512pskr_out, Convert.ToInt32(ud4512_pskr_val.Value));
             }
             msg = "Значение счётчика для отправляемых архивов PSKR обновлено";
             REvent ev = new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_USER, msg);
@@ -1017,7 +1017,7 @@ namespace ixvobex
             }
             else
             {
-                set_counter_new_val((int)F112_COUTER_ID_ENUM.F112_SND_452U_DCEI_ID, Convert.ToInt32(ud4512_dcei_val.Value));
+                set_counter_new_val(TrGlobal.seq_id4512dcei_out, Convert.ToInt32(ud4512_dcei_val.Value));
             }
             msg = "Значение счётчика для отправляемых архивов DCEI обновлено";
             REvent ev = new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_USER, msg);
@@ -1043,7 +1043,7 @@ namespace ixvobex
             }
             else
             {
-                set_counter_new_val((int)F112_COUTER_ID_ENUM.F112_SND_452U_DCKR_ID, Convert.ToInt32(ud4512_dckr_val.Value));
+                set_counter_new_val(TrGlobal.seq_id4512dckr_out, Convert.ToInt32(ud4512_dckr_val.Value));
             }
             msg = "Значение счётчика для отправляемых архивов DCKR обновлено";
             REvent ev = new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_USER, msg);

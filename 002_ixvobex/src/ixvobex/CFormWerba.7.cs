@@ -736,7 +736,7 @@ namespace ixvobex
                 selected_item_id = selected_notify.id;
                 if (base_utils.ShowUserQuestion("Уверены, что нужно удалить \"" + selected_notify.name + "\"", false) == false) return;
             }
-            RCNotifyType selected_type = RCNotifyType.NOTIFY_TYPE_NOT_SET;
+            RCNotifyType selected_type = RCNotifyType.NOTIFY_TYPE_NO_VALUE;
             CRNotifyTreeElem selected_root_type = null;
             bool operation_res = false;
             string erm = "";

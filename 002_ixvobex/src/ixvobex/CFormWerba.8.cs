@@ -797,12 +797,12 @@ namespace ixvobex
                 not_elem.get_active_sub_forms(out act_frm);
                 if (act_frm.Count == 0) { return; }
 
-                var x_f = new CFormSelFnsNoteType(act_frm);
-                x_f.caption = not_elem.get_sub_form_sel_caption() + " для исключения из уведомления";
+                var x_sf = new CFormSelFnsNoteType(act_frm);
+                x_sf.caption = not_elem.get_sub_form_sel_caption() + " для исключения из уведомления";
 
-                if (x_f.ShowDialog() != DialogResult.OK) { return; }
+                if (x_sf.ShowDialog() != DialogResult.OK) { return; }
 
-                var sel_f = x_f.get_result();
+                var sel_f = x_sf.get_result();
                 if (sel_f == "") { return; }
 
                 // The stream is removed from the object and the tree before saving. The result of

@@ -44,7 +44,7 @@ namespace ixvobex
         /// Builds an element for a notification setting. For the root types, the given text is
         /// replaced by a fixed caption or by the caption of the type.
         /// </summary>
-        public CRNotifyTreeElem(String text, RCNotifyType _type, EnNotifyTreeElem _n_type, int _id, bool _is_active, bool _is_selected = false)
+        public CRNotifyTreeElem(String text, RCNotifyType _type, EnNotifyTreeElem _n_type, int _id, bool _is_active = true, bool _is_selected = false)
         {
             node_type = _n_type;
             caption = text;

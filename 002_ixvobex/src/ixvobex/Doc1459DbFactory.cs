@@ -815,7 +815,7 @@ namespace ixvobex
 
 
             //если документ из ЕПВВ то мы не проверяем связанный файл
-            if (epvv_send_mode == c_r1459_ora_db.R1459_DOC_SEND_MODE_EPVV)
+            if (epvv_send_mode == lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV)
             {
                 return;
             }
@@ -2444,7 +2444,7 @@ namespace ixvobex
             }
 
             //квитанции из ЕПВВ в базу не записываются
-            if (epvv_send_mode == c_r1459_ora_db.R1459_DOC_SEND_MODE_EPVV)
+            if (epvv_send_mode == lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV)
             {
                 return true;
             }
@@ -2517,7 +2517,7 @@ namespace ixvobex
                 process_uvkesdt(kvit_elem, out string root_arch_woe_name, out DateTime root_arch_date_time, out closed_fts_arch_names);
                 if (root_arch_date_time == DateTime.MinValue)
                 {
-                    if (in_epvv_mode != C1459ExchangeProcessor.RC_MODE_EPVV_USE)
+                    if (in_epvv_mode != lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV)
                     {
                         //попытка проставить ссылку на  не известный arch
                         new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "1459: Принято уведомление на отправленный архив, который не найден в системе.",
@@ -2528,7 +2528,7 @@ namespace ixvobex
 
                 // In EPVV mode the backup always uses the current time and the source name, and no
                 // row is inserted.
-                if (in_epvv_mode == C1459ExchangeProcessor.RC_MODE_EPVV_USE)
+                if (in_epvv_mode == lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV)
                 {
                     kvit_elem.f_path_backup = this.backup_in_kvit_file(kvit_elem.cache_full_f_name, DateTime.Now,
                        kvit_elem._source_doc_name_uc_woe, kvit_elem.doc_type);
@@ -2543,7 +2543,7 @@ namespace ixvobex
                     }
                 }
 
-                if (in_epvv_mode != C1459ExchangeProcessor.RC_MODE_EPVV_USE)
+                if (in_epvv_mode != lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV)
                 {
 
                     db_conn.do_command_query_par("INSERT INTO s_1459_files"

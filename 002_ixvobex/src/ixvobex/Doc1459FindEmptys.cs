@@ -173,7 +173,7 @@ namespace ixvobex
                 /* Проверка если ссыылинся на погружения с точки зрения правой стороны - есть ли погружения с пустой левой стороной - 
                  * с которых парвая сторона данного публикаций или публикация, предшествующая данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE n0=" + (this.n1 + 1).ToString() +
-                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString(), out rdr);
+                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -187,7 +187,7 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с правой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, check_status_ex FROM s_1459_tr_files WHERE n0 >" + this.n1.ToString() +
-                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString() + " ORDER BY n0 LIMIT 10", out rdr);
+                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY n0 LIMIT 10", out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -231,7 +231,7 @@ namespace ixvobex
                 /* Проверка если ссыылинся на погружения с точки зрения правой стороны - есть ли погружения с пустой левой стороной - 
                  * с которых парвая сторона данного публикаций или публикация, предшествующая данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE sf_n0=" + (this.n1 + 1).ToString() +
-                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString(), out rdr);
+                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -244,7 +244,7 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с правой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, sf_check_status_ex FROM s_1459_tr_files WHERE sf_n0 >" + this.n1.ToString() +
-                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString() + " ORDER BY sf_n0 LIMIT 10", out rdr);
+                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY sf_n0 LIMIT 10", out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -302,7 +302,7 @@ namespace ixvobex
                 /* Проверка ссылаюцихся погружений с точки зрения левой стороны  - есть ли погружения с пустой правой стороной - 
                  * с которых левая сторона данного публикаций или публикация, следующая за данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE n1=" + (this.n0 - 1).ToString() +
-                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString(), out rdr);
+                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -315,7 +315,7 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с левой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, check_status_ex FROM s_1459_tr_files WHERE n1 <" + this.n0.ToString() +
-                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString() + " ORDER BY n1 DESC LIMIT 10", out rdr);
+                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY n1 DESC LIMIT 10", out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -356,7 +356,7 @@ namespace ixvobex
                 /* Проверка ссылаюцихся погружений с точки зрения левой стороны  - есть ли погружения с пустой правой стороной - 
                  * с которых левая сторона данного публикаций или публикация, следующая за данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE sf_n1=" + (this.n0 - 1).ToString() +
-                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString(), out rdr);
+                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -369,7 +369,7 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с левой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, sf_check_status_ex FROM s_1459_tr_files WHERE sf_n1 <" + this.n0.ToString() +
-                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)DeliveryTransactionType.DTRST_TRAN).ToString() + " ORDER BY sf_n1 DESC LIMIT 10", out rdr);
+                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY sf_n1 DESC LIMIT 10", out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -539,7 +539,7 @@ namespace ixvobex
             db_conn.do_command_query("UPDATE s_1459_tr_files SET ccf_flag = true, sf_ccf_flag = true WHERE tr_file_id=" + tr_id.ToString());
 
             // этой обработкой ранее заблокированные архивы разблокируются (выводятся из состояния остановки погружения последующих архивов)
-            db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status=doc_proc_status & (~" + (UInt32)Doc1459InBoxDocState.ST_IBX_ES_BLOCKED + ") WHERE tr_fts_id =" + tr_id.ToString());
+            db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status=doc_proc_status & (~" + (UInt32)EDoc1459StatDoc.STAT_LOCKED_PROCESSING + ") WHERE tr_fts_id =" + tr_id.ToString());
         }
 
         public bool run_alg()
@@ -556,7 +556,7 @@ namespace ixvobex
             db_conn.do_exec_query("SELECT tr_file_id " +
                 " FROM s_1459_tr_files WHERE dt_create>=" + sql_utils.DateTime_ToSqlDateStr_auto(min_dt) + " AND " +
                 "dt_create <= " + sql_utils.DateTime_ToSqlDateStr_auto(max_dt) + " AND " +
-                "ccf_flag=false AND tran_type =" + ((int)DeliveryTransactionType.DTRST_TRAN).ToString() + " AND has_dt_files ", out rdr);
+                "ccf_flag=false AND tran_type =" + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " AND has_dt_files ", out rdr);
             while (rdr.Read())
             {
                 // tr_file_id is read as int and widened to long.
@@ -576,7 +576,7 @@ namespace ixvobex
             db_conn.do_exec_query("SELECT tr_file_id " +
                 " FROM s_1459_tr_files WHERE dt_create>=" + sql_utils.DateTime_ToSqlDateStr_auto(min_dt) + " AND " +
                 "dt_create <= " + sql_utils.DateTime_ToSqlDateStr_auto(max_dt) + " AND " +
-                "sf_ccf_flag=false AND tran_type =" + ((int)DeliveryTransactionType.DTRST_TRAN).ToString() + " AND has_sf_files ", out rdr);
+                "sf_ccf_flag=false AND tran_type =" + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " AND has_sf_files ", out rdr);
             while (rdr.Read())
             {
                 tr_ids.Add((int)rdr["tr_file_id"]);
@@ -629,7 +629,7 @@ namespace ixvobex
             long tr_id = tr_tag.tr_id;
 
             if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id =" + tr_id.ToString() + " " +
-                "AND doc_state=" + ((int)Doc1459InBoxDocState.ST_IBX_DONE).ToString()) > 0)
+                "AND doc_state=" + ((int)SQL_Doc1459DbFactory.StatDocEnd).ToString()) > 0)
             {
                 return true;
             }
@@ -667,7 +667,7 @@ namespace ixvobex
             check_status_ex = check_status_ex & ~(UInt32)DelivTranStatusEx.DTRSEX_LO_NUM_MISS;
 
             db_conn.do_exec_query("SELECT doc_proc_status,precheck_err_short,precheck_err_long, file_id FROM s_1459_files WHERE tr_fts_id = " + tr_id.ToString() + " AND (doc_type=" +
-                ((int)Doc1459FileType.DT_PUB_SF).ToString() + " OR doc_type=" + ((int)Doc1459FileType.DT_PUB_DT).ToString() + " )  ORDER BY file_id LIMIT 1", out dt_rdr);
+                ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + " OR doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " )  ORDER BY file_id LIMIT 1", out dt_rdr);
             string precheck_err_short = "";
             string precheck_err_long = "";
             long file_id = 0;
@@ -686,7 +686,7 @@ namespace ixvobex
                 }
                 doc_proc_status = (UInt32)(int)dt_rdr["doc_proc_status"];
                 // The file is changed only if it is marked bad and carries this message.
-                if ((doc_proc_status & (UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС перед данным архивом"))
+                if ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС перед данным архивом"))
                 {
                     to_run_db_update = true;
                     // If this was the only message, the bad bit is dropped and both texts are
@@ -694,7 +694,7 @@ namespace ixvobex
                     // its other errors.
                     if (precheck_err_short == "Промежуток нумерации ЭС перед данным архивом")
                     {
-                        doc_proc_status &= ~(UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD;
+                        doc_proc_status &= ~(UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
                         precheck_err_long = "";
                         precheck_err_short = "";
                     }
@@ -779,12 +779,12 @@ namespace ixvobex
                     precheck_err_long = dt_rdr["precheck_err_long"] as string;
                 }
                 doc_proc_status = (UInt32)(int)dt_rdr["doc_proc_status"];
-                if ((doc_proc_status & (UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС после данного архива"))
+                if ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС после данного архива"))
                 {
                     to_run_db_update = true;
                     if (precheck_err_short == "Промежуток нумерации ЭС после данного архива")
                     {
-                        doc_proc_status &= ~(UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD;
+                        doc_proc_status &= ~(UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
                         precheck_err_long = "";
                         precheck_err_short = "";
                     }
@@ -844,7 +844,7 @@ namespace ixvobex
 
             Npgsql.NpgsqlDataReader dt_rdr = null;
             db_conn.do_exec_query("SELECT doc_proc_status,precheck_err_short,precheck_err_long, file_id FROM s_1459_files WHERE tr_fts_id = " + tr_id.ToString()
-                + " AND (doc_type=" + ((int)Doc1459FileType.DT_PUB_SF).ToString() + " OR doc_type=" + ((int)Doc1459FileType.DT_PUB_DT).ToString() 
+                + " AND (doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + " OR doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() 
                 + " )  ORDER BY file_id LIMIT 1",
                 out dt_rdr);
 
@@ -869,10 +869,10 @@ namespace ixvobex
                 // The message is added only when it is absent or the bad bit is missing. Repeat
                 // runs therefore do not stack copies of the same text.
                 if (!(precheck_err_short.Contains("Промежуток нумерации ЭС перед данным архивом"))
-                    || ((doc_proc_status & (UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD) == 0))
+                    || ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) == 0))
                 {
                     to_run_db_update = true;
-                    doc_proc_status |= (UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD;
+                    doc_proc_status |= (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
                     Doc1459Errors.compose_error_msg(ref precheck_err_short, ref precheck_err_long, "Промежуток нумерации ЭС перед данным архивом",
                                                 "Промежуток нумерации ЭС перед данным архивом");
                 }
@@ -928,10 +928,10 @@ namespace ixvobex
                 }
                 doc_proc_status = (UInt32)(int)dt_rdr["doc_proc_status"];
                 if (!(precheck_err_short.Contains("Промежуток нумерации ЭС после данного архива"))
-                    || ((doc_proc_status & (UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD) == 0))
+                    || ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) == 0))
                 {
                     to_run_db_update = true;
-                    doc_proc_status |= (UInt32)Doc1459InBoxDocProcStatus.ST_PREPROC_BAD;
+                    doc_proc_status |= (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
                     Doc1459Errors.compose_error_msg(ref precheck_err_short, ref precheck_err_long, "Промежуток нумерации ЭС после данного архива",
                                                 "Промежуток нумерации ЭС после данного архива");
                 }

@@ -133,51 +133,51 @@ namespace ixvobex
 
             if (is_full_info)
                 {
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_CB_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_OK) > 0)
                     res_st += "ЦБ:архив принят";
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_CB_NOT_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ЦБ:архив НЕ ПРИНЯТ";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED_ARCHIVE) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FTS_ARCH_PROC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФТС:архив НЕ ПРИНЯТ";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED_ARCHIVE) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_ARCH_PROC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФНС:архив НЕ ПРИНЯТ";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_OK) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФТС:принято";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_OK) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФНС:принято";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED_RECEIVED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_RECV) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФНС:получено";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФТС:НЕ ПРИНЯТО";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
@@ -186,41 +186,41 @@ namespace ixvobex
             }
             else
             {
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_CB_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_OK) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ЦБ-ОK";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_CB_NOT_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ЦБ-НЕ ПРИНЯТ";
                 }
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED) > 0 ||
-                    (proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED_ARCHIVE) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD) > 0 ||
+                    (proc_stat & (uint)CE4512DocProcStatus.DOC4512_FTS_ARCH_PROC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФТС-НЕ ПРИНЯТ";
                 }
-                else if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_ACCEPTED) > 0)
+                else if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_OK) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФТС-ОK";
                 }
 
-                if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED_ARCHIVE) > 0 ||
-                    (proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED) > 0)
+                if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_ARCH_PROC_STATUS_BAD) > 0 ||
+                    (proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_BAD) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
                     res_st += "ФНС-НЕ ПРИНЯТ";
                 }
-                else if ((proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED) > 0 ||
-                    (proc_stat & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED_RECEIVED) > 0)
+                else if ((proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_OK) > 0 ||
+                    (proc_stat & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_RECV) > 0)
                 {
                     if (res_st != "")
                         res_st += ",";
@@ -327,7 +327,7 @@ namespace ixvobex
                 // Only documents without the SENDING bit are deleted. A transport file whose
                 // documents are being sent keeps its rows and is not counted as removed.
                 if (this.db_conn.do_command_query(" DELETE FROM s_4512_files WHERE _4512_tr_file_id = " + tran_ids[i].ToString() + " AND " +
-                    " ( doc_proc_status & " + ((uint)EDoc4512ProcStatus.DOC_PROC_STATUS_SENDING).ToString() + ") =0") > 0) 
+                    " ( doc_proc_status & " + ((uint)CE4512DocProcStatus.DOC4512_IS_TEMPORARY).ToString() + ") =0") > 0) 
                 {
                     // In the in-work and archive views the transport row is kept but renamed to
                     // '_', so its cntr still holds the day's maximum and archive numbers are not
@@ -381,7 +381,7 @@ namespace ixvobex
         {
             for (int i = 0; i < head_ids_to_del.Count; i++)
             {
-                this.db_conn.do_command_query("UPDATE s_4512_files SET doc_internal_state = " +((uint)EDoc4512InternalState.DOC_INTERNAL_CLOSED).ToString() +
+                this.db_conn.do_command_query("UPDATE s_4512_files SET doc_internal_state = " +((uint)CE4512DocState.DOC_PROC_STATE_CLOSED).ToString() +
                     " WHERE file_id = " + head_ids_to_del[i].ToString() +
                     " OR (ems_root_id=" + head_ids_to_del[i].ToString() + " AND is_sub_file)");
             }
@@ -397,7 +397,7 @@ namespace ixvobex
         {
             for (int i = 0; i < tran_ids_to_del.Count; i++)
             {
-                this.db_conn.do_command_query("UPDATE s_4512_files SET doc_internal_state = " + ((uint)EDoc4512InternalState.DOC_INTERNAL_CLOSED).ToString() +
+                this.db_conn.do_command_query("UPDATE s_4512_files SET doc_internal_state = " + ((uint)CE4512DocState.DOC_PROC_STATE_CLOSED).ToString() +
                     " WHERE _4512_tr_file_id = " + tran_ids_to_del[i].ToString());
             }
             this.db_conn.get_seq_and_incr("f4512_inwork_state_seq");
@@ -427,7 +427,7 @@ namespace ixvobex
                 // therefore includes signature and other sub-files.
                 long doc_del_count = this.db_conn.do_command_query(" DELETE FROM s_4512_files WHERE (file_id = " + head_ids_to_del[i].ToString() +
                     " OR ( is_sub_file AND ems_root_id =" + head_ids_to_del[i].ToString() + ")) AND " +
-                    " ( doc_proc_status & " + ((uint)EDoc4512ProcStatus.DOC_PROC_STATUS_SENDING).ToString() + ") =0");
+                    " ( doc_proc_status & " + ((uint)CE4512DocProcStatus.DOC4512_IS_TEMPORARY).ToString() + ") =0");
 
 
 
@@ -682,7 +682,7 @@ namespace ixvobex
             return (int)this.db_conn.do_scalar_query("SELECT COUNT(*) FROM s_4512_files WHERE date(dt_create)=" +
                 sql_utils.DateTime_ToSqlDateStr(ref_dt, true) + " AND NOT is_sub_file" +
                 " AND io_type="+((int)EDocIOType.DOC_IN).ToString()+
-                " AND doc_internal_state=" + ((uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND).ToString());
+                " AND doc_internal_state=" + ((uint)CE4512DocState.DOC_PROC_STATE_TO_SEND).ToString());
         }
        
         /// <summary>
@@ -889,9 +889,9 @@ namespace ixvobex
                             status_short += "\r\n";
                         status_short += node_value;
                         if(kvit_type== EDoc4512InternalType.DOC_TYPE_4512_UV_FNS_TRAN)
-                            doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED_ARCHIVE;
+                            doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FNS_ARCH_PROC_STATUS_BAD;
                         if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_UV_FTS_TRAN)
-                            doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED_ARCHIVE;
+                            doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FTS_ARCH_PROC_STATUS_BAD;
 
                     }
                     
@@ -916,21 +916,21 @@ namespace ixvobex
                         // "получ" sets the received bit only for KVIT_FNS_N. The following checks
                         // can overwrite it in the same REZ_ES.
                         if (node_value.IndexOf("получ")>=0 && kvit_type== EDoc4512InternalType.DOC_TYPE_4512_KVIT_FNS_N)
-                            doc_proc_status= (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED_RECEIVED;
+                            doc_proc_status= (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_RECV;
                         if (node_value.IndexOf("не прин") >= 0)
                         {
                             if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FNS_FE)
-                                doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED;
+                                doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_BAD;
                             if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FTS_FE)
-                                doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED;
+                                doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD;
                         }
                         // The leading space keeps "не принято" from also matching as accepted.
                         if (node_value.IndexOf(" принято") >= 0)
                         {
                             if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FNS_FE)
-                                doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED;
+                                doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_OK;
                             if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FTS_FE)
-                                doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_ACCEPTED;
+                                doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_OK;
                         }
 
                         
@@ -952,13 +952,13 @@ namespace ixvobex
                 {
                     //по определению - была ошибка в файле - установим соотв.X статусы - ФНС не принял!
                     if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_UV_FNS_TRAN)
-                        doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED_ARCHIVE;
+                        doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FNS_ARCH_PROC_STATUS_BAD;
                     if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_UV_FTS_TRAN)
-                        doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED_ARCHIVE;
+                        doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FTS_ARCH_PROC_STATUS_BAD;
                     if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FNS_FE)
-                        doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED;
+                        doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_BAD;
                     if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FTS_FE)
-                        doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED;
+                        doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD;
             
                     XmlNode node;
                     node = node = xnList[o];
@@ -1040,11 +1040,11 @@ namespace ixvobex
                         status_short += node_value;
                         if (node_value == "принят" || node_value == "ПРИНЯТ")
                         {
-                            doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_CB_ACCEPTED;
+                            doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_OK;
                         }
                         else
                         {
-                            doc_proc_status = (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_CB_NOT_ACCEPTED;
+                            doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_BAD;
                         }
                     }
 
@@ -1115,8 +1115,8 @@ namespace ixvobex
             req.f_size = (int)file_group[0].f_size;
             req._actual_location = file_group[0].f_name_full_cached;
             
-            req.doc_state = (uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND;
-            req.doc_proc_status |= (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_XML_ERROR;
+            req.doc_state = (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND;
+            req.doc_proc_status |= (uint)CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR;
             req.str_proc_status = short_err_msg;
             req.str_proc_status_long = full_err_msg;
             req.dt_create = this.get_reference_date_time();
@@ -1126,7 +1126,7 @@ namespace ixvobex
                 req.sub_files[req.sub_files.Count - 1].f_size = (int)file_group[i].f_size;
                 req.sub_files[req.sub_files.Count - 1]._actual_location = file_group[i].f_name_full_cached;
                 
-                req.sub_files[req.sub_files.Count - 1].doc_state = (uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND;
+                req.sub_files[req.sub_files.Count - 1].doc_state = (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND;
                 req.sub_files[req.sub_files.Count - 1].doc_proc_status = req.doc_proc_status;
                 req.sub_files[req.sub_files.Count - 1].str_proc_status = req.str_proc_status;
                 req.sub_files[req.sub_files.Count - 1].str_proc_status_long = req.str_proc_status_long;
@@ -1186,13 +1186,13 @@ namespace ixvobex
             req.f_size = (int)file_group[0].f_size;
             req._actual_location = file_group[0].f_name_full_cached;
             
-            req.doc_state = (uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND;
+            req.doc_state = (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND;
             for (int i = 1; i < file_group.Count; i++)
             {
                 req.sub_files.Add(new Doc4512Requistes(file_group[i].f_name_full, true));
                 req.sub_files[req.sub_files.Count - 1].f_size = (int)file_group[i].f_size;
                 req.sub_files[req.sub_files.Count - 1]._actual_location = file_group[i].f_name_full_cached;
-                req.sub_files[req.sub_files.Count - 1].doc_state = (uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND;
+                req.sub_files[req.sub_files.Count - 1].doc_state = (uint)CE4512DocState.DOC_PROC_STATE_TO_SEND;
             }
 
             bool was_err = false;
@@ -1301,7 +1301,7 @@ namespace ixvobex
             {
                 // The XML_ERROR bit is ORed in, so bits already set on the head are kept.
                 // Sub-files get the head's full status.
-                req.doc_proc_status |= (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_XML_ERROR;
+                req.doc_proc_status |= (uint)CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR;
                 req.str_proc_status = str_err;
                 req.str_proc_status_long = str_err_long;
                 
@@ -1333,7 +1333,7 @@ namespace ixvobex
                 }
                     
                 req.str_doc_req_2 = EDoc4512Type.EDoc4512TypeToFilterStr(req.doc_type);
-                if (req.doc_type == EDoc4512Type.EDoc4512Type_OUT_ESVT || req.doc_type == EDoc4512Type.EDoc4512Type_OUT_EKVT)
+                if (req.doc_type == EDoc4512Type.DOC_TYPE_4512_ESVT || req.doc_type == EDoc4512Type.DOC_TYPE_4512_EKVT)
                     req.str_doc_req_2 += ": " + get_doc_internal_act(req._actual_location);
                         
 
@@ -1347,7 +1347,7 @@ namespace ixvobex
                 // For ESKR/EKKR documents the hash of "PS" plus name characters 2..33 is stored.
                 // find_out_DC_array_by_PS compares it with a PS document's own name hash. Names
                 // shorter than 34 characters get no link.
-                if (req.doc_type == EDoc4512Type.EDoc4512Type_OUT_ESKR || req.doc_type == EDoc4512Type.EDoc4512Type_OUT_EKKR)
+                if (req.doc_type == EDoc4512Type.DOC_TYPE_4512_ESKR || req.doc_type == EDoc4512Type.DOC_TYPE_4512_EKKR)
                 {
                     if (tmp_f_name.Length >= 34)
                     {
@@ -1402,7 +1402,7 @@ namespace ixvobex
 
             this.db_conn.do_exec_query("SELECT file_id FROM s_4512_files" +
                 " WHERE _4512_tr_file_id=" + tr_file_id.ToString() + " AND io_type = " + ((int)EDocIOType.DOC_IN).ToString() +
-                " AND doc_internal_state >= " + ((uint)EDoc4512InternalState.DOC_INTERNAL_INPUT_SHOULD_BE_QUITED).ToString()+ 
+                " AND doc_internal_state >= " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_OUT).ToString()+ 
                 " ORDER by file_id ", out reader);
 
             while (reader.Read())
@@ -1459,11 +1459,11 @@ namespace ixvobex
             //(иначе были возможны одинаковые имена в разные дни + проблемы с транзакциями, если в одну секунду и вставили и тут нашли=оба join до вставки или 2 после ВСТ)
             if (doc_ref_dt == DateTime.MinValue)
                 this.db_conn.do_exec_query("SELECT file_id, doc_date, f_short_name, f_size FROM s_4512_files WHERE _fname_hash32=" + hash_32.ToString() +
-                    " AND doc_internal_state >= " + ((uint)EDoc4512InternalState.DOC_INTERNAL_INPUT_SHOULD_BE_QUITED).ToString() + " AND is_sub_file= false AND io_type= " + ((int)EDocIOType.DOC_IN).ToString() +
+                    " AND doc_internal_state >= " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_OUT).ToString() + " AND is_sub_file= false AND io_type= " + ((int)EDocIOType.DOC_IN).ToString() +
                     " ORDER BY file_id", out reader);
             else
                 this.db_conn.do_exec_query("SELECT file_id, doc_date, f_short_name, f_size FROM s_4512_files WHERE _fname_hash32=" + hash_32.ToString() +
-                    " AND doc_internal_state >= " + ((uint)EDoc4512InternalState.DOC_INTERNAL_INPUT_SHOULD_BE_QUITED).ToString() + " AND date(doc_date) = " + sql_utils.DateTime_ToSqlDateStr(doc_ref_dt, true) +
+                    " AND doc_internal_state >= " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_OUT).ToString() + " AND date(doc_date) = " + sql_utils.DateTime_ToSqlDateStr(doc_ref_dt, true) +
                     " AND is_sub_file= false AND io_type= " + ((int)EDocIOType.DOC_IN).ToString() + " ORDER BY file_id", out reader);
 
 
@@ -1672,28 +1672,28 @@ namespace ixvobex
                     // Closing is decided only while the document still awaits receipts. Types 1
                     // and 3 need both FNS "received" and FTS "accepted". Types 2 and 4 need FNS
                     // "accepted". Any "not accepted" bit closes the document at once.
-                    if (doc_stt == (uint)EDoc4512InternalState.DOC_INTERNAL_INPUT_SHOULD_BE_QUITED)
+                    if (doc_stt == (uint)CE4512DocState.DOC_PROC_STATE_TR_OUT)
                     {
                         bool was_changed = false;
                         int doc_type_out = this.get_doc_out_type_by_id(in_work_id);
                         if (doc_type_out == 1 || doc_type_out == 3)
                         {
-                            if ((doc_cur__status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED_RECEIVED) > 0
-                                 && (doc_cur__status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_ACCEPTED) > 0)
+                            if ((doc_cur__status & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_RECV) > 0
+                                 && (doc_cur__status & (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_OK) > 0)
                                 was_changed = true;
                         }
                         if (doc_type_out == 2 || doc_type_out == 4)
                         {
-                            if ((doc_cur__status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_ACCEPTED) > 0)
+                            if ((doc_cur__status & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_OK) > 0)
                                 was_changed = true;
                         }
-                        if ((doc_cur__status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FNS_NOT_ACCEPTED) > 0
-                            || (doc_cur__status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_FTS_NOT_ACCEPTED) > 0)
+                        if ((doc_cur__status & (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_BAD) > 0
+                            || (doc_cur__status & (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD) > 0)
                             was_changed = true;
 
                         if (was_changed)
                         {
-                            change_doc_state(in_work_id, (uint)EDoc4512InternalState.DOC_INTERNAL_CLOSED);
+                            change_doc_state(in_work_id, (uint)CE4512DocState.DOC_PROC_STATE_CLOSED);
                             this.global_flag_was_change_at_closed = true;
                         }
                         this.global_flag_was_change_at_in_work = true;
@@ -1716,7 +1716,7 @@ namespace ixvobex
             
             // Erroneous heads get a new error group id before the rows are inserted, so that head
             // and sub-files carry the same err_group_id.
-            if ((doc_req.doc_proc_status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_XML_ERROR) > 0)//отправим копию для НСИ  - только головные
+            if ((doc_req.doc_proc_status & (uint)CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR) > 0)//отправим копию для НСИ  - только головные
             {
                 doc_req.err_group_id = (int)this.db_conn.get_seq_and_incr("f4512_err_group_id");
 
@@ -1784,7 +1784,7 @@ namespace ixvobex
 
                 }
                 /***********************************************/
-                if ((doc_req.doc_proc_status & (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_XML_ERROR) > 0)//отправим копию для НСИ  - только головные
+                if ((doc_req.doc_proc_status & (uint)CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR) > 0)//отправим копию для НСИ  - только головные
                 {
                     // When the error directory could be prepared, copies of the head and sub-files
                     // go there and f_path_input_error records it. Otherwise only the status texts
@@ -1845,7 +1845,7 @@ namespace ixvobex
             // linked.
             this.db_conn.do_exec_query("SELECT file_id FROM s_4512_files WHERE _ps_name_hash32 =  "+ 
                 doc_req._fname_hash.ToString() +" AND date( dt_create ) =" + sql_utils.DateTime_ToSqlDateStr(this.get_reference_date(), true)+ 
-                " AND doc_internal_state = "+ ((uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND).ToString()+" AND err_group_id IS NULL ORDER BY file_id ", out reader);
+                " AND doc_internal_state = "+ ((uint)CE4512DocState.DOC_PROC_STATE_TO_SEND).ToString()+" AND err_group_id IS NULL ORDER BY file_id ", out reader);
 
             while (reader.Read())
             {
@@ -1906,8 +1906,8 @@ namespace ixvobex
                  " AND is_sub_file = false" +
                 " AND file_id != " + doc_req._db_cache_id.ToString()+
                 " AND date( dt_create ) =" + sql_utils.DateTime_ToSqlDateStr(this.get_reference_date(), true)+
-                " AND (doc_internal_state = "+ ((uint)EDoc4512InternalState.DOC_INTERNAL_TO_SEND).ToString() +
-                " OR doc_internal_state = " + ((uint)EDoc4512InternalState.DOC_INTERNAL_UNK_SUSPEND).ToString()+") ORDER BY file_id DESC", out reader);
+                " AND (doc_internal_state = "+ ((uint)CE4512DocState.DOC_PROC_STATE_TO_SEND).ToString() +
+                " OR doc_internal_state = " + ((uint)CE4512DocState.DOC_PROC_STATE_NOT_SET).ToString()+") ORDER BY file_id DESC", out reader);
             // At most limit matches are collected, newest first by id. Insert(0) puts ids and
             // times oldest first.
             while (reader.Read()&&_ids.Count<limit)
@@ -2033,7 +2033,7 @@ namespace ixvobex
                     string full_cache_f_name = "";
                     string short_src_f_name = "";
                     uint new_doc_status = (uint)(int)reader["doc_proc_status"];
-                    new_doc_status |= (uint)EDoc4512ProcStatus.DOC_PROC_STATUS_XML_ERROR;
+                    new_doc_status |= (uint)CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR;
                     if (reader["f_path_cache"] != DBNull.Value)
                     {
                         full_cache_f_name = reader["f_path_cache"] as string;

@@ -709,7 +709,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                     }
                     dr.Close();
                     // The SMEV marker comes from the event's flag bits, not from the file row.
-                    if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_events WHERE evt_id=" + evt_ids[i].ToString() + " AND (flags & " + ((UInt32)EEventFlag.SMEV_EVENT).ToString() + " > 0)", true, true) > 0)
+                    if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_events WHERE evt_id=" + evt_ids[i].ToString() + " AND (flags & " + ((UInt32)EExtEventFlags.SMEV_EVENT).ToString() + " > 0)", true, true) > 0)
                         new_rec.set_is_smev();
                 }
             }
@@ -1900,7 +1900,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                 }
             }
         }
-        public void register_doc_file_db(FnsDocRequistes doc_req, DateTime? dt_cr,EFns440OptOutEsSorting? out_440_smev_mode)
+        public void register_doc_file_db(FnsDocRequistes doc_req, DateTime? dt_cr = null,EFns440OptOutEsSorting? out_440_smev_mode = null)
         {
             // The id is taken from the shared sequence s_files_file_id_seq, the same one
             // register_tr_file_db uses, so document and transport ids never collide.
@@ -2096,7 +2096,7 @@ public class FnsDbFactory : FnsDbFactoryBase
 
         }
         //--------------------------------
-        public void read_file_specs(FnsDocRequistes doc_req, bool not_use_db, bool advise_311_sbc_to_bn, EFns440OptInArchSorting? in_440_smev_mode, EFns440OptOutEsSorting? out_440_smev_mode)
+        public void read_file_specs(FnsDocRequistes doc_req, bool not_use_db, bool advise_311_sbc_to_bn, EFns440OptInArchSorting? in_440_smev_mode, EFns440OptOutEsSorting? out_440_smev_mode = null)
         {
             string full_f_name = doc_req.full_file_name;
 

@@ -149,7 +149,7 @@ namespace ixvobex
         public string root_doc_name = "";
         public string nalog_number = "";
         public DateTime root_doc_date = DateTime.MinValue;
-        public EFnsTagDocType doc_tag = EFnsTagDocType.FNS_TAG_311_UNKNOWN;
+        public EFnsTagDocType doc_tag = EFnsTagDocType.FNS_TAG_NOT_SET;
         public uint doc_status = 0;
         public string str_doc_req = "";
         public string str_proc_res = "";
@@ -162,7 +162,7 @@ namespace ixvobex
 
         public string _full_reserv_path = "";
         public string file_data = "";     //  data in xml file 
-        public EDocFoivType doc_type = EDocFoivType.DOC_FNS_NONE;
+        public EDocFoivType doc_type = EDocFoivType.DOC_TYPE_NOT_SET;
         public FnsTranRequisites tran_file_data = null;
         public bool is_smev = false;
         public bool is_ens = false;  // использовать зашифрованный дайджес

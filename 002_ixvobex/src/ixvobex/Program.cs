@@ -1,4 +1,5 @@
 using System;
+using System.ServiceProcess;
 using System.Windows.Forms;
 
 namespace ixvobex
@@ -9,8 +10,14 @@ namespace ixvobex
         /// The main entry point for the application.
         /// </summary>
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "/service")
+            {
+                ServiceBase.Run(new RCService());
+                return;
+            }
+
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new CFormIxvoBex());

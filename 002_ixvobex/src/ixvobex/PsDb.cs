@@ -2857,7 +2857,7 @@ namespace ixvobex
 		/// </summary>
 		/// <param name="is_exsplicit"></param>
 		/// <returns></returns>
-        public NpgsqlTransaction begin_transaction(bool is_exsplicit)
+        public NpgsqlTransaction begin_transaction(bool is_exsplicit = false)
         {
             NpgsqlTransaction ltr = null;
 			try

@@ -657,19 +657,19 @@ namespace ixvobex
                 // Exactly one branch applies because the constructors only accept these four base
                 // types, so the query always starts with a single state condition on
                 // doc_internal_state.
-                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(EDoc4512InternalState.IN_STATE_CREATED)).ToString() + ") ";
+                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(CE4512DocState.DOC_PROC_STATE_TO_SEND)).ToString() + ") ";
             }
             if (this.base_type == EFilterBaseType.MSG_FILTER_4512_SENDING)
             {
-                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(EDoc4512InternalState.IN_STATE_SEND)).ToString() + ") ";
+                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(CE4512DocState.DOC_PROC_STATE_TR_CREATED)).ToString() + ") ";
             }
             if (this.base_type == EFilterBaseType.MSG_FILTER_4512_INWORK)
             {
-                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(EDoc4512InternalState.IN_STATE_PROCESS)).ToString() + ") ";
+                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(CE4512DocState.DOC_PROC_STATE_TR_OUT)).ToString() + ") ";
             }
             if (this.base_type == EFilterBaseType.MSG_FILTER_4512_ARCHIVE)
             {
-                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(EDoc4512InternalState.IN_STATE_COMPLETE)).ToString() + ") ";
+                sql_query = " WHERE  (  doc_internal_state = " + ((UInt32)(CE4512DocState.DOC_PROC_STATE_CLOSED)).ToString() + ") ";
             }
 
             // II. Отбор по выбранным видам фильтров
@@ -945,7 +945,7 @@ namespace ixvobex
                     R4512ListElem tr_elem = null;
                     {
                         // с транзакциями в режиме свертки
-                        string sql_query = this.fill_sql_query(" (doc_proc_status & " + ((UInt32)(EDoc4512ProcessStatus.F4512_PS_INTERNAL_BITS)).ToString() + ")>0");
+                        string sql_query = this.fill_sql_query(" (doc_proc_status & " + ((UInt32)(CE4512DocProcStatus.PROC_TRAN_STATUS_ONLY_MASK)).ToString() + ")>0");
                         db_conn.do_exec_query(sql_query, out dr, true, true);
                         while (dr.Read())
                         {
@@ -1046,7 +1046,7 @@ namespace ixvobex
 
                         // This is the second in-work pass: rows with none of the internal process
                         // bits set.
-                        string sql_query = this.fill_sql_query(" (doc_proc_status & " + ((UInt32)(EDoc4512ProcessStatus.F4512_PS_INTERNAL_BITS)).ToString() + ")=0");
+                        string sql_query = this.fill_sql_query(" (doc_proc_status & " + ((UInt32)(CE4512DocProcStatus.PROC_TRAN_STATUS_ONLY_MASK)).ToString() + ")=0");
                         db_conn.do_exec_query(sql_query, out dr, true, true);
                         while (dr.Read())
                         {

@@ -72,63 +72,63 @@ namespace ixvobex
                 return " date(dt_create) = " + sql_utils.DateTime_ToSqlDateStr(now_dt, true);
             }
             else if (filter_name == U4512_FILTER_PRECHECK_ERROR)
-                return " (doc_proc_status & " + ((UInt32)TrType.DStat.PrecheckFailed).ToString() +")>0 ";
+                return " (doc_proc_status & " + ((UInt32)CE4512DocProcStatus.DOC4512_IS_PRECHECK_WARN).ToString() +")>0 ";
             else if (filter_name == U4512_FILTER_INWORK_WAIT_CB)
-                return " (doc_proc_status & " + ((UInt32)TrType.DStat.WaitCbProcess).ToString() + ")=0 ";
+                return " (doc_proc_status & " + ((UInt32)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_OK).ToString() + ")=0 ";
             else if (filter_name == U4512_FILTER_INWORK_WAIT_FTS) {
                 // Limited to the two outgoing types with the CB-wait bit set and the FTS-unpack
                 // bit still clear.
                 return " (doc_proc_status & "
-                    + ((UInt32)TrType.DStat.WaitCbProcess).ToString() + ")>0 AND ( "
-                    + "   doc_type  = " + ((Int32)TSDocType.TXPOut).ToString()
-                    + " OR doc_type = " + ((Int32)TSDocType.TsdpOut).ToString() + ")"
+                    + ((UInt32)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_OK).ToString() + ")>0 AND ( "
+                    + "   doc_type  = " + ((Int32)EDoc4512Type.DOC_TYPE_4512_ESVT).ToString()
+                    + " OR doc_type = " + ((Int32)EDoc4512Type.DOC_TYPE_4512_ESKR).ToString() + ")"
                     + "  AND  (doc_proc_status & "
-                    + ((UInt32)TrType.DStat.UnpackFTSPackage).ToString()
+                    + ((UInt32)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_OK).ToString()
                     + " ) = 0 ";
             } else if (filter_name == U4512_FILTER_INWORK_WAIT_FNS) {
 
-                string inout_fns_filter = "( doc_type=" + ((Int32)TSDocType.TXPOut).ToString()
-                    +" OR doc_type=" + ((Int32)TSDocType.TsdpOut).ToString() + ") AND " ;
+                string inout_fns_filter = "( doc_type=" + ((Int32)EDoc4512Type.DOC_TYPE_4512_ESVT).ToString()
+                    +" OR doc_type=" + ((Int32)EDoc4512Type.DOC_TYPE_4512_ESKR).ToString() + ") AND " ;
 
-                inout_fns_filter += " (doc_proc_status & " + ((UInt32)TrType.DStat.UnpackFNSPackage).ToString() + ")>0 AND ";
-                inout_fns_filter += " (doc_proc_status & " + ((UInt32)TrType.DStat.UploadCBPackageOk).ToString() + ")=0 ";
+                inout_fns_filter += " (doc_proc_status & " + ((UInt32)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_RECV).ToString() + ")>0 AND ";
+                inout_fns_filter += " (doc_proc_status & " + ((UInt32)CE4512DocProcStatus.FNS_PROC_STATUS_OK).ToString() + ")=0 ";
 
-                string other_fns_filter = "( doc_type=" + ((Int32)TSDocType.TXPIn).ToString() +
-                    " OR doc_type=" + ((Int32)TSDocType.TsdpIn).ToString() + ") AND ";
+                string other_fns_filter = "( doc_type=" + ((Int32)EDoc4512Type.DOC_TYPE_4512_EKVT).ToString() +
+                    " OR doc_type=" + ((Int32)EDoc4512Type.DOC_TYPE_4512_EKKR).ToString() + ") AND ";
 
-                other_fns_filter += " (doc_proc_status & " + ((UInt32)TrType.DStat.WaitFNSProcess).ToString() + ")=0 ";
+                other_fns_filter += " (doc_proc_status & " + ((UInt32)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_OK).ToString() + ")=0 ";
 
                 // Both branches require the CB-wait bit to be set; outgoing types then need the
                 // FNS-unpack bit set and the CB-upload-ok bit clear, while incoming types need the
                 // FNS-wait bit clear.
-                return " (doc_proc_status & " + ((UInt32)TrType.DStat.WaitCbProcess).ToString() + ")>0 AND ((" +
+                return " (doc_proc_status & " + ((UInt32)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_OK).ToString() + ")>0 AND ((" +
                     inout_fns_filter + ") OR (" + other_fns_filter + "))";
             } else if (filter_name == U4512_FILTER_INWORK_TRAN_CB_FAIL)
             {
                 return " (doc_proc_status & "
-                    + ((UInt32)TrType.DStat.UploadCbPackageFail).ToString()
+                    + ((UInt32)CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_BAD).ToString()
                     + ")>0 ";
             }
             else if (filter_name == U4512_FILTER_INWORK_TRAN_FNS_FAIL)
             {
                 return " (doc_proc_status & "
-                    + ((UInt32)TrType.DStat.UploadFNSPackageFail).ToString()
+                    + ((UInt32)CE4512DocProcStatus.DOC4512_FNS_ARCH_PROC_STATUS_BAD).ToString()
                     + ")>0 ";
             }
             else if (filter_name == U4512_FILTER_INWORK_TRAN_FTS_FAIL)
             {
                 return " (doc_proc_status & "
-                    + ((UInt32)TrType.DStat.UploadFTSPackageFail).ToString()
+                    + ((UInt32)CE4512DocProcStatus.DOC4512_FTS_ARCH_PROC_STATUS_BAD).ToString()
                     + ")>0 ";
             } else if ( filter_name == U4512_FILTER_ARCHIVE_WAS_ERRORS)
             {
                 // The flags are OR-ed into one mask, so a row matches if any single upload failure
                 // or package error bit is set.
                 return " (doc_proc_status & " 
-                    + ((UInt32)( TrType.DStat.UploadFTSPackageFail | TrType.DStat.UploadFNSPackageFail
-                     | TrType.DStat.UploadCbPackageFail 
-                     | TrType.DStat.FstPackageErrors | TrType.DStat.FnsPackageErrors
-                     | TrType.DStat.CbPackageErrors )).ToString()
+                    + ((UInt32)( CE4512DocProcStatus.DOC4512_FTS_ARCH_PROC_STATUS_BAD | CE4512DocProcStatus.DOC4512_FNS_ARCH_PROC_STATUS_BAD
+                     | CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_BAD 
+                     | CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD | CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_BAD
+                     | CE4512DocProcStatus.DOC4512_CB_ARCH_PROC_STATUS_BAD )).ToString()
                     + ")>0 ";
             }
 

@@ -907,35 +907,35 @@ namespace ixvobex
       if (this.base_type == EFilterBaseType.MSG_FILTER_5930_IN)
       {
         // PS3.1ВП2-4.9_Правила_ведения_процессов.doc
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_NOTICE);//= 200;//извещение
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_UNIVERSAL_INIT);//= 201; //Универсальный передаточный документ
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_SCHET);//= 202; //Счет
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_DOVERENNOST);//= 203; //Доверенность
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_SCHET_FAKT);//= 204; //Счет-фактура
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_SCHET_FAKT_ISPR);//= 205; //Счет-фактура корректировочный
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_SCHET_FAKT_VERN);//= 206; //Счет-фактура возмещения по расходному документу покупателя
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_SCHET_FAKT_ISPR_SOGL);//= 207; //Согласие на исправление счета-фактуры
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_TORG12);//= 209; //Счет-фактура торг-12
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_TORG13);//= 210; //Счет-фактура торг-13
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_TORG2);//= 211; //Счет-фактура торг-2
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_SCHET_FAKT_TORGUPD);//= 208; //Счет-фактура торг-УПД
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDBDOK_LEGACY);//= 299; //Без счет-фактуры
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C200);//= 200;//извещение
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C201);//= 201; //Универсальный передаточный документ
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C202);//= 202; //Счет
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C203);//= 203; //Доверенность
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C204);//= 204; //Счет-фактура
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C205);//= 205; //Счет-фактура корректировочный
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C206);//= 206; //Счет-фактура возмещения по расходному документу покупателя
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C207);//= 207; //Согласие на исправление счета-фактуры
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C209);//= 209; //Счет-фактура торг-12
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C210);//= 210; //Счет-фактура торг-13
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C211);//= 211; //Счет-фактура торг-2
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C208);//= 208; //Счет-фактура торг-УПД
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C299);//= 299; //Без счет-фактуры
       }
       if (this.base_type == EFilterBaseType.MSG_FILTER_5930_OUT)
       {
         // PS3.1ВП2-4.9_Правила_ведения_процессов.doc
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_NOTICE);//= 100;//извещение
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_UNIVERSAL_INIT);//= 101; //Универсальный передаточный документ
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_SCHET);//= 102; //Счет
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_DOVERENNOST);//= 103; //Доверенность
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_SCHET_FAKT);//= 104; //Счет-фактура
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_SCHET_FAKT_ISPR);//= 105; //Счет-фактура корректировочный
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_SCHET_FAKT_VERN);//= 106; //Счет-фактура возмещения по расходному документу покупателя
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_SCHET_FAKT_ISPR_SOGL);//= 107; //Согласие на исправление счета-фактуры
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_TORG12);//= 109; //Счет-фактура торг-12
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_TORG13);//= 110; //Счет-фактура торг-13
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_TORG2);//= 111; //Счет-фактура торг-2
-        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.KDOK_LEGACY);//= 199; //Без счет-фактуры
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C100);//= 100;//извещение
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C101);//= 101; //Универсальный передаточный документ
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C102);//= 102; //Счет
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C103);//= 103; //Доверенность
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C104);//= 104; //Счет-фактура
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C105);//= 105; //Счет-фактура корректировочный
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C106);//= 106; //Счет-фактура возмещения по расходному документу покупателя
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C107);//= 107; //Согласие на исправление счета-фактуры
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C109);//= 109; //Счет-фактура торг-12
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C110);//= 110; //Счет-фактура торг-13
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C111);//= 111; //Счет-фактура торг-2
+        all_docs.Add((int)lkcb_workflow.EDoc5930InternalType.DOC_TYPE_5930_C199);//= 199; //Без счет-фактуры
       }
 
       if (selected_docs != null)

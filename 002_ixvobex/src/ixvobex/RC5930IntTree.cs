@@ -105,7 +105,7 @@ namespace ixvobex
 				}
 
 				// для квитанций загружаем пакеты квитанций
-				if (loaded_parent.get_es_element().get_io_type == enIOType.TP_OUTPUT)
+				if (loaded_parent.get_es_element().get_io_type == EDocIOType.DOC_OUT)
 				{
 					List<RP5ReceiptInfo> qvits = RP5ReceiptInfo.load_qvits_for_rc_message(db_conn, loaded_parent.get_es_element().get_msg_guid, loaded_parent.get_es_element().get_db_file_id);
 					for (int i = 0; i < qvits.Count; i++)

@@ -105,12 +105,12 @@ namespace ixvobex
 
 			if (filter_name == FNS_FILTER_DEF_440_SMEV_ENS_403 && io_type == EDocIOType.DOC_OUT)
 			{
-				return "( smev_flow_type =" + ((int)(EDocSmevFlowTypes.SMEV_SEND_RID_RESP_REQUEST_NO)).ToString() + " )";
+				return "( smev_flow_type =" + ((int)(EFns440OptOutEsSorting.FNS_OUT_SMEV_SEL_403)).ToString() + " )";
 			}
 
 			if (filter_name == FNS_FILTER_DEF_440_SMEV_6952 && io_type == EDocIOType.DOC_OUT)
 			{
-				return "( smev_flow_type =" + ((int)(EDocSmevFlowTypes.SMEV_FNS_UNI_REQUEST)).ToString() + " )";
+				return "( smev_flow_type =" + ((int)(EFns440OptOutEsSorting.FNS_OUT_SMEV_6952_ONLY)).ToString() + " )";
 			}
 
 			if (filter_name == FNS_FILTER_DEF_440_SMEV)

@@ -34,7 +34,7 @@ namespace ixvobex
                 // A copy of start_elem is stored, so the selection refers to the copy in elements,
                 // not to the caller's object.
                 this.elements.Add(new RKycListElem(start_elem));
-                if (start_elem.get_doc_io_type == e_doc_io_type.DocOut)
+                if (start_elem.get_doc_io_type == EDocIOType.DOC_OUT)
                 {
                     var add_arr = new List<RKycListElem>();
                     dbf.get_kvits_for_out_tran(this.elements[0], out add_arr);

@@ -566,7 +566,7 @@ namespace ixvobex
         /// Upsert of option 600. check_in_p5_rules runs only after the row is saved, so whatever it
         /// does sees the new mapping already stored.
         /// </summary>
-        public void set_new_p5_acc_map_config(lkcb_workflow.RCP5AccMapConfig a_conf, bool check_in_p5_rules)
+        public void set_new_p5_acc_map_config(lkcb_workflow.RCP5AccMapConfig a_conf, bool check_in_p5_rules = true)
         {
             if (a_conf == null)
                 return;

@@ -312,7 +312,7 @@ namespace ixvobex
                 this.rex_f_path = reader["rex_f_path"] as string;
             }
 
-            this.may_have_qvit_info = (doc_io_type == EDocIOType.DOC_IO_IN);
+            this.may_have_qvit_info = (doc_io_type == EDocIOType.DOC_IN);
             // Receipts are looked up only for incoming items of the report types or transport
             // files. Every other item has this set to false, so cache_kvit_info does nothing for
             // it and get_tip_str returns an empty string.
@@ -699,7 +699,7 @@ namespace ixvobex
                 string selector1 = " WHERE s_files_inout.file_id_out = " + file_id.ToString() + " ";
                 if (doc_internal_type == EDocType.DOC_TYPE_TRANSP_FILE)
                 {
-                    selector1 = " WHERE s_files.str_doc_req = " + sql_utils.StrVal("ТКвит на исх " + file_guid) + " AND s_files.io_type = " + ((int)EDocIOType.DOC_IO_OUT).ToString() + " ";
+                    selector1 = " WHERE s_files.str_doc_req = " + sql_utils.StrVal("ТКвит на исх " + file_guid) + " AND s_files.io_type = " + ((int)EDocIOType.DOC_OUT).ToString() + " ";
                 }
 
                 // Ordering by type and then id keeps the tooltip listing stable. If several
@@ -807,7 +807,7 @@ namespace ixvobex
 
                 // The transport receipt text exists only for incoming p5 transport files, matched
                 // by guid.
-                if (is_p5 && doc_io_type == EDocIOType.DOC_IO_IN &&
+                if (is_p5 && doc_io_type == EDocIOType.DOC_IN &&
                     doc_internal_type == EDocType.DOC_TYPE_TRANSP_FILE)
                 {
                     string selter = "SELECT receipt_message FROM tr_msg_out WHERE guid="+sql_utils.StrVal(file_guid);

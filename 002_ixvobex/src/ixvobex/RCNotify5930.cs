@@ -549,7 +549,7 @@ namespace ixvobex
         {
             string message = "";
             if (is_test_flow) { message += test_flow_st_prefix; }
-            if (dir == EDocIOType.EDOC_IO_out)
+            if (dir == EDocIOType.DOC_OUT)
             { message += "Уважаемый сотрудник банка, данное уведомление сформировано в результате попытки обработки файлов ЭС по задаче \"5930, Активы-КО\" на дальнейшую отправку на ЕПВВ.\r\n "; }
             else
             { message += "Уважаемый сотрудник банка, данное уведомление сформировано в результате попытки обработки файлов ЭС по задаче \"5930, Активы-КО\" - входящий поток от ЕПВВ.\r\n "; }
@@ -630,7 +630,7 @@ namespace ixvobex
             else { return; }
             // was_es_user_notify excludes files that have already been notified. ORDER BY file_id
             // makes the batch oldest-first and keeps it stable between polls.
-            db_conn.do_exec_query("SELECT * FROM s_5930_files WHERE DATE(dt_create) >= " + sql_utils.DateTime_ToSqlDateStr(cht_dt_to) + " AND io_type=" + ((int)EDocIOType.EDOC_IO_in).ToString() + io_df_type_wh + " AND NOT was_es_user_notify ORDER BY file_id", out q1);
+            db_conn.do_exec_query("SELECT * FROM s_5930_files WHERE DATE(dt_create) >= " + sql_utils.DateTime_ToSqlDateStr(cht_dt_to) + " AND io_type=" + ((int)EDocIOType.DOC_IN).ToString() + io_df_type_wh + " AND NOT was_es_user_notify ORDER BY file_id", out q1);
             List<lkcb_workflow.ActiveKoReq> src_files = new List<lkcb_workflow.ActiveKoReq>();
             // At most 20 files go into one mail. Skipped files do not use up this budget.
             int max_check_files_cnt = 20;

@@ -650,7 +650,7 @@ namespace ixvobex
                sign_ctx.sign_file(out err_msg, _in_arch_result[i], _in_arch_result[i], s_conf, false);
 
                string local_out_arch_path = "";
-               if (enclose_arch || epvv_mode != epvv_workflow.EnRFoivWorkFlowType.NO_USE)
+               if (enclose_arch || epvv_mode != lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
                {
                   bool is_embed_file_need = epvv_svk_config.check_out_chapter_enabled("fz");
 
@@ -658,7 +658,7 @@ namespace ixvobex
                   // Gateway modes, and a config that enables the "fz" chapter, both name the
                   // wrapper with the gateway's naming rule. That rule needs the KO and branch
                   // numbers to be set.
-                  if (epvv_mode != epvv_workflow.EnRFoivWorkFlowType.NO_USE || is_embed_file_need)
+                  if (epvv_mode != lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK || is_embed_file_need)
                   {
                      local_enc_name_arch = epvv_workflow.RCRFoivFactory.make_new_tr_arch_name(new epvv_workflow.EnRFoivCharterType("fz"), st_ko_numb4, st_fil_numb4);
                      if (st_ko_numb4 == "" || st_fil_numb4 == "")
@@ -674,7 +674,7 @@ namespace ixvobex
 
                   string local_enc_path = Path.Combine(local_tmp_dir, local_enc_name_arch);
 
-                  if (epvv_mode != epvv_workflow.EnRFoivWorkFlowType.NO_USE)
+                  if (epvv_mode != lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
                   {
                      epvv_workflow.RCRFoivFactory.make_out_zip_file(_in_arch_result[i], local_enc_path, out local_out_arch_path);
                      string _fr_errm = "";
@@ -682,7 +682,7 @@ namespace ixvobex
                      extra_info.chapter_type = new epvv_workflow.EnRFoivCharterType("fz");
                      // The gateway is told the inner .arj name, not the name of the wrapper.
                      extra_info.enclosed_arch_fname = tran_woe + ".arj";
-                     if (epvv_mode == epvv_workflow.EnRFoivWorkFlowType.EMULATION)
+                     if (epvv_mode == lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST)
                      {
                         extra_info.is_test = true;
                      }

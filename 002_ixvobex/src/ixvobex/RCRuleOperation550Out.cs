@@ -49,7 +49,7 @@ namespace ixvobex
             input_params[2].arg_type = RCOpArgType.OP_ARG_TYPE_STRING;
             input_params[2].is_file_type = false;
             input_params[2].is_list = false;
-            input_params[2].fill_param_value(EDocRFoivWorkFlowType.str_flow_name((uint)EDocRFoivWorkFlowType.EDocRFoivWorkFlowTypeEn.FLOW_B2B));
+            input_params[2].fill_param_value(EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK));
 
             result = new RCOpArgDescriptor(); // результат выполнения
             result.arg_info = "Путь для файлов на отправку для транспорта (должен заканчиваться на '')";
@@ -87,7 +87,7 @@ namespace ixvobex
                 n_input_params[2].arg_type = RCOpArgType.OP_ARG_TYPE_STRING;
                 n_input_params[2].is_file_type = false;
                 n_input_params[2].is_list = false;
-                n_input_params[2].fill_param_value(EDocRFoivWorkFlowType.str_flow_name((uint)EDocRFoivWorkFlowType.EDocRFoivWorkFlowTypeEn.FLOW_B2B));
+                n_input_params[2].fill_param_value(EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK));
             }
             input_params = n_input_params;
         }
@@ -141,7 +141,7 @@ namespace ixvobex
             // Gateway readiness is judged only by whether an account and a flow mapping can be
             // found for message type MT_TP_60_02.
             cfg.get_node_id_for_otch_type(db,
-                (uint)EnRFoivMT.MT_TP_60_02,
+                EDocP5TranType.P5_TRAN_RFOIV_OUT,
                 out is_flow_absent,
                 out is_acc_for_notification_absent, test_mode);
 
@@ -158,10 +158,10 @@ namespace ixvobex
             // Only modes other than plain B2B go through the exchange gateway, so only they need
             // the gateway nodes and accounts checked before the rule can be saved. B2B_TEST checks
             // the test configuration.
-            if(input_params[2].get_filled_text()!= EDocRFoivWorkFlowType.str_flow_name((uint)EDocRFoivWorkFlowType.EDocRFoivWorkFlowTypeEn.FLOW_B2B))
+            if(input_params[2].get_filled_text()!= EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK))
             {
                 bool test_mode = false;
-                if (input_params[2].get_filled_text() == EDocRFoivWorkFlowType.str_flow_name((uint)EDocRFoivWorkFlowType.EDocRFoivWorkFlowTypeEn.FLOW_B2B_TEST))
+                if (input_params[2].get_filled_text() == EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST))
                     test_mode = true;
                 string err_msg = "";
                 if (!check_out_nodes_active_for_epvv(db_conn, test_mode, out err_msg))
@@ -209,7 +209,7 @@ namespace ixvobex
                 rFoivExArchInfo.internal_size = internal_size;
                 // Only FLOW_B2B_TEST marks the queued archive as a test. Other gateway modes leave
                 // the default.
-                if (epvv_mode == (uint)EDocRFoivWorkFlowType.EDocRFoivWorkFlowTypeEn.FLOW_B2B_TEST)
+                if (epvv_mode == EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST)
                     rFoivExArchInfo.is_test = true;
 
                 string log_msg = "";

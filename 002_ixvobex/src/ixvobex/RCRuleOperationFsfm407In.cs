@@ -61,7 +61,7 @@ namespace ixvobex
          input_params[2].arg_type = RCOpArgType.OP_ARG_TYPE_STRING;
          input_params[2].is_file_type = false;
          input_params[2].is_list = false;
-         input_params[2].fill_param_value(lkc_wf.EDocRFoivWorkFlowType.str_flow_name(lkc_wf.EDocRFoivWorkFlowType.NO_USE));
+         input_params[2].fill_param_value(lkc_wf.EDocRFoivWorkFlowType.str_flow_name(lkc_wf.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK));
 
          result = new RCOpArgDescriptor();
          result.arg_info = "маска файла пути назначения ";
@@ -135,10 +135,10 @@ namespace ixvobex
       {
          // Picking any gateway mode also checks and updates the gateway inbound rules. If that
          // fails, the dialog shows the error and keeps the rule unsaved.
-         if (input_params[2].get_filled_text() != lkc_wf.EDocRFoivWorkFlowType.str_flow_name(lkc_wf.EDocRFoivWorkFlowType.NO_USE))
+         if (input_params[2].get_filled_text() != lkc_wf.EDocRFoivWorkFlowType.str_flow_name(lkc_wf.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK))
          {
             bool is_emu = false;
-            if (input_params[2].get_filled_text() == lkc_wf.EDocRFoivWorkFlowType.str_flow_name(lkc_wf.EDocRFoivWorkFlowType.EMULATION))
+            if (input_params[2].get_filled_text() == lkc_wf.EDocRFoivWorkFlowType.str_flow_name(lkc_wf.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST))
                is_emu = true;
             string err_msg = "";
             if (!epvv_wf.RCRFoivFactory.check_and_update_in_rules_for_rfoiv(db_conn, new epvv_workflow.EnRFoivCharterType("fz"), is_emu, out err_msg))
@@ -164,9 +164,9 @@ namespace ixvobex
          // In a gateway mode, the enumerator passed below supplies the input file list instead of
          // the folder mask. EMULATION opens the same enumerator with its test flag set.
          uint cur_rfoiv_tr_direct = lkc_wf.EDocRFoivWorkFlowType.str_to_uint(input_params[2].get_filled_text());
-         if (cur_rfoiv_tr_direct != lkc_wf.EDocRFoivWorkFlowType.NO_USE)
+         if (cur_rfoiv_tr_direct != lkc_wf.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
          {
-            if (cur_rfoiv_tr_direct == lkc_wf.EDocRFoivWorkFlowType.EMULATION)
+            if (cur_rfoiv_tr_direct == lkc_wf.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST)
                in_files = new RFoivInDirEnumerator(db_conn, new epvv_workflow.EnRFoivCharterType("fz"), true);
             else
                in_files = new RFoivInDirEnumerator(db_conn, new epvv_workflow.EnRFoivCharterType("fz"), false);

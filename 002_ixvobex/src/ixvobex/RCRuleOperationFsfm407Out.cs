@@ -57,7 +57,7 @@ namespace ixvobex
 			input_params[3].arg_type = RCOpArgType.OP_ARG_TYPE_STRING;
 			input_params[3].is_file_type = false;
 			input_params[3].is_list = false;
-			input_params[3].fill_param_value(EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.EDF_RFOIV_FLOW_KNP));
+			input_params[3].fill_param_value(EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK));
 
 			result = new RCOpArgDescriptor();
 			result.arg_info = "маска пути файлов назначения";
@@ -99,7 +99,7 @@ namespace ixvobex
 			input_params_new[3].arg_type = RCOpArgType.OP_ARG_TYPE_STRING;
 			input_params_new[3].is_file_type = false;
 			input_params_new[3].is_list = false;
-			input_params_new[3].fill_param_value(EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.EDF_RFOIV_FLOW_KNP));
+			input_params_new[3].fill_param_value(EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK));
 
 			input_params = input_params_new;
 		}
@@ -159,10 +159,10 @@ namespace ixvobex
 
 			// For flows other than KNP the outgoing nodes must be active in the database before
 			// saving; the KNP control flow is checked with its own flag.
-			if (input_params[3].get_filled_text() != EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.EDF_RFOIV_FLOW_KNP))
+			if (input_params[3].get_filled_text() != EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK))
 			{
 				bool is_контр = false;
-				if (input_params[3].get_filled_text() == EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.EDF_RFOIV_FLOW_KNP_CONTR))
+				if (input_params[3].get_filled_text() == EDocRFoivWorkFlowType.str_flow_name(EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST))
 				{
 					is_контр = true;
 				}
@@ -421,7 +421,7 @@ namespace ixvobex
 							// Only in the KNP flow are the built archives copied into the result
 							// folder; in the other flows they are recorded as results where they
 							// were created.
-							if (f_type == EDocRFoivWorkFlowType.EDF_RFOIV_FLOW_KNP)
+							if (f_type == EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
 							{
 								s_proc.fill_res_value(result, RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X, 0, null, false);
 								result.get_rt_values(out file_dirs);

@@ -120,7 +120,7 @@ namespace ixvobex
                     bool canCreateOperationNode = false;
                     bool nnopEx = false;
 
-                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EODDocSubType.esodDocSubTypeTKKvit, out nnopEx, out canCreateOperationNode, false);
+                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EDocP5TranType.P5_TRAN_DELTA_KLIKO_IN, out nnopEx, out canCreateOperationNode, false);
 
                     // The flag returned by the mapping lookup is treated as a sign that the portal
                     // accounts are missing, and then no rule is inserted.
@@ -167,7 +167,7 @@ namespace ixvobex
                     bool canCreateOperationNode = false;
                     bool nnopEx = false;
 
-                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EODDocSubType.esodDocSubType310Kvit, out nnopEx, out canCreateOperationNode, false);
+                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EDocP5TranType.P5_TRAN_DELTA_F310_IN, out nnopEx, out canCreateOperationNode, false);
 
                     if (canCreateOperationNode)
                     {

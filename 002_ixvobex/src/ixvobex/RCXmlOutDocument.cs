@@ -287,7 +287,7 @@ namespace ixvobex
                     // inside the string literal.
                     String safe_file_guid = (md.ex_file_guid ?? "").Replace("'", "''");
                     String select_file_guid_grps = "SELECT (dt_create ::date)::character varying AS st_dt , f_short_name, str_doc_req" +
-                    "   FROM s_files where file_guid = '" + safe_file_guid + "' AND io_type = " + ((int)(EDocIOType.DOC_IO_OUTPUT)).ToString();
+                    "   FROM s_files where file_guid = '" + safe_file_guid + "' AND io_type = " + ((int)(EDocIOType.DOC_OUT)).ToString();
 
                     db.do_exec_query(select_file_guid_grps, out rp, true, true);
 
@@ -320,7 +320,7 @@ namespace ixvobex
                     {
                         String tk_file_guid_grps =
                             "SELECT COUNT(*) AS c1  FROM s_tr_files where file_guid = '" + safe_file_guid +
-                            "' AND io_type = " + ((int)(EDocIOType.DOC_IO_OUTPUT)).ToString();
+                            "' AND io_type = " + ((int)(EDocIOType.DOC_OUT)).ToString();
 
                         cnt1 = db.do_scalar_query(tk_file_guid_grps, true, true);
                     }
@@ -698,7 +698,7 @@ namespace ixvobex
             if (smev_311_mode_fns || smev_311_mode_sfr)
             {
                 if (volume == EFnsVolumeType.FNS_VOLUME_311
-                    && smev_311_mode_sfr && io_type == EDocIOType.DOC_IO_OUTPUT
+                    && smev_311_mode_sfr && io_type == EDocIOType.DOC_OUT
                     && smev_311_config != null && smev_311_config.get_xsd_sfr_check == true
                    )
                 {
@@ -724,7 +724,7 @@ namespace ixvobex
                 // schema_must, but only if it finds at least one file. Otherwise the SFR result is
                 // kept.
                 if (volume == EFnsVolumeType.FNS_VOLUME_311
-                    && smev_311_mode_fns && io_type == EDocIOType.DOC_IO_OUTPUT
+                    && smev_311_mode_fns && io_type == EDocIOType.DOC_OUT
                     && smev_311_config != null && smev_311_config.get_xsd_fns_514_check == true)
                 {
                     pass_fns = true;
@@ -745,7 +745,7 @@ namespace ixvobex
             }//end if (smev_311_mode_fns || smev_311_mode_sfr)
             else
                 // файл-образец (не  SMEV-файлы)
-                if (volume == EFnsVolumeType.FNS_VOLUME_311 && io_type == EDocIOType.DOC_IO_OUTPUT)
+                if (volume == EFnsVolumeType.FNS_VOLUME_311 && io_type == EDocIOType.DOC_OUT)
                 {
                     if (fns_config.xsd_out_311_512_check == true)
                     {
@@ -786,7 +786,7 @@ namespace ixvobex
                 }
             // генерация исходящих документов 440 ведомства
             if (volume == EFnsVolumeType.FNS_VOLUME_440
-                && io_type == EDocIOType.DOC_IO_OUTPUT)
+                && io_type == EDocIOType.DOC_OUT)
             {
                 // These two sorting modes skip the 400, 401 and 300 schema sets and can only reach
                 // the 402 set below.

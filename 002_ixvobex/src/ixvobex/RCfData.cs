@@ -846,9 +846,9 @@ namespace ixvobex
             not_list = new List<RCWeNotify>();
             for (int i = 0; i < notifications_we.Count; i++)
             {
-                // EnWeType.UNDEF acts as a wildcard and returns copies of all new-format
+                // EnWeType.EN_WE_TYPE_NOT_SET acts as a wildcard and returns copies of all new-format
                 // notifications.
-                if (n_type == EnWeType.UNDEF)
+                if (n_type == EnWeType.EN_WE_TYPE_NOT_SET)
                 {
                     not_list.Add(RCWeNotify.create_by_copy(notifications_we[i]));
                     n_fnd++;

@@ -152,7 +152,7 @@ namespace ixvobex{
             if(reader["str_doc_req"]!=DBNull.Value && _is_tran_file==false  ){
                 doc_req_short=reader["str_doc_req"] as string;
                 doc_req_long=doc_req_short;
-                if(doc_tag!=EFnsTagDocType.FNS_TAG_NONE){
+                if(doc_tag!=EFnsTagDocType.FNS_TAG_NOT_SET){
                     doc_req_long=FnsWorkFlow.FnsDocTypeToFilterStrLong(doc_tag);
                 }
                 if(is_ens){

@@ -187,7 +187,7 @@ namespace ixvobex
             bool send_is_ok = false;
             string type_msg = "входящие";
             // Any io_type other than output is reported as incoming.
-            if (io_type== EDocIOType.IN_OUT_TYPE_OUTPUT)
+            if (io_type== EDocIOType.DOC_OUT)
             {
                 type_msg = "исходящие";
             }

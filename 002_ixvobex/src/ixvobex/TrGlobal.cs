@@ -196,7 +196,7 @@ namespace ixvobex
       err_msg = "";
 
       // Current work directory path - matches to .exe dir path
-      Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+      Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
      
       TrGlobal.StrExeDir = Directory.GetCurrentDirectory();
 

@@ -467,7 +467,7 @@ namespace ixvobex
             // other type is still held completely in memory.
             if(fInfo.Length > 10000000 && fInfo.Extension.ToLower() == ".zip")
             {
-                zip_arch = ZipFile.Open(input_arch_name, ZipArchiveMode.Read);
+                zip_arch = System.IO.Compression.ZipFile.Open(input_arch_name, ZipArchiveMode.Read);
                 zip_arch_entry_names = new List<string>();
                 foreach (ZipArchiveEntry entry in zip_arch.Entries)
                 {

@@ -515,7 +515,7 @@ namespace epvv_workflow
 				{
 					// message_type="Уточнение запроса СЭД ЦБ обращения (ответа)"
 					response_sub_type = RCEpvvSaddWorkflow.StrToEnSaddOutFormMsgResponseDocType(root_node.Attributes["message_type"].Value.Trim());
-					if (response_sub_type == EnSaddOutFormMsgResponseDocType.SADD_FORM_RESP_DOC_TYPE_NA) { throw new Exception("Не распознан или не указан атрибут message_type корневого элемента"); }
+					if (response_sub_type == EnSaddOutFormMsgResponseDocType.SADD_FORM_RESP_DOC_TYPE_ANS_NULL) { throw new Exception("Не распознан или не указан атрибут message_type корневого элемента"); }
 				}
 			}
 			else

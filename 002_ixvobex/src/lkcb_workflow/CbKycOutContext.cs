@@ -299,7 +299,7 @@ namespace lkcb_workflow {
             RCP5AccMapConfig acm_conf = (new RCLocalDbConfig(db_conn)).get_current_p5_acc_map_config();
             bool m_errs;
             bool m_was;
-            string nrsp_node = acm_conf.get_node_id_for_otch_type(db_conn, (uint)EKyc_Portal_OtchType.es_file, out m_was, out m_errs);
+            string nrsp_node = acm_conf.get_node_id_for_otch_type(db_conn, (uint)EDocP5TranType.P5_TRAN_KYC_OUT, out m_was, out m_errs);
             if (nrsp_node == "" || m_errs)
             {
                 critical_error_txt = "Транспортные настройки для работы с порталом - не заданы!";
@@ -403,7 +403,7 @@ namespace lkcb_workflow {
             }
 
             //транспортный файл
-            DocP5TranReq tran_req = new DocP5TranReq(_tr_file_id, cur_datetime, enc_cache, (uint)(EKyc_Portal_OtchType.es_file));
+            DocP5TranReq tran_req = new DocP5TranReq(_tr_file_id, cur_datetime, enc_cache, (uint)(EDocP5TranType.P5_TRAN_KYC_OUT));
 
             //регистрация в БД
 

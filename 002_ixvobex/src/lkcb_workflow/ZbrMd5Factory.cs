@@ -19,7 +19,7 @@ namespace lkcb_workflow
         public static string get_flow_name(CbZbrMd5Context.EZBRMd5OpType op_type)
         {
             // Any value other than decrypt-check is named as the encrypt-and-sign flow.
-            if (op_type == CbZbrMd5Context.EZBRMd5OpType.OP_DECRYPT_CHECK_MD5)
+            if (op_type == CbZbrMd5Context.EZBRMd5OpType.ZBR_MD5_DECR)
                 return "ZBR.md5 - расшифровка (входящие)";
             else
                 return "ZBR.md5 - шифрование и подпись (на отправку)";

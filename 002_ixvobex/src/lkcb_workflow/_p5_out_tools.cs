@@ -539,7 +539,7 @@ namespace lkcb_workflow
         }
 
         // если в любом из имен имеется эл-т (по нему определяем тип сообщ.)
-        public string get_tran_msg_info(int indent)
+        public string get_tran_msg_info(int indent = 4)
         {
             String result = "";
 
@@ -564,7 +564,7 @@ namespace lkcb_workflow
         }
 
         // вызывает соотв. методы квитков - учитывает что квиток м.б. null либо просто неизвестный - в зависимости от статуса
-        public string get_full_last_status_info(int indent)
+        public string get_full_last_status_info(int indent = 4)
         {
             String str = "<<нет данных>>";
 
@@ -690,7 +690,7 @@ namespace lkcb_workflow
 
         // вывод развернутой информации по сообщению 
         // информация отдельно по всем XML-файлам
-        public String get_long_es_info(int indent)
+        public String get_long_es_info(int indent = 4)
         {
             return base_utils.format_str_indent(doc_full_info, indent);
         }

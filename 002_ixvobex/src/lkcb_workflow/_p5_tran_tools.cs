@@ -32,7 +32,7 @@ namespace lkcb_workflow
             MsgFiltersList FiltersList = new MsgFiltersList();
 
             // Routes incoming files by task name only; the ROUTER action takes an empty value.
-            FiltersList.List.Add(new MsgFilter(FilterKey.ZADACHA, zadach_name));
+            FiltersList.List.Add(new MsgFilter(FilterKey.Taskname, zadach_name));
 
             // коллекция параметров выходного фильтра
             MsgActionsList ActionsList = new MsgActionsList();
@@ -65,7 +65,7 @@ namespace lkcb_workflow
             // коллекция параметров входного фильтра
             MsgFiltersList FiltersList = new MsgFiltersList();
 
-            FiltersList.List.Add(new MsgFilter(FilterKey.ZADACHA, zadach_name));
+            FiltersList.List.Add(new MsgFilter(FilterKey.Taskname, zadach_name));
 
             String att_value = "";
 
@@ -109,10 +109,10 @@ namespace lkcb_workflow
             // коллекция параметров входного фильтра
             MsgFiltersList FiltersList = new MsgFiltersList();
 
-            FiltersList.List.Add(new MsgFilter(FilterKey.ZADACHA, zadach_filter));
+            FiltersList.List.Add(new MsgFilter(FilterKey.Taskname, zadach_filter));
             // Both filters are added to the same list, so a rule carries the task and the subject
             // together.
-            FiltersList.List.Add(new MsgFilter(FilterKey.SUBJECT, subj_filter));
+            FiltersList.List.Add(new MsgFilter(FilterKey.Subject, subj_filter));
 
             // коллекция параметров выходного фильтра
             MsgActionsList ActionsList = new MsgActionsList();

@@ -63,7 +63,7 @@ namespace lkcb_workflow
                 _int_type == EDocKycInternalType.DOC_TYPE_KYC_OUT_DOC) read_kyc_doc_props();
         }
         /// <summary>
-        /// A parse failure does not throw. It sets the DOC_KYC_IN_ERR_FILE_PARSE flag and the
+        /// A parse failure does not throw. It sets the KYC_IN_PROC_ERROR_ES_FORMAT flag and the
         /// message, and logs them, so the object can still be registered with that error status.
         /// </summary>
         protected void read_kyc_doc_props()
@@ -96,7 +96,7 @@ namespace lkcb_workflow
                 }
                 catch (SystemException e)
                 {
-                    in_proc_error = (uint)(EDocProcError.DOC_KYC_IN_ERR_FILE_PARSE);
+                    in_proc_error = CEKycInMsgProcStatus.KYC_IN_PROC_ERROR_ES_FORMAT;
                     in_proc_error_msg = "Ошибка чтения файла " + short_f_name + ": " + e.Message;
                     new REvent(ELogLevel.UA_LOG_ERROR, ELogType.UA_LOGT_SYSTEM, "Ошибка чтения файла " + short_f_name, in_proc_error_msg).log();
                 }
@@ -138,7 +138,7 @@ namespace lkcb_workflow
                 }
                 catch (SystemException e)
                 {
-                    in_proc_error = (uint)(EDocProcError.DOC_KYC_IN_ERR_FILE_PARSE);
+                    in_proc_error = CEKycInMsgProcStatus.KYC_IN_PROC_ERROR_ES_FORMAT;
                     in_proc_error_msg = "Ошибка чтения файла " + short_f_name + ": " + e.Message;
                     new REvent(ELogLevel.UA_LOG_ERROR, ELogType.UA_LOGT_SYSTEM, "Ошибка чтения файла " + short_f_name, in_proc_error_msg).log();
                 }
@@ -463,7 +463,7 @@ namespace lkcb_workflow
             // Only the first visible outgoing archive row is described; otherwise the placeholder
             // texts remain.
             if (reader.Read())
-                kyc_info = new RKycListElem(reader);
+                kyc_info = new RKycListElem(reader, true);
             reader.Close();
             if (kyc_info != null)
             {

@@ -11,7 +11,7 @@ namespace lkcb_workflow
     class DocP5TranReq
     {
         protected long tran_id = 0;                    //должны совпадать с записью в s_p5_tr_files (unique index)
-        protected uint tran_type = (uint)EP5TranType.DOC_P5_TRAN_FILE_TYPE_OUT_TRAN; //транзакция - тип отправленная из СВК в ЛК банка
+        protected uint tran_type = EDocP5TranType.P5_TRAN_KYC_OUT; //транзакция - тип отправленная из СВК в ЛК банка
         protected DateTime dt_create = DateTime.MinValue;
         protected DateTime dt_send = DateTime.MinValue;
         protected string short_f_name = "";
@@ -64,14 +64,14 @@ namespace lkcb_workflow
         public string  get_info_multyline()
         {
             string ret = "";
-            if (tran_type == (uint)EP5TranType.DOC_P5_TRAN_FILE_TYPE_IN_TRAN)
+            if (tran_type == EDocP5TranType.P5_TRAN_KYC_IN)
             {
                 if (dt_send != DateTime.MinValue)  ret = ret + "   Дата создания сообщения (ЛК Банка России): " + dt_send.ToString() + "\r\n";
                 if (dt_create != DateTime.MinValue)  ret = ret + "   Дата обработки сообщения в RCollector: " + dt_create.ToString()+ "\r\n";
                 if (rc_guid != "") ret = ret + "   ID сообщения: " + rc_guid + "\r\n";
                 if (tr_regnum != "") ret = ret + "   Рег. номер: " + tr_regnum + "\r\n";
             }
-            if (tran_type == (uint)EP5TranType.DOC_P5_TRAN_FILE_TYPE_OUT_TRAN)
+            if (tran_type == EDocP5TranType.P5_TRAN_KYC_OUT)
             {
                 if (dt_create != DateTime.MinValue) ret = ret + "   Дата формирования сообщения в RCollector: " + dt_create.ToString() + "\r\n";
                 if (dt_send != DateTime.MinValue) ret = ret + "   Дата отправки сообщения в ЛК Банка России: " + dt_send.ToString() + "\r\n";

@@ -201,6 +201,7 @@ namespace lornevan
         /// certificate encoding are expected.
         /// </summary>
         public const Int32 PKCS_7_ASN_ENCODING = 0x00010000;
+        public const Int32 MY_HEADERS_PKCS_7_ASN_ENCODING = PKCS_7_ASN_ENCODING | X509_ASN_ENCODING;
 
         // dwMsgType possible values
         public const Int32 CMSG_SIGNED = 2;

@@ -186,20 +186,20 @@ namespace nbki_workflow
 			op_form.Text = get_sdt_form_capture(op_form.op_n_pos);
 			op_form.init_base_geometry(0);
 			op_form.fill_extra_params_panel();
-			op_form.fill_input_agr_ctrl(input_params[0], 1, is_help_extra_row: false, is_copy_extra_row: false, is_paste_extra_row: false);
-			op_form.fill_input_agr_ctrl(input_params[1], 2, is_help_extra_row: false, is_copy_extra_row: false, is_paste_extra_row: false);
-			op_form.fill_input_agr_ctrl(input_params[2], 3, is_help_extra_row: false, is_copy_extra_row: false, is_paste_extra_row: false, new List<string>
+			op_form.fill_input_agr_ctrl(input_params[0], 1, false, false, false);
+			op_form.fill_input_agr_ctrl(input_params[1], 2, false, false, false);
+			op_form.fill_input_agr_ctrl(input_params[2], 3, false, false, false, new List<string>
 			{
 				"Тестовый",
 				"Боевой"
 			});
-			op_form.fill_input_agr_ctrl(input_params[3], 4, is_help_extra_row: false, is_copy_extra_row: true, is_paste_extra_row: true);
-			op_form.fill_input_agr_ctrl(input_params[4], 5, is_help_extra_row: false, is_copy_extra_row: true, is_paste_extra_row: true);
-			op_form.fill_input_agr_ctrl(input_params[5], 6, is_help_extra_row: true, is_copy_extra_row: false, is_paste_extra_row: false);
+			op_form.fill_input_agr_ctrl(input_params[3], 4, false, true, true);
+			op_form.fill_input_agr_ctrl(input_params[4], 5, false, true, true);
+			op_form.fill_input_agr_ctrl(input_params[5], 6, true, false, false);
 			// Live-mode flow codes are used here only to get the checkbox captions.
 			RCNbkiFlowType cred_history_flow = new RCNbkiFlowType(1u);
 			RCNbkiFlowType scam_info_flow = new RCNbkiFlowType(3u);
-			op_form.fill_input_cb(9, cred_history_flow.to_str(), use_cred_history_flow, enabled: true);
+			op_form.fill_input_cb(9, cred_history_flow.to_str(), use_cred_history_flow);
 			op_form.fill_input_cb(10, scam_info_flow.to_str(), use_scam_info_flow);
 			op_form.fill_input_cb(8, "Подписывать и сжимать(ZST) входные файлы", sign_and_zip_in_files);
 			op_form.fill_result_panel(result);

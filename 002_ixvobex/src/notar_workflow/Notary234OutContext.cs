@@ -35,7 +35,7 @@ namespace notar_workflow
 
             NpgsqlDataReader nsq_rdr = null;
 
-            db_c.do_exec_query("SELECT * FROM s_notar234 WHERE is_emul_test AND is_absolete=false AND io_type = " + ((int)(EAIO_TYPE.IO_TYPE_INPUT)).ToString()
+            db_c.do_exec_query("SELECT * FROM s_notar234 WHERE is_emul_test AND is_absolete=false AND io_type = " + ((int)(EDocIOType.DOC_IN)).ToString()
                                     + " ORDER BY file_id", out nsq_rdr, true, true);
 
             while (nsq_rdr.Read())
@@ -143,7 +143,7 @@ namespace notar_workflow
                 // Ordering by the check counter puts the least checked rows first, so rows cut off
                 // by the 15 second limit below come first on the next scan.
                 db_conn.do_exec_query("SELECT file_id, smev_client_id, cba_msg_full_f_path FROM s_notar234 WHERE io_type = " + 
-                            ((int)(EAIO_TYPE.IO_TYPE_OUTPUT)).ToString() +
+                            ((int)(EDocIOType.DOC_OUT)).ToString() +
                             " AND smev_msg_id IS NULL AND NOT is_absolete" + 
                             " AND ssf_message IS NULL AND dt_create > " + sql_utils.DateTime_ToSqlDateStr(dt_min, true) +
                             " AND cba_msg_full_f_path IS NOT NULL ORDER BY dt_last_check_smev_msg_id_count ", 

@@ -1,0 +1,6 @@
+namespace ixvobex
+{
+    public class RCStrProcessor
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace RcTranCore
+{
+    /// <summary>
+    /// Вывод сообщения о ходе создания / обновления БД
+    /// </summary>
+    public delegate void ProcessInfo(string info);
+}

@@ -1,0 +1,9 @@
+namespace RcTranCore
+{
+    /// <summary>
+    /// Получатель исходящего сообщения
+    /// </summary>
+    public class Receiver
+    {
+    }
+}

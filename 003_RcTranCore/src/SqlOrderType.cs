@@ -1,0 +1,11 @@
+namespace RcTranCore
+{
+    /// <summary>
+    /// Порядок сортировки
+    /// </summary>
+    public enum SqlOrderType
+    {
+        Asc,
+        Desc
+    }
+}
