@@ -1,6 +1,7 @@
 // Stand-in for the licence model CRAuthModel (missing): it accepts no key. See README, "Stand-ins".
 // decode_key/decode_key2 refuse every key (false, no checksum, no expiry, no feature bits), and
-// Rex322Pwd/Pwd2Rex32 refuse to read or write a hidden password, so every check ends in its refusal.
+// Rex322Pwd/Pwd2Rex32 read and write no hidden password: they give an empty one, so every check ends in
+// its refusal, and the service takes its database password from the machine's PostgreSQL password file.
 using System;
 
 namespace ixvobex
@@ -114,19 +115,19 @@ namespace ixvobex
         }
 
         /// <summary>
-        /// Refuses: the stand-in reads no hidden password.
+        /// Refuses: the stand-in reads no hidden password and gives an empty one.
         /// </summary>
         public static string Rex322Pwd(string coded)
         {
-            throw new NotSupportedException("Чтение кодированного пароля не поддерживается.");
+            return "";
         }
 
         /// <summary>
-        /// Refuses: the stand-in writes no hidden password.
+        /// Refuses: the stand-in writes no hidden password and stores an empty one.
         /// </summary>
         public static string Pwd2Rex32(string pwd)
         {
-            throw new NotSupportedException("Кодирование пароля не поддерживается.");
+            return "";
         }
     }
 }

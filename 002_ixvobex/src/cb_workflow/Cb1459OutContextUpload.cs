@@ -669,7 +669,7 @@ namespace cb_workflow {
 			n = db_conn.get_seq_and_incr("s_1459_files_id_seq", true);
 			db_conn.do_command_query_par("INSERT INTO s_1459_tr_files(tr_file_id, dt_create, dt_otch, f_path_cache, f_short_name, tran_type, cntr, f_size, gen_count, f_count,has_sf_files, epvv_tr_file_name)" +
 				" VALUES(" + n.ToString() + "," + sql_utils.DateTime_ToSqlDateTimeStr(DateTime.Now, true) + "," + sql_utils.DateTime_ToSqlDateStr(cproc_dt, true) +
-				",:param01,:param02," + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString() + "," + new_arch_count.ToString() + "," + no_ko_arch_to_get_svk_file_length.ToString() + "," +
+				",:param01,:param02," + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString() + "," + new_arch_count.ToString() + "," + no_ko_arch_to_get_svk_file_length.ToString() + "," +
 				_next_try_cnt.ToString() + "," + es_files.Count.ToString() + "," + gen_sf_mode.ToString() + "," + sql_utils.StrOrNull(transp_arch_name_to_post_svk) + ")",
 				new string[] { t_arch_to_send, no_ko_arch_name_poor.ToUpper() }, true, true);
 			if (no_ko_arch_backup_path != "")

@@ -2,7 +2,7 @@ namespace ixvobex
 {
     /// <summary>
     /// Флаги ошибок исходящего файла в s_fns_files.proc_status. Ни один модуль проекта их пока не
-    /// выставляет; значения - свободные биты над DOC_STATUS_MASK (старший бит там 0x200000).
+    /// выставляет; значения - свободные биты над CEFnsDocProcStatus (старший бит там 0x200000).
     /// </summary>
     public enum EFnsProcStatusFlag : uint
     {

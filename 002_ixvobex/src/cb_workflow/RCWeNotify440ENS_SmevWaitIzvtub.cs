@@ -81,7 +81,7 @@ namespace cb_workflow
 					+ " AND io_type = B'" + ((int)EDocIOType.DOC_OUT).ToString()
                     + "' AND dt_create >= " + sql_utils.DateTime_ToSqlDateStr(from_date, true)
                     + " AND NOT is_smev AND _tr_file_id IS NOT NULL AND tr_short_name IS NOT NULL "
-					+ " AND (proc_status & " + ((uint)(DOC_STATUS_MASK.DOC_MASK_OK | DOC_STATUS_MASK.DOC_MASK_NOT_OK)).ToString() + ") = 0"
+					+ " AND (proc_status & " + (CEFnsDocProcStatus.TK_PROC_STATUS_OK | CEFnsDocProcStatus.TK_PROC_STATUS_BAD).ToString() + ") = 0"
 					+ " ORDER BY _tr_file_id", out dr);
 
                 // Starts at 0, so a real id of 0 on the first row would be taken as a repeat and

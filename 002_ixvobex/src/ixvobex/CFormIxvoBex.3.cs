@@ -2496,7 +2496,7 @@ namespace ixvobex
 
                 // The message list's search text is cleared so it matches the now empty filter
                 // searches.
-                this.pFormIxvoBex.clear_msg_list_text_search();
+                CFormIxvoBex.pFormIxvoBex.clear_msg_list_text_search();
 
                 // Runs after all sections are built, so the first-open collapse rule applies only
                 // once.

@@ -76,8 +76,8 @@ namespace ixvobex
 					REventMini em = main_evt_buffer.get_evt(num);
 					if (em != null)
 					{
-						if (em.check_ex_evt_flags((uint)EExtEventFlags.IXVOBEX_EVT_FILE_BACKUP_PART)) ++evt_part;
-						if (em.check_ex_evt_flags((uint)EExtEventFlags.IXVOBEX_EVT_FILE_BACKUP_ALL)) ++evt_all;
+						if (em.check_ex_evt_flags((uint)CEExEventFlag.EVT_TYPE_RUNT_FILE_ERR)) ++evt_part;
+						if (em.check_ex_evt_flags((uint)CEExEventFlag.EVT_TYPE_IN_FILE_ERR)) ++evt_all;
 						evt_ids.Add(em.get_id());
 					}
 				}
@@ -144,7 +144,7 @@ namespace ixvobex
 				{
 					int num = MainEvtList.SelectedIndices[i];
 					REventMini em = main_evt_buffer.get_evt(num);
-					if (em != null && em.check_ex_evt_flags((uint)EExtEventFlags.IXVOBEX_EVT_FILE_BACKUP_PART))
+					if (em != null && em.check_ex_evt_flags((uint)CEExEventFlag.EVT_TYPE_RUNT_FILE_ERR))
 						evt_ids.Add(em.get_id());
 				}
 				List<RCBackupedFile> to_rep = new List<RCBackupedFile>();
@@ -370,7 +370,7 @@ namespace ixvobex
                 {
                     int num = MainEvtList.SelectedIndices[i];
                     REventMini em = main_evt_buffer.get_evt(num);
-                    if (em != null && em.check_ex_evt_flags((uint)EExtEventFlags.IXVOBEX_EVT_FILE_BACKUP_ALL))
+                    if (em != null && em.check_ex_evt_flags((uint)CEExEventFlag.EVT_TYPE_IN_FILE_ERR))
                         evt_ids.Add(em.get_id());
                 }
                 List<RCBackupedFile> to_rep = new List<RCBackupedFile>();
@@ -413,7 +413,7 @@ namespace ixvobex
                 {
                     int num = MainEvtList.SelectedIndices[i];
                     REventMini em = main_evt_buffer.get_evt(num);
-                    if (em != null && em.check_ex_evt_flags((uint)EExtEventFlags.IXVOBEX_EVT_FILE_BACKUP_PART))
+                    if (em != null && em.check_ex_evt_flags((uint)CEExEventFlag.EVT_TYPE_RUNT_FILE_ERR))
                         evt_ids.Add(em.get_id());
                 }
                 List<RCBackupedFile> to_rep = new List<RCBackupedFile>();
@@ -588,7 +588,7 @@ f.get_filter_base_type() == EFilterBaseType.MSG_FILTER_5930_OUT)
                     if (r4512_item != null)
                     {
                         if (r4512_item.get_elem_base_filter_type() == EFilterBaseType.MSG_FILTER_4512_PRESEND &&
-                            (r4512_item.get_doc_proc_status & (uint)E_4512_PROC_CODE.DPC_PRE_SEND_CLEARED) > 0)
+                            (r4512_item.get_doc_proc_status & CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR) > 0)
                             ok_to_repeat = true;
                         if (r4512_item.get_elem_base_filter_type() == EFilterBaseType.MSG_FILTER_4512_INWORK)
                             ok_4512_msg_to_clear_with_files = true;
@@ -604,7 +604,7 @@ f.get_filter_base_type() == EFilterBaseType.MSG_FILTER_5930_OUT)
                     {
                         if (r1459_item.get_elem_base_filter_type() == EFilterBaseType.MSG_FILTER_1459_INBOX)
                         {
-                            if ((r1459_item.get_doc_proc_status & (uint)(E_1459_PROC_CODE.DPC_BUFFERING_CLEARED|E_1459_PROC_CODE.DPC_PROCESSING_CLEARED | E_1459_PROC_CODE.DPC_ACQUITING_CLEARED)) > 0)
+                            if ((r1459_item.get_doc_proc_status & (uint)(CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR | CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH)) > 0)
                                 ok_to_repeat = true;
                             if (r1459_item.is_tran_item())
                                 ok_1459_abn_msg_to_clear_with_files = true;

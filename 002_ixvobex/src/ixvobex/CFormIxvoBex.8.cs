@@ -854,17 +854,17 @@ namespace ixvobex
                     base_utils.ShowErrorMessage("На отправку выбраны документы разных потоков (СВК,ЕПВВ...)!\r\nМожно формировать архивы в рамках одного потока!", "");
                     return;
                 }
-                if ((item.get_doc_proc_status & (uint)EDocProcStatus.ERROR_IN_DOC_H) > 0)
+                if ((item.get_doc_proc_status & CE4512DocProcStatus.DOC4512_IS_PRECHECK_ERROR) > 0)
                 {
                     base_utils.ShowErrorMessage("Один или несколько документов на отправку имеют флаг ошибки.\r\nНеобходимо либо удалить их либо снять флаг.", "");
                     return;
                 }
-                if ((item.get_doc_proc_status & (uint)EDocProcStatus.TEMP_UNPROC) > 0)
+                if ((item.get_doc_proc_status & CE4512DocProcStatus.DOC4512_IS_TEMPORARY) > 0)
                 {
                     base_utils.ShowErrorMessage("Один или несколько документов на отправку имеют флаг 'Временный'.\r\nВозможно система в данный момент обрабатывает файлы на отправку и необходимо дождаться окончания процесса.", "");
                     return;
                 }
-                if (item.get_out_doc_type == (int)EDoc4512Type.DOC_TYPE_UNKNOWN)
+                if (item.get_out_doc_type == EDoc4512Type.DOC_TYPE_NOT_SET)
                 {
                     base_utils.ShowErrorMessage("Один или несколько документов имеют неизвестный тип.\r\n(" + item.get_short_f_name + ")", "");
                     return;

@@ -999,6 +999,7 @@ namespace ixvobex {
             this.заменитьАбонентаToolStripMenuItem.Text = "Заменить абонента новым с сохранением имени";
             this.заменитьАбонентаToolStripMenuItem.Click += new System.EventHandler(this.заменитьАбонентаToolStripMenuItem_Click);
             this.imageListSmevSettings.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageListSmevSettings.ImageStream")));
+            add_blank_images(this.imageListSmevSettings, 5);
             this.imageListSmevSettings.TransparentColor = System.Drawing.Color.Transparent;
             this.imageListSmevSettings.Images.SetKeyName(0, "folder.png");
             this.imageListSmevSettings.Images.SetKeyName(1, "gear_edit.png");
@@ -1006,6 +1007,7 @@ namespace ixvobex {
             this.imageListSmevSettings.Images.SetKeyName(3, "ico_x16_notify.png");
             this.imageListSmevSettings.Images.SetKeyName(4, "ico_x16_lock.png");
             this.imageListNotyTree.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageListNotyTree.ImageStream")));
+            add_blank_images(this.imageListNotyTree, 10);
             this.imageListNotyTree.TransparentColor = System.Drawing.Color.Transparent;
             this.imageListNotyTree.Images.SetKeyName(0, "root_folder.bmp");
             this.imageListNotyTree.Images.SetKeyName(1, "not_folder_01.bmp");

@@ -18,7 +18,7 @@ namespace ixvobex
 				fns_conf = new RCFnsConfig();
 
 
-			smev_311_conf = new RCSmev311Config( null );
+			smev_311_conf = new RCSmev311Config( (RCFnsConfig)null );
 
 			fns_conf.smev_fns_receiver_id = smevEdtEnsCorr.Text.Trim();
 			fns_conf.smev_sys_id = smevEdtSysId.Text.Trim();

@@ -78,10 +78,12 @@ namespace ixvobex
             }
             update_serv_db_prop();
 
-            // Without a database only the connection page is offered; the closing handler saves
-            // nothing else in that case.
-            if (db_conn == null)
+            // Without a database, or before the shared data has been read from it, only the
+            // connection page is offered; with db_conn null the closing handler saves nothing
+            // else.
+            if (db_conn == null || fdata.not_loaded())
             {
+                db_conn = null;
                 treeMainSettings.Nodes.Add(tabPageDb.Name, tabPageDb.Text);
                 tabMainSettings.SelectedTab = tabPageDb;
                 gui_update_flag = false;
@@ -177,6 +179,17 @@ namespace ixvobex
             tabMainSettings.SelectedTab = tabPageDb;
 
             gui_update_flag = false;
+        }
+
+        /// <summary>
+        /// The pictures of the image lists come from CFormWerba.resx. When they are not there, the
+        /// list gets blank pictures up to count, so that the designer code naming them by index
+        /// still runs.
+        /// </summary>
+        private static void add_blank_images(ImageList il, int count)
+        {
+            while (il.Images.Count < count)
+                il.Images.Add(new System.Drawing.Bitmap(il.ImageSize.Width, il.ImageSize.Height));
         }
 
         /// <summary>

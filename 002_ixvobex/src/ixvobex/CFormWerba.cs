@@ -236,8 +236,8 @@ namespace ixvobex
             if (b == false)
             {
                 // The label text is replaced only for this specific database case. In any other
-                // case it keeps the text it already has.
-                if (RCP5UpdaterTr.is_rc_db_absolete_besides_vpbr(db_conn))
+                // case it keeps the text it already has. tr_params is read only when it exists.
+                if (RCP5UpdaterTr.is_rc_tran_module_exists(db_conn, false) && RCP5UpdaterTr.is_rc_db_absolete_besides_vpbr(db_conn))
                 {
                     lbRcTranWrongDB.Text = "RCollector не поддерживает БД VPBRAgent, обновите RCollector.";
                 }

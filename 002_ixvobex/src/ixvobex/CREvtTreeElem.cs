@@ -22,6 +22,13 @@ namespace ixvobex
             TREE_NODE_HALF_CHECKED = 10
         }
 
+        // logical_id кнопок "добавить" в деревьях фильтров (не пересекается с id фильтров и форм)
+        public enum EnBuiltInID
+        {
+            TRCE_BUILT_IN_ADD_BUTTON_ID = -2,
+            TRCE_BUILT_IN_ADD_BUTTON_RATE_BASED = -3
+        }
+
         public EnEvtTreeElem node_type = EnEvtTreeElem.TREE_NODE_TYPE_FOLDER;
         bool is_selected;
         EnTreeCheckState check_state;

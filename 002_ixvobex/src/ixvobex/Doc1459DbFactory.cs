@@ -65,7 +65,7 @@ namespace ixvobex
             db_conn.do_exec_query("SELECT " +
                 "file_id, proc_date " +
                 "FROM s_1459_files WHERE tr_fts_id =" + tr_fts_id.ToString() + " AND " + svar + " AND " +
-                " doc_state = " + SQL_Doc1459DbFactory.StatDocEnd.ToString() + " " +
+                " doc_state = " + CE1459DocState.DOC_PROC_STATE_ABS_OUT.ToString() + " " +
                     " AND proc_date IS NOT NULL "
                 + " ORDER BY proc_date", out tReader, true, true);
             DateTime res = DateTime.MinValue;
@@ -109,7 +109,7 @@ namespace ixvobex
         public Int64 get_esdt_real_count_for_absout(Int64 tr_fts_id)
         {
             return db_conn.do_scalar_query(
-            "SELECT COUNT(*) FROM s_1459_files WHERE doc_type =" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " AND doc_state = " + SQL_Doc1459DbFactory.StatDocEnd.ToString() + " AND tr_fts_id=" + tr_fts_id.ToString(), true, true);
+            "SELECT COUNT(*) FROM s_1459_files WHERE doc_type =" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " AND doc_state = " + CE1459DocState.DOC_PROC_STATE_ABS_OUT.ToString() + " AND tr_fts_id=" + tr_fts_id.ToString(), true, true);
         }
 
 
@@ -136,7 +136,7 @@ namespace ixvobex
             if (gen_dt_mode)
             {
                 res = db_conn.do_scalar_query("SELECT max(cntr)::bigint as c1 FROM s_1459_tr_files WHERE date(dt_otch) = " + sql_utils.DateTime_ToSqlDateStr(proc_dt, true)
-                    + " AND tran_type=" + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString() + " AND has_sf_files = false "
+                    + " AND tran_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString() + " AND has_sf_files = false "
                     , true, true);
 
             }
@@ -144,7 +144,7 @@ namespace ixvobex
             if (gen_sf_mode)
             {
                 res = db_conn.do_scalar_query("SELECT max(cntr)::bigint as c1 FROM s_1459_tr_files WHERE date(dt_otch) = " + sql_utils.DateTime_ToSqlDateStr(proc_dt, true)
-                    + " AND tran_type=" + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString() + " AND has_sf_files = true "
+                    + " AND tran_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString() + " AND has_sf_files = true "
                     , true, true);
 
             }
@@ -164,7 +164,7 @@ namespace ixvobex
             // The counter may be changed only while the day has no real outgoing archives.
             // Placeholder rows are named '_' and are excluded from the check.
             if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_tr_files WHERE date(dt_otch) = " + sql_utils.DateTime_ToSqlDateStr(dt_gen, true)
-                + " AND tran_type=" + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString()
+                + " AND tran_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString()
                 + " AND has_sf_files = true "
                 + "  AND  f_short_name <>'_' "
                 , true, true) > 0)
@@ -179,7 +179,7 @@ namespace ixvobex
             //удаляем пустышки
             db_conn.do_command_query("DELETE FROM s_1459_tr_files WHERE date(dt_otch) = " + sql_utils.DateTime_ToSqlDateStr(dt_gen, true)
                 + "  AND has_sf_files = true "
-                + " AND tran_type=" + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString()
+                + " AND tran_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString()
                 + " AND f_short_name ='_'"
                 , true, true);
 
@@ -196,7 +196,7 @@ namespace ixvobex
 
                 db_conn.do_command_query("INSERT INTO s_1459_tr_files(tr_file_id,dt_create, dt_otch, f_short_name, tran_type,f_size,f_count,cntr,has_sf_files) "
                         + " VALUES(" + tran_id.ToString() + ", " + sql_utils.DateTime_ToSqlDateStr_auto(dt_gen, true) + ","
-                        + sql_utils.DateTime_ToSqlDateStr_auto(dt_gen, true) + ",'_'," + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString() + ",0,0,"
+                        + sql_utils.DateTime_ToSqlDateStr_auto(dt_gen, true) + ",'_'," + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString() + ",0,0,"
                         + (new_val - 1).ToString() + ",true)", true, true);
             }
             return true;
@@ -207,7 +207,7 @@ namespace ixvobex
             err_msg = "";
 
             if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_tr_files WHERE date(dt_otch) = " + sql_utils.DateTime_ToSqlDateStr(dt_gen, true)
-                + " AND tran_type=" + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString()
+                + " AND tran_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString()
                 + "  AND has_sf_files = false "
                 + " AND  f_short_name <>'_' "
                 , true, true) > 0)
@@ -222,7 +222,7 @@ namespace ixvobex
             //удаляем пустышки
             db_conn.do_command_query("DELETE FROM s_1459_tr_files WHERE date(dt_otch) = " + sql_utils.DateTime_ToSqlDateStr(dt_gen, true)
                 + "  AND has_sf_files = false "
-                + " AND tran_type=" + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString()
+                + " AND tran_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString()
                 + " AND f_short_name ='_'"
                 , true, true);
 
@@ -239,7 +239,7 @@ namespace ixvobex
 
                 db_conn.do_command_query("INSERT INTO s_1459_tr_files(tr_file_id,dt_create, dt_otch, f_short_name, tran_type,f_size,f_count,cntr,has_sf_files) "
                         + " VALUES(" + tran_id.ToString() + ", " + sql_utils.DateTime_ToSqlDateStr_auto(dt_gen, true) + ","
-                        + sql_utils.DateTime_ToSqlDateStr_auto(dt_gen, true) + ",'_'," + ((int)R1459TranInfo.TranType.OUT_DOC_ESDT_KESDT).ToString() + ",0,0,"
+                        + sql_utils.DateTime_ToSqlDateStr_auto(dt_gen, true) + ",'_'," + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_FROM_KO).ToString() + ",0,0,"
                         + (new_val - 1).ToString() + ",false)", true, true);
             }
 
@@ -314,7 +314,7 @@ namespace ixvobex
         {
             for (int i = 0; i < ids.Count; i++)
             {
-                db_conn.do_command_query("UPDATE s_1459_files SET doc_state=" + ((uint)SQL_Doc1459DbFactory.StatDoc_3.STAT_CLOSED).ToString()
+                db_conn.do_command_query("UPDATE s_1459_files SET doc_state=" + ((uint)CE1459DocState.DOC_PROC_STATE_CLOSED).ToString()
                     + " WHERE tr_kesd_id=" + ids[i].ToString(), true, true);
             }
 
@@ -335,7 +335,7 @@ namespace ixvobex
                 DateTime dt_bound = DateTime.Now.AddDays(-10);
 
                 db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status= doc_proc_status & (~"
-                    + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ") WHERE dt_create >= " + sql_utils.DateTime_ToSqlDateStr(dt_bound, true), true, true);
 
                 //вызов сигналов необходим для контроля 
@@ -394,7 +394,7 @@ namespace ixvobex
             for (int i = 0; i < doc_ids.Count; i++)
             {
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE file_id=" + doc_ids[i].ToString()
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Выбранные элементы" + "\r\n" +
@@ -460,7 +460,7 @@ namespace ixvobex
         {
             //входящий архив удаляется целиком
             if ((int)db_conn.do_scalar_query_short("SELECT tran_type FROM s_1459_tr_files WHERE tr_file_id = " + tr_id.ToString(), true, true)
-                == (int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT)
+                == (int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO)
             {
                 db_conn.do_command_query("DELETE FROM s_1459_tr_files WHERE tr_file_id = " + tr_id.ToString(), true, true);
                 return;
@@ -500,7 +500,7 @@ namespace ixvobex
             for (int i = 0; i < fts_tran_ids.Count; i++)
             {
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + fts_tran_ids[i].ToString()
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Выбранные элементы" + "\r\n" +
@@ -556,7 +556,7 @@ namespace ixvobex
             {
                 //контроль транзакций на блокировку
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + all_ids[i].ToString()
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Выбранные элементы" + "\r\n" +
@@ -584,7 +584,7 @@ namespace ixvobex
             {
                 //контроль транзакций на блокировку
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE file_id=" + all_ids[i].ToString()
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Выбранные элементы" + "\r\n" +
@@ -595,7 +595,7 @@ namespace ixvobex
             }
 
             //снятие ошибок
-            UInt32 pc = (UInt32)EDoc1459StatDoc.STAT_ERROR | (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+            UInt32 pc = (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR | (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
             // Clears both error bits and always clears the top four bits too, since the mask is
             // 0x0FFFFFFF with the error bits removed. Example: if the error bits were 0x6, pc
             // becomes 0x0FFFFFF9.
@@ -656,8 +656,8 @@ namespace ixvobex
                 //контроль отправленных транзакций
                 //контроль транзакций на блокировку
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + fts_ids[i].ToString()
-                    + " AND " + svar + " AND doc_state = " + SQL_Doc1459DbFactory.StatDocEnd.ToString()
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND " + svar + " AND doc_state = " + CE1459DocState.DOC_PROC_STATE_ABS_OUT.ToString()
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -673,8 +673,8 @@ namespace ixvobex
             {
                 //проверка на наличие ошибок в ЭС - СВОДНЫЕ ошибки константы = 14
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + fts_ids[i].ToString()
-                    + " AND " + svar + " AND doc_state = " + SQL_Doc1459DbFactory.StatDocEnd.ToString()
-                    + " AND (doc_proc_status & " + ((uint)EDoc1459StatDoc.STAT_PRECHECK_ERROR + (uint)EDoc1459StatDoc.STAT_ERROR + (uint)EDoc1459StatDoc.STAT_ERR_SIGN_MASK).ToString()
+                    + " AND " + svar + " AND doc_state = " + CE1459DocState.DOC_PROC_STATE_ABS_OUT.ToString()
+                    + " AND (doc_proc_status & " + ((uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH + (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR + (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_OUT_KVIT).ToString()
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -688,8 +688,8 @@ namespace ixvobex
             for (int i = 0; i < fts_ids.Count; i++)
             {
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + fts_ids[i].ToString()
-                    + " AND " + svar + " AND doc_state = " + SQL_Doc1459DbFactory.StatDocEnd.ToString()
-                    + " AND ( (doc_proc_status & " + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_BNK).ToString()
+                    + " AND " + svar + " AND doc_state = " + CE1459DocState.DOC_PROC_STATE_ABS_OUT.ToString()
+                    + " AND ( (doc_proc_status & " + ((uint)CE1459DocProcStatus.PROC_STATUS_MASK_KO_PROC).ToString()
                     + ")=0 OR proc_date IS NULL ) "
                     , true, true) > 0)
                 {
@@ -714,7 +714,7 @@ namespace ixvobex
                     + " AND " +
                     " ( doc_type= " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() +
                     " OR  doc_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + ")"
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -731,7 +731,7 @@ namespace ixvobex
                     + " AND " +
                     " ( doc_type= " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() +
                     " OR doc_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + ")"
-                    + " AND (doc_proc_status & " + ((uint)EDoc1459StatDoc.STAT_PRECHECK_ERROR + (uint)EDoc1459StatDoc.STAT_ERROR + (uint)EDoc1459StatDoc.STAT_ERR_SIGN_MASK).ToString()
+                    + " AND (doc_proc_status & " + ((uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH + (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR + (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_OUT_KVIT).ToString()
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -752,7 +752,7 @@ namespace ixvobex
             {
                 //контроль транзакций на блокировку
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_kesd_id =" + fts_ids[i].ToString()
-                    + " AND (doc_proc_status & " + (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING
+                    + " AND (doc_proc_status & " + (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -768,7 +768,7 @@ namespace ixvobex
             {
                 //проверка на наличие ошибок в ЭС - СВОДНЫЕ ошибки константы = 14
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_kesd_id =" + fts_ids[i].ToString()
-                    + " AND (doc_proc_status & " + ((uint)EDoc1459StatDoc.STAT_PRECHECK_ERROR + (uint)EDoc1459StatDoc.STAT_ERROR + (uint)EDoc1459StatDoc.STAT_ERR_SIGN_MASK).ToString()
+                    + " AND (doc_proc_status & " + ((uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH + (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR + (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_OUT_KVIT).ToString()
                     + ")>0", true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -785,7 +785,7 @@ namespace ixvobex
             {
                 //проверка на наличие квитанций по не квитированным  ЭС
                 if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_kesd_id =" + fts_ids[i].ToString()
-                    + " AND (doc_proc_status & " + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_BNK).ToString() + ")=0"
+                    + " AND (doc_proc_status & " + ((uint)CE1459DocProcStatus.PROC_STATUS_MASK_KO_PROC).ToString() + ")=0"
                     , true, true) > 0)
                 {
                     err_msg = "Найдены элементы" + "\r\n" +
@@ -803,7 +803,7 @@ namespace ixvobex
         public void clear_es_locked_flag(Int64 es_id)
         {
             db_conn.do_command_query("UPDATE s_1459_files SET "
-                    + "doc_proc_status = doc_proc_status & (~" + (UInt32)EDoc1459StatDoc.STAT_LOCKED_PROCESSING + ") "
+                    + "doc_proc_status = doc_proc_status & (~" + (UInt32)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED + ") "
                     + " WHERE  file_id =" + es_id.ToString(), true, true);
         }
 
@@ -826,7 +826,7 @@ namespace ixvobex
             NpgsqlDataReader tra_dreader = null;
             db_conn.do_exec_query("SELECT " +
                 "proc_date, tr_fts_name, dt_create, file_id FROM s_1459_files WHERE _name_uc_woe='" + sql_escape(doc_elem._source_doc_name_uc_woe) + "'"
-                + " AND doc_state = " + SQL_Doc1459DbFactory.StatDocEnd.ToString()
+                + " AND doc_state = " + CE1459DocState.DOC_PROC_STATE_ABS_OUT.ToString()
                 + " ORDER BY file_id", out tra_dreader, true, true);
             DateTime tproc_date = DateTime.MinValue;
 
@@ -900,8 +900,8 @@ namespace ixvobex
 
             // The SQL below works out to new status | (old status & LOCKED). Every earlier flag
             // except the lock is dropped, and the lock survives only if it was already set.
-            // Example: old 0x41, new 0x02, lock 0x40 gives (0x43) & 0x42 = 0x42.
-            UInt32 tstatus = doc_elem.proc_status | (UInt32)EDoc1459StatDoc.STAT_LOCKED_PROCESSING;
+            // Example: old 0x11, new 0x08, lock 0x01 gives (0x19) & 0x09 = 0x09.
+            UInt32 tstatus = doc_elem.proc_status | (UInt32)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED;
             db_conn.do_command_query("UPDATE s_1459_files SET "
                     + "doc_proc_status =(doc_proc_status | " + doc_elem.proc_status.ToString()
                     + ") & " + tstatus.ToString() + ", related_ko_es_fname='"
@@ -918,7 +918,7 @@ namespace ixvobex
             if (date_mismatch)
             {
                 db_conn.do_command_query("UPDATE s_1459_files SET "
-                      + "doc_proc_status = doc_proc_status | " + ((uint)EDoc1459StatDoc.STAT_ERR_SIGN_MASK).ToString()
+                      + "doc_proc_status = doc_proc_status | " + ((uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_OUT_KVIT).ToString()
                       + "  WHERE file_id =" + found_es_id.ToString(), true, true);
             }
 
@@ -939,7 +939,7 @@ namespace ixvobex
                 "SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + tran_id.ToString() + " AND "
                 + " ( doc_type= " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString()
                 + " OR doc_type= " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + " )"
-                + " AND (doc_proc_status & " + ((int)EDoc1459StatDoc.STAT_CONFIRMED_BY_BNK).ToString()
+                + " AND (doc_proc_status & " + ((int)CE1459DocProcStatus.PROC_STATUS_MASK_KO_PROC).ToString()
                 + ")=0", true, true) > 0)
             {
                 return;
@@ -947,7 +947,7 @@ namespace ixvobex
 
             // The flag goes on every row of the archive, list files included.
             db_conn.do_command_query(" UPDATE s_1459_files SET "
-                    + "doc_proc_status= doc_proc_status | " + ((UInt32)EDoc1459StatDoc.STAT_CONFIRMED_BY_BNK_ALL).ToString()
+                    + "doc_proc_status= doc_proc_status | " + ((UInt32)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_TRAN_ALL).ToString()
                     + " WHERE tr_fts_id=" + tran_id.ToString(), true, true);
         }
 
@@ -977,14 +977,14 @@ namespace ixvobex
                 // stored tr_fts_count. Example: tr_fts_count 3 with 2 confirmed leaves it open.
                 if ((int)db_conn.do_scalar_query(
                     "SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + tfts_list[i].ToString()
-                    + " AND doc_state=" + ((uint)SQL_Doc1459DbFactory.StatDoc_3.STAT_CLOSED).ToString()
-                    + " AND (doc_proc_status & " + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV).ToString()
+                    + " AND doc_state=" + ((uint)CE1459DocState.DOC_PROC_STATE_CLOSED).ToString()
+                    + " AND (doc_proc_status & " + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK).ToString()
                     + ")>0  AND ( doc_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString()
                     + " OR doc_type =  " + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + ")"
                     , true, true) == tc)
                 {
                     db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status = (doc_proc_status | "
-                        + ((uint)EDoc1459StatDoc.STAT_EPPV_STATUS_CLOSED).ToString() + ") WHERE tr_fts_id = "
+                        + ((uint)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_TRAN_FTS_COMPLETED).ToString() + ") WHERE tr_fts_id = "
                         + tfts_list[i].ToString(), true, true);
 
                     string short_name = get_fts_f_name_by_id(tfts_list[i]);
@@ -997,7 +997,7 @@ namespace ixvobex
                 {
                     //нет смысла статистику пересчитывать
                     db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status = (doc_proc_status & (~ "
-                       + ((uint)EDoc1459StatDoc.STAT_EPPV_STATUS_CLOSED).ToString() + ")) WHERE tr_fts_id = "
+                       + ((uint)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_TRAN_FTS_COMPLETED).ToString() + ")) WHERE tr_fts_id = "
                        + tfts_list[i].ToString(), true, true);
                 }
             }
@@ -1051,7 +1051,7 @@ namespace ixvobex
             for (int i = 0; i < res_tr_id_list.Count; i++)
             {
                 db_conn.do_exec_query("SELECT proc_date, doc_state FROM s_1459_files WHERE tr_kesd_id=" + res_tr_id_list[i].ToString()
-                    + " AND doc_state>=" + SQL_Doc1459DbFactory.StatDoc_1459_IN.ToString(), out tra_dreader, true, true);
+                    + " AND doc_state>=" + CE1459DocState.DOC_PROC_STATE_TR_OUT.ToString(), out tra_dreader, true, true);
 
                 // Only the first file row per archive is inspected. The last archive that has a
                 // proc_date becomes the root.
@@ -1092,21 +1092,21 @@ namespace ixvobex
                 tra_dreader.Close();
             }
 
-            if (doc_elem.proc_status == (uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV)
+            if (doc_elem.proc_status == (uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK)
             {
                 db_conn.do_command_query("UPDATE s_1459_files SET "
-                        + "doc_proc_status = (doc_proc_status | " + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV).ToString()
-                        + ") & (~" + ((uint)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV).ToString() + "), doc_state=" + ((uint)SQL_Doc1459DbFactory.StatDoc_3.STAT_CLOSED).ToString()
+                        + "doc_proc_status = (doc_proc_status | " + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK).ToString()
+                        + ") & (~" + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD).ToString() + "), doc_state=" + ((uint)CE1459DocState.DOC_PROC_STATE_CLOSED).ToString()
                         + ", evt_time_cb=" + sql_utils.DateTime_ToSqlDateStr_auto(doc_elem.doc_date, true)
                         + " WHERE tr_kesd_id=" + doc_elem.emsg_root_id.ToString(), true, true);
             }
-            if (doc_elem.proc_status == (uint)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV)
+            if (doc_elem.proc_status == (uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD)
             {
                 // On rejection the files return to StatDoc_1459_IN, so they can be sent again. The
                 // confirmed bit is removed.
                 db_conn.do_command_query("UPDATE s_1459_files SET "
-                        + "doc_proc_status = (doc_proc_status | " + ((uint)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV).ToString()
-                        + ") & (~" + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV).ToString() + "), doc_state=" + SQL_Doc1459DbFactory.StatDoc_1459_IN.ToString()
+                        + "doc_proc_status = (doc_proc_status | " + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD).ToString()
+                        + ") & (~" + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK).ToString() + "), doc_state=" + CE1459DocState.DOC_PROC_STATE_TR_OUT.ToString()
                         + ", evt_time_cb=" + sql_utils.DateTime_ToSqlDateStr_auto(doc_elem.doc_date, true)
                         + " WHERE tr_kesd_id=" + doc_elem.emsg_root_id.ToString(), true, true);
             }
@@ -1115,19 +1115,19 @@ namespace ixvobex
             // bit, but their doc_state is left unchanged.
             for (int i = 0; i < tdoc_ids.Count; i++)
             {
-                if (doc_elem.proc_status == (uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV)
+                if (doc_elem.proc_status == (uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK)
                 {
                     db_conn.do_command_query("UPDATE s_1459_files SET "
-                            + "doc_proc_status = (doc_proc_status | " + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV).ToString()
-                            + ") & (~" + ((uint)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV).ToString() + ")"
+                            + "doc_proc_status = (doc_proc_status | " + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK).ToString()
+                            + ") & (~" + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD).ToString() + ")"
                             + ", evt_time_cb=" + sql_utils.DateTime_ToSqlDateStr_auto(doc_elem.doc_date, true)
                             + " WHERE emsg_root_id=" + tdoc_ids[i].ToString(), true, true);
                 }
-                if (doc_elem.proc_status == (uint)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV)
+                if (doc_elem.proc_status == (uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD)
                 {
                     db_conn.do_command_query("UPDATE s_1459_files SET "
-                            + "doc_proc_status = (doc_proc_status | " + ((uint)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV).ToString()
-                            + ") & (~" + ((uint)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV).ToString() + ")"
+                            + "doc_proc_status = (doc_proc_status | " + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD).ToString()
+                            + ") & (~" + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK).ToString() + ")"
                             + ", evt_time_cb=" + sql_utils.DateTime_ToSqlDateStr_auto(doc_elem.doc_date, true)
                             + " WHERE emsg_root_id=" + tdoc_ids[i].ToString(), true, true);
                 }
@@ -1135,7 +1135,7 @@ namespace ixvobex
 
 
             // Archive closure is recalculated only on confirmation.
-            if (doc_elem.proc_status == (UInt32)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV)
+            if (doc_elem.proc_status == (UInt32)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK)
             {
                 advise_fts_arch_status_by_kesdt(doc_elem.emsg_root_id, out closed_fts_archs);
             }
@@ -1263,12 +1263,12 @@ namespace ixvobex
                 //список журнала
                 if (doc_elem.precheck_short.ToLower().Trim() == "принят")
                 {
-                    doc_elem.proc_status = (UInt32)EDoc1459StatDoc.STAT_CONFIRMED_BY_EPPV;
+                    doc_elem.proc_status = (UInt32)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_OK;
                 }
                 else
                 {
                     //тупо считаем чтов этом случае - Отказ
-                    doc_elem.proc_status = (UInt32)EDoc1459StatDoc.STAT_REJECTED_BY_EPPV;
+                    doc_elem.proc_status = (UInt32)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD;
                 }
 
                 if (doc_elem.doc_date == DateTime.MinValue)
@@ -1305,7 +1305,7 @@ namespace ixvobex
                 if (doc_elem.doc_date == DateTime.MinValue)
                 {
                     tmp_err = "Ошибка формата имени файла";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err;
                 }
@@ -1319,7 +1319,7 @@ namespace ixvobex
                 if (!Int32.TryParse(doc_elem.short_f_name.Substring(41, 9), out doc_elem.ord_num))
                 {
                     tmp_err = "Ошибка формата имени файла";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err;
                     doc_elem.ord_num = -1;
@@ -1329,7 +1329,7 @@ namespace ixvobex
                 if (!Int32.TryParse(doc_elem.short_f_name.Substring(38, 2), out doc_elem.ord_num_yy))
                 {
                     tmp_err = "Ошибка формата имени файла";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err;
                     doc_elem.ord_num_yy = -1;
@@ -1380,7 +1380,7 @@ namespace ixvobex
                 {
                     new REvent(ex).log();
                     tmp_err = "Ошибка внутреннего формата";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err + ": " + ex.Message;
                 }
@@ -1392,7 +1392,7 @@ namespace ixvobex
                 if (!Int32.TryParse(doc_elem.short_f_name.Substring(41, 9), out doc_elem.ord_num))
                 {
                     tmp_err = "Ошибка формата имени файла";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err;
                     doc_elem.ord_num = -1;
@@ -1402,7 +1402,7 @@ namespace ixvobex
                 if (!Int32.TryParse(doc_elem.short_f_name.Substring(38, 2), out doc_elem.ord_num_yy))
                 {
                     tmp_err = "Ошибка формата имени файла";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err;
                     doc_elem.ord_num_yy = -1;
@@ -1460,7 +1460,7 @@ namespace ixvobex
                 {
                     new REvent(ex).log();
                     tmp_err = "Ошибка внутреннего формата";
-                    doc_elem.proc_status |= (UInt32)EDoc1459StatDoc.STAT_ERROR;
+                    doc_elem.proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                     doc_elem.precheck_short = tmp_err;
                     doc_elem.precheck_long = tmp_err + ": " + ex.Message;
                 }
@@ -1518,12 +1518,12 @@ namespace ixvobex
                 if (check_status == "0")
                 {
 
-                    doc_elem.proc_status = (UInt32)EDoc1459StatDoc.STAT_BNK_KO_ACCEPTED;
+                    doc_elem.proc_status = (UInt32)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_OK;
                     doc_elem.precheck_short = "принято (без ошибок)";
                 }
                 else
                 {
-                    doc_elem.proc_status = (UInt32)EDoc1459StatDoc.STAT_BNK_KO_REJECTED;
+                    doc_elem.proc_status = (UInt32)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_BAD;
                     doc_elem.precheck_short = "не принято:";
 
                     node_list = doc.GetElementsByTagName("NAM_ERR_ESDT");
@@ -1622,12 +1622,12 @@ namespace ixvobex
                 if (check_status == "0")
                 {
 
-                    doc_elem.proc_status = (UInt32)EDoc1459StatDoc.STAT_BNK_KO_ACCEPTED;
+                    doc_elem.proc_status = (UInt32)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_OK;
                     doc_elem.precheck_short = "принято (без ошибок)";
                 }
                 else
                 {
-                    doc_elem.proc_status = (UInt32)EDoc1459StatDoc.STAT_BNK_KO_REJECTED;
+                    doc_elem.proc_status = (UInt32)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_BAD;
                     doc_elem.precheck_short = "не принято:";
 
                     node_list = doc.GetElementsByTagName("NAM_ERR_ESSF");
@@ -1977,7 +1977,7 @@ namespace ixvobex
                 read_file_specs(elems[i]);
                 if (elems[i].doc_type == EDoc1459InternalType.DOC_TYPE_1459_IN_ARJ_LIST)
                 {
-                    if ((elems[i].proc_status & (uint)EDoc1459StatDoc.STAT_ERROR) > 0)
+                    if ((elems[i].proc_status & (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR) > 0)
                     {
                         emsg_list_not_found = true;
                     }
@@ -1989,7 +1989,7 @@ namespace ixvobex
                 read_file_specs(elems_sf[i]);
                 if (elems_sf[i].doc_type == EDoc1459InternalType.DOC_TYPE_1459_IN_ARJ_LIST_SF)
                 {
-                    if ((elems_sf[i].proc_status & (uint)EDoc1459StatDoc.STAT_ERROR) > 0)
+                    if ((elems_sf[i].proc_status & (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR) > 0)
                     {
                         emsg_list_not_found = true;
                     }
@@ -2114,10 +2114,10 @@ namespace ixvobex
                 elems[i].tr_fts_cnt = files_count;
                 elems[i].tr_fts_id = tran_id;
                 elems[i].dt_create = arch_load_dt;
-                elems[i].doc_state = SQL_Doc1459DbFactory.StatDocCreated;
+                elems[i].doc_state = CE1459DocState.DOC_PROC_STATE_INBOX;
                 // Files are inserted locked. The lock is cleared later per file by
                 // clear_es_locked_flag or for the last ten days by service_clear_locked_flag.
-                elems[i].proc_status |= (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING;
+                elems[i].proc_status |= (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED;
 
                 // Ids come from the same sequence as the archive id, so file and archive ids never
                 // collide.
@@ -2128,7 +2128,7 @@ namespace ixvobex
                 if (has_arch_err)
                 {
                     Doc1459Errors.compose_error_msg(ref elems[i].precheck_short, ref elems[i].precheck_long, custom_err, custom_err_long);
-                    elems[i].proc_status |= (uint)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+                    elems[i].proc_status |= (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
                 }
 
 
@@ -2155,7 +2155,7 @@ namespace ixvobex
                             }
 
                             Doc1459Errors.compose_error_msg(ref elems[i].precheck_short, ref elems[i].precheck_long, custom_err_elem, custom_err_elem_l);
-                            elems[i].proc_status |= (uint)EDoc1459StatDoc.STAT_ERROR;
+                            elems[i].proc_status |= (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                         }
                     }
                 }
@@ -2218,8 +2218,8 @@ namespace ixvobex
                 elems_sf[i].tr_fts_cnt = files_count;
                 elems_sf[i].tr_fts_id = tran_id;
                 elems_sf[i].dt_create = arch_load_dt;
-                elems_sf[i].doc_state = SQL_Doc1459DbFactory.StatDocCreated;
-                elems_sf[i].proc_status |= (uint)EDoc1459StatDoc.STAT_LOCKED_PROCESSING;
+                elems_sf[i].doc_state = CE1459DocState.DOC_PROC_STATE_INBOX;
+                elems_sf[i].proc_status |= (uint)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED;
 
                 elems_sf[i].doc_id = db_conn.get_seq_and_incr("s_1459_files_id_seq", true);
                 //сохранение ЭС
@@ -2228,7 +2228,7 @@ namespace ixvobex
                 if (has_arch_err)
                 {
                     Doc1459Errors.compose_error_msg(ref elems_sf[i].precheck_short, ref elems_sf[i].precheck_long, custom_err, custom_err_long);
-                    elems_sf[i].proc_status |= (uint)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+                    elems_sf[i].proc_status |= (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
                 }
 
 
@@ -2253,7 +2253,7 @@ namespace ixvobex
                             }
 
                             Doc1459Errors.compose_error_msg(ref elems_sf[i].precheck_short, ref elems_sf[i].precheck_long, custom_err_elem, custom_err_elem_l);
-                            elems_sf[i].proc_status |= (uint)EDoc1459StatDoc.STAT_ERROR;
+                            elems_sf[i].proc_status |= (uint)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR;
                         }
                     }
                 }
@@ -2271,7 +2271,7 @@ namespace ixvobex
                 + sql_utils.DateTime_ToSqlDateStr_auto(arch_fts_dt_name, false)
 
                 + ", :param01 ,"
-                + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + "," + files_count.ToString() + ","
+                + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + "," + files_count.ToString() + ","
                 + arch_size.ToString() + ","
                 + sql_utils.IntOrNull(tcnt0_9, -1) + "," + sql_utils.IntOrNull(tcnt0, -1) + ","
                 + sql_utils.IntOrNull(tcnt1_9, -1) + "," + sql_utils.IntOrNull(tcnt1, -1) + "," + dt_mode.ToString() + "," + sf_mode.ToString() + ","

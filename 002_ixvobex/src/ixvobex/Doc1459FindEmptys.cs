@@ -165,7 +165,7 @@ namespace ixvobex
                 rdr.Close();
                 // The gap after this archive is already marked, so it is neither found nor
                 // reported again on a later run.
-                if ((check_status_ex & (int)DelivTranStatusEx.DTRSEX_HI_NUM_MISS) > 0)
+                if ((check_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING) > 0)
                 { // пропуск погружений с пустой правой стороной
                     return true;
                 }
@@ -173,7 +173,7 @@ namespace ixvobex
                 /* Проверка если ссыылинся на погружения с точки зрения правой стороны - есть ли погружения с пустой левой стороной - 
                  * с которых парвая сторона данного публикаций или публикация, предшествующая данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE n0=" + (this.n1 + 1).ToString() +
-                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
+                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString(), out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -187,7 +187,7 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с правой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, check_status_ex FROM s_1459_tr_files WHERE n0 >" + this.n1.ToString() +
-                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY n0 LIMIT 10", out rdr);
+                    " AND g0=" + this.g1.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + " ORDER BY n0 LIMIT 10", out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -196,7 +196,7 @@ namespace ixvobex
                     // If the nearest later archive already carries the "gap before" mark, the gap
                     // is already recorded from that side. to_set_flags stays false so the gap is
                     // not reported twice.
-                    if ((conf_status_ex & (int)DelivTranStatusEx.DTRSEX_LO_NUM_MISS) > 0)
+                    if ((conf_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING) > 0)
                     {
                         to_set_flags = false;
                     }
@@ -223,7 +223,7 @@ namespace ixvobex
                     check_status_ex = (int)rdr["sf_check_status_ex"];
                 }
                 rdr.Close();
-                if ((check_status_ex & (int)DelivTranStatusEx.DTRSEX_HI_NUM_MISS) > 0)
+                if ((check_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING) > 0)
                 { // пропуск погружений с пустой правой стороной
                     return true;
                 }
@@ -231,7 +231,7 @@ namespace ixvobex
                 /* Проверка если ссыылинся на погружения с точки зрения правой стороны - есть ли погружения с пустой левой стороной - 
                  * с которых парвая сторона данного публикаций или публикация, предшествующая данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE sf_n0=" + (this.n1 + 1).ToString() +
-                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
+                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString(), out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
@@ -244,13 +244,13 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с правой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, sf_check_status_ex FROM s_1459_tr_files WHERE sf_n0 >" + this.n1.ToString() +
-                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY sf_n0 LIMIT 10", out rdr);
+                    " AND sf_g0=" + this.g1.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + " ORDER BY sf_n0 LIMIT 10", out rdr);
                 min_file_id = 0;
                 if (rdr.Read())
                 {
                     min_file_id = (int)rdr["tr_file_id"];
                     int conf_status_ex = (int)rdr["sf_check_status_ex"];
-                    if ((conf_status_ex & (int)DelivTranStatusEx.DTRSEX_LO_NUM_MISS) > 0)
+                    if ((conf_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING) > 0)
                     {
                         to_set_flags = false;
                     }
@@ -294,7 +294,7 @@ namespace ixvobex
                 }
                 rdr.Close();
                 // The gap before this archive is already marked, so it is skipped.
-                if ((check_status_ex & (int)DelivTranStatusEx.DTRSEX_LO_NUM_MISS) > 0)
+                if ((check_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING) > 0)
                 { // пропуск погружений с пустой левой стороной
                     return true;
                 }
@@ -302,7 +302,7 @@ namespace ixvobex
                 /* Проверка ссылаюцихся погружений с точки зрения левой стороны  - есть ли погружения с пустой правой стороной - 
                  * с которых левая сторона данного публикаций или публикация, следующая за данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE n1=" + (this.n0 - 1).ToString() +
-                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
+                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString(), out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -315,7 +315,7 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с левой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, check_status_ex FROM s_1459_tr_files WHERE n1 <" + this.n0.ToString() +
-                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY n1 DESC LIMIT 10", out rdr);
+                    " AND g1=" + this.g0.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + " ORDER BY n1 DESC LIMIT 10", out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -323,7 +323,7 @@ namespace ixvobex
                     int conf_status_ex = (int)rdr["check_status_ex"];
                     // The earlier archive already carries the "gap after" mark, so the same gap is
                     // not flagged again from this side.
-                    if ((conf_status_ex & (int)DelivTranStatusEx.DTRSEX_HI_NUM_MISS) > 0)
+                    if ((conf_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING) > 0)
                     {
                         to_set_flags = false;
                     }
@@ -348,7 +348,7 @@ namespace ixvobex
                     check_status_ex = (int)rdr["sf_check_status_ex"];
                 }
                 rdr.Close();
-                if ((check_status_ex & (int)DelivTranStatusEx.DTRSEX_LO_NUM_MISS) > 0)
+                if ((check_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING) > 0)
                 { // пропуск погружений с пустой левой стороной
                     return true;
                 }
@@ -356,7 +356,7 @@ namespace ixvobex
                 /* Проверка ссылаюцихся погружений с точки зрения левой стороны  - есть ли погружения с пустой правой стороной - 
                  * с которых левая сторона данного публикаций или публикация, следующая за данной на 1 номер */
                 _db_conn.do_exec_query("SELECT tr_file_id FROM s_1459_tr_files WHERE sf_n1=" + (this.n0 - 1).ToString() +
-                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString(), out rdr);
+                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString(), out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
@@ -369,13 +369,13 @@ namespace ixvobex
 
                 // проверка, есть ли потдвержденные промежутки с левой стороны
                 _db_conn.do_exec_query("SELECT tr_file_id, sf_check_status_ex FROM s_1459_tr_files WHERE sf_n1 <" + this.n0.ToString() +
-                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " ORDER BY sf_n1 DESC LIMIT 10", out rdr);
+                    " AND sf_g1=" + this.g0.ToString() + " AND tran_type = " + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + " ORDER BY sf_n1 DESC LIMIT 10", out rdr);
                 max_file_id = 0;
                 if (rdr.Read())
                 {
                     max_file_id = (int)rdr["tr_file_id"];
                     int conf_status_ex = (int)rdr["sf_check_status_ex"];
-                    if ((conf_status_ex & (int)DelivTranStatusEx.DTRSEX_HI_NUM_MISS) > 0)
+                    if ((conf_status_ex & (int)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING) > 0)
                     {
                         to_set_flags = false;
                     }
@@ -539,7 +539,7 @@ namespace ixvobex
             db_conn.do_command_query("UPDATE s_1459_tr_files SET ccf_flag = true, sf_ccf_flag = true WHERE tr_file_id=" + tr_id.ToString());
 
             // этой обработкой ранее заблокированные архивы разблокируются (выводятся из состояния остановки погружения последующих архивов)
-            db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status=doc_proc_status & (~" + (UInt32)EDoc1459StatDoc.STAT_LOCKED_PROCESSING + ") WHERE tr_fts_id =" + tr_id.ToString());
+            db_conn.do_command_query("UPDATE s_1459_files SET doc_proc_status=doc_proc_status & (~" + (UInt32)CE1459DocProcStatus.DOC1459_IS_FILE_LOCKED + ") WHERE tr_fts_id =" + tr_id.ToString());
         }
 
         public bool run_alg()
@@ -556,7 +556,7 @@ namespace ixvobex
             db_conn.do_exec_query("SELECT tr_file_id " +
                 " FROM s_1459_tr_files WHERE dt_create>=" + sql_utils.DateTime_ToSqlDateStr_auto(min_dt) + " AND " +
                 "dt_create <= " + sql_utils.DateTime_ToSqlDateStr_auto(max_dt) + " AND " +
-                "ccf_flag=false AND tran_type =" + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " AND has_dt_files ", out rdr);
+                "ccf_flag=false AND tran_type =" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + " AND has_dt_files ", out rdr);
             while (rdr.Read())
             {
                 // tr_file_id is read as int and widened to long.
@@ -576,7 +576,7 @@ namespace ixvobex
             db_conn.do_exec_query("SELECT tr_file_id " +
                 " FROM s_1459_tr_files WHERE dt_create>=" + sql_utils.DateTime_ToSqlDateStr_auto(min_dt) + " AND " +
                 "dt_create <= " + sql_utils.DateTime_ToSqlDateStr_auto(max_dt) + " AND " +
-                "sf_ccf_flag=false AND tran_type =" + ((int)R1459TranInfo.TranType.IN_DOC_ESDT_KESDT).ToString() + " AND has_sf_files ", out rdr);
+                "sf_ccf_flag=false AND tran_type =" + ((int)EDoc1459InternalType.DOC_TYPE_1459_TRANSP_FILE_TO_KO).ToString() + " AND has_sf_files ", out rdr);
             while (rdr.Read())
             {
                 tr_ids.Add((int)rdr["tr_file_id"]);
@@ -629,7 +629,7 @@ namespace ixvobex
             long tr_id = tr_tag.tr_id;
 
             if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id =" + tr_id.ToString() + " " +
-                "AND doc_state=" + ((int)SQL_Doc1459DbFactory.StatDocEnd).ToString()) > 0)
+                "AND doc_state=" + ((int)CE1459DocState.DOC_PROC_STATE_ABS_OUT).ToString()) > 0)
             {
                 return true;
             }
@@ -652,19 +652,19 @@ namespace ixvobex
             {
                 check_status_ex = (UInt32)db_conn.do_scalar_query_int("SELECT  check_status_ex FROM s_1459_tr_files WHERE tr_file_id=" + tr_id.ToString());
 
-                if ((check_status_ex & (UInt32)DelivTranStatusEx.DTRSEX_LO_NUM_MISS) == 0)
+                if ((check_status_ex & (UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING) == 0)
                     return;
             }
             if (tr_tag.is_sf_mode)
             {
                 check_status_ex = (UInt32)db_conn.do_scalar_query_int("SELECT  sf_check_status_ex FROM s_1459_tr_files WHERE tr_file_id=" + tr_id.ToString());
 
-                if ((check_status_ex & (UInt32)DelivTranStatusEx.DTRSEX_LO_NUM_MISS) == 0)
+                if ((check_status_ex & (UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING) == 0)
                     return;
             }
 
             // The value read for this tag's mode is written back, with only this bit removed.
-            check_status_ex = check_status_ex & ~(UInt32)DelivTranStatusEx.DTRSEX_LO_NUM_MISS;
+            check_status_ex = check_status_ex & ~(UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING;
 
             db_conn.do_exec_query("SELECT doc_proc_status,precheck_err_short,precheck_err_long, file_id FROM s_1459_files WHERE tr_fts_id = " + tr_id.ToString() + " AND (doc_type=" +
                 ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + " OR doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " )  ORDER BY file_id LIMIT 1", out dt_rdr);
@@ -686,7 +686,7 @@ namespace ixvobex
                 }
                 doc_proc_status = (UInt32)(int)dt_rdr["doc_proc_status"];
                 // The file is changed only if it is marked bad and carries this message.
-                if ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС перед данным архивом"))
+                if ((doc_proc_status & (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС перед данным архивом"))
                 {
                     to_run_db_update = true;
                     // If this was the only message, the bad bit is dropped and both texts are
@@ -694,7 +694,7 @@ namespace ixvobex
                     // its other errors.
                     if (precheck_err_short == "Промежуток нумерации ЭС перед данным архивом")
                     {
-                        doc_proc_status &= ~(UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+                        doc_proc_status &= ~(UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
                         precheck_err_long = "";
                         precheck_err_short = "";
                     }
@@ -746,7 +746,7 @@ namespace ixvobex
 
                 check_status_ex = (UInt32)db_conn.do_scalar_query_int("SELECT  check_status_ex FROM s_1459_tr_files WHERE tr_file_id=" + tr_id.ToString());
 
-                if ((check_status_ex & (UInt32)DelivTranStatusEx.DTRSEX_HI_NUM_MISS) == 0)
+                if ((check_status_ex & (UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING) == 0)
                     return;
             }
             if (tr_tag.is_sf_mode)
@@ -754,10 +754,10 @@ namespace ixvobex
 
                 check_status_ex = (UInt32)db_conn.do_scalar_query_int("SELECT  sf_check_status_ex FROM s_1459_tr_files WHERE tr_file_id=" + tr_id.ToString());
 
-                if ((check_status_ex & (UInt32)DelivTranStatusEx.DTRSEX_HI_NUM_MISS) == 0)
+                if ((check_status_ex & (UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING) == 0)
                     return;
             }
-            check_status_ex = check_status_ex & ~(UInt32)DelivTranStatusEx.DTRSEX_HI_NUM_MISS;
+            check_status_ex = check_status_ex & ~(UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING;
 
             db_conn.do_exec_query("SELECT doc_proc_status,precheck_err_short,precheck_err_long, file_id FROM s_1459_files WHERE tr_fts_id = " + tr_id.ToString() +
                 " ORDER BY file_id DESC LIMIT 1", out dt_rdr);
@@ -779,12 +779,12 @@ namespace ixvobex
                     precheck_err_long = dt_rdr["precheck_err_long"] as string;
                 }
                 doc_proc_status = (UInt32)(int)dt_rdr["doc_proc_status"];
-                if ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС после данного архива"))
+                if ((doc_proc_status & (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH) > 0 && precheck_err_short.Contains("Промежуток нумерации ЭС после данного архива"))
                 {
                     to_run_db_update = true;
                     if (precheck_err_short == "Промежуток нумерации ЭС после данного архива")
                     {
-                        doc_proc_status &= ~(UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+                        doc_proc_status &= ~(UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
                         precheck_err_long = "";
                         precheck_err_short = "";
                     }
@@ -832,13 +832,13 @@ namespace ixvobex
 
             if (tr_tag.is_dt_mode)
             {
-                db_conn.do_command_query("UPDATE s_1459_tr_files SET check_status_ex= check_status_ex | " + ((UInt32)DelivTranStatusEx.DTRSEX_LO_NUM_MISS).ToString() 
+                db_conn.do_command_query("UPDATE s_1459_tr_files SET check_status_ex= check_status_ex | " + ((UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING).ToString() 
                     + " WHERE tr_file_id=" + tr_id.ToString());
             }
             else
             if (tr_tag.is_sf_mode)
             {
-                db_conn.do_command_query("UPDATE s_1459_tr_files SET sf_check_status_ex= sf_check_status_ex | " + ((UInt32)DelivTranStatusEx.DTRSEX_LO_NUM_MISS).ToString() 
+                db_conn.do_command_query("UPDATE s_1459_tr_files SET sf_check_status_ex= sf_check_status_ex | " + ((UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_LO_NUMB_MISSING).ToString() 
                     + " WHERE tr_file_id=" + tr_id.ToString());
             }
 
@@ -869,10 +869,10 @@ namespace ixvobex
                 // The message is added only when it is absent or the bad bit is missing. Repeat
                 // runs therefore do not stack copies of the same text.
                 if (!(precheck_err_short.Contains("Промежуток нумерации ЭС перед данным архивом"))
-                    || ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) == 0))
+                    || ((doc_proc_status & (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH) == 0))
                 {
                     to_run_db_update = true;
-                    doc_proc_status |= (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+                    doc_proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
                     Doc1459Errors.compose_error_msg(ref precheck_err_short, ref precheck_err_long, "Промежуток нумерации ЭС перед данным архивом",
                                                 "Промежуток нумерации ЭС перед данным архивом");
                 }
@@ -898,13 +898,13 @@ namespace ixvobex
             if (tr_tag.is_dt_mode)
             {
                 db_conn.do_command_query("UPDATE s_1459_tr_files SET check_status_ex = check_status_ex | " +
-                ((UInt32)DelivTranStatusEx.DTRSEX_HI_NUM_MISS).ToString() + " WHERE tr_file_id=" + tr_id.ToString());
+                ((UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING).ToString() + " WHERE tr_file_id=" + tr_id.ToString());
             }
             else
             if (tr_tag.is_sf_mode)
             {
                 db_conn.do_command_query("UPDATE s_1459_tr_files SET sf_check_status_ex = sf_check_status_ex | " +
-                ((UInt32)DelivTranStatusEx.DTRSEX_HI_NUM_MISS).ToString() + " WHERE tr_file_id=" + tr_id.ToString());
+                ((UInt32)CE1459CheckTranStatusEx.DOC1459_TRAN_STATUS_HI_NUMB_MISSING).ToString() + " WHERE tr_file_id=" + tr_id.ToString());
             }
 
             Npgsql.NpgsqlDataReader dt_rdr = null;
@@ -928,10 +928,10 @@ namespace ixvobex
                 }
                 doc_proc_status = (UInt32)(int)dt_rdr["doc_proc_status"];
                 if (!(precheck_err_short.Contains("Промежуток нумерации ЭС после данного архива"))
-                    || ((doc_proc_status & (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR) == 0))
+                    || ((doc_proc_status & (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH) == 0))
                 {
                     to_run_db_update = true;
-                    doc_proc_status |= (UInt32)EDoc1459StatDoc.STAT_PRECHECK_ERROR;
+                    doc_proc_status |= (UInt32)CE1459DocProcStatus.DOC1459_IS_PRECHECK_ERROR_ARCH;
                     Doc1459Errors.compose_error_msg(ref precheck_err_short, ref precheck_err_long, "Промежуток нумерации ЭС после данного архива",
                                                 "Промежуток нумерации ЭС после данного архива");
                 }

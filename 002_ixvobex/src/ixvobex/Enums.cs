@@ -175,6 +175,7 @@ namespace ixvobex
     /// </summary>
     public enum EFilterBaseType
     {
+        msgFilterNone = -1,             // фильтр не выбран
         MSG_FILTER_OUT = 0,
         MSG_FILTER_IN = 1,
         MSG_FILTER_CB4_IN = 100,    
@@ -678,60 +679,32 @@ namespace ixvobex
     }
 
     /// <summary>
-    /// Status bits of s_fns_files.proc_status. The values come from the standard filters in
-    /// RCFnsUserFilter (512 UV/IZVTUB negative, 2048 FNS negative, 4096 FNS warning, 16384
-    /// PFR correction / PB1 negative, 65536 FSS correction / PB2, 131072 answer sent, 130560 =
-    /// every receipt bit, 3584 = the three FNS receipt bits). 311 and 440 share the bits, so the
-    /// PFR and PB pairs have equal values.
-    /// </summary>
-    public enum DOC_STATUS_MASK : uint
-    {
-        DOC_MASK_ER_KO = 128,           // итог по архиву пришёл от ФНС, а не от ЦБ
-        DOC_MASK_OK = 256,
-        DOC_MASK_NOT_OK = 512,
-        DOC_MASK_FNS_OK = 1024,
-        DOC_MASK_FNS_NOT_OK = 2048,
-        DOC_MASK_FNS_OK_ERR = 4096,
-        DOC_MASK_PFR_OK = 8192,
-        DOC_MASK_PB1_OK = 8192,
-        DOC_MASK_PFR_NOT_OK = 16384,
-        DOC_MASK_PB1_NOT_OK = 16384,
-        DOC_MASK_FSS_OK = 32768,
-        DOC_MASK_FSS_NOT_OK = 65536,
-        DOC_MASK_PB2_NOT_OK = 65536,
-        DOC_MASK_REQ_SEND_TO_FNS = 131072,  // на входящий 440 отправлен ответ
-        DOC_MASK_1_PB1_ER_FNS = 262144,
-        DOC_MASK_2_PB1_OK_FNS = 524288,
-        DOC_MASK_4_FNS_ERR = 1048576,
-        DOC_MASK_5_FNS_OK = 2097152,
-    }
-
-    /// <summary>
-    /// The proc_status bits as RFnsListElem reads them for the list icons (same bit space as
-    /// DOC_STATUS_MASK; the 440 KVIT_PB icon tests 65536 yellow and 16384 red directly). The
-    /// 440 archive bits come from the separate column proc_status_440_in and sit above them.
+    /// The proc_status bits of s_fns_files as RFnsListElem reads them for the status icons; the
+    /// bits themselves are CEFnsDocProcStatus (the 440 KVIT_PB icon tests 65536 yellow and 16384
+    /// red directly). The 440 archive bits come from the separate column proc_status_440_in,
+    /// which is ORed in for incoming documents; they sit above the CEFnsDocProcStatus bits.
     /// </summary>
     public static class RBaseMessageInfo
     {
-        public const uint FNS_STATUS_ARH = (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO;
-        public const uint FNS_STATUS_SIGNED = (uint)DOC_STATUS_MASK.DOC_MASK_OK;
-        public const uint FNS_STATUS_REPLIED = (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK;
-        public const uint FNS_STATUS_FNS_WARN_MINOR = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK;
-        public const uint FNS_STATUS_FNS_ERROR = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK;
-        public const uint FNS_STATUS_WARN = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK;
-        public const uint FNS_STATUS_FNS_WARN = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR;
-        public const uint FNS_STATUS_7_RES = (uint)DOC_STATUS_MASK.DOC_MASK_PFR_OK;
-        public const uint FNS_STATUS_FNS = (uint)DOC_STATUS_MASK.DOC_MASK_PFR_NOT_OK;
-        public const uint FNS_STATUS_5_RES = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_OK;
-        public const uint FNS_STATUS_ERROR = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_OK;   // квитанция СФР по СМЭВ: КодОбр=1
-        public const uint FNS_STATUS_FSS = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK;
+        public const uint FNS_STATUS_ARH = CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS;
+        public const uint FNS_STATUS_SIGNED = CEFnsDocProcStatus.TK_PROC_STATUS_OK;
+        public const uint FNS_STATUS_REPLIED = CEFnsDocProcStatus.TK_PROC_STATUS_BAD;
+        public const uint FNS_STATUS_FNS_WARN_MINOR = CEFnsDocProcStatus.FNS_PROC_STATUS_OK;
+        public const uint FNS_STATUS_FNS_ERROR = CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR;
+        public const uint FNS_STATUS_WARN = CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR;
+        public const uint FNS_STATUS_FNS_WARN = CEFnsDocProcStatus.FNS_PROC_STATUS_WARN;
+        public const uint FNS_STATUS_7_RES = CEFnsDocProcStatus.PFR_PROC_STATUS_OK;
+        public const uint FNS_STATUS_FNS = CEFnsDocProcStatus.PFR_PROC_STATUS_CORR;
+        public const uint FNS_STATUS_5_RES = CEFnsDocProcStatus.FSS_PROC_STATUS_OK;
+        public const uint FNS_STATUS_ERROR = CEFnsDocProcStatus.FSS_PROC_STATUS_OK;   // квитанция СФР по СМЭВ: КодОбр=1
+        public const uint FNS_STATUS_FSS = CEFnsDocProcStatus.FSS_PROC_STATUS_CORR;
 
-        public const uint FNS_STATUS_440_NOT_FATAL = 16384u;
-        public const uint FNS_STATUS_440_REC_SBOI = 65536u;
-        public const uint FNS_STATUS_440_OPEN_ON_PB = 65536u;
-        public const uint FNS_STATUS_440_OUT_SENDED = (uint)DOC_STATUS_MASK.DOC_MASK_REQ_SEND_TO_FNS;
-        public const uint FNS_STATUS_440_OUT_ACK = (uint)DOC_STATUS_MASK.DOC_MASK_2_PB1_OK_FNS;
-        public const uint FNS_STATUS_440_OUT_PROCESSED = (uint)DOC_STATUS_MASK.DOC_MASK_5_FNS_OK;
+        public const uint FNS_STATUS_440_NOT_FATAL = CEFnsDocProcStatus.PB1_PROC_STATUS_ERROR;
+        public const uint FNS_STATUS_440_REC_SBOI = CEFnsDocProcStatus.PB2_PROC_STATUS_WARN;
+        public const uint FNS_STATUS_440_OPEN_ON_PB = CEFnsDocProcStatus.PB2_PROC_STATUS_WARN;
+        public const uint FNS_STATUS_440_OUT_SENDED = CEFnsDocProcStatus.KO_PROC_STATUS_ANSWERED;
+        public const uint FNS_STATUS_440_OUT_ACK = CEFnsDocProcStatus.KO_PROC_STATUS_PB_OK;
+        public const uint FNS_STATUS_440_OUT_PROCESSED = CEFnsDocProcStatus.KO_PROC_STATUS_ANSW_OK;
 
         public const uint FNS_STATUS_440_IS_ORCHIVED = 0x01000000u;
         public const uint FNS_STATUS_440_NOT_NEED_PROCESS = 0x02000000u;
@@ -741,85 +714,5 @@ namespace ixvobex
         public const uint FNS_STATUS_440_HAS_NEW_AK = 0x20000000u;
         public const uint FNS_STATUS_440_WAIT_KWTFCB = 0x40000000u;
         public const uint FNS_STATUS_440_WAIT_MORE_KWTFCB = 0x80000000u;
-    }
-
-    /// <summary>
-    /// Bits of s_events.flags: REventRuleInFilesError writes 1, REventRuleFileError writes 2,
-    /// REventRuleFileErrorFns440In ORs in 16 for SMEV events.
-    /// </summary>
-    public enum EExtEventFlags : uint
-    {
-        IXVOBEX_EVT_FILE_BACKUP_PART = 1,
-        IXVOBEX_EVT_FILE_BACKUP_ALL = 2,
-        SMEV_EVENT = 16,
-    }
-
-    /// <summary>
-    /// Bits of s_1459_files.doc_proc_status. R1459ListElem tests the same bits as numbers: 0x02/0x04
-    /// precheck errors (0x04 archive level), 0x10/0x20 accepted/rejected by the bank's ABS,
-    /// 0x40 locked, 0x80 closed archive, 0x400/0x800 accepted/rejected by the CB (EPVV).
-    /// </summary>
-    public enum EDoc1459StatDoc : uint
-    {
-        STAT_ERROR = 0x02,
-        STAT_PRECHECK_ERROR = 0x04,
-        STAT_ERR_SIGN_MASK = 0x08,
-        STAT_BNK_KO_ACCEPTED = 0x10,
-        STAT_BNK_KO_REJECTED = 0x20,
-        STAT_CONFIRMED_BY_BNK = 0x30,       // квитировано в АБС (принято или нет)
-        STAT_LOCKED_PROCESSING = 0x40,
-        STAT_EPPV_STATUS_CLOSED = 0x80,
-        STAT_CONFIRMED_BY_BNK_ALL = 0x100,
-        STAT_CONFIRMED_BY_EPPV = 0x400,
-        STAT_REJECTED_BY_EPPV = 0x800,
-    }
-
-    /// <summary>
-    /// doc_proc_status masks of the 1459 user filters (same bits as EDoc1459StatDoc).
-    /// </summary>
-    public enum EProcStatusCheckList : uint
-    {
-        STC_PRE_CHECK = EDoc1459StatDoc.STAT_ERROR | EDoc1459StatDoc.STAT_PRECHECK_ERROR,
-        STC_P_RES_DONE = EDoc1459StatDoc.STAT_BNK_KO_ACCEPTED,
-        STC_P_RES_ERR = EDoc1459StatDoc.STAT_BNK_KO_REJECTED,
-        STC_FC_TRAN_CB_TAR_FAIL = EDoc1459StatDoc.STAT_REJECTED_BY_EPPV,
-    }
-
-    /// <summary>
-    /// s_1459_files.doc_state: RC1459Filter lists 1, 2, 4 and 8 as INBOX, ABS_OUT, TR_OUT and
-    /// ARCHIVE.
-    /// </summary>
-    public static class SQL_Doc1459DbFactory
-    {
-        public const uint StatDocCreated = 1;
-        public const uint StatDocEnd = 2;
-        public const uint StatDoc_1459_IN = 4;
-
-        public enum StatDoc_3 : uint
-        {
-            STAT_CLOSED = 8,
-        }
-    }
-
-    /// <summary>
-    /// s_1459_tr_files.tran_type: 2 is the incoming FTS archive with DT files (PsDb upgrade 34).
-    /// </summary>
-    public class R1459TranInfo
-    {
-        public enum TranType
-        {
-            OUT_DOC_ESDT_KESDT = 1,
-            IN_DOC_ESDT_KESDT = 2,
-        }
-    }
-
-    /// <summary>
-    /// Bits of s_1459_tr_files.check_status_ex / sf_check_status_ex: a numbering gap before (LO)
-    /// or after (HI) the archive has been found.
-    /// </summary>
-    public enum DelivTranStatusEx : uint
-    {
-        DTRSEX_LO_NUM_MISS = 1,
-        DTRSEX_HI_NUM_MISS = 2,
     }
 }

@@ -25,30 +25,30 @@ public class FnsDbFactory : FnsDbFactoryBase
             // The regime-specific parts appended below are shared by both.
             if(is_tr_elem)
             {
-                if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK) > 0)
+                if((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_BAD) > 0)
                 {
                     // For incoming 440 files the archive-level failure is always attributed to
                     // PB1, whatever ER_KO says.
                     if(io_type == EDocIOType.DOC_IN && volume == EFnsVolumeType.FNS_VOLUME_440) res += "КО-ОШИБКА(PB1)";
-                    else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO) > 0)res += "ФНС-ОШИБКА";
+                    else if((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS) > 0)res += "ФНС-ОШИБКА";
                     else res += "ЦБ-ОШИБКА";
                 }
-                else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_OK) > 0)
+                else if((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_OK) > 0)
                 {
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO) > 0)res += "ФНС-Oк";
+                    if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS) > 0)res += "ФНС-Oк";
                     else res += "ЦБ-Ок";
                 }
             }
             else
             {
-                if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK) > 0)
+                if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_BAD) > 0)
                 {
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO) > 0)res += "ФНС-архив не принят";
+                    if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS) > 0)res += "ФНС-архив не принят";
                     else if (io_type == EDocIOType.DOC_IN) res += "ЦБ-ОШИБКА";
                 }
-                else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_OK) > 0)
+                else if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_OK) > 0)
                 {
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO) > 0)res += "Арх.принят";
+                    if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS) > 0)res += "Арх.принят";
                     else res += "ЦБ-Ок";
                 }
             }
@@ -59,17 +59,17 @@ public class FnsDbFactory : FnsDbFactoryBase
             {
                 if(io_type == EDocIOType.DOC_IN)
                 {
-                    if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
+                    if((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
                     {
                         if(res != "")res += ",";
                         res += "ФНС-НЕ ПРИНЯТ";
                     }
-                    else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR) > 0)
+                    else if((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_WARN) > 0)
                     {
                         if(res != "")res += ",";
                         res += "ФНС-ПРИН.С ОШИБК";
                     }
-                    else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
+                    else if((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
                     {
                         if(res != "")res += ",";
                         res += "ФНС-принято";
@@ -78,18 +78,18 @@ public class FnsDbFactory : FnsDbFactoryBase
                 }
                 else
                 {
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB1_NOT_OK) > 0)
+                    if ((proc_status & CEFnsDocProcStatus.PB1_PROC_STATUS_ERROR) > 0)
                     {
                         if (res != "") res += ",";
                         res += "PB1-НЕ ПРИНЯТО";
                     }
-                    else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB1_OK) > 0)
+                    else if ((proc_status & CEFnsDocProcStatus.PB1_PROC_STATUS_OK) > 0)
                     {
                         if (res != "") res += ",";
                         res += "PB1-принято";
                     }
 
-                    if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB2_NOT_OK ) > 0)
+                    if((proc_status & CEFnsDocProcStatus.PB2_PROC_STATUS_WARN ) > 0)
                     {
                         if(res != "")res += ",";
                         res += "PB2-НЕ ИСПОЛНЕНО";
@@ -99,39 +99,39 @@ public class FnsDbFactory : FnsDbFactoryBase
             }
             else if(volume == EFnsVolumeType.FNS_VOLUME_311 && io_type == EDocIOType.DOC_IN)
             {
-                if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
+                if((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
                 {
                     if(res != "")res += ",";
                     res += "ФНС-НЕ ПРИНЯТ";
                 }
-                else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR) > 0)
+                else if((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_WARN) > 0)
                 {
                     if(res != "")res += ",";
                     res += "ФНС-ПРИН.С ОШИБК";
                 }
-                else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
+                else if((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
                 {
                     if(res != "")res += ",";
                     res += "ФНС-принято";
                 }
 
-                if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PFR_NOT_OK) > 0)
+                if((proc_status & CEFnsDocProcStatus.PFR_PROC_STATUS_CORR) > 0)
                 {
                     if(res != "")res += ",";
                     res += "ПФР-КОРРЕКТ";
                 }
-                else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PFR_OK) > 0)
+                else if((proc_status & CEFnsDocProcStatus.PFR_PROC_STATUS_OK) > 0)
                 {
                     if(res != "")res += ",";
                     res += "ПФР-Ок";
                 }
 
-                if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK) > 0)
+                if((proc_status & CEFnsDocProcStatus.FSS_PROC_STATUS_CORR) > 0)
                 {
                     if(res != "")res += ",";
                     res += "СФР-ОШИБКИ";
                 }
-                else if((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FSS_OK) > 0)
+                else if((proc_status & CEFnsDocProcStatus.FSS_PROC_STATUS_OK) > 0)
                 {
                     if(res != "")res += ",";
                     res += "СФР-Ок";
@@ -186,19 +186,19 @@ public class FnsDbFactory : FnsDbFactoryBase
         {
             string res = "";
 
-            if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK) > 0)
+            if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_BAD) > 0)
             {
 
             
                 // Same precedence rules as get_proc_status_st_short, with longer wording for the
                 // archive part.
                 if (io_type == EDocIOType.DOC_IN && volume == EFnsVolumeType.FNS_VOLUME_440) res = "Архив не принят банком (PB1)";
-                else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO) > 0)res = "Архив не принят (ФНС)";
+                else if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS) > 0)res = "Архив не принят (ФНС)";
                 else res = "Архив не принят (ЦБ)";
             }
-            else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_OK) > 0)
+            else if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_OK) > 0)
             {
-                if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO) > 0)res = "Архив принят (ФНС)";
+                if ((proc_status & CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS) > 0)res = "Архив принят (ФНС)";
                 else res = "Архив принят (ЦБ)";
             }
 
@@ -206,17 +206,17 @@ public class FnsDbFactory : FnsDbFactoryBase
             {
                 if (io_type == EDocIOType.DOC_IN)
                 {
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
+                    if ((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
                     {
                         if (res != "") res += ",";
                         res += "ФНС-НЕ ПРИНЯТ";
                     }
-                    else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR) > 0)
+                    else if ((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_WARN) > 0)
                     {
                         if (res != "") res += ",";
                         res += "ФНС-ПРИН.С ОШИБК";
                     }
-                    else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
+                    else if ((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
                     {
                         if (res != "") res += ",";
                         res += "ФНС-принято";
@@ -225,18 +225,18 @@ public class FnsDbFactory : FnsDbFactoryBase
                 }
                 else
                 {
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB1_NOT_OK) > 0)
+                    if ((proc_status & CEFnsDocProcStatus.PB1_PROC_STATUS_ERROR) > 0)
                     {
                         if (res != "") res += ",";
                         res += "PB1-НЕ ПРИНЯТО";
                     }
-                    else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB1_OK) > 0)
+                    else if ((proc_status & CEFnsDocProcStatus.PB1_PROC_STATUS_OK) > 0)
                     {
                         if (res != "") res += ",";
                         res += "PB1-принято";
                     }
 
-                    if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB2_NOT_OK) > 0)
+                    if ((proc_status & CEFnsDocProcStatus.PB2_PROC_STATUS_WARN) > 0)
                     {
                         if (res != "") res += ",";
                         res += "PB2-НЕ ИСПОЛНЕНО";
@@ -246,39 +246,39 @@ public class FnsDbFactory : FnsDbFactoryBase
             }
             else if (volume == EFnsVolumeType.FNS_VOLUME_311 && io_type == EDocIOType.DOC_IN)
             {
-                if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
+                if ((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
                 {
                     if (res != "") res += ",";
                     res += "ФНС-НЕ ПРИНЯТ";
                 }
-                else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR) > 0)
+                else if ((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_WARN) > 0)
                 {
                     if (res != "") res += ",";
                     res += "ФНС-ПРИН.С ОШИБК";
                 }
-                else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
+                else if ((proc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
                 {
                     if (res != "") res += ",";
                     res += "ФНС-принято";
                 }
 
-                if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PFR_NOT_OK) > 0)
+                if ((proc_status & CEFnsDocProcStatus.PFR_PROC_STATUS_CORR) > 0)
                 {
                     if (res != "") res += ",";
                     res += "ПФР-КОРРЕКТ";
                 }
-                else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PFR_OK) > 0)
+                else if ((proc_status & CEFnsDocProcStatus.PFR_PROC_STATUS_OK) > 0)
                 {
                     if (res != "") res += ",";
                     res += "ПФР-Ок";
                 }
 
-                if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK) > 0)
+                if ((proc_status & CEFnsDocProcStatus.FSS_PROC_STATUS_CORR) > 0)
                 {
                     if (res != "") res += ",";
                     res += "СФР-Не принято";
                 }
-                else if ((proc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FSS_OK) > 0)
+                else if ((proc_status & CEFnsDocProcStatus.FSS_PROC_STATUS_OK) > 0)
                 {
                     if (res != "") res += ",";
                     res += "СФР-Принято без ошибок";
@@ -709,7 +709,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                     }
                     dr.Close();
                     // The SMEV marker comes from the event's flag bits, not from the file row.
-                    if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_events WHERE evt_id=" + evt_ids[i].ToString() + " AND (flags & " + ((UInt32)EExtEventFlags.SMEV_EVENT).ToString() + " > 0)", true, true) > 0)
+                    if (db_conn.do_scalar_query("SELECT COUNT(*) FROM s_events WHERE evt_id=" + evt_ids[i].ToString() + " AND (flags & " + ((UInt32)CEExEventFlag.EVT_TYPE_WAS_SMEV_EVT).ToString() + " > 0)", true, true) > 0)
                         new_rec.set_is_smev();
                 }
             }
@@ -977,9 +977,9 @@ public class FnsDbFactory : FnsDbFactoryBase
                         string cod_rez = n2.Attributes["КодОбр"].Value.Trim();
                         // Codes 0 and 2 both map to FSS_NOT_OK; an unknown code leaves proc_flag
                         // at 0.
-                        if (cod_rez == "0") proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK; //processing not done
-                        else if (cod_rez == "1") proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_OK; //processing done
-                        else if (cod_rez == "2") proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK; //processing done with errors
+                        if (cod_rez == "0") proc_flag = CEFnsDocProcStatus.FSS_PROC_STATUS_CORR; //processing not done
+                        else if (cod_rez == "1") proc_flag = CEFnsDocProcStatus.FSS_PROC_STATUS_OK; //processing done
+                        else if (cod_rez == "2") proc_flag = CEFnsDocProcStatus.FSS_PROC_STATUS_CORR; //processing done with errors
                     }
                     else throw new SystemException("Не могу найти КодОбр"); ;
 
@@ -1070,18 +1070,18 @@ public class FnsDbFactory : FnsDbFactoryBase
                             if (cod_rez == "0")
                             {
                                 proc_res = "Не принято";
-                                proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK; //processing not done
+                                proc_flag = CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR; //processing not done
                             }
                             else if (cod_rez == "1")
                             {
 
                                 proc_res = "Принято";
-                                proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK; //processing done
+                                proc_flag = CEFnsDocProcStatus.FNS_PROC_STATUS_OK; //processing done
                             }
                             else if (cod_rez == "2")
                             {
                                 proc_res = "Принято с ошибками";
-                                proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR; //processing done with errors
+                                proc_flag = CEFnsDocProcStatus.FNS_PROC_STATUS_WARN; //processing done with errors
                             }
                         }
                         // РезОбр, when present, replaces the text derived from КодОбр, but the
@@ -1094,11 +1094,11 @@ public class FnsDbFactory : FnsDbFactoryBase
                     else
                     {
 
-                        if (f_name_upper[2] == 'P') { proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_PFR_OK; proc_res = "Принято без ошибок"; }
-                        if (f_name_upper[2] == 'R') { proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_OK; proc_res = "Принято без ошибок"; }
-                        if (f_name_upper[2] == 'N') { proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_PFR_NOT_OK; proc_res = "Необходима корректировка"; }
+                        if (f_name_upper[2] == 'P') { proc_flag = CEFnsDocProcStatus.PFR_PROC_STATUS_OK; proc_res = "Принято без ошибок"; }
+                        if (f_name_upper[2] == 'R') { proc_flag = CEFnsDocProcStatus.FSS_PROC_STATUS_OK; proc_res = "Принято без ошибок"; }
+                        if (f_name_upper[2] == 'N') { proc_flag = CEFnsDocProcStatus.PFR_PROC_STATUS_CORR; proc_res = "Необходима корректировка"; }
                     
-                        if (f_name_upper[2] == 'T') { proc_res = "Необходима корректировка"; proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK; }
+                        if (f_name_upper[2] == 'T') { proc_res = "Необходима корректировка"; proc_flag = CEFnsDocProcStatus.FSS_PROC_STATUS_CORR; }
 
                     }
                     XmlNodeList err_list = myDocument.GetElementsByTagName("Ошибки");
@@ -1170,8 +1170,8 @@ public class FnsDbFactory : FnsDbFactoryBase
                                 proc_res += "Пояснение-" + n1.Attributes["Пояснение"].Value;
                             }
                             // The third character of the name, '1' or '2', tells PB1 from PB2.
-                            if (f_name_upper[2] == '1') proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_PB1_NOT_OK;
-                            else proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_PB2_NOT_OK;
+                            if (f_name_upper[2] == '1') proc_flag = CEFnsDocProcStatus.PB1_PROC_STATUS_ERROR;
+                            else proc_flag = CEFnsDocProcStatus.PB2_PROC_STATUS_WARN;
                         }
                         else
                         {
@@ -1179,8 +1179,8 @@ public class FnsDbFactory : FnsDbFactoryBase
                             // results, and the flag is rewritten on every result element, so the
                             // last element decides proc_flag.
                             proc_res = "положительный (01)";
-                            if (f_name_upper[2] == '1') proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_PB1_OK;
-                            else proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_PB2_NOT_OK;
+                            if (f_name_upper[2] == '1') proc_flag = CEFnsDocProcStatus.PB1_PROC_STATUS_OK;
+                            else proc_flag = CEFnsDocProcStatus.PB2_PROC_STATUS_WARN;
                         }
                     }
                 }
@@ -1267,14 +1267,14 @@ public class FnsDbFactory : FnsDbFactoryBase
                         // Any check code other than 1 makes the whole archive NOT_OK.
                         if (int.Parse(n.Attributes["КодРезПроверки"].Value) != 1)
                         {
-                            proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK;
+                            proc_flag = CEFnsDocProcStatus.TK_PROC_STATUS_BAD;
                             st_proc_res = "Код-" + n.Attributes["КодРезПроверки"].Value;
                             if (n.Attributes["Пояснение"] != null)
                             {
                                 st_proc_res += ":" + n.Attributes["Пояснение"].Value;
                             }
                         }
-                        else { st_proc_res = "Положительный"; proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_OK; };
+                        else { st_proc_res = "Положительный"; proc_flag = CEFnsDocProcStatus.TK_PROC_STATUS_OK; };
                     }
                     if (n.Attributes["ДатаВремяПроверки"] != null)
                     {
@@ -1328,13 +1328,13 @@ public class FnsDbFactory : FnsDbFactoryBase
                             {
                                 st_proc_res += ":" + n1.Attributes["Пояснение"].Value;
                             }
-                            proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK;
+                            proc_flag = CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR;
 
                         }
                         else
                         {
                             st_proc_res += "Положительный(01)";
-                            proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK;
+                            proc_flag = CEFnsDocProcStatus.FNS_PROC_STATUS_OK;
                         }
                     }
                 }
@@ -1384,9 +1384,9 @@ public class FnsDbFactory : FnsDbFactoryBase
                     // other than "принят" counts as not accepted.
                     st_proc_res = n.InnerText.Trim().ToLower();
                     if (st_proc_res == "принят")
-                        proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_OK;
+                        proc_flag = CEFnsDocProcStatus.TK_PROC_STATUS_OK;
                     else
-                        proc_flag = (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK;
+                        proc_flag = CEFnsDocProcStatus.TK_PROC_STATUS_BAD;
 
                 }
                 else err_txt = "не могу загрузить параметр 'REZ_ARH'!";
@@ -1560,11 +1560,11 @@ public class FnsDbFactory : FnsDbFactoryBase
             {
                 // A first-time receipt with any negative or with-errors bit also fails the check,
                 // so such receipts are always brought to the operator's attention.
-                if ((curr_doc.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0 ||
-                    (curr_doc.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK_ERR) > 0 ||
-                    (curr_doc.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FSS_NOT_OK) > 0 ||
-                    (curr_doc.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PFR_NOT_OK) > 0 ||
-                    (curr_doc.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK) > 0)
+                if ((curr_doc.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0 ||
+                    (curr_doc.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_WARN) > 0 ||
+                    (curr_doc.doc_status & CEFnsDocProcStatus.FSS_PROC_STATUS_CORR) > 0 ||
+                    (curr_doc.doc_status & CEFnsDocProcStatus.PFR_PROC_STATUS_CORR) > 0 ||
+                    (curr_doc.doc_status & CEFnsDocProcStatus.TK_PROC_STATUS_BAD) > 0)
                 {
                     warn_msg = "Принята квитанция " + curr_doc.short_file_name + " с результатом \"" + curr_doc.str_proc_res + "\"";
                     res = false;
@@ -1767,9 +1767,9 @@ public class FnsDbFactory : FnsDbFactoryBase
                         {
                             // A negative PB1 on a whole transport archive marks every document in
                             // it as NOT_OK; a positive PB1 adds nothing at archive level.
-                            if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_PB1_NOT_OK) > 0)
+                            if ((doc_req.doc_status & CEFnsDocProcStatus.PB1_PROC_STATUS_ERROR) > 0)
                             {
-                                uint add_st = (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK;
+                                uint add_st = CEFnsDocProcStatus.TK_PROC_STATUS_BAD;
                                 _add_status_flag_for_tr_doc(doc_req.parent_doc_id, add_st,doc_req.doc_date_time);
                             }
                         }
@@ -1783,7 +1783,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                     {
                         if (doc_req.root_doc_id > 0)
                         {
-                            _add_status_flag_for_doc(doc_req.root_doc_id, (uint)DOC_STATUS_MASK.DOC_MASK_REQ_SEND_TO_FNS);
+                            _add_status_flag_for_doc(doc_req.root_doc_id, CEFnsDocProcStatus.KO_PROC_STATUS_ANSWERED);
                         }
                     }
                 }
@@ -1802,11 +1802,11 @@ public class FnsDbFactory : FnsDbFactoryBase
                                 // ER_KO is always added, so a transport archive that has any
                                 // tax-service receipt reports its ok/not-ok state as coming from
                                 // the tax service in get_proc_status_st_short/long.
-                                uint add_st = (uint)DOC_STATUS_MASK.DOC_MASK_ER_KO;
-                                if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
-                                    add_st |= (uint)DOC_STATUS_MASK.DOC_MASK_OK;
-                                if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
-                                    add_st |= (uint)DOC_STATUS_MASK.DOC_MASK_NOT_OK;
+                                uint add_st = CEFnsDocProcStatus.TK_PROC_STATUS_SET_BY_FNS;
+                                if ((doc_req.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
+                                    add_st |= CEFnsDocProcStatus.TK_PROC_STATUS_OK;
+                                if ((doc_req.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
+                                    add_st |= CEFnsDocProcStatus.TK_PROC_STATUS_BAD;
                                 _add_status_flag_for_tr_doc(doc_req.parent_doc_id, add_st, doc_req.doc_date_time);
                             }
                             else
@@ -1837,10 +1837,10 @@ public class FnsDbFactory : FnsDbFactoryBase
                                 if (parent_doc_tag == EFnsTagDocType.FNS_TAG_440_PB1 ||
                                     parent_doc_tag == EFnsTagDocType.FNS_TAG_440_PB2)
                                 {
-                                    if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
-                                        _add_status_flag_for_doc(doc_req.root_doc_id, (uint)DOC_STATUS_MASK.DOC_MASK_1_PB1_ER_FNS);
-                                    if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
-                                        _add_status_flag_for_doc(doc_req.root_doc_id, (uint)DOC_STATUS_MASK.DOC_MASK_2_PB1_OK_FNS);
+                                    if ((doc_req.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
+                                        _add_status_flag_for_doc(doc_req.root_doc_id, CEFnsDocProcStatus.KO_PROC_STATUS_PB_ERROR);
+                                    if ((doc_req.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
+                                        _add_status_flag_for_doc(doc_req.root_doc_id, CEFnsDocProcStatus.KO_PROC_STATUS_PB_OK);
                                 }
                                 if (parent_doc_tag == EFnsTagDocType.FNS_TAG_440_DOC__BVS_BVD ||
                                     parent_doc_tag == EFnsTagDocType.FNS_TAG_440_DOC__BDS_BDD ||
@@ -1848,10 +1848,10 @@ public class FnsDbFactory : FnsDbFactoryBase
                                     parent_doc_tag == EFnsTagDocType.FNS_TAG_440_DOC__BOS ||
                                     parent_doc_tag == EFnsTagDocType.FNS_TAG_440_DOC__BNP)
                                 {
-                                    if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_NOT_OK) > 0)
-                                        _add_status_flag_for_doc(doc_req.root_doc_id, (uint)DOC_STATUS_MASK.DOC_MASK_4_FNS_ERR);
-                                    if ((doc_req.doc_status & (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK) > 0)
-                                        _add_status_flag_for_doc(doc_req.root_doc_id, (uint)DOC_STATUS_MASK.DOC_MASK_5_FNS_OK);
+                                    if ((doc_req.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_ERROR) > 0)
+                                        _add_status_flag_for_doc(doc_req.root_doc_id, CEFnsDocProcStatus.KO_PROC_STATUS_ANSW_ERR);
+                                    if ((doc_req.doc_status & CEFnsDocProcStatus.FNS_PROC_STATUS_OK) > 0)
+                                        _add_status_flag_for_doc(doc_req.root_doc_id, CEFnsDocProcStatus.KO_PROC_STATUS_ANSW_OK);
                                 }
                             }
                         }
@@ -2122,7 +2122,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                     doc_req.doc_type = EDocFoivType.DOC_TYPE_311_KVIT_UV;
                     doc_req.doc_tag = EFnsTagDocType.FNS_TAG_311_UV;
                     doc_req.doc_date_time = read_dt_uvanbn(full_f_name, out doc_req.input_check_error, out doc_req.str_proc_res, out doc_req.doc_status);
-                    if (doc_req.doc_status == (uint)DOC_STATUS_MASK.DOC_MASK_OK)
+                    if (doc_req.doc_status == CEFnsDocProcStatus.TK_PROC_STATUS_OK)
                     {
                         doc_req.str_doc_req = "Увед.о принятии тр.архива";
                     }
@@ -2280,7 +2280,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                     doc_req.doc_type = EDocFoivType.DOC_TYPE_440_KVIT_FNS;
                     doc_req.doc_tag = EFnsTagDocType.FNS_TAG_440_KWTFCB;
                     doc_req.doc_date_time = read_dt_kwtfcb(full_f_name, out doc_req.input_check_error, out doc_req.str_proc_res, out doc_req.doc_status,out doc_req.smev_q_date);
-                    if (doc_req.doc_status == (uint)DOC_STATUS_MASK.DOC_MASK_FNS_OK)
+                    if (doc_req.doc_status == CEFnsDocProcStatus.FNS_PROC_STATUS_OK)
                     {
                         doc_req.str_doc_req = "Квит.о принят ФНС";
                     }
@@ -2294,7 +2294,7 @@ public class FnsDbFactory : FnsDbFactoryBase
                     doc_req.doc_type = EDocFoivType.DOC_TYPE_440_KVIT_IZVTUB;
                     doc_req.doc_tag = EFnsTagDocType.FNS_TAG_440_IZVTUB;
                     doc_req.doc_date_time = read_dt_izvtub(full_f_name, out doc_req.input_check_error, out doc_req.str_proc_res, out doc_req.doc_status);
-                    if (doc_req.doc_status == (uint)DOC_STATUS_MASK.DOC_MASK_OK)
+                    if (doc_req.doc_status == CEFnsDocProcStatus.TK_PROC_STATUS_OK)
                     {
                         doc_req.str_doc_req = "Увед.о принятии тр.архива";
                     }

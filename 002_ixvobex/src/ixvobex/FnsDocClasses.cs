@@ -437,7 +437,9 @@ namespace ixvobex
         /// </summary>
         public static int _hash32(string str)
         {
-            return (int)Crc32.Compute(Encoding.Unicode.GetBytes(str));
+            ICSharpCode.SharpZipLib.Checksum.Crc32 crc = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+            crc.Update(Encoding.Unicode.GetBytes(str));
+            return (int)crc.Value;
         }
 
         /// <summary>

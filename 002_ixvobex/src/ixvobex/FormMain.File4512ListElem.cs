@@ -161,7 +161,7 @@ namespace ixvobex
             is_space_elem = true;
         }
 
-        public R4512ListElem(NpgsqlDataReader reader, bool _is_tran_file)
+        public R4512ListElem(NpgsqlDataReader reader, bool _is_tran_file = false)
         {
             is_transp_item = _is_tran_file;
 

@@ -250,9 +250,9 @@ namespace ixvobex
 				    q2 = q2.Replace("@usr_name@", usr_name);
 				    q2 = q2.Replace("@db_name@", db_name);
 				    // The new index row records both the base version and the module version. It
-				    // must match TrGlobal.db_version and TrGlobal.current_field_version, or
+				    // must match TrGlobal.VersionRexFlyDbNumber and TrGlobal.VersionSvkDbNumber, or
 				    // connect and check_connection reject the database.
-				    q2 = q2 + " INSERT INTO rfindexes(db_version, db_version_svk) VALUES(" + TrGlobal.db_version.ToString() + "," + TrGlobal.current_field_version + ")";
+				    q2 = q2 + " INSERT INTO rfindexes(db_version, db_version_svk) VALUES(" + TrGlobal.VersionRexFlyDbNumber.ToString() + "," + TrGlobal.VersionSvkDbNumber + ")";
                     do_command_query(q2);
                 }
                 else
@@ -264,7 +264,7 @@ namespace ixvobex
                         // the whole creation.
                         do_command_query("ALTER TABLE rfindexes ADD COLUMN db_version_svk integer");
                         do_command_query("ALTER TABLE rfindexes ADD COLUMN rf_global_counter2_date character varying");
-                        do_command_query("UPDATE rfindexes SET db_version_svk = " + TrGlobal.current_field_version);
+                        do_command_query("UPDATE rfindexes SET db_version_svk = " + TrGlobal.VersionSvkDbNumber);
 
                         
                     }
@@ -398,7 +398,7 @@ namespace ixvobex
 
                 // db_version_svk is read only when the base version is high enough. Otherwise
                 // num_version_main stays -1 and the mismatch message reports -1.
-                if (num_version >= TrGlobal.db_version)
+                if (num_version >= TrGlobal.VersionRexFlyDbNumber)
                 {
 				    //Проверить версию СВК
                     comm = new NpgsqlCommand("SELECT db_version_svk FROM rfindexes ", lp_connect);
@@ -413,7 +413,7 @@ namespace ixvobex
 				
 				// Both versions must match exactly. A newer database is rejected just like an
 				// older one, even though the message says "not less than".
-				if(num_version==TrGlobal.db_version && num_version_main==TrGlobal.current_field_version)
+				if(num_version==TrGlobal.VersionRexFlyDbNumber && num_version_main==TrGlobal.VersionSvkDbNumber)
 				{
 
 					new REventTraceDisk("Успешное подключение к - "+_db_conf.get_short_str());
@@ -498,8 +498,8 @@ namespace ixvobex
             if (do_msg_oudated)
             {
                 RexDbException lrdbe = new RexDbException(reset_if_fail, "Ошибка подключения к Базе Данных из-за несовместимости версий.", "Ошибка подключения к Базе Данных(" + _db_conf.get_short_str() + ") из-за несовместимости версий." +
-                                                                            "\r\n" + "Версия БД RexFly - " + num_version.ToString() + ", (требуется не менее " + TrGlobal.db_version.ToString() + ")" +
-                                                                            "\r\n" + "Версия БД модуля - " + num_version_main + ", (требуется не менее " + TrGlobal.current_field_version + ")");
+                                                                            "\r\n" + "Версия БД RexFly - " + num_version.ToString() + ", (требуется не менее " + TrGlobal.VersionRexFlyDbNumber.ToString() + ")" +
+                                                                            "\r\n" + "Версия БД модуля - " + num_version_main + ", (требуется не менее " + TrGlobal.VersionSvkDbNumber + ")");
                 throw lrdbe;
             }
 
@@ -561,7 +561,7 @@ namespace ixvobex
                 // false.
                 logical_error = true;
 
-                if (num_version >= TrGlobal.db_version)
+                if (num_version >= TrGlobal.VersionRexFlyDbNumber)
                 {
 				    //Проверить версию СВК
                     comm = new NpgsqlCommand("SELECT db_version_svk FROM rfindexes ", conn);
@@ -573,7 +573,7 @@ namespace ixvobex
 				    }
 				    dr.Close();
 
-				    if(num_version_main==TrGlobal.current_field_version)
+				    if(num_version_main==TrGlobal.VersionSvkDbNumber)
 				    {
 					    //Продолжить 
 					    new REventTraceDisk("Подключение к базе данных ("+_db_conf.get_short_str()+") - успешное!");
@@ -582,12 +582,12 @@ namespace ixvobex
 				    else
 				    {
 					    //Error log
-					    if(num_version_main>TrGlobal.current_field_version)
+					    if(num_version_main>TrGlobal.VersionSvkDbNumber)
 					    {
                             REvent lr = new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_USER, "Версия базы данных дополнения (" + _db_conf.get_short_str() + ")  более свежая чем текущая.",
 							                                         "Версия базы данных дополнения (" + _db_conf.get_short_str() + ")  более свежая чем текущая.\r\n"
 							                                          + "База данных - '" + _db_conf.get_trace_str() + "'\r\n"
-                                                                      + "Требуемая версия модуля - '" + TrGlobal.current_field_version.ToString() + "'\r\n"
+                                                                      + "Требуемая версия модуля - '" + TrGlobal.VersionSvkDbNumber.ToString() + "'\r\n"
 							                                          + "Текущая версия модуля - '" + num_version_main.ToString() + "'");
                             if (!write_information)
                             {
@@ -814,7 +814,7 @@ namespace ixvobex
                     REvent lr = new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_USER, "Версия базы данных RexFly(" + _db_conf.get_short_str() + ") не совместима для данной программы.", 
 										                        "Версия базы данных RexFly(" + _db_conf.get_short_str() + ") не совместима для данной программы.\r\n"
 									                            +"База данных - '"+_db_conf.get_trace_str()+"'\r\n"
-                                                                + "Требуемая версия БД rexfly - '" + TrGlobal.db_version.ToString() + "'\r\n"
+                                                                + "Требуемая версия БД rexfly - '" + TrGlobal.VersionRexFlyDbNumber.ToString() + "'\r\n"
 									                            + "Текущая версия БД rexfly - '" + num_version.ToString() + "'");
                     if (!write_information)
                     {
@@ -1237,7 +1237,7 @@ namespace ixvobex
         public static bool check_connection_srv(RPsDbConfig _db_conf, bool write_information, out bool logical_error)
         {
             // Used in the service build. It applies every migration from the stored module version
-            // up to TrGlobal.current_field_version, all in one transaction.
+            // up to TrGlobal.VersionSvkDbNumber, all in one transaction.
             logical_error = false;
 
             int num_version_main = -1;
@@ -1275,7 +1275,7 @@ namespace ixvobex
 
                 // Version gate as in check_connection: the base db_version must be at least the
                 // required one before the module version is even read.
-                if (num_version >= TrGlobal.db_version)
+                if (num_version >= TrGlobal.VersionRexFlyDbNumber)
                 {
 				    //Проверить версию СВК
                     comm = new NpgsqlCommand("SELECT db_version_svk FROM rfindexes ", conn);
@@ -1287,7 +1287,7 @@ namespace ixvobex
 				    dr.Close();
 
 				    //Проверить версию СВК
-				    if(num_version_main==TrGlobal.current_field_version)
+				    if(num_version_main==TrGlobal.VersionSvkDbNumber)
 				    {
 					    //Продолжить 
 					    new REventTraceDisk("Подключение к базе данных ("+_db_conf.get_short_str()+") - успешное!");
@@ -1296,12 +1296,12 @@ namespace ixvobex
 				    else
 				    {
 					    //Error log
-					    if(num_version_main>TrGlobal.current_field_version)
+					    if(num_version_main>TrGlobal.VersionSvkDbNumber)
 					    {
 						    REvent lr=new REvent(ELogLevel.UA_LOG_WARN,ELogType.UA_LOGT_USER,"Версия базы данных дополнения (" + _db_conf.get_short_str() + ")  более свежая чем текущая.",
 							    "Версия базы данных дополнения (" + _db_conf.get_short_str() + ")  более свежая чем текущая.\r\n"
 							    +"База данных - '"+_db_conf.get_trace_str()+"'\r\n"
-							    +"Требуемая версия модуля - '"+TrGlobal.current_field_version.ToString()+"'\r\n"
+							    +"Требуемая версия модуля - '"+TrGlobal.VersionSvkDbNumber.ToString()+"'\r\n"
 							    +"Текущая версия модуля - '"+num_version_main.ToString()+"'");
                             if (!write_information)
                             {
@@ -1763,15 +1763,15 @@ namespace ixvobex
                                     // succeeded. It is committed together with the schema changes,
                                     // so a failed upgrade is retried from the same starting
                                     // version on the next check.
-                                    new NpgsqlCommand("UPDATE rfindexes SET db_version_svk=" + TrGlobal.current_field_version.ToString(), conn).ExecuteNonQuery();
-                                    new REventTraceDisk("Обновление БД до версии: " + TrGlobal.current_field_version.ToString());
+                                    new NpgsqlCommand("UPDATE rfindexes SET db_version_svk=" + TrGlobal.VersionSvkDbNumber.ToString(), conn).ExecuteNonQuery();
+                                    new REventTraceDisk("Обновление БД до версии: " + TrGlobal.VersionSvkDbNumber.ToString());
                                     new NpgsqlCommand("COMMIT", conn).ExecuteNonQuery();
-                                    new REventTraceDisk("База данных обновлена до версии " + TrGlobal.current_field_version.ToString());
+                                    new REventTraceDisk("База данных обновлена до версии " + TrGlobal.VersionSvkDbNumber.ToString());
                                     ret_val = true;
                                 }
                                 catch (Exception upd_exc)
                                 {
-                                    new REventTraceDisk("Ошибка обновления до версии " + TrGlobal.current_field_version.ToString() + ": " + upd_exc.Message);
+                                    new REventTraceDisk("Ошибка обновления до версии " + TrGlobal.VersionSvkDbNumber.ToString() + ": " + upd_exc.Message);
                                 }
                             }
                             else
@@ -1794,7 +1794,7 @@ namespace ixvobex
                     REvent lr = new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_USER, "Версия базы данных RexFly(" + _db_conf.get_short_str() + ") не совместима для данной программы.", 
 										                        "Версия базы данных RexFly(" + _db_conf.get_short_str() + ") не совместима для данной программы.\r\n"
 									                            +"База данных - '"+_db_conf.get_trace_str()+"'\r\n"
-                                                                + "Требуемая версия БД rexfly - '" + TrGlobal.db_version.ToString() + "'\r\n"
+                                                                + "Требуемая версия БД rexfly - '" + TrGlobal.VersionRexFlyDbNumber.ToString() + "'\r\n"
 									                            + "Текущая версия БД rexfly - '" + num_version.ToString() + "'");
                     if (!write_information)
                     {

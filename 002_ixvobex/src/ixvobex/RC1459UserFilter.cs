@@ -142,21 +142,21 @@ namespace ixvobex
             // that have either bit set.
             if(filter_name == RC1459UserFilter.U1459_FILTER_PRECHECK_ERROR)
             {
-                return " (doc_proc_status & " + ((uint)EProcStatusCheckList.STC_PRE_CHECK).ToString() +")>0 ";
+                return " (doc_proc_status & " + ((uint)CE1459DocProcStatus.PROC_STATUS_MASK_CHECK_ERROR).ToString() +")>0 ";
             }
 
             if (filter_name == RC1459UserFilter.U1459_FILTER_KO_PROCESSED_NEG)
             {
-                return " (doc_proc_status & " + ((uint)EProcStatusCheckList.STC_P_RES_ERR).ToString() + ")>0 ";
+                return " (doc_proc_status & " + ((uint)CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_BAD).ToString() + ")>0 ";
             }
 
             if (filter_name == RC1459UserFilter.U1459_FILTER_ABS_OUT_KO_PROCESSED)
             {
-                return " (doc_proc_status & " + ((uint)(EProcStatusCheckList.STC_P_RES_ERR | EProcStatusCheckList.STC_P_RES_DONE)).ToString() + ")>0 ";
+                return " (doc_proc_status & " + ((uint)(CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_BAD | CE1459DocProcStatus.DOC1459_KO_DOC_STATUS_OK)).ToString() + ")>0 ";
             }
             if(filter_name == RC1459UserFilter.U1459_FILTER_INWORK_TRAN_CB_FAIL)
             {
-                return " (doc_proc_status & " + ((uint)EProcStatusCheckList.STC_FC_TRAN_CB_TAR_FAIL).ToString() + ")>0 ";
+                return " (doc_proc_status & " + ((uint)CE1459DocProcStatus.DOC1459_CB_PROC_STATUS_BAD).ToString() + ")>0 ";
             }
 
             // An unknown preset name matches every row, so it never hides data.

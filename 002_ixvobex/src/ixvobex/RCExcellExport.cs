@@ -77,6 +77,15 @@ namespace ixvobex
             File.WriteAllLines(out_file_name, ss, System.Text.Encoding.Default);
 
         }
+
+        // Экспорт в Excel: список пишется во временный CSV-файл, который открывается программой,
+        // связанной с CSV в системе (Excel).
+        public static void export_list(List<ListViewItem> items_list, List<string> col_names)
+        {
+            string out_file_name = Path.Combine(Path.GetTempPath(), "ixvobex_export_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".csv");
+            export_list_csv(items_list, col_names, out_file_name, col_names.Count);
+            System.Diagnostics.Process.Start(out_file_name);
+        }
     }
 
 }

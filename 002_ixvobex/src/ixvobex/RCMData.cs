@@ -333,7 +333,7 @@ namespace ixvobex
             EDocType dt = doc_internal_type;
             if (is_rex_item)
             {
-                if (rex_status == ERexDelivStatus.UNDEF)
+                if (rex_status == ERexDelivStatus.DOC_REX_DLV_NOT_SET)
                 {
                     return 0;
                 }
@@ -396,13 +396,13 @@ namespace ixvobex
             {
                 // For receipt documents proc_status is compared as a whole value, not tested bit
                 // by bit as it is for reports.
-                if (this.proc_status == (uint)CEDocProcStatusIes.ERROR ||
-                    this.proc_status == (uint)CEDocProcStatusIes.ERROR_TOO_OLD)
+                if (this.proc_status == (uint)CEDocProcStatus.DOC_PROC_STATUS_IES1_BAD ||
+                    this.proc_status == (uint)CEDocProcStatus.DOC_PROC_STATUS_IES2_BAD)
                 {
                     use_bck_colour = true;
                     return Color.LightSalmon;
                 }
-                if (this.proc_status == (uint)CEDocProcStatusIes.SENDED)
+                if (this.proc_status == (uint)CEDocProcStatus.DOC_PROC_STATUS_IES1_OK)
                 {
                     use_bck_colour = true;
                     return Color.Cornsilk;
@@ -414,19 +414,19 @@ namespace ixvobex
             {
                 // For reports proc_status is a bit set. Any error bit wins over ACCEPTED, so a
                 // report that is both accepted and failed shows as an error.
-                if ((this.proc_status & (uint)CEDocProcStatusRepA.ERROR)>0 ||
-                    (this.proc_status & (uint)CEDocProcStatusRepA.ERROR_DOC) > 0 ||
-                    (this.proc_status & (uint)CEDocProcStatusRepA.NTK_FOUND) > 0)
+                if ((this.proc_status & (uint)CEDocProcStatus.DOC_PROC_STATUS_IES1_BAD)>0 ||
+                    (this.proc_status & (uint)CEDocProcStatus.DOC_PROC_STATUS_IES2_BAD) > 0 ||
+                    (this.proc_status & (uint)CEDocProcStatus.TK_PROC_STATUS_BAD) > 0)
                 {
                     use_bck_colour = true;
                     return Color.LightSalmon;
                 }
-                if ((this.proc_status & (uint)CEDocProcStatusRepA.ACCEPTED) > 0)
+                if ((this.proc_status & (uint)CEDocProcStatus.DOC_PROC_STATUS_IES1_OK) > 0)
                 {
                     use_bck_colour = true;
                     // An accepted report that also carries a duplicate or document-control flag
                     // gets its own colour.
-                    if ((this.proc_status & (uint)(CEDocProcStatusRepA.ERROR_DUPL | CEDocProcStatusRepA.ERROR_DOCCTRL)) > 0)
+                    if ((this.proc_status & (uint)(CEDocProcStatus.DOC_PROC_STATUS_IES2_WARN | CEDocProcStatus.DOC_PROC_STATUS_IES2_OK)) > 0)
                     {
                         return Color.LightCyan;
                     }

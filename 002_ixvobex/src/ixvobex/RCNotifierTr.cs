@@ -469,7 +469,7 @@ namespace ixvobex
                                     {
                                         // A NORMAL reminder is sent once per key. Other types
                                         // repeat, limited by the repeat period below.
-                                        if (notnfos[ii].not_type == RCFormNotifyType.NOT_FORM_NOTIFY_NORMAL)
+                                        if (notnfos[ii].not_type == ENotifyFormType.FORM_NOT_TYPE_ONCE)
                                         {
                                             // был ли отправлен?
                                             if (db.do_scalar_query("SELECT COUNT(*) AS e1 FROM s_noty_before_stat WHERE not_id="

@@ -188,6 +188,11 @@ namespace ixvobex
         }
 
         /// <summary>
+        /// Данные вместо xml: unpack_from_xml оставляет значения по умолчанию, не разбирая xml.
+        /// </summary>
+        public const string NONEED_REGET_XML_DATA = "aaaaaaaaa";
+
+        /// <summary>
         /// Получить: На какой индекс вкладки редактора правил перейти при запросе по тегу
         /// </summary>
         /// <returns></returns>

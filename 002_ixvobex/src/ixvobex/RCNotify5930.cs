@@ -49,7 +49,7 @@ namespace ixvobex
             not_sub_type = _other.not_sub_type;
             delay_period_min = _other.delay_period_min;
         }
-        public override int get_tab_panel_index() { return (int)EADG_Pages.ADG_PAGE_5930_NOTIFY; }
+        public override int get_tab_panel_index() { return (int)EWTabPanels.TP_NOTIFY_5930; }
         /// <summary>
         /// Writes &lt;to&gt; and &lt;subj&gt; only when they are non-blank. Because of that,
         /// unpack_from_xml leaves those fields at their current values when the elements are

@@ -134,11 +134,11 @@ namespace ixvobex
 				}
 				catch (SystemException sex)
 				{
-					new TelretiaBaseException(sex);
+					new RexBaseException(sex);
 				}
 				catch (Exception ex)
 				{
-					new TelretiaBaseException(ex.Message, ex.Message, true, false);
+					new RexBaseException(ex.Message, ex.Message, true, false);
 				}
 
 				// Reached both after a caught exception and when mail_me was never built (e.g. an

@@ -431,7 +431,7 @@ namespace ixvobex
 				",  io_type, volume_id, fns_tag_id, tr_short_name, att_short_name, _tr_file_id, is_virtual, is_absolete, is_smev, is_ens " +
 				" FROM s_fns_files WHERE date(dt_create) >= " + sql_utils.DateTime_ToSqlDateStr(dt_prev_work_day, true)
 				+ " AND date(dt_create) <=" + sql_utils.DateTime_ToSqlDateStr(dt_prev_work_day_or_holyday, true)
-				+ " AND  io_type = B'" + (int)FNS_FILE_IO_TYPE.FNS_FILE_IO_IN + "' AND volume_id = " + (int)EAGT_PLACE_TYPE.APT_INCOMING
+				+ " AND  io_type = B'" + (int)EDocIOType.DOC_IN + "' AND volume_id = " + (int)EFnsVolumeType.FNS_VOLUME_440
 				+ " ORDER BY _tr_file_id, file_id "
 				, out reader, true, true);
 

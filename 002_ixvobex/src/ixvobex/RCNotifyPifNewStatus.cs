@@ -936,14 +936,14 @@ namespace ixvobex
 
             bool needSend = false;
 
-            if (ok_flag && result_proc == (uint)(ESResultProc.CON_RESULT_PROC_RECOG_CORRECT))
+            if (ok_flag && result_proc == CEDocProcStatus.DOC_PROC_STATUS_IES2_OK)
                 needSend = true;
 
-            if (error_flag && result_proc == (uint)(ESResultProc.CON_RESULT_PROC_RECOG_ERROR))
+            if (error_flag && result_proc == CEDocProcStatus.DOC_PROC_STATUS_IES2_BAD)
                 needSend = true;
 
             // warn_flag fires on the "begin processing" result, not on a separate warning result.
-            if (warn_flag && result_proc == (uint)(ESResultProc.CON_RESULT_PROC_BEGIN_PROCESSING))
+            if (warn_flag && result_proc == CEDocProcStatus.DOC_PROC_STATUS_IES2_WARN)
                 needSend = true;
 
             if (smtpc.noter_on && needSend)

@@ -207,7 +207,7 @@ namespace ixvobex {
             }
         }
         //проверяет может ли БД нормально работать
-        public static bool is_rc_tran_module_exists(PsDb db_conn, bool check_db_version) {
+        public static bool is_rc_tran_module_exists(PsDb db_conn, bool check_db_version = false) {
             DateTime start_UTC = DateTime.Now;
             REventTraceDisk flColTrEvent = new REventTraceDisk("проверка БД на наличие обновления по ВПБР...");
             //--

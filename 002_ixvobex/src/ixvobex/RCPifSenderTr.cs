@@ -102,7 +102,7 @@ namespace ixvobex
 
                 // The returned string is the GUID the service gave the file; it becomes file_guid,
                 // and only rows with a null file_guid are picked up again.
-                string srez = http_client.sendMessage(all_full_paths[ifiles], "",ref rez);
+                string srez = http_client.sendMessage(all_full_paths[ifiles], "",out rez);
                 if (!rez.isOk())
                 {
                     throw new RexBaseException(rez.message, rez.messageEx, true, false);
@@ -491,7 +491,7 @@ namespace ixvobex
                     {
                         EsodStatus stat = new EsodStatus(ress.Status);
                         // наличие даты у полной обработки является признаков обновления и перехода в это состояние
-                        if (stat.getStatusKey() == StatusKey.SS_RECEIVED || stat.getStatusKey() == StatusKey.SS_SENT)
+                        if (stat.getStatusKey() == StatusKey.delivered || stat.getStatusKey() == StatusKey.sent)
                         {
                             if (ress.StatusTime != DateTime.MinValue)
                             {

@@ -82,8 +82,8 @@ namespace ixvobex
             }
 
             // Any rule holding a mail-send step gets no temporary copy at all, whichever step the
-            // re-run would start from.
-            for (int o_i = 0; o_i < operations.Length; o_i++ )
+            // re-run would start from (op_names holds no such step now).
+            for (int o_i = 0; o_i < operations.Length && (int)RCRuleOperations.RULE_OP_CALL_MAIL_SEND < RCRuleOperationBase.op_names.Length; o_i++ )
             {
                 if (operations[o_i].get_op_descr().get_op_name() == RCRuleOperationBase.op_names[(int)RCRuleOperations.RULE_OP_CALL_MAIL_SEND])
                 {
@@ -246,7 +246,9 @@ namespace ixvobex
         {
             Encoding rnpack_encoding = Encoding.Default;
             string rnpack_s = pack_to_xml(false, true, true);
-            return Crc32.Compute(rnpack_encoding.GetBytes(rnpack_s)).ToString("X8");
+            ICSharpCode.SharpZipLib.Checksum.Crc32 rnpack_crc = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+            rnpack_crc.Update(rnpack_encoding.GetBytes(rnpack_s));
+            return rnpack_crc.Value.ToString("X8");
         }
 
         public void clear_op_list()

@@ -526,7 +526,7 @@ namespace ixvobex
                         _Cb550In.sendNotifyOk(proc_report_200 + sb_res_ok.ToString(), proc_report_220 + sb_res_ok_uv.ToString(), "");
 
                         //события
-                        REvent _f_event = new REvent(ELogLevel.LOG_LEVEL_INFO, ELogType.USUAL_ACTION,
+                        REvent _f_event = new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_SYSTEM,
                             "Обработано входных файлов по 550-П:" + (DocFiles.Count + UvFiles.Count).ToString() +
                             ", Скопировано входных файлов по 550-П в папку назначения: " + (fileDocMoved + fileUvMoved).ToString(),
                             full_msg_600);

@@ -543,7 +543,7 @@ namespace ixvobex
                     fns_ctx.sendNotifyOk("", "", warn_summary_string);
 
                     //--- пишем итог
-                    new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_NONE, "Обработано исходящих файлов по 550-П:" + 
+                    new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_SYSTEM, "Обработано исходящих файлов по 550-П:" + 
                         lst_files_4_met_info.Count.ToString() 
                         + @", " + XML_short_info, sb_source_files_info.ToString()).set_context_params(context).log();
                 }

@@ -102,7 +102,7 @@ namespace ixvobex
             op_form.fill_input_agr_ctrl(input_params[0], 1, false, false, false, null, null);
             op_form.fill_input_agr_ctrl(input_params[1], 2, false, false, false, null, null);
             op_form.fill_input_agr_ctrl(input_params[2], 3, false, false, false, EDocRFoivWorkFlowType.get_st_flow_list(), null);
-            op_form.fill_input_cb(4, "Выгружать в папку результата квитанции о приеме отправленных архивов", save_uv_arch_res, iseditable: true);
+            op_form.fill_input_cb(4, "Выгружать в папку результата квитанции о приеме отправленных архивов", save_uv_arch_res);
             op_form.fill_result_panel(result);
             op_form.fill_result_secondary_panel(result_secondary);
         }
@@ -149,11 +149,11 @@ namespace ixvobex
             {
                 if (v_f_workflow == 2)
                 {
-                    file_enum = new RFoivInDirEnumerator(db_con, new EnRFoivCharterType("xz"), _for_local_results: true);
+                    file_enum = new RFoivInDirEnumerator(db_con, new EnRFoivCharterType("xz"), is_test: true);
                 }
                 else
                 {
-                    file_enum = new RFoivInDirEnumerator(db_con, new EnRFoivCharterType("xz"), _for_local_results: false);
+                    file_enum = new RFoivInDirEnumerator(db_con, new EnRFoivCharterType("xz"), is_test: false);
                 }
             }
 

@@ -181,16 +181,16 @@ namespace ixvobex
 
             op_form.init_base_geometry((int)0);
             op_form.fill_extra_params_panel();
-            op_form.fill_input_agr_ctrl(input_params[0], (int)1, (bool)false, (bool)false, (bool)false, (List<string>)null, (EventHandler)null);
+            op_form.fill_input_agr_ctrl(input_params[0], (int)1, (bool)false, (bool)false, (bool)false, (List<string>)null, (epvv_workflow.RCEpvvOutEnvelopeParams)null);
             List<string> acc_name_list = load_acc_for_list(db_conn);
             // An empty list is passed as null, so the control gets no list of choices.
             if (acc_name_list.Count == 0)
             {
                 acc_name_list = null;
             }
-            op_form.fill_input_agr_ctrl(input_params[1], (int)2, (bool)false, (bool)false, (bool)false, (List<string>)acc_name_list, (EventHandler)null);
-            op_form.fill_input_agr_ctrl(input_params[2], (int)3, (bool)false, (bool)false, (bool)false, (List<string>)null, (EventHandler)null);
-            op_form.fill_input_agr_ctrl(input_params[3], (int)4, (bool)false, (bool)false, (bool)false, (List<string>)null, (EventHandler)null);
+            op_form.fill_input_agr_ctrl(input_params[1], (int)2, (bool)false, (bool)false, (bool)false, (List<string>)acc_name_list, (epvv_workflow.RCEpvvOutEnvelopeParams)null);
+            op_form.fill_input_agr_ctrl(input_params[2], (int)3, (bool)false, (bool)false, (bool)false, (List<string>)null, (epvv_workflow.RCEpvvOutEnvelopeParams)null);
+            op_form.fill_input_agr_ctrl(input_params[3], (int)4, (bool)false, (bool)false, (bool)false, (List<string>)null, (epvv_workflow.RCEpvvOutEnvelopeParams)null);
             op_form.fill_input_cb((int)5, "Выполнять расшифровку/проверку УКЭП", (bool)this.do_skzi_steps, (bool)true);
             op_form.fill_result_panel(result);
             op_form.fill_result_secondary_panel(result_secondary);
@@ -464,7 +464,7 @@ namespace ixvobex
             {
                 // The cache enumerator is limited to the transport rule named for this rc rule, so
                 // only messages routed by that rule are listed.
-                s_proc.fill_input_runtime_values(input_params, get_op_name(), flag_in_files_removed, flag_may_block_process, f_recvr, null, cache_dir_enumerator, (Dictionary<long, string>)null);
+                s_proc.fill_input_runtime_values(input_params, get_op_name(), flag_in_files_removed, flag_may_block_process, f_recvr, null, cache_dir_enumerator, null);
             }
 
             string[] in_file_names = null;

@@ -160,10 +160,10 @@ namespace ixvobex
 						if( value_str_l1_temp_2.IndexOf("Подлинность и целостность ОЭС подтверждена. ОЭС принят в обработку",
 							StringComparison.OrdinalIgnoreCase) > -1)
 						{
-							result_proc = (int)CEDocProcStatus.DPS_INS_KVIT_1_SUCC;
+							result_proc = (int)CEDocProcStatus.DOC_PROC_STATUS_IES1_OK;
 						}
 						else
-							result_proc = (int)CEDocProcStatus.DPS_INS_KVIT_1_ERR;
+							result_proc = (int)CEDocProcStatus.DOC_PROC_STATUS_IES1_BAD;
 					}
 					if(doc_type == EDocType.DOC_TYPE_KLICO_IES2)
 					{
@@ -190,13 +190,13 @@ namespace ixvobex
 							}
 							result_in_num += char_temp.ToString();
 						}
-						result_proc = (int)CEDocProcStatus.DPS_SVD_KVIT_2_INS_ERR;
+						result_proc = (int)CEDocProcStatus.DOC_PROC_STATUS_IES2_BAD;
 						if(is_end_num && result_in_num.Length > 0)
 						{
 							if(result_in_num == "0") 
-								result_proc = (int)CEDocProcStatus.DPS_SVD_KVIT_2_INS_SUCC;
+								result_proc = (int)CEDocProcStatus.DOC_PROC_STATUS_IES2_OK;
 							if(result_in_num == "1") 
-								result_proc = (int)CEDocProcStatus.DPS_SVD_KVIT_2_INS_PART;
+								result_proc = (int)CEDocProcStatus.DOC_PROC_STATUS_IES2_WARN;
 						}
 					}
 
@@ -307,7 +307,7 @@ qweruiwero
 weriweru
 werui";
 						string body_short = "wqeru qwiero wqeir";
-						uint result_proc = (uint)CEDocProcStatus.DPS_SVD_KVIT_2_INS_ERR;
+						uint result_proc = (uint)CEDocProcStatus.DOC_PROC_STATUS_IES2_BAD;
 						// Every value assigned above is overwritten by the out parameters of
 						// parse_kliko_kvit, so none of them reaches the database.
 						string err_text = "";
@@ -451,7 +451,7 @@ werui";
 							"," + ((uint)result_proc).ToString() +
 							"," + context.get_curr_rule_id().ToString() +
 							",:param03" +
-							"," + ((int)RCFileType.IO_TYPE_INPUT).ToString() + ")";
+							"," + ((int)EDocIOType.DOC_IN).ToString() + ")";
 
 						db_con.do_command_query_par(sql_cmd, new string[] { file_short_name, file_path,
 							context.get_curr_rule_name(), str_doc_req }, true);

@@ -29,14 +29,14 @@ namespace ixvobex
             input_params[0] = new RCOpArgDescriptor();
             input_params[0].arg_info = "входной список файлов. (маска)";
             input_params[0].arg_name = "Входной список файлов";
-            input_params[0].arg_type = RCRuleOperationBase.RCOpArgType.OP_ARG_TYPE_FILE;
+            input_params[0].arg_type = RCOpArgType.OP_ARG_TYPE_FILE;
             input_params[0].is_file_type = true;
             input_params[0].is_list = true;
 
             result = new RCOpArgDescriptor();
             result.arg_info = "маска файла пути назначения (должна содержать <RES_NAME>.<RES_EXT>) ";
             result.arg_name = "маска файла пути назначения";
-            result.arg_type = RCRuleOperationBase.RCOpArgType.OP_ARG_TYPE_FILE;
+            result.arg_type = RCOpArgType.OP_ARG_TYPE_FILE;
             result.is_list = true;
 
             // The is_RO_ overrides return false, so these true values are fixed. Inputs are always
@@ -314,7 +314,7 @@ namespace ixvobex
                             ((int)doc_type).ToString() + "," +
                             doc_tag_id.ToString()+ ",NULL," + in_code.ToString() + "," +
                             context.get_curr_rule_id().ToString() + ",:param03," +
-                            ((int)RexDbFile.EnRexDbFileIOType.FILE_IO_GET_FROM_AGENT).ToString() + ")";
+                            ((int)EDocIOType.DOC_IN).ToString() + ")";
 
                         db_con.do_command_query_par(query,
                             new string[] { outf_sname, outf_spath, context.get_curr_rule_name() });

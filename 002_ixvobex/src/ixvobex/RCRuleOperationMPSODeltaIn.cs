@@ -306,7 +306,7 @@ namespace ixvobex
                             string body_XML_str = "";
                             string body_ASif_str = "";
 
-                            uint proc_status = (uint)CEDocProcStatus.EDocProcStatus.DATA_LOADED_TO_BASE;
+                            uint proc_status = CEDocProcStatus.DOC_PROC_STATUS_NOT_SET;
                             string resStr = "";
                             string request_id = "";
 

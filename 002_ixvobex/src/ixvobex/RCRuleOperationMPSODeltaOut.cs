@@ -506,12 +506,12 @@ namespace ixvobex
                                       ((int)gen_out_doc.doc_type).ToString()
                                        + "," + id_tag_for_use.ToString() + "," +
                                         "NULL" + "," +
-                                      ((uint)RCFileStatusType.FILE_STAT_CHECK_NEEDED).ToString()
+                                      CEDocProcStatus.DOC_PROC_STATUS_NOT_SET.ToString()
 
                                        + "," + context.get_curr_rule_id().ToString() + "," +
                                        ":param03"
                                        + "," +
-                                       ((int)FileIOType.FILE_TYPE_OUTPUT).ToString()
+                                       ((int)EDocIOType.DOC_OUT).ToString()
                                        + "," + ":param04"
                                        +", " + 	doc_type_out_value +
                                        ")";
@@ -570,12 +570,12 @@ namespace ixvobex
                        " VALUES (" + tr_file_id.ToString() + "," +
                        sql_utils.DateTime_ToSqlDateTimeStr(cb_context.get_result_file_time(), true) + "," +
                        "NULL,NULL," +
-                       ((int)RCTFileDeliveryStatusType.TR_FILE_STAT_CREATED).ToString() + "," +
+                       ((int)ERexDelivStatus.DOC_REX_DLV_NOT_SET).ToString() + "," +
                        "NULL," +
                        ":param01" + "," +
                        ":param02" + "," +
                        "NULL," +
-                       ((int)FileIOType.FILE_TYPE_OUTPUT).ToString() + "," +
+                       ((int)EDocIOType.DOC_OUT).ToString() + "," +
                        context.get_curr_rule_id().ToString() + "," +
                        ":param03" +
                        ")";

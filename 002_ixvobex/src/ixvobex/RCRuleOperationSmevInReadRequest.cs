@@ -187,7 +187,7 @@ namespace ixvobex
             if (db_con != null)
             {
                 RCLocalDbConfig local_db_config = new RCLocalDbConfig(db_con);
-                RCFns311440Config conf = local_db_config.get_current_fns311440_config();
+                RCFnsConfig conf = local_db_config.get_current_fns311440_config();
                 def_sl = conf.ex_sett_smev_in_scan_period_sec;
             }
 

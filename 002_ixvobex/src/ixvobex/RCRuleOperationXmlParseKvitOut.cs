@@ -33,14 +33,14 @@ namespace ixvobex
             input_params[0] = new RCOpArgDescriptor();
             input_params[0].arg_info = "входной список файлов. (маска)";
             input_params[0].arg_name = "Входной список файлов";
-            input_params[0].arg_type = RCRuleOperationBase.RCOpArgType.OP_ARG_TYPE_FILE;
+            input_params[0].arg_type = RCOpArgType.OP_ARG_TYPE_FILE;
             input_params[0].is_file_type = true;
             input_params[0].is_list = true;
 
             result = new RCOpArgDescriptor();
             result.arg_info = "маска файла пути назначения (должна содержать <RES_NAME>.<RES_EXT>) ";
             result.arg_name = "маска файла пути назначения";
-            result.arg_type = RCRuleOperationBase.RCOpArgType.OP_ARG_TYPE_FILE;
+            result.arg_type = RCOpArgType.OP_ARG_TYPE_FILE;
             result.is_list = true;
 
             // Both flags are set to true here, yet the is_RO_ overrides below return false, so the
@@ -333,7 +333,7 @@ namespace ixvobex
                             ((int)doc_type).ToString() + "," +
                             doc_tag_id.ToString()+ ",NULL," + in_code.ToString() + "," +
                             context.get_curr_rule_id().ToString() + ",:param03," +
-                            ((int)RexDbFile.EnRexDbFileIOType.FILE_IO_GET_FROM_AGENT).ToString() + ","+sql_utils.StrOrNull(doc_guid2)+")";
+                            ((int)EDocIOType.DOC_IN).ToString() + ","+sql_utils.StrOrNull(doc_guid2)+")";
 
                         // Short name, path and rule name go in as bound parameters, while the
                         // other values are placed directly into the SQL text.

@@ -230,7 +230,7 @@ namespace ixvobex
 
             // The XML goes in as the :param01 parameter, while the name is embedded through
             // StrVal.
-            int rows = db_conn.do_command_query_par( q, new string[] { sql_xml_str }, true, true );
+            long rows = db_conn.do_command_query_par( q, new string[] { sql_xml_str }, true, true );
         }
 
         /// <summary>

@@ -371,9 +371,9 @@ namespace ixvobex
 
                 NpgsqlDataReader dr2 = null;
                 //s_wconfs константа не используется паралельно - одиночная блокировка
-                Int64 count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wconfs WHERE skzi_type=" + ((Int32)EnKSMType.KSM_TYPE_WERBA).ToString(),  true,  true);
+                Int64 count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wconfs WHERE skzi_type=" + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_WERBA).ToString(),  true,  true);
                 w_confs = new RCWerbaConf[count1];
-                db_conn.do_exec_query("SELECT * FROM s_wconfs WHERE skzi_type=" + ((Int32)EnKSMType.KSM_TYPE_WERBA).ToString() + " ORDER BY wconf_id", out dr2,  true,  true);
+                db_conn.do_exec_query("SELECT * FROM s_wconfs WHERE skzi_type=" + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_WERBA).ToString() + " ORDER BY wconf_id", out dr2,  true,  true);
                 int i1 = 0;
                 while (dr2.Read())
                 {
@@ -383,10 +383,10 @@ namespace ixvobex
                 dr2.Close();
 
                 //s_wcontacts константа не используется паралельно - одиночная блокировка
-                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EnKSMType.KSM_TYPE_WERBA).ToString() + ")",  true,  true);
+                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_WERBA).ToString() + ")",  true,  true);
                 w_contacts = new RCWerbaContact[count1];
                 i1 = 0;
-                db_conn.do_exec_query("SELECT * FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EnKSMType.KSM_TYPE_WERBA).ToString() + ") ORDER BY wcontact_id, wconf_id", out dr2,  true,  true);
+                db_conn.do_exec_query("SELECT * FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_WERBA).ToString() + ") ORDER BY wcontact_id, wconf_id", out dr2,  true,  true);
                 while (dr2.Read())
                 {
                     w_contacts[i1] = new RCWerbaContact(dr2, w_confs);
@@ -395,9 +395,9 @@ namespace ixvobex
                 dr2.Close();
 
                 //s_wconfs константа не используется паралельно - одиночная блокировка
-                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wconfs WHERE skzi_type=" + ((Int32)EnKSMType.KSM_TYPE_SIGNA).ToString(),  true,  true);
+                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wconfs WHERE skzi_type=" + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_SIGNA).ToString(),  true,  true);
                 s_confs = new RCSignaConf[count1];
-                db_conn.do_exec_query("SELECT * FROM s_wconfs WHERE skzi_type=" + ((Int32)EnKSMType.KSM_TYPE_SIGNA).ToString() + " ORDER BY wconf_id", out dr2,  true,  true);
+                db_conn.do_exec_query("SELECT * FROM s_wconfs WHERE skzi_type=" + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_SIGNA).ToString() + " ORDER BY wconf_id", out dr2,  true,  true);
                 i1 = 0;
                 while (dr2.Read())
                 {
@@ -406,10 +406,10 @@ namespace ixvobex
                 dr2.Close();
 
                 //s_wcontacts константа не используется паралельно - одиночная блокировка
-                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EnKSMType.KSM_TYPE_SIGNA).ToString() + ")",  true,  true);
+                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_SIGNA).ToString() + ")",  true,  true);
                 s_contacts = new RCSignaContact[count1];
                 i1 = 0;
-                db_conn.do_exec_query("SELECT * FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EnKSMType.KSM_TYPE_SIGNA).ToString() + ") ORDER BY wcontact_id, wconf_id", out dr2,  true,  true);
+                db_conn.do_exec_query("SELECT * FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_SIGNA).ToString() + ") ORDER BY wcontact_id, wconf_id", out dr2,  true,  true);
                 while (dr2.Read())
                 {
                     s_contacts[i1++] = new RCSignaContact((dr2), s_confs);
@@ -417,7 +417,7 @@ namespace ixvobex
                 dr2.Close();
 
                 //s_wconfs константа не используется паралельно - одиночная блокировка
-                db_conn.do_exec_query("SELECT * FROM s_wconfs WHERE skzi_type=" + ((Int32)EnKSMType.KSM_TYPE_CRYPTO_PRO).ToString() + " ORDER BY wconf_id", out dr2,  true,  true);
+                db_conn.do_exec_query("SELECT * FROM s_wconfs WHERE skzi_type=" + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_CPRO).ToString() + " ORDER BY wconf_id", out dr2,  true,  true);
                 
                 if (dr2.Read())                
                 {
@@ -430,14 +430,14 @@ namespace ixvobex
                 dr2.Close();
 
                 //s_wcontacts константа не используется паралельно - одиночная блокировка
-                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EnKSMType.KSM_TYPE_CRYPTO_PRO).ToString() + ")", true, true);
+                count1 = (Int64)db_conn.do_scalar_query("SELECT COUNT(*) FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_CPRO).ToString() + ")", true, true);
                 // With zero contacts, an empty array is kept and the query is skipped. The array
                 // is never null after a contact reload.
                 crypto_contacts = new RCCryptoContact[count1];
                 if (count1 > 0)
                 {
                     i1 = 0;
-                    db_conn.do_exec_query("SELECT * FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EnKSMType.KSM_TYPE_CRYPTO_PRO).ToString() + ") ORDER BY wcontact_id, wconf_id", out dr2,  true,  true);
+                    db_conn.do_exec_query("SELECT * FROM s_wcontacts WHERE wconf_id IN (SELECT wconf_id FROM s_wconfs WHERE skzi_type = " + ((Int32)EN_SKZI_TYPE.SKZI_TYPE_CPRO).ToString() + ") ORDER BY wcontact_id, wconf_id", out dr2,  true,  true);
                     while (dr2.Read())
                     {
                         crypto_contacts[i1++] = new RCCryptoContact((dr2), crypto_conf);

@@ -72,10 +72,11 @@ namespace ixvobex
         }
 
         //устанавливает/заполняет контектные поля события
-        public void set_context_params(RCWorkContext wc)
+        public REvent set_context_params(RCWorkContext wc)
         {
             ex_rule_id = wc.get_curr_rule_id();
             ex_rule_name = wc.get_curr_rule_name();
+            return this;
         }
 
         /// <summary>

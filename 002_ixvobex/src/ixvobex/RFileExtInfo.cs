@@ -272,7 +272,7 @@ namespace ixvobex
 
                     // добавить статус доставки (ворд)
                     txt_str += "СТАТУС ОБРАБОТКИ ГУ ЦБ: ";
-                    if (full_elem.rex_status == ERexDelivStatus.DOC_REX_DLV_NON)
+                    if (full_elem.rex_status == ERexDelivStatus.DOC_REX_DLV_NOT_SET)
                     {
                         txt_str += "квитанций ТКвит не приходило.";
                     }

@@ -115,7 +115,7 @@ namespace ixvobex
                 // with the 15-second limit below this spreads checks over several runs instead of
                 // always retrying the same head of the list.
                 db_conn.do_exec_query("SELECT file_id, smev_client_id, cba_msg_full_f_path, smev_msg_dt_out FROM s_sfr_2207 " +
-                    "WHERE io_type = " + (int)ces_Direction.ESDIR_OUT + " AND smev_msg_id IS NULL AND NOT is_absolete AND ssf_message IS NULL " +
+                    "WHERE io_type = " + (int)EDocIOType.DOC_OUT + " AND smev_msg_id IS NULL AND NOT is_absolete AND ssf_message IS NULL " +
                     "AND dt_create > " + sql_utils.DateTime_ToSqlDateStr(dt_step, true) + " " + 
                     "ORDER BY dt_last_check_smev_msg_id_count ", out set, true, true);
                 // Rows are copied into lists and the reader is closed before any update, because

@@ -723,7 +723,7 @@ namespace ixvobex
         {
             // Any status other than error or OK, including no status, gives an empty string. is_p5
             // only changes the OK wording.
-            if (ds == ERexDelivStatus.DOC_REX_DLV_NO_STATUS)
+            if (ds == ERexDelivStatus.DOC_REX_DLV_NOT_SET)
                 return "";
             if (is_p5)
             {

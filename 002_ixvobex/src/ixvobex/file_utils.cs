@@ -937,7 +937,7 @@ namespace ixvobex
                 }
             }
         }
-        public static bool safe_copy_file(string source_f_path, string dest_f_path, int tr_count)
+        public static bool safe_copy_file(string source_f_path, string dest_f_path, int tr_count = 1)
         {
             bool pre_del_completed = true;
             int pre_del_sec = 5;
@@ -1135,7 +1135,7 @@ namespace ixvobex
         /// Returns false only after all attempts failed with IOException, and it logs a warning in
         /// that case. On success or any other exception it returns true.
         /// </summary>
-        public static bool try_block_file(string full_f_path, int timeout_sec)
+        public static bool try_block_file(string full_f_path, int timeout_sec = 6)
         {
             bool res = true;
             FileStream file_ = null;

@@ -618,7 +618,7 @@ namespace ixvobex
                 return "NULL";
             return val.ToString();
         }
-        public static string IntOrNull(int val, int v1)
+        public static string IntOrNull(int val, int v1 = -1)
         {
             if (val == v1)
                 return "NULL";

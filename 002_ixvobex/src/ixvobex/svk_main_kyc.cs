@@ -153,10 +153,10 @@ namespace ixvobex
                 return " in_proc_status>0 ";            
 
             if (filter_name == UKYC_FILTER_OUT_ERROR)            
-                return " tr_last_status=" + ((int)EMessageEDTrasportStatus.EDTS_ROUTE_GLOBALERR).ToString()
-                    + " OR tr_last_status=" + ((int)EMessageEDTrasportStatus.EDTS_RO_NOT_ACCEPTED).ToString()
-                    + " OR tr_last_status=" + ((int)EMessageEDTrasportStatus.EDTS_RO_SEMANTICERR).ToString()
-                    + " OR tr_last_status=" + ((int)EMessageEDTrasportStatus.EDTS_RO_CONFIRM_TO).ToString() + " ";
+                return " tr_last_status=" + ((int)EsodHttpClient.StatusKey.error).ToString()
+                    + " OR tr_last_status=" + ((int)EsodHttpClient.StatusKey.rejected).ToString()
+                    + " OR tr_last_status=" + ((int)EsodHttpClient.StatusKey.unknown).ToString()
+                    + " OR tr_last_status=" + ((int)EsodHttpClient.StatusKey.certificate_expected).ToString() + " ";
             
             if (filter_name == UKYC_FILTER_DEF_TODAY)
                 return " date(dt_create)=" + sql_utils.DateTime_ToSqlDateStr(dt0);
@@ -578,11 +578,11 @@ namespace ixvobex
             EKycDocViewStyle vs_style = get_view_style();
             if (base_type == EFilterBaseType.MSG_FILTER_KYC_IN)
             { // входящие
-                where_restriction = " WHERE  ( io_type = " + ((int)EMessageIoType.EMessageIoTypeIn).ToString() + " ) ";
+                where_restriction = " WHERE  ( io_type = " + ((int)EDocIOType.DOC_IN).ToString() + " ) ";
             }
             if (base_type == EFilterBaseType.MSG_FILTER_KYC_OUT)
             { // исходящие
-                where_restriction = " WHERE  ( io_type = " + ((int)EMessageIoType.EMessageIoTypeOut).ToString() + " ) ";
+                where_restriction = " WHERE  ( io_type = " + ((int)EDocIOType.DOC_OUT).ToString() + " ) ";
             }
 
             // In the report-date view, rows without tr_doc_date are dropped before any filters are

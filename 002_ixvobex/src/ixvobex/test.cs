@@ -122,7 +122,7 @@ namespace ixvobex
 
             op_form.fill_input_agr_ctrl(input_params[1], 2, true, true, true);
 
-            string[] makers = EDocRFoivWorkFlowType.get_st_flow_list();
+            List<string> makers = EDocRFoivWorkFlowType.get_st_flow_list();
             op_form.fill_input_agr_ctrl(input_params[2], 3, false, false, false, makers);
         }
 

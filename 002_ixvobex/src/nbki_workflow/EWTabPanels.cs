@@ -6,6 +6,7 @@ namespace ixvobex
     /// </summary>
     public enum EWTabPanels
     {
+        TP_NOTIFY_5930 = 13,        // tabPage5930
         TP_NOTIFY_NBKI = 21         // tabPageNoteNbki
     };
 }
