@@ -1,7 +1,7 @@
 // Stand-in for the licence model CRAuthModel (missing): it accepts no key. See README, "Stand-ins".
 // decode_key/decode_key2 refuse every key (false, no checksum, no expiry, no feature bits), and
 // Rex322Pwd/Pwd2Rex32 read and write no hidden password: they give an empty one, so every check ends in
-// its refusal, and the service takes its database password from the machine's PostgreSQL password file.
+// its refusal (the service's database settings, whose password is hidden this way, are not valid).
 using System;
 
 namespace ixvobex

@@ -243,8 +243,9 @@ namespace ixvobex.Tests
 
         /// <summary>
         /// Program.Main's window started on the work folder: Load reads rsvk_conf.xml and starts the
-        /// threads, RCIntTr reads the rules and has the form redraw the rules tree; closing the window
-        /// stops the threads, and the worker thread closes it for good (FormFinalClose).
+        /// threads, RCIntTr reads the rules and has the form redraw the rules tree, RCTimerTr fills
+        /// the events journal; closing the window stops the threads, and the worker thread closes it
+        /// for good (FormFinalClose).
         /// </summary>
         [Fact]
         public void MainWindow_Start_ShowsDbRulesInTree_AndCloseStopsThreads()
@@ -252,6 +253,7 @@ namespace ixvobex.Tests
             List<string> tree = null;
             List<string> boxes = null;
             bool closed = false;
+            int evt_cells = -1, evt_columns = -2;
             string old_dir = Directory.GetCurrentDirectory();
             try
             {
@@ -260,15 +262,21 @@ namespace ixvobex.Tests
                 {
                     CFormIxvoBex form = new CFormIxvoBex();
                     TreeView tr = Ctl<TreeView>(form, "treeRules");
+                    ListView evts = Ctl<ListView>(form, "MainEvtList");
                     DateTime until = DateTime.Now.AddSeconds(40);
                     using (MessageBoxWatcher mb = new MessageBoxWatcher(DialogResult.OK))
                     {
                         Poll(() =>
                         {
                             List<string> texts = AllNodeTexts(tr.Nodes);
-                            if (!texts.Contains(WindowDbFixture.RuleIn) && DateTime.Now < until)
+                            if ((!texts.Contains(WindowDbFixture.RuleIn) || evts.VirtualListSize == 0) && DateTime.Now < until)
                                 return false;
                             tree = texts;
+                            if (evts.VirtualListSize > 0)
+                            {
+                                evt_cells = evts.Items[0].SubItems.Count;
+                                evt_columns = evts.Columns.Count;
+                            }
                             form.Close();
                             return true;
                         });
@@ -290,6 +298,8 @@ namespace ixvobex.Tests
             Assert.Contains("Исходящие", tree);
             Assert.Contains(WindowDbFixture.RuleIn, tree);
             Assert.Contains(WindowDbFixture.RuleOut, tree);
+            // The events journal (RCTimerTr) shows the start events in the filter's columns.
+            Assert.Equal(evt_columns, evt_cells);
             Assert.True(closed);
             Assert.True(TrGlobal.is_worker_ended);
             Assert.Equal(EThreadState.THREAD_ENDED, TrGlobal.int_tr.get_thread_state());

@@ -23,6 +23,8 @@ namespace ixvobex
         /// </summary>
         public void FormReloadEvents1(REventMini[] evts, ListViewItem[] items, bool force_full_update, RChData_Indexes d_index, RCFilter filter)
         {
+            // The columns follow the filter's row layout (icon column first).
+            filter.check_col_header(MainEvtList.Columns);
             bool append;
             if (d_index.get_is_db_connected())
             {
@@ -67,6 +69,7 @@ namespace ixvobex
         /// </summary>
         public void FormReloadEvents2(REventMini[] evts, RCFilter filter)
         {
+            filter.check_col_header(MainEvtList.Columns);
             if (evts == null)
             {
                 main_evt_buffer.clear_all();

@@ -718,7 +718,8 @@ namespace ixvobex
 
 		/// <summary>
 		/// Session identity is set first. Any failure during initialisation shows a message and
-		/// exits, with close_from_outside set so FormClosing lets the close go through.
+		/// exits, with close_from_outside set so FormClosing lets the close go through. The exit runs
+		/// after Load has returned: under Mono a maximized form closed inside its Load breaks Application.Run.
 		/// </summary>
 		private void CFormIxvoBex_Load(object sender, EventArgs e)
 		{
@@ -751,16 +752,14 @@ namespace ixvobex
 			{
 				System.Windows.Forms.MessageBox.Show(ex.get_long_message(), TrGlobal.GetMainAppName(), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
 				this.close_from_outside = true;
-				System.Windows.Forms.Application.Exit();
-				base.Close();
+				base.BeginInvoke(new MethodInvoker(delegate { System.Windows.Forms.Application.Exit(); base.Close(); }));
 			}
 			catch (Exception ex2)
 			{
 				new REvent(ELogLevel.UA_LOG_ERROR, ELogType.UA_LOGT_SYSTEM, ex2.Message, "").log();
 				System.Windows.Forms.MessageBox.Show(ex2.Message, TrGlobal.GetMainAppName(), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
 				this.close_from_outside = true;
-				System.Windows.Forms.Application.Exit();
-				base.Close();
+				base.BeginInvoke(new MethodInvoker(delegate { System.Windows.Forms.Application.Exit(); base.Close(); }));
 			}
 		}
 
