@@ -80,14 +80,14 @@ namespace ixvobex.Tests
         }
     }
 
-    [CollectionDefinition("ixvobex.TrGlobal")]
+    [CollectionDefinition("ixvobex.TrGlobal", DisableParallelization = true)]
     public class TrGlobalCollection : ICollectionFixture<DataDbFixture>
     {
     }
 
     /// <summary>
-    /// One class in the collection that owns the program's static state (TrGlobal), so the tests run one
-    /// after another.
+    /// One class in a collection that owns the program's static state (TrGlobal): its tests run one after
+    /// another and not beside other collections.
     /// </summary>
     [Collection("ixvobex.TrGlobal")]
     public class DataTests
@@ -201,6 +201,8 @@ namespace ixvobex.Tests
                 opts.flush_config_on_disk();
 
                 Assert.True(File.Exists(Path.Combine(dir, TrGlobal.LocalCfgName + ".bak")));
+                // checked here first: a file that does not parse sends load_from_config to a message box
+                new System.Xml.XmlDocument().Load(Path.Combine(dir, TrGlobal.LocalCfgName));
                 CRIntOptions reread = new CRIntOptions(new RCLocalConfig(TrGlobal.LocalCfgName, dir));
                 Assert.True(reread.get_current_db_config().is_equal(nc));
                 Assert.Equal(321, reread.get_panel_split_width());
@@ -445,6 +447,64 @@ namespace ixvobex.Tests
             Assert.True(Array.TrueForAll(evts, e => e.get_level() == ELogLevel.UA_LOG_ERROR));
         }
 
+        [Fact]
+        public void DbWatchdog_FirstConnect_MovesFileSmtpAndKeyIntoDb()
+        {
+            // a new database and a settings file that still holds the SMTP and licence sections
+            RPsDbConfig dc = DataDbFixture.MakeConfig("ixv_wd_" + Guid.NewGuid().ToString("N").Substring(0, 12));
+            string dir = Path.Combine(Path.GetTempPath(), "ixv_wd_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            RCSmtpNoterConfig smtp = new RCSmtpNoterConfig();
+            smtp.smtp_host = "127.0.0.1";
+            smtp.user_from = "rcollector@bank.test";
+            smtp.user_to = "duty@bank.test";
+            smtp.noter_on = true;
+            RCAuthConfig key = new RCAuthConfig();
+            key.LicensedTo = "АО Тестовый банк";
+            key.EncodedKey = "QK7F-2MZD-88PA-X0RT";
+            File.WriteAllText(Path.Combine(dir, TrGlobal.LocalCfgName),
+                "<IxvoBexMainConfig>\r\n" + dc.get_xml_str() + "\r\n" + smtp.get_xml() + "\r\n" + key.get_xml() + "\r\n</IxvoBexMainConfig>");
+            try
+            {
+                string err;
+                Assert.True(CreateDbAsSettingsWindow(dc, out err), err);
+                TrGlobal.global_options = new CRIntOptions(new RCLocalConfig(TrGlobal.LocalCfgName, dir));
+                TrGlobal.app_stater = new RCAppStater();
+                RCDbEventerTr eventer = new RCDbEventerTr();
+                eventer.start();
+                try
+                {
+                    Assert.True(WaitFor(() => TrGlobal.app_stater.is_db_active(), 20000), "RCDbEventerTr did not switch the database on");
+                }
+                finally
+                {
+                    TrGlobal.app_stater.set_to_stop();
+                    Assert.True(WaitFor(() => eventer.get_thread_state() == EThreadState.THREAD_ENDED, 5000));
+                }
+
+                PsDb c = new PsDb();
+                Assert.True(c.connect(dc, false, 1));
+                Assert.Equal(1, c.do_scalar_query("SELECT COUNT(*) FROM s_options WHERE opt_id = 50 AND opt_val IS NOT NULL"));
+                Assert.Equal(smtp.get_xml(), new RCLocalDbConfig(c).get_current_smtp_noter_config().get_xml());
+                Assert.Equal(key.get_xml(), new RCLocalDbConfig(c).get_current_auth_config().get_xml());
+                c.disconnect();
+
+                // moved, not copied: the file no longer holds them
+                bool was_new;
+                RCLocalConfig reread = new RCLocalConfig(TrGlobal.LocalCfgName, dir);
+                reread.get_smtpnoter_config_for_db_opt_update(out was_new);
+                Assert.True(was_new);
+                reread.get_auth_config_for_db_opt_update(out was_new);
+                Assert.True(was_new);
+                Assert.True(reread.get_db_xml_config().is_equal(dc));
+            }
+            finally
+            {
+                DataDbFixture.DropDb(dc);
+                Directory.Delete(dir, true);
+            }
+        }
+
         // ---------------------------------------------------------------- user requests
 
         [Fact]
@@ -514,6 +574,9 @@ namespace ixvobex.Tests
                 smtp.smtp_port = smtp_srv.Port;
                 smtp.user_from = "rcollector@bank.test";
                 smtp.user_to = "default@bank.test";
+                // a login: with none the client asks for default credentials, which Mono does not have
+                smtp.user_name_login = "rcollector";
+                smtp.user_name_pwd = "smtp-pwd";
                 smtp.time_out_ms = 10000;
                 smtp.noter_on = true;
                 new RCLocalDbConfig(c).set_new_smtp_noter_config(smtp);
@@ -546,9 +609,10 @@ namespace ixvobex.Tests
                 // a rule error in the worker: try_send_base_error_notify
                 TrGlobal.ebuffer = new RCEventBuffer();
                 fd2.try_send_base_error_notify("ошибка чтения каталога", true, "правило 1");
-                Assert.True(smtp_srv.Wait(15000), "no message reached the SMTP listener");
+                Assert.True(smtp_srv.Wait(15000), "no message reached the SMTP listener: " + string.Join(" | ", TakeBufferedEvents().ConvertAll(e => e.get_long_message())));
                 Assert.Equal(new List<string> { "duty@bank.test", "boss@bank.test" }, smtp_srv.Recipients);
                 Assert.Equal("rcollector@bank.test", smtp_srv.From);
+                Assert.Equal("rcollector", smtp_srv.Login);
                 Assert.Equal("RC runtime error", smtp_srv.Subject);
                 Assert.DoesNotContain(TakeBufferedEvents(), e => e.get_short_message().StartsWith("Ошибка отправки email"));
             }
@@ -557,6 +621,135 @@ namespace ixvobex.Tests
                 c.disconnect();
                 smtp_srv.Stop();
             }
+        }
+
+        [Fact]
+        public void Notification_EveryType_ReloadsAsItsTypeWithItsSettings()
+        {
+            PsDb c = Connect();
+            try
+            {
+                RCfData fd = new RCfData();
+                fd.begin_db_work(c);
+                fd.try_full_reload(true);
+                List<RCNotify> added = new List<RCNotify>();
+                List<string> faults = new List<string>();
+                foreach (RCNotifyType t in Enum.GetValues(typeof(RCNotifyType)))
+                {
+                    if (t == RCNotifyType.NOTIFY_TYPE_NO_VALUE)
+                        continue;
+                    RCNotify n = RCNotify.create(t, c, null);
+                    if (n == null)
+                    {
+                        faults.Add(t + ": create gives null");
+                        continue;
+                    }
+                    n.to_addr = "duty@bank.test";
+                    n.to_subj = "тема " + t;
+                    n.is_temporary = false;
+                    n.is_active = true;
+                    string err_msg;
+                    if (!fd.try_add_notif(n, out err_msg))
+                        faults.Add(t + ": " + err_msg);
+                    added.Add(n);
+                }
+                fd.end_db_work();
+
+                RCfData fd2 = new RCfData();
+                fd2.begin_db_work(c);
+                fd2.try_full_reload(false);
+                fd2.end_db_work();
+                foreach (RCNotify n in added)
+                {
+                    RCNotify back = fd2.get_notificator_by_id(n.id);
+                    if (back == null)
+                        faults.Add(n.get_n_type() + ": not reloaded");
+                    else if (back.get_n_type() != n.get_n_type() || back.GetType() != n.GetType())
+                        faults.Add(n.get_n_type() + ": reloaded as " + back.GetType().Name);
+                    else if (back.get_xml_val() != n.get_xml_val())
+                        faults.Add(n.get_n_type() + ": settings differ");
+                }
+                Assert.True(faults.Count == 0, string.Join("\n", faults));
+            }
+            finally
+            {
+                c.disconnect();
+            }
+        }
+
+        [Fact]
+        public void WaitNotification_EveryBuiltType_ReloadsAsItsTypeWithItsSettings()
+        {
+            PsDb c = Connect();
+            try
+            {
+                RCfData fd = new RCfData();
+                fd.begin_db_work(c);
+                fd.try_full_reload(true);
+                List<cb_workflow.RCWeNotify> added = new List<cb_workflow.RCWeNotify>();
+                List<string> faults = new List<string>();
+                foreach (cb_workflow.EnWeType t in Enum.GetValues(typeof(cb_workflow.EnWeType)))
+                {
+                    // 200 and 600 have a caption but no class (create gives null)
+                    cb_workflow.RCWeNotify n = cb_workflow.RCWeNotify.create(t, c);
+                    if (n == null)
+                        continue;
+                    n.to_addr = "duty@bank.test";
+                    n.to_subj = "тема " + t;
+                    n.is_temporary = false;
+                    n.is_active = true;
+                    string err_msg;
+                    if (!fd.try_add_notif_we(n, out err_msg))
+                        faults.Add(t + ": " + err_msg);
+                    added.Add(n);
+                }
+                fd.end_db_work();
+                Assert.Equal(7, added.Count);
+
+                RCfData fd2 = new RCfData();
+                fd2.begin_db_work(c);
+                fd2.try_full_reload(false);
+                fd2.end_db_work();
+                foreach (cb_workflow.RCWeNotify n in added)
+                {
+                    cb_workflow.RCWeNotify back = fd2.get_we_notify_by_id(n.id);
+                    if (back == null)
+                        faults.Add(n.get_type + ": not reloaded");
+                    else if (back.GetType() != n.GetType())
+                        faults.Add(n.get_type + ": reloaded as " + back.GetType().Name);
+                    else if (back.get_xml_val() != n.get_xml_val() || back.name != n.name)
+                        faults.Add(n.get_type + ": settings differ");
+                }
+                Assert.True(faults.Count == 0, string.Join("\n", faults));
+            }
+            finally
+            {
+                c.disconnect();
+            }
+        }
+
+        [Fact]
+        public void Notification_SmtpRefused_LogsTheSendError()
+        {
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+
+            RCSmtpNoterConfig smtp = new RCSmtpNoterConfig();
+            smtp.smtp_host = "127.0.0.1";
+            smtp.smtp_port = port;
+            smtp.user_name_login = "rcollector";
+            smtp.user_name_pwd = "smtp-pwd";
+            smtp.user_from = "rcollector@bank.test";
+            smtp.user_to = "duty@bank.test";
+            smtp.time_out_ms = 5000;
+            smtp.noter_on = true;
+
+            RCNotifyRuntimeError n = RCNotify.create(RCNotifyType.NOTIFY_TYPE_RUNTIME_ERROR, null, null, "ошибки правил") as RCNotifyRuntimeError;
+            TrGlobal.ebuffer = new RCEventBuffer();
+            n.try_send_notify(smtp, "ошибка", false);
+            Assert.Contains(TakeBufferedEvents(), e => e.get_short_message() == "Ошибка отправки email уведомления 'ошибки правил' пользователю duty@bank.test");
         }
 
         // ---------------------------------------------------------------- licence
@@ -614,6 +807,7 @@ namespace ixvobex.Tests
         public readonly List<string> Recipients = new List<string>();
         public string From = "";
         public string Subject = "";
+        public string Login = "";
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         public SmtpOneMessage()
@@ -653,7 +847,24 @@ namespace ixvobex.Tests
                     {
                         string cmd = line.ToUpperInvariant();
                         if (cmd.StartsWith("EHLO") || cmd.StartsWith("HELO"))
-                            wr.WriteLine("250 localhost");
+                        {
+                            wr.WriteLine("250-localhost");
+                            wr.WriteLine("250 AUTH PLAIN LOGIN");
+                        }
+                        else if (cmd.StartsWith("AUTH PLAIN"))
+                        {
+                            string[] a = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(10).Trim())).Split('\0');
+                            Login = a[1];
+                            wr.WriteLine("235 OK");
+                        }
+                        else if (cmd.StartsWith("AUTH LOGIN"))
+                        {
+                            wr.WriteLine("334 VXNlcm5hbWU6");
+                            Login = Encoding.UTF8.GetString(Convert.FromBase64String(rd.ReadLine().Trim()));
+                            wr.WriteLine("334 UGFzc3dvcmQ6");
+                            rd.ReadLine();
+                            wr.WriteLine("235 OK");
+                        }
                         else if (cmd.StartsWith("MAIL FROM:"))
                         {
                             From = Addr(line);

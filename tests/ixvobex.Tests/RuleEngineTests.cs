@@ -45,9 +45,9 @@ namespace ixvobex.Tests
             TrGlobal.StrExeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
             if (TrGlobal.ProgDataAppDir == null)
             {
-                TrGlobal.ProgDataAppDir = Path.Combine(Root, "progdata");
-                Directory.CreateDirectory(TrGlobal.ProgDataAppDir);
+                TrGlobal.ProgDataAppDir = Path.Combine(Path.GetTempPath(), "ixvobex_tests_progdata");
             }
+            Directory.CreateDirectory(TrGlobal.ProgDataAppDir);
             if (TrGlobal.logger == null)
             {
                 TrGlobal.logger = new RLogger(new RLoggerConfig("rcoll_logger_conf.xml", TrGlobal.ProgDataAppDir, false));
@@ -82,10 +82,7 @@ namespace ixvobex.Tests
                     cmd.ExecuteNonQuery();
                 }
             }
-            if (!TrGlobal.ProgDataAppDir.StartsWith(Root))
-            {
-                try { Directory.Delete(Root, true); } catch (IOException) { }
-            }
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 
@@ -347,8 +344,8 @@ namespace ixvobex.Tests
 
             string day2 = DateTime.Now.ToString("yyyyMMdd");
             Assert.True(File.Exists(P("out/a_" + day1 + "_001.txt")) || File.Exists(P("out/a_" + day2 + "_001.txt")));
-            // the rule's counter is kept in the database from one run to the next
-            Assert.True(File.Exists(P("out/b_" + day2 + "_002.txt")));
+            // the rule's counter is kept in the database from one run to the next (and starts anew each day)
+            Assert.True(File.Exists(P("out/b_" + day2 + (day1 == day2 ? "_002" : "_001") + ".txt")));
             Assert.Equal(2, Directory.GetFiles(P("out")).Length);
         }
 
@@ -386,10 +383,9 @@ namespace ixvobex.Tests
         [Fact]
         public void RuleXml_ExportThenImport_GivesTheSameRule()
         {
-            RCRuleOperationBase unarj = Op("FUNARJ", M("in\\*.arj"), M("out\\<RES_NAME>.<RES_EXT>"));
             RCRule rule = SaveRule(Op("FCOPY", M("in\\*.txt"), M("cp\\<RES_NAME>.<RES_EXT>"), "5000", "3"),
                                    Op("GZIP_PACK", "<RES>", M("gz\\<RES_NAME>.gz")),
-                                   unarj,
+                                   Op("FUNARJ", M("in\\*.arj"), M("out\\<RES_NAME>.<RES_EXT>")),
                                    Op("FRUNEXT", "/bin/true", null, "30"),
                                    Op("CB_4498_OUT", M("in\\*.xml"), null),
                                    Op("FDEL", M("in\\*.tmp"), null));

@@ -128,10 +128,15 @@ namespace ixvobex.Tests
         static void RunUi(Action body, int timeout_ms = 90000)
         {
             Exception err = null;
+            // An exception inside an event handler goes to Application.ThreadException instead of
+            // the caller; it fails the test too.
+            System.Threading.ThreadExceptionEventHandler on_ui_exc = (s, e) => { if (err == null) err = e.Exception; };
             Thread t = new Thread(() =>
             {
+                Application.ThreadException += on_ui_exc;
                 try { body(); }
-                catch (Exception e) { err = e; }
+                catch (Exception e) { if (err == null) err = e; }
+                finally { Application.ThreadException -= on_ui_exc; }
             });
             t.IsBackground = true;
             t.SetApartmentState(ApartmentState.STA);
@@ -306,21 +311,28 @@ namespace ixvobex.Tests
         }
 
         /// <summary>
-        /// The settings button of the main window opens CFormWerba, whose Load fills the database
-        /// page from the current settings and, with the database loaded, lists the setting pages.
+        /// What the settings window showed when the main window's settings button opened it.
         /// </summary>
-        [Fact]
-        public void MainWindow_SettingsButton_OpensSettingsWithDbPage()
+        sealed class SettingsSeen
         {
-            string db_text = null, ip_text = null, user_text = null;
-            int pages = 0;
-            bool opened = false;
-            List<string> boxes = null;
+            public bool opened;
+            public string db_text, ip_text, user_text;
+            public List<string> pages;
+            public List<string> boxes;
+        }
+
+        /// <summary>
+        /// Starts the main window in dir; once ready() holds (or after 40 s) presses its settings
+        /// button, reads the settings window and closes it, then closes the main window.
+        /// </summary>
+        static SettingsSeen OpenSettingsFromMainWindow(string dir, Func<bool> ready)
+        {
+            SettingsSeen seen = new SettingsSeen();
             Exception ui_err = null;
             string old_dir = Directory.GetCurrentDirectory();
             try
             {
-                Directory.SetCurrentDirectory(fx.WorkDir);
+                Directory.SetCurrentDirectory(dir);
                 RunUi(() =>
                 {
                     CFormIxvoBex form = new CFormIxvoBex();
@@ -329,23 +341,18 @@ namespace ixvobex.Tests
                     {
                         Poll(() =>
                         {
-                            if (TrGlobal.f_data_global == null || TrGlobal.f_data_global.not_loaded())
-                            {
-                                if (DateTime.Now < until)
-                                    return false;
-                                form.Close();
-                                return true;
-                            }
+                            if (!ready() && DateTime.Now < until)
+                                return false;
                             Poll(() =>
                             {
                                 CFormWerba w = Application.OpenForms.OfType<CFormWerba>().FirstOrDefault();
                                 if (w == null || !w.Visible)
                                     return false;
-                                opened = true;
-                                db_text = Ctl<ComboBox>(w, "cmb_db_str").Text;
-                                ip_text = Ctl<ComboBox>(w, "cmb_ip_str").Text;
-                                user_text = Ctl<ComboBox>(w, "cmb_user_str").Text;
-                                pages = Ctl<TreeView>(w, "treeMainSettings").Nodes.Count;
+                                seen.opened = true;
+                                seen.db_text = Ctl<ComboBox>(w, "cmb_db_str").Text;
+                                seen.ip_text = Ctl<ComboBox>(w, "cmb_ip_str").Text;
+                                seen.user_text = Ctl<ComboBox>(w, "cmb_user_str").Text;
+                                seen.pages = Ctl<TreeView>(w, "treeMainSettings").Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();
                                 w.Close();
                                 return true;
                             });
@@ -361,7 +368,7 @@ namespace ixvobex.Tests
                             return true;
                         });
                         Application.Run(form);
-                        boxes = mb.Texts;
+                        seen.boxes = mb.Texts;
                     }
                     if (ui_err != null)
                         ExceptionDispatchInfo.Capture(ui_err).Throw();
@@ -372,13 +379,46 @@ namespace ixvobex.Tests
                 WaitThreadsEnded();
                 Directory.SetCurrentDirectory(old_dir);
             }
+            return seen;
+        }
 
-            Assert.Empty(boxes);
-            Assert.True(opened);
-            Assert.Equal(fx.DbName, db_text);
-            Assert.Equal(WindowDbFixture.Host + ":" + WindowDbFixture.Port, ip_text);
-            Assert.Equal(WindowDbFixture.User, user_text);
-            Assert.True(pages > 1, "pages: " + pages);
+        /// <summary>
+        /// The settings button of the main window opens CFormWerba, whose Load fills the database
+        /// page from the current settings and, with the database loaded, lists the setting pages.
+        /// </summary>
+        [Fact]
+        public void MainWindow_SettingsButton_OpensSettingsWithDbPage()
+        {
+            SettingsSeen seen = OpenSettingsFromMainWindow(fx.WorkDir,
+                () => TrGlobal.f_data_global != null && !TrGlobal.f_data_global.not_loaded());
+
+            Assert.Empty(seen.boxes);
+            Assert.True(seen.opened);
+            Assert.Equal(fx.DbName, seen.db_text);
+            Assert.Equal(WindowDbFixture.Host + ":" + WindowDbFixture.Port, seen.ip_text);
+            Assert.Equal(WindowDbFixture.User, seen.user_text);
+            Assert.True(seen.pages.Count > 1, "pages: " + string.Join(", ", seen.pages));
+        }
+
+        /// <summary>
+        /// First start, the database named in rsvk_conf.xml does not exist yet: the main window
+        /// still comes up, and its settings window offers only the database page.
+        /// </summary>
+        [Fact]
+        public void MainWindow_WithoutDatabase_SettingsOffersOnlyDbPage()
+        {
+            string dir = Path.Combine(fx.WorkDir, "nodb");
+            Directory.CreateDirectory(dir);
+            string missing_db = fx.DbName + "_none";
+            File.WriteAllText(Path.Combine(dir, "rsvk_conf.xml"),
+                File.ReadAllText(Path.Combine(fx.WorkDir, "rsvk_conf.xml")).Replace("<DbName>" + fx.DbName + "</DbName>", "<DbName>" + missing_db + "</DbName>"));
+            DateTime started = DateTime.Now;
+            SettingsSeen seen = OpenSettingsFromMainWindow(dir, () => DateTime.Now > started.AddSeconds(3));
+
+            Assert.Empty(seen.boxes);
+            Assert.True(seen.opened);
+            Assert.Equal(missing_db, seen.db_text);
+            Assert.Equal(1, seen.pages.Count);
         }
 
         /// <summary>

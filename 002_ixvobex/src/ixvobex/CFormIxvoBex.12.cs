@@ -217,7 +217,11 @@ namespace ixvobex
                 }
             }
 
-            msgs.cache_items_for_list(f1);
+            // An empty result comes as null; append(null) leaves an empty list.
+            if (msgs != null)
+            {
+                msgs.cache_items_for_list(f1);
+            }
             msg_sel_index_begin_update = true;
             MsgListOut.BeginUpdate();
             try

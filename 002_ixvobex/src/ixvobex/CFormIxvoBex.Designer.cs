@@ -2116,6 +2116,8 @@ namespace ixvobex
             this.groupBoxSchedule.Controls.Add(this.groupBox1);
             this.groupBoxSchedule.Controls.Add(this.rbRuleUseMonth);
             this.groupBoxSchedule.Controls.Add(this.groupBox2);
+            this.groupBoxSchedule.Controls.Add(this.label1);
+            this.groupBoxSchedule.Controls.Add(this.edtRuleHolydays);
             this.groupBoxSchedule.Controls.Add(this.groupBox3);
             this.groupBoxSchedule.Dock = System.Windows.Forms.DockStyle.Fill;
             this.groupBoxSchedule.Text = "Расписание выполнения правила";
@@ -2232,10 +2234,8 @@ namespace ixvobex
             this.groupBox2.Controls.Add(this.edtMonthDays);
             this.groupBox2.Controls.Add(this.cbUseWorkDays);
             this.groupBox2.Controls.Add(this.tbUseWorkDayLabel);
-            this.groupBox2.Controls.Add(this.label1);
-            this.groupBox2.Controls.Add(this.edtRuleHolydays);
             this.groupBox2.Location = new System.Drawing.Point(30, 176);
-            this.groupBox2.Size = new System.Drawing.Size(560, 110);
+            this.groupBox2.Size = new System.Drawing.Size(560, 85);
             this.groupBox2.Text = "Дни месяца (через запятую)";
             this.groupBox2.Name = "groupBox2";
             // 
@@ -2262,17 +2262,21 @@ namespace ixvobex
             // 
             // label1
             // 
-            this.label1.Location = new System.Drawing.Point(10, 80);
-            this.label1.Size = new System.Drawing.Size(120, 13);
-            this.label1.Text = "Праздничные дни:";
+            this.label1.Location = new System.Drawing.Point(30, 478);
+            this.label1.Size = new System.Drawing.Size(200, 13);
+            this.label1.Text = "Ближайшие нерабочие дни:";
             this.label1.AutoSize = true;
             this.label1.Name = "label1";
             // 
             // edtRuleHolydays
             // 
-            this.edtRuleHolydays.Location = new System.Drawing.Point(135, 77);
-            this.edtRuleHolydays.Size = new System.Drawing.Size(415, 20);
+            this.edtRuleHolydays.Location = new System.Drawing.Point(30, 496);
+            this.edtRuleHolydays.Size = new System.Drawing.Size(250, 150);
+            this.edtRuleHolydays.Multiline = true;
+            this.edtRuleHolydays.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+            this.edtRuleHolydays.WordWrap = false;
             this.edtRuleHolydays.ReadOnly = true;
+            this.edtRuleHolydays.BackColor = System.Drawing.SystemColors.Window;
             this.edtRuleHolydays.Name = "edtRuleHolydays";
             // 
             // groupBox3
@@ -2282,7 +2286,7 @@ namespace ixvobex
             this.groupBox3.Controls.Add(this.btnTimeRuleAddTime);
             this.groupBox3.Controls.Add(this.BtnTimeRuleAddTimeSpacing);
             this.groupBox3.Controls.Add(this.btnTimeRuleClearTime);
-            this.groupBox3.Location = new System.Drawing.Point(30, 292);
+            this.groupBox3.Location = new System.Drawing.Point(30, 270);
             this.groupBox3.Size = new System.Drawing.Size(560, 200);
             this.groupBox3.Text = "Время выполнения";
             this.groupBox3.Name = "groupBox3";

@@ -254,7 +254,7 @@ namespace ixvobex
       xml_str = xml_str + "<DbUserName>" + this.user_str+ "</DbUserName>\r\n";
       xml_str = xml_str + "<DbPort>" + this.port_str+ "</DbPort>\r\n";
       xml_str = xml_str + "<SslMode>" + this.ssl_str + "</SslMode>\r\n";
-      xml_str = xml_str + "<DbUserPwd>" + this.pwd_str+ "</DbUserPwd>\r\n";
+      xml_str = xml_str + "<DbUserPwd>" + xml_utils.str_to_xml(this.pwd_str) + "</DbUserPwd>\r\n";
       xml_str = xml_str + "<ClientEncoding>" + this.encoding_str + "</ClientEncoding>\r\n";
       xml_str = xml_str +"</IxvoBexDbProperties>";
       return xml_str;
