@@ -565,7 +565,7 @@ namespace ixvobex.Tests
         [Fact]
         public void Notification_SavedReloadedAndSentToLocalSmtp()
         {
-            SmtpOneMessage smtp_srv = new SmtpOneMessage();
+            SmtpOneMessage smtp_srv = new SmtpOneMessage("RC runtime error");
             PsDb c = Connect();
             try
             {
@@ -797,21 +797,24 @@ namespace ixvobex.Tests
     }
 
     /// <summary>
-    /// A listener on 127.0.0.1 that speaks enough SMTP to accept one message.
+    /// A listener on 127.0.0.1 that speaks enough SMTP to accept messages; it keeps the first one whose
+    /// subject is the one waited for.
     /// </summary>
     internal class SmtpOneMessage
     {
         private readonly TcpListener listener;
         private readonly Thread thread;
+        private readonly string wanted_subject;
         private readonly ManualResetEvent done = new ManualResetEvent(false);
-        public readonly List<string> Recipients = new List<string>();
+        public List<string> Recipients = new List<string>();
         public string From = "";
         public string Subject = "";
         public string Login = "";
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
-        public SmtpOneMessage()
+        public SmtpOneMessage(string _wanted_subject)
         {
+            wanted_subject = _wanted_subject;
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             thread = new Thread(Serve);
@@ -834,71 +837,85 @@ namespace ixvobex.Tests
         {
             try
             {
-                using (TcpClient client = listener.AcceptTcpClient())
-                using (NetworkStream ns = client.GetStream())
-                using (StreamReader rd = new StreamReader(ns, Encoding.ASCII))
-                using (StreamWriter wr = new StreamWriter(ns, Encoding.ASCII))
-                {
-                    wr.NewLine = "\r\n";
-                    wr.AutoFlush = true;
-                    wr.WriteLine("220 localhost ready");
-                    string line;
-                    while ((line = rd.ReadLine()) != null)
-                    {
-                        string cmd = line.ToUpperInvariant();
-                        if (cmd.StartsWith("EHLO") || cmd.StartsWith("HELO"))
-                        {
-                            wr.WriteLine("250-localhost");
-                            wr.WriteLine("250 AUTH PLAIN LOGIN");
-                        }
-                        else if (cmd.StartsWith("AUTH PLAIN"))
-                        {
-                            string[] a = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(10).Trim())).Split('\0');
-                            Login = a[1];
-                            wr.WriteLine("235 OK");
-                        }
-                        else if (cmd.StartsWith("AUTH LOGIN"))
-                        {
-                            wr.WriteLine("334 VXNlcm5hbWU6");
-                            Login = Encoding.UTF8.GetString(Convert.FromBase64String(rd.ReadLine().Trim()));
-                            wr.WriteLine("334 UGFzc3dvcmQ6");
-                            rd.ReadLine();
-                            wr.WriteLine("235 OK");
-                        }
-                        else if (cmd.StartsWith("MAIL FROM:"))
-                        {
-                            From = Addr(line);
-                            wr.WriteLine("250 OK");
-                        }
-                        else if (cmd.StartsWith("RCPT TO:"))
-                        {
-                            Recipients.Add(Addr(line));
-                            wr.WriteLine("250 OK");
-                        }
-                        else if (cmd.StartsWith("DATA"))
-                        {
-                            wr.WriteLine("354 end with .");
-                            while ((line = rd.ReadLine()) != null && line != ".")
-                            {
-                                if (Subject == "" && line.StartsWith("Subject:", StringComparison.OrdinalIgnoreCase))
-                                    Subject = DecodeWord(line.Substring(8).Trim());
-                            }
-                            wr.WriteLine("250 OK");
-                            done.Set();
-                        }
-                        else if (cmd.StartsWith("QUIT"))
-                        {
-                            wr.WriteLine("221 bye");
-                            break;
-                        }
-                        else
-                            wr.WriteLine("250 OK");
-                    }
-                }
+                while (true)
+                    ServeOne(listener.AcceptTcpClient());
             }
             catch (Exception)
             {
                 // listener stopped
+            }
+        }
+
+        private void ServeOne(TcpClient client)
+        {
+            List<string> rcpt = new List<string>();
+            string from = "", subj = "", login = "";
+            using (client)
+            using (NetworkStream ns = client.GetStream())
+            using (StreamReader rd = new StreamReader(ns, Encoding.ASCII))
+            using (StreamWriter wr = new StreamWriter(ns, Encoding.ASCII))
+            {
+                wr.NewLine = "\r\n";
+                wr.AutoFlush = true;
+                wr.WriteLine("220 localhost ready");
+                string line;
+                while ((line = rd.ReadLine()) != null)
+                {
+                    string cmd = line.ToUpperInvariant();
+                    if (cmd.StartsWith("EHLO") || cmd.StartsWith("HELO"))
+                    {
+                        wr.WriteLine("250-localhost");
+                        wr.WriteLine("250 AUTH PLAIN LOGIN");
+                    }
+                    else if (cmd.StartsWith("AUTH PLAIN"))
+                    {
+                        login = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(10).Trim())).Split('\0')[1];
+                        wr.WriteLine("235 OK");
+                    }
+                    else if (cmd.StartsWith("AUTH LOGIN"))
+                    {
+                        wr.WriteLine("334 VXNlcm5hbWU6");
+                        login = Encoding.UTF8.GetString(Convert.FromBase64String(rd.ReadLine().Trim()));
+                        wr.WriteLine("334 UGFzc3dvcmQ6");
+                        rd.ReadLine();
+                        wr.WriteLine("235 OK");
+                    }
+                    else if (cmd.StartsWith("MAIL FROM:"))
+                    {
+                        from = Addr(line);
+                        wr.WriteLine("250 OK");
+                    }
+                    else if (cmd.StartsWith("RCPT TO:"))
+                    {
+                        rcpt.Add(Addr(line));
+                        wr.WriteLine("250 OK");
+                    }
+                    else if (cmd.StartsWith("DATA"))
+                    {
+                        wr.WriteLine("354 end with .");
+                        while ((line = rd.ReadLine()) != null && line != ".")
+                        {
+                            if (subj == "" && line.StartsWith("Subject:", StringComparison.OrdinalIgnoreCase))
+                                subj = DecodeWord(line.Substring(8).Trim());
+                        }
+                        wr.WriteLine("250 OK");
+                        if (subj == wanted_subject && !done.WaitOne(0))
+                        {
+                            Recipients = rcpt;
+                            From = from;
+                            Subject = subj;
+                            Login = login;
+                            done.Set();
+                        }
+                    }
+                    else if (cmd.StartsWith("QUIT"))
+                    {
+                        wr.WriteLine("221 bye");
+                        break;
+                    }
+                    else
+                        wr.WriteLine("250 OK");
+                }
             }
         }
 
