@@ -90,7 +90,7 @@ namespace ixvobex.Tests
     /// another and not beside other collections.
     /// </summary>
     [Collection("ixvobex.TrGlobal")]
-    public class DataTests
+    public partial class DataTests
     {
         private readonly DataDbFixture db;
 

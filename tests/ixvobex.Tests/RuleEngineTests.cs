@@ -90,7 +90,7 @@ namespace ixvobex.Tests
     /// Rules run as the service worker runs them (CRWorkerTr.th_main, incoming block): rules stored
     /// by RCfData.save_rule, reloaded, and stepped through RCWorkContext on real files.
     /// </summary>
-    public class RuleEngineTests : IClassFixture<RuleEngineFixture>, IDisposable
+    public partial class RuleEngineTests : IClassFixture<RuleEngineFixture>, IDisposable
     {
         private readonly RuleEngineFixture fx;
         private readonly string dir;

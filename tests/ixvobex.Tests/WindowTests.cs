@@ -109,7 +109,7 @@ namespace ixvobex.Tests
     }
 
     [Collection("htestC windows")]
-    public class WindowTests : IClassFixture<WindowDbFixture>
+    public partial class WindowTests : IClassFixture<WindowDbFixture>
     {
         readonly WindowDbFixture fx;
 
