@@ -88,13 +88,10 @@ namespace ixvobex
 			use_api_decrypt = bool.Parse(elem_val.Trim()); 
 		}
 		
-		/// <summary>
-		/// Writes only is_test_flow; use_api_decrypt is read from "api_decr" in
-		/// load_xml_process_child_elem but is not written here.
-		/// </summary>
 		public override string get_xml_child_elems()
 		{
 		string str=	"<is_test_flow>" + is_test_flow.ToString() + "</is_test_flow>\r\n";
+		str += "<api_decr>" + use_api_decrypt.ToString() + "</api_decr>\r\n";
 		return str;
 		}
 		

@@ -111,10 +111,7 @@ namespace ixvobex
                     // Removes the trailing period or colon so that the reason can follow the
                     // count.
                     s_info = s_info.Remove(s_info.Length - 1);
-                    // The length comes from s_info after its last character was removed, which is
-                    // one less than f_info's length, so f_info also loses exactly its trailing
-                    // colon.
-                    f_info = f_info.Remove(s_info.Length - 1);
+                    f_info = f_info.Remove(f_info.Length - 1);
                     s_info += ", " + del_reason;
                     f_info += ", " + del_reason;
                     f_info += ":";

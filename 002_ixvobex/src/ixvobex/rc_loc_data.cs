@@ -32,12 +32,10 @@ namespace ixvobex
 
                 for (int i = 0; i < db_props_nodes.Count; ++i)
                 {
-                    // Index 0 is used in every iteration rather than i, so only the first
-                    // IxvoBexDbProperties element is ever read, once per match.
-                    if (db_props_nodes[0].Attributes["is_active"] != null &&
-                        db_props_nodes[0].Attributes["is_active"].Value == "true")
+                    if (db_props_nodes[i].Attributes["is_active"] != null &&
+                        db_props_nodes[i].Attributes["is_active"].Value == "true")
                     {
-                        XmlNode db_props_root = db_props_nodes[0];
+                        XmlNode db_props_root = db_props_nodes[i];
                         for (int k = 0; k < db_props_root.ChildNodes.Count; ++k)
                         {
                             // The cast assumes every child is an element. A comment or text node

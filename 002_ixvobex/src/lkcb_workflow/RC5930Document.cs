@@ -57,9 +57,9 @@ namespace lkcb_workflow
 			// file is absent.
 			File.Delete(full_f_path);
 			XmlWriter writer = XmlWriter.Create(full_f_path, xmlSettings);
-			string doc_tag_name = "edo:"+ ActiveKoReq.DocIntTypeToTagName(doc_int_type);
+			string doc_tag_name = ActiveKoReq.DocIntTypeToTagName(doc_int_type);
 			writer.WriteStartDocument();
-			writer.WriteStartElement(doc_tag_name, "urn:cbr-ru:edo:v2023.1.0");
+			writer.WriteStartElement("edo", doc_tag_name, "urn:cbr-ru:edo:v2023.1.0");
 			writer.WriteAttributeString("xmlns", "xsi", null, "http://www.w3.org/2001/XMLSchema-instance");
 			writer.WriteAttributeString("xsi", "schemaLocation", null, "urn:cbr-ru:edo:v2023.1.0 main.xsd");
 			writer.WriteAttributeString("EDNo", get_ed_no());
