@@ -619,9 +619,7 @@ namespace cb_azv
                 if (embedded_doc != null)
                 {
                     to_copy_kvit = true;
-                    // This tests the outer document's type, not the embedded one's, when deciding
-                    // whether the embedded file is copied.
-                    if (!f_config.save_kvit_zkz && req_doc.get_doc_int_type == EDocAZVInternalType.DOC_TYPE_AZV_ZKZ)
+                    if (!f_config.save_kvit_zkz && embedded_doc.get_doc_int_type == EDocAZVInternalType.DOC_TYPE_AZV_ZKZ)
                     {
                         to_copy_kvit = false;
                     }
