@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using Xunit;
 
@@ -33,6 +37,91 @@ namespace ixvobex.Tests
             finally
             {
                 File.Delete(f);
+            }
+        }
+
+        /// <summary>
+        /// Settings window, "set the scan start date" of the transport module: the date chosen
+        /// goes to the account chosen (tr_nodes of 003's schema) and a request for it is queued.
+        /// </summary>
+        [Fact]
+        public void Settings_P5ScanStartDate_SetForTheChosenAccountOnly()
+        {
+            RcTranCore.DbConfig tc = new RcTranCore.DbConfig
+            {
+                Address = db.Config.ip_str.Split(':')[0], Port = db.Config.port_str, User = db.Config.user_str,
+                Password = db.Config.pwd_str, DbName = "slips1_" + Guid.NewGuid().ToString("N").Substring(0, 12), Node = "n1"
+            };
+            RcTranCore.RctResult r;
+            RcTranCore.DbUtil.CreateDb(tc, out r, info => { });
+            Assert.True(r.IsOk(), r.ToString());
+            RPsDbConfig pc = DataDbFixture.MakeConfig(tc.DbName);
+            try
+            {
+                foreach (string n in new[] { "n1", "n2" })
+                {
+                    RcTranCore.DbWorker.SavePortalConfig(new RcTranCore.PortalConfig { NodeId = n, Username = "acc_" + n, Password = "p" }, out r);
+                    Assert.True(r.IsOk(), r.ToString());
+                }
+                PsDb c = new PsDb();
+                string err;
+                Assert.True(c.connect_no_vs(pc, out err), err);
+                // saving a node queues its own "update config" request; only the button's one is wanted
+                c.do_command_query("DELETE FROM tr_requests", true, true);
+                DateTime day = DateTime.Today.AddDays(-10);
+                Exception fail = null;
+                Thread t = new Thread(() =>
+                {
+                    try
+                    {
+                        CFormWerba w = new CFormWerba();
+                        typeof(CFormWerba).GetField("db_conn", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w, c);
+                        // the user: picks the second account, then the day, then closes the notice
+                        System.Windows.Forms.Timer tm = new System.Windows.Forms.Timer { Interval = 100 };
+                        tm.Tick += (s, e) =>
+                        {
+                            foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => x.Visible).ToList())
+                            {
+                                if (f is CFormDlgSelP5Acc)
+                                {
+                                    ((ListBox)f.Controls.Find("lbAccs", true)[0]).SelectedItem = "acc_n2";
+                                    ((Button)f.Controls.Find("btnOk", true)[0]).PerformClick();
+                                }
+                                else if (f is CFormSelectDate)
+                                {
+                                    ((MonthCalendar)f.Controls.Find("monthCalendar1", true)[0]).SetDate(day);
+                                    ((Button)f.Controls.Find("btnOk", true)[0]).PerformClick();
+                                }
+                                else if (f.GetType().Name == "MessageBoxForm")
+                                    f.DialogResult = DialogResult.OK;
+                            }
+                        };
+                        tm.Start();
+                        typeof(CFormWerba).GetMethod("BtnSetNewActTime_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(w, new object[] { null, EventArgs.Empty });
+                        tm.Stop();
+                    }
+                    catch (Exception e) { fail = e; }
+                });
+                t.SetApartmentState(ApartmentState.STA);
+                t.Start();
+                Assert.True(t.Join(60000), "the settings window did not finish");
+                Assert.Null(fail);
+
+                Npgsql.NpgsqlDataReader rd;
+                c.do_exec_query("SELECT id || '=' || COALESCE(last_recv_time::date::text, '') AS v FROM tr_nodes ORDER BY id", out rd, true, true);
+                string nodes = "";
+                while (rd.Read())
+                    nodes += rd["v"] + " ";
+                rd.Close();
+                Assert.Equal("n1= n2=" + day.ToString("yyyy-MM-dd") + " ", nodes);
+                Assert.Equal(1, c.do_scalar_query("SELECT COUNT(*) FROM tr_requests", true, true));
+                Assert.Equal(1, c.do_scalar_query("SELECT COUNT(*) FROM tr_requests WHERE tr_node_id='n2' AND tr_type=4", true, true));
+                c.disconnect();
+            }
+            finally
+            {
+                DataDbFixture.DropDb(pc);
             }
         }
 

@@ -154,9 +154,7 @@ namespace ixvobex
             // check works whatever DialogResult was returned.
             if (dtForm.result_date == DateTime.MinValue)
                 return;
-            // This UPDATE has no WHERE clause, so the new scan start date is written to every row
-            // of tr_nodes, not only to the account chosen above.
-            db_conn.do_command_query("UPDATE tr_nodes SET last_recv_time= " + sql_utils.DateTime_ToSqlDateStr_auto(dtForm.result_date, true), true, true);
+            db_conn.do_command_query_par("UPDATE tr_nodes SET last_recv_time= " + sql_utils.DateTime_ToSqlDateStr_auto(dtForm.result_date, true) + " WHERE id=:param01", new string[] { result_guid }, true, true);
             if (result_guid != "")
                 db_conn.do_command_query("INSERT INTO tr_requests(tr_node_id,tr_type, state) VALUES('" + result_guid.Replace("'", "''") + "',4, 1)", true, true);
             base_utils.ShowInfoMessage("Чтобы транспортный модуль начал сканирование входящих сообщений с новой даты - \r\n" +
