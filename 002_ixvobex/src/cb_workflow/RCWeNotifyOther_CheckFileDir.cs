@@ -63,19 +63,6 @@ namespace cb_workflow
                 return "";
             String val = st.Substring(start_i+1, len);
             
-            // The file tokens are replaced before the date tokens. The name and extension are
-            // inserted first and then go through the date replacements too, so a file name
-            // containing "HH" or "dd" is changed as well.
-            if (val.Contains("RES_NAME") || val.Contains("RES_EXT"))
-            {
-                String fname = Path.GetFileNameWithoutExtension(found_full_f_path);
-                String ext = Path.GetExtension(found_full_f_path);
-                
-                val = val.Replace("RES_NAME", fname) ;
-                val = val.Replace("RES_EXT", ext);
-                
-            }
-
             DateTime dt = DateTime.Now;
             String hh = dt.ToString("HH");
             String mi = dt.ToString("mm");
@@ -99,6 +86,17 @@ namespace cb_workflow
             val = val.Replace("yyyy", yyyy);
             val = val.Replace("yy", yy);
            
+            // The file tokens are replaced after the date tokens, so a file name containing
+            // "HH" or "dd" is kept as it is.
+            if (val.Contains("RES_NAME") || val.Contains("RES_EXT"))
+            {
+                String fname = Path.GetFileNameWithoutExtension(found_full_f_path);
+                String ext = Path.GetExtension(found_full_f_path);
+                
+                val = val.Replace("RES_NAME", fname) ;
+                val = val.Replace("RES_EXT", ext);
+                
+            }
             return val;
         }
         /// <summary>
