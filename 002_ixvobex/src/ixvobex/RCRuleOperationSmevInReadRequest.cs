@@ -220,14 +220,14 @@ namespace ixvobex
                     List<String> warn_list  = new List<string>();
                     List<String> info_list  = new List<string>();
 
-                    // Both calls assign warn_list, so warnings from the transport step are lost if
-                    // the storage step runs.
                     res_val = smev_in_ctx.process_es_in_dir(ind0_st, out warn_list, out err_st);
 
                     // The base-storage folder is read only after the transport folder gave no
-                    // error.
+                    // error. Its warnings are added to those of the transport folder.
+                    List<String> storage_warn_list = new List<string>();
                     if (res_val == true && err_st == "")
-                        res_val = smev_in_ctx.process_in_storage_dir(ind2_st, out warn_list, out err_st);
+                        res_val = smev_in_ctx.process_in_storage_dir(ind2_st, out storage_warn_list, out err_st);
+                    warn_list.AddRange(storage_warn_list);
 
                     // Any warning or error also counts as an operation, so the events are flushed
                     // even on a partial failure.

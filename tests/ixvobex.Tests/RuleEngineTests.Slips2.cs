@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace ixvobex.Tests
+{
+    public partial class RuleEngineTests
+    {
+        [Fact]
+        public void SmevInReadRequest_SlowTransportFolder_LogsItsCleanUpWarning()
+        {
+            // the transport folder holds one envelope of the stream, the base-storage folder nothing yet
+            Directory.CreateDirectory(P("bs"));
+            Put("in/env1.xml", "<Envelope><clientId>c1</clientId><AttachmentHeader><Id>a1</Id><filePath>req.zip</filePath></AttachmentHeader>" +
+                "<MessageId>m1</MessageId><Request xmlns=\"urn://test/req/1.0.0\"/></Envelope>");
+            SaveRule(Op("SMEV_IN_READ_REQUEST", M("in\\*.xml"), M("out\\<RES_NAME>.<RES_EXT>"), M("bs"), "Request", "urn://test/req/1.0.0", "поток1"));
+            // scan period 0 s (the settings window's "период сканирования"), so the dispatcher lets the scan run now
+            RCFnsConfig fns = new RCLocalDbConfig(fx.Db).get_current_fns311440_config();
+            fns.ex_sett_smev_in_scan_period_sec = 0;
+            new RCLocalDbConfig(fx.Db).set_new_fns311440_config(fns);
+            // the folder's 19 earlier scans were slow: this one completes the window
+            TrGlobal.dir_check_stat_data = new RCDirCheckStatData();
+            bool fired;
+            for (int i = 0; i < 19; i++)
+                TrGlobal.dir_check_stat_data.add_cba_in_smev_zip_statistics(100, out fired);
+            TrGlobal.ebuffer = new RCEventBuffer();
+            try
+            {
+                AssertNoError(RunInRules());
+
+                List<string> warns = new List<string>();
+                int n;
+                for (REvent e = TrGlobal.ebuffer.get_events_and_flush(out n); e != null; e = e.__ex_ptr_next)
+                    if (e.get_level() == ELogLevel.UA_LOG_WARN)
+                        warns.Add(e.get_short_message());
+                // both folders' warnings: the transport folder's and the base-storage folder's (no attachment)
+                Assert.Contains(warns, w => w.StartsWith("Папка расположенная по адресу ") && w.Contains("требует очистки"));
+                Assert.Contains(warns, w => w.StartsWith("Не нашли вложение в папке адаптера"));
+            }
+            finally
+            {
+                fx.Db.do_command_query("DELETE FROM s_options WHERE opt_id=110", true, true);
+            }
+        }
+    }
+}
