@@ -43,5 +43,33 @@ namespace ixvobex.Tests
                 fx.Db.do_command_query("DELETE FROM s_options WHERE opt_id=110", true, true);
             }
         }
+
+        [Fact]
+        public void NbkiStatusCheck_TakesOnlyTheRequestsOfItsOwnRule()
+        {
+            // the NBKI service's request table, with one changed request of rule 5 and one of rule 50
+            fx.Db.do_command_query("CREATE TABLE nbki_requests(id integer PRIMARY KEY, stream integer, state smallint, send_info varchar, request_fn varchar, " +
+                "active integer, ts_created timestamp DEFAULT now(), update_cnt smallint, check_cnt smallint, ticket_1_fn varchar, ticket_2_fn varchar)", true, true);
+            try
+            {
+                string sql = "INSERT INTO nbki_requests(id, stream, state, request_fn, active, update_cnt, check_cnt) VALUES(:param01::integer, 1, 2, :param02, 0, 1, 0)";
+                fx.Db.do_command_query_par(sql, new string[] { "1", dir + "\\cache\\rc_rl_id_5_00000\\r5.xml" }, true, true);
+                fx.Db.do_command_query_par(sql, new string[] { "2", dir + "\\cache\\rc_rl_id_50_00000\\r50.xml" }, true, true);
+
+                // the status pass of rule 5's NBKI_OUT step (RCRuleOperationNbkiOut, start_clearance)
+                nbki_workflow.RCNBkiOutStatusContext status = new nbki_workflow.RCNBkiOutStatusContext(null,
+                    new List<nbki_workflow.RCNbkiFlowType> { new nbki_workflow.RCNbkiFlowType(1u) }, fx.Db, new List<RCNotify>(), new RCCryptoContact(1, "НБКИ"), 5);
+                bool changed;
+                status.check_kvit_flows(out changed);
+
+                Assert.True(changed);
+                Assert.Equal(1L, fx.Db.do_scalar_query("SELECT check_cnt::bigint FROM nbki_requests WHERE id = 1", true, true));
+                Assert.Equal(0L, fx.Db.do_scalar_query("SELECT check_cnt::bigint FROM nbki_requests WHERE id = 2", true, true));
+            }
+            finally
+            {
+                fx.Db.do_command_query("DROP TABLE nbki_requests", true, true);
+            }
+        }
     }
 }

@@ -471,9 +471,9 @@ namespace nbki_workflow
             List<int> update_cnts = new List<int>(); // если был обнаружен квиток - будем обновлять счетчик обновления
 
             // Several rules can share the table. A request belongs to this rule only if its file
-            // name contains "rc_rl_id_<rule id>". For rule 5 that is "rc_rl_id_5", which
-            // "rc_rl_id_50" also contains.
-            string sys_id_part = "rc_rl_id_" + current_rule_id.ToString();
+            // name contains "rc_rl_id_<rule id>_" (the cache folder always goes on with "_"), so
+            // rule 5 does not take rule 50's requests.
+            string sys_id_part = "rc_rl_id_" + current_rule_id.ToString() + "_";
 
             NpgsqlDataReader dr = null;
             db_conn.do_exec_query("SELECT id, update_cnt, request_fn FROM nbki_requests WHERE stream = " + ft.val.ToString() + 
