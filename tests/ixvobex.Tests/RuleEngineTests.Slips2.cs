@@ -71,5 +71,47 @@ namespace ixvobex.Tests
                 fx.Db.do_command_query("DROP TABLE nbki_requests", true, true);
             }
         }
+
+        [Fact]
+        public void Upload1459_ResendOfAKessfArchive_GetsTheSfNamesAndTheDaysNextCounter()
+        {
+            // the KESSF archive 100 (counter 1 of its day) with its one SF message, resent from the window
+            DateTime pd = DateTime.Today.AddDays(-1);
+            string[] d = new string[] { pd.ToString("yyyy-MM-dd") };
+            fx.Db.do_command_query_par("INSERT INTO s_1459_tr_files(tr_file_id, dt_create, dt_otch, f_short_name, tran_type, cntr, f_size, f_count, gen_count, has_sf_files) " +
+                "VALUES(100, now(), :param01::date, 'KESSF_1234_0001_X_001.ARJ', 1, 1, 10, 1, 0, true)", d, true, true);
+            fx.Db.do_command_query_par("INSERT INTO s_1459_files(file_id, dt_create, doc_date, proc_date, f_short_name, f_size, io_type, doc_type, doc_state, _name_uc_woe, tr_kesd_id, related_ko_es_fname) " +
+                "VALUES(200, now(), now(), :param01::date, 'SFX.xml', 1, 1, 110, 0, 'SFX', 100, 'KESF.xml')", d, true, true);
+            try
+            {
+                // what the 1459_OUT step does with the window's request: prepare, then name the archive in oper
+                Upload1459Probe up = new Upload1459Probe(fx.Db, new RCUserReq1459ReloadArch(100, 0, true));
+                up.prepare();
+                string poor, svk;
+                long counter;
+                up.Names(pd, out poor, out svk, out counter);
+
+                Assert.Equal("KESSF_1234_0001_" + pd.ToString("yyyyMMdd") + "_002.arj", poor);
+                Assert.Equal("sf_1234_0001_" + pd.ToString("yyMMdd") + "_2.arj", svk);
+                Assert.Equal(2, counter);
+            }
+            finally
+            {
+                fx.Db.do_command_query("DELETE FROM s_1459_files; DELETE FROM s_1459_tr_files", true, true);
+            }
+        }
+    }
+
+    internal class Upload1459Probe : cb_workflow.Cb1459OutContextUpload
+    {
+        public Upload1459Probe(PsDb db, RCUserReq1459ReloadArch req)
+            : base(db, null, TrGlobal.ProgDataAppDir, null, req, "1234", "0001", Guid.NewGuid().ToString(), "", 0)
+        {
+        }
+
+        public void Names(DateTime proc_dt, out string poor, out string svk, out long counter)
+        {
+            get_next_arch_names(proc_dt, out poor, out svk, out counter);
+        }
     }
 }

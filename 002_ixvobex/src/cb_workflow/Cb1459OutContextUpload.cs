@@ -139,8 +139,7 @@ namespace cb_workflow {
 			//
 			List<long> v = new List<long>();
 			// This query filters on DT only, so doc_type never equals SF here and the branch below
-			// always sets gen_dt_mode. SF rows come from the second query, which leaves both mode
-			// flags unchanged.
+			// always sets gen_dt_mode. SF rows come from the second query, which sets gen_sf_mode.
 			db_conn.do_exec_query("SELECT file_id, proc_date, doc_type FROM s_1459_files WHERE tr_kesd_id= " + user_req_reload.tr_kesd_id.ToString() + 
 				" AND doc_type = " + ((UInt32)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString() + " AND related_ko_es_fname IS NOT NULL AND proc_date IS NOT NULL" +
 				" ORDER BY ord_num_yy, ord_num", out dr, true, true);
@@ -165,6 +164,7 @@ namespace cb_workflow {
 			//
 			while (dr.Read())
 			{
+				gen_sf_mode = true;
 				// Every row overwrites prc_dt, so all ids are filed under the date of the last row
 				// read. The reload path assumes that every message in one archive shares one
 				// processing date.
