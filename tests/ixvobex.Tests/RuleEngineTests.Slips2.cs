@@ -15,7 +15,7 @@ namespace ixvobex.Tests
             Put("in/env1.xml", "<Envelope><clientId>c1</clientId><AttachmentHeader><Id>a1</Id><filePath>req.zip</filePath></AttachmentHeader>" +
                 "<MessageId>m1</MessageId><Request xmlns=\"urn://test/req/1.0.0\"/></Envelope>");
             SaveRule(Op("SMEV_IN_READ_REQUEST", M("in\\*.xml"), M("out\\<RES_NAME>.<RES_EXT>"), M("bs"), "Request", "urn://test/req/1.0.0", "поток1"));
-            // scan period 0 s (the settings window's "период сканирования"), so the dispatcher lets the scan run now
+            // SMEV scan period 0 s (the settings window offers 20-120 s), so the dispatcher lets this pass scan at once
             RCFnsConfig fns = new RCLocalDbConfig(fx.Db).get_current_fns311440_config();
             fns.ex_sett_smev_in_scan_period_sec = 0;
             new RCLocalDbConfig(fx.Db).set_new_fns311440_config(fns);
