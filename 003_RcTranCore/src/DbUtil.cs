@@ -92,6 +92,15 @@ COMMENT ON COLUMN tr_msg_out.local_guid IS 'Локальный идентифи�
 ";
 
         /// <summary>
+        /// Version 2 upgrade: the counters of an outgoing message's receipt files, which RCollector
+        /// compares (tran_status_files_ind against tran_status_files_ind_rc, in the form of
+        /// tran_status_ind and tran_status_ind_rc) and confirms. Guarded like version 1.
+        /// </summary>
+        const string UpgradeScript_2 = @"ALTER TABLE tr_msg_out ADD COLUMN IF NOT EXISTS tran_status_files_ind smallint DEFAULT 0 NOT NULL;
+ALTER TABLE tr_msg_out ADD COLUMN IF NOT EXISTS tran_status_files_ind_rc smallint DEFAULT 0 NOT NULL;
+";
+
+        /// <summary>
         /// Base structure for an empty database. Tables and sequences use IF NOT EXISTS, but the
         /// ADD CONSTRAINT and CREATE INDEX statements do not, so running this a second time on an
         /// existing database stops at the first constraint. Sequences are created after their
@@ -642,13 +651,13 @@ ALTER TABLE ONLY tr_receipts ADD CONSTRAINT tr_receipts_tr_msg_out_id_fk FOREIGN
             // Highest schema version this code knows. A new upgrade step needs its own block for
             // the version it reaches, and this constant must be raised with it so the final
             // message and the saved db_version match.
-            const int FINAL_VERSION = 1;
+            const int FINAL_VERSION = 2;
 
             // Reported even when no step runs, because the version check comes after this message.
             processInfo.Invoke($"Обновление БД '{dbConfig.DbName}' до версии '{FINAL_VERSION}' " +
                             $"на сервере '{dbConfig.Address}'");
             //если текущая версия БД более старая, чем предельная - обновить
-            if (fromDbVersion < FINAL_VERSION)
+            if (fromDbVersion < 1)
             {
                 
                 //Обновление до версии 1
@@ -663,6 +672,15 @@ ALTER TABLE ONLY tr_receipts ADD CONSTRAINT tr_receipts_tr_msg_out_id_fk FOREIGN
 
                 // The version is written only after every step of this upgrade succeeded. A stored
                 // "1" therefore means the whole upgrade is done.
+                DbWorker.SaveParameter(out result, "db_version", "1");
+                if (!result.IsOk()) return;
+            }
+            if (fromDbVersion < 2)
+            {
+                //Обновление до версии 2
+                DbWorker.ExecuteScript(UpgradeScript_2, true, out result);
+                if (!result.IsOk()) return;
+
                 DbWorker.SaveParameter(out result, "db_version", FINAL_VERSION.ToString());
                 if (!result.IsOk()) return;
             }

@@ -1506,7 +1506,7 @@ namespace RcTranCore
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(message.CorrelationId))
+            if (!string.IsNullOrWhiteSpace(message.Id))
             {
                 // Back-link: rows in the opposite table that name this message's guid as their
                 // correlation get this message's id. Whichever message of a pair is saved second,
@@ -1516,7 +1516,7 @@ namespace RcTranCore
                 using (NpgsqlCommand query = dbCaller.Command(commandStr))
                 {
                     query.Parameters.AddWithValue("id", message.DbId);
-                    query.Parameters.AddWithValue("guid", message.CorrelationId);
+                    query.Parameters.AddWithValue("guid", message.Id);
                     query.ExecuteNonQuery();
                 }
             }

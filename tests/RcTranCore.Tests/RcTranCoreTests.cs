@@ -112,13 +112,15 @@ namespace RcTranCore.Tests
         public void CreateDb_BuildsSchemaAndUpgradeIsRepeatable()
         {
             RctResult result;
-            Assert.Equal(1, DbWorker.GetDatabaseVersion(out result));
+            Assert.Equal(2, DbWorker.GetDatabaseVersion(out result));
             Ok(result);
-            Assert.Contains(db.Progress, p => p.Contains("обновлена до версии '1'"));
+            Assert.Contains(db.Progress, p => p.Contains("обновлена до версии '2'"));
 
             DbUtil.UpgradeDb(db.Config, 0, out result, info => { });
             Ok(result);
-            Assert.Equal(1, DbWorker.GetDatabaseVersion(out result));
+            Assert.Equal(2, DbWorker.GetDatabaseVersion(out result));
+            DbWorker.ExecuteScript("SELECT tran_status_files_ind - tran_status_files_ind_rc FROM tr_msg_out", false, out result);
+            Ok(result);
             Assert.True(DbUtil.CheckServerConnection(out result));
         }
 
@@ -384,6 +386,32 @@ namespace RcTranCore.Tests
             Assert.False(new CheckupFilter { Status = "nonsense" }.IsValid(out result));
             Assert.Equal(ErrorCode.User, result.Code);
             Assert.Throws<RctException>(() => new DbConfig { Address = "127.0.0.1" }.CheckIsValid());
+        }
+
+        [Fact]
+        public void MessagePair_LinkedWhicheverIsSavedSecond()
+        {
+            // a reply names the other's guid as its correlation: outbox to inbox, inbox to outbox,
+            // each saved after and before the message it names
+            foreach (bool replyIsInbox in new[] { false, true })
+                foreach (bool replyFirst in new[] { false, true })
+                {
+                    RctResult result;
+                    var named = new Message { Id = NewGuid(), Type = replyIsInbox ? "outbox" : "inbox", Title = "t", Text = "", TaskName = "Zadacha_137", CreationDate = DateTime.Now };
+                    var reply = new Message { Id = NewGuid(), Type = replyIsInbox ? "inbox" : "outbox", Title = "t", Text = "", TaskName = "Zadacha_137", CreationDate = DateTime.Now, CorrelationId = named.Id };
+                    foreach (var message in replyFirst ? new[] { reply, named } : new[] { named, reply })
+                    {
+                        DbWorker.SaveMessage(message, out result);
+                        Ok(result);
+                    }
+                    using (var conn = new NpgsqlConnection(db.Config.GetConnString()))
+                    using (var cmd = new NpgsqlCommand("SELECT correlation_msg_id FROM " + (replyIsInbox ? "tr_msg_in" : "tr_msg_out") + " WHERE id = @id", conn))
+                    {
+                        conn.Open();
+                        cmd.Parameters.AddWithValue("id", reply.DbId);
+                        Assert.Equal((object)(int)named.DbId, cmd.ExecuteScalar());
+                    }
+                }
         }
     }
 }
