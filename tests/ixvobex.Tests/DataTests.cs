@@ -13,9 +13,8 @@ namespace ixvobex.Tests
 {
     /// <summary>
     /// The program's data jobs against the local PostgreSQL. The fixture makes a database with a random
-    /// name the way the settings window does (connect_and_create_new: an empty database through the
-    /// "postgres" maintenance database, then pg_svk_create.scr through PsDb.create_new_db) and drops it
-    /// at the end. Connection: RCT_PGHOST (127.0.0.1), RCT_PGPORT (5432), RCT_PGUSER (backend),
+    /// name as the README does (ProgramDb: 003's DbUtil.CreateDb, then pg_svk_create.scr through
+    /// PsDb.create_new_db) and drops it at the end. Connection: RCT_PGHOST (127.0.0.1), RCT_PGPORT (5432), RCT_PGUSER (backend),
     /// RCT_PGPASSWORD (backend).
     /// </summary>
     public class DataDbFixture : IDisposable
@@ -31,9 +30,7 @@ namespace ixvobex.Tests
             DataTests.SetGlobals(ExeDir);
 
             Config = MakeConfig("ixv_test_" + Guid.NewGuid().ToString("N").Substring(0, 12));
-            string err;
-            DataTests.CreateDbAsSettingsWindow(Config, out err);
-            CreateError = err;
+            CreateError = ProgramDb.Create(Config);
 
             // rsvk_conf.xml of this database, as the program keeps it beside the exe
             CfgDir = Path.Combine(Path.GetTempPath(), "ixv_cfg_" + Guid.NewGuid().ToString("N"));

@@ -10,7 +10,7 @@ using Xunit;
 namespace ixvobex.Tests
 {
     /// <summary>
-    /// A database made from pg_svk_create.scr the way the settings window makes one, and the
+    /// A database made as the README makes it (ProgramDb: 003's tables, then pg_svk_create.scr), and the
     /// program globals TrGlobal.load_local_config_srv sets, pointed at a temp folder.
     /// </summary>
     public sealed class RuleEngineFixture : IDisposable
@@ -54,16 +54,7 @@ namespace ixvobex.Tests
             }
 
             DbName = "rule_engine_" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            string err;
-            PsDb admin = new PsDb();
-            Assert.True(admin.connect_no_vs(Conf("postgres"), out err), err);
-            Assert.True(admin.create_empty_db(DbName, out err), err);
-            admin.disconnect();
-
-            PsDb maker = new PsDb();
-            Assert.True(maker.connect_no_vs(Conf(DbName), out err), err);
-            Assert.True(maker.create_new_db(out err, false, true), err);
-            maker.disconnect();
+            Assert.Equal("", ProgramDb.Create(Conf(DbName)));
 
             Db = new PsDb();
             Db.connect(Conf(DbName), true, 1);

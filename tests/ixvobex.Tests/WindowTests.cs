@@ -22,8 +22,8 @@ namespace ixvobex.Tests
     }
 
     /// <summary>
-    /// A database made from the shipped pg_svk_create.scr the way the settings window makes one
-    /// (CFormWerba.connect_and_create_new), holding one incoming and one outgoing rule, and a work
+    /// A database made as the README makes it (ProgramDb: 003's tables, then the shipped
+    /// pg_svk_create.scr through create_new_db), holding one incoming and one outgoing rule, and a work
     /// folder whose rsvk_conf.xml names it.
     /// </summary>
     public sealed class WindowDbFixture : IDisposable
@@ -68,17 +68,9 @@ namespace ixvobex.Tests
                 .Replace("<DbUserPwd>backend</DbUserPwd>", "<DbUserPwd>" + Pwd + "</DbUserPwd>");
             File.WriteAllText(Path.Combine(WorkDir, "rsvk_conf.xml"), conf);
 
-            // As connect_and_create_new: the empty database through "postgres", then the script.
+            // As the README: 003's tables, then the script (create_new_db).
             TrGlobal.StrExeDir = WorkDir;
-            string err;
-            PsDb pdb = new PsDb();
-            Assert.True(pdb.connect_no_vs(DbConfig("postgres"), out err), err);
-            Assert.True(pdb.create_empty_db(DbName, out err), err);
-            pdb.disconnect();
-            PsDb cdb = new PsDb();
-            Assert.True(cdb.connect_no_vs(DbConfig(DbName), out err), err);
-            Assert.True(cdb.create_new_db(out err, false, true), err);
-            cdb.disconnect();
+            Assert.Equal("", ProgramDb.Create(DbConfig(DbName)));
 
             // Two rules stored as the rule editor stores them.
             PsDb db = new PsDb();
