@@ -143,7 +143,7 @@ namespace SevenZipExtractor
             Directory.CreateDirectory(tmp_dir);
             try
             {
-                ProcessStartInfo psi = new ProcessStartInfo("cabextract", "-q -d \"" + tmp_dir + "\" \"" + archiveFilePath + "\"");
+                ProcessStartInfo psi = new ProcessStartInfo("cabextract", "-q -d \"" + tmp_dir + "\" \"" + Path.GetFullPath(archiveFilePath) + "\"");
                 psi.UseShellExecute = false;
                 psi.RedirectStandardError = true;
                 using (Process pr = Process.Start(psi))
