@@ -200,6 +200,7 @@ namespace ixvobex
 			// imageListBefore
 			// 
 			this.imageListBefore.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageListBefore.ImageStream")));
+			CFormWerba.add_blank_images(this.imageListBefore, 5);
 			this.imageListBefore.TransparentColor = System.Drawing.Color.Transparent;
 			this.imageListBefore.Images.SetKeyName(0, "before_list_error.png");
 			this.imageListBefore.Images.SetKeyName(1, "before_list_bell.png");

@@ -182,11 +182,11 @@ namespace ixvobex
         }
 
         /// <summary>
-        /// The pictures of the image lists come from CFormWerba.resx. When they are not there, the
-        /// list gets blank pictures up to count, so that the designer code naming them by index
-        /// still runs.
+        /// The pictures of the image lists come from the form's resx (CFormWerba.resx,
+        /// CFormListBefore.resx). When they are not there, the list gets blank pictures up to
+        /// count, so that the designer code naming them by index still runs.
         /// </summary>
-        private static void add_blank_images(ImageList il, int count)
+        internal static void add_blank_images(ImageList il, int count)
         {
             while (il.Images.Count < count)
                 il.Images.Add(new System.Drawing.Bitmap(il.ImageSize.Width, il.ImageSize.Height));
