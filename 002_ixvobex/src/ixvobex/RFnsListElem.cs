@@ -158,11 +158,7 @@ namespace ixvobex{
                 if(is_ens){
                     if(out_440_smev_mode==EFns440OptOutEsSorting.FNS_OUT_SMEV_SEL_403){
                         doc_req_long +=" (ЕНС 4.0.3)";
-                    }
-                    // This is an if/else after a separate if. For the 4.0.3 mode the text gets "
-                    // (ЕНС 4.0.3)" and then also " ЕНС", because the else belongs to the 6952
-                    // test. The 6952 mode gets only " (6952-у)".
-                    if(out_440_smev_mode==EFns440OptOutEsSorting.FNS_OUT_SMEV_6952_ONLY){ 
+                    }else if(out_440_smev_mode==EFns440OptOutEsSorting.FNS_OUT_SMEV_6952_ONLY){ 
                         doc_req_long +=" (6952-у)";
                     }else{
                         doc_req_long +=" ЕНС";
