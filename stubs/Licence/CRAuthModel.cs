@@ -1,7 +1,10 @@
 // Stand-in for the licence model CRAuthModel (missing): it accepts no key. See README, "Stand-ins".
-// decode_key/decode_key2 refuse every key (false, no checksum, no expiry, no feature bits), and
-// Rex322Pwd/Pwd2Rex32 read and write no hidden password: they give an empty one, so every check ends in
-// its refusal (the service's database settings, whose password is hidden this way, are not valid).
+// decode_key/decode_key2 refuse every key (false, no checksum, no expiry, no feature bits), so every check
+// ends in its refusal.
+// Pwd2Rex32/Rex322Pwd are the encoding of the passwords and PINs that the program stores (the service's
+// database password in rcoll_serv_conf.xml, a crypto contact's PIN). The original encoding is missing; this
+// is one of the stand-in's own: the UTF-8 bytes XOR'd with the bytes of "RCollector", as upper-case hex.
+// "" stays "". It is no check and no hidden string of the code passes through it.
 using System;
 
 namespace ixvobex
@@ -114,20 +117,32 @@ namespace ixvobex
             return true;
         }
 
+        private static readonly byte[] pwd_mask = System.Text.Encoding.ASCII.GetBytes("RCollector");
+
         /// <summary>
-        /// Refuses: the stand-in reads no hidden password and gives an empty one.
+        /// The stored form back to the password: hex pairs XOR'd with the mask, read as UTF-8.
         /// </summary>
         public static string Rex322Pwd(string coded)
         {
-            return "";
+            byte[] b = new byte[coded.Length / 2];
+            for (int i = 0; i < b.Length; i++)
+            {
+                b[i] = (byte)(Convert.ToByte(coded.Substring(2 * i, 2), 16) ^ pwd_mask[i % pwd_mask.Length]);
+            }
+            return System.Text.Encoding.UTF8.GetString(b);
         }
 
         /// <summary>
-        /// Refuses: the stand-in writes no hidden password and stores an empty one.
+        /// The password to its stored form: UTF-8 bytes XOR'd with the mask, as upper-case hex.
         /// </summary>
         public static string Pwd2Rex32(string pwd)
         {
-            return "";
+            byte[] b = System.Text.Encoding.UTF8.GetBytes(pwd);
+            for (int i = 0; i < b.Length; i++)
+            {
+                b[i] ^= pwd_mask[i % pwd_mask.Length];
+            }
+            return BitConverter.ToString(b).Replace("-", "");
         }
     }
 }

@@ -5,8 +5,8 @@ using Npgsql;
 namespace ixvobex
 {
     /// <summary>
-    /// Очистка БД по запросу пользователя (RC_USER_REQ_DB_CLEAR): ЭС 311-П и 440-П за указанный
-    /// диапазон дат удаляются порциями, чтобы не задерживать обработку правил.
+    /// Очистка БД по запросу пользователя (RC_USER_REQ_DB_CLEAR): ЭС 311-П, 440-П и документы 4512-У за
+    /// указанный диапазон дат удаляются порциями, чтобы не задерживать обработку правил.
     /// </summary>
     public class RCDbCleaner
     {
@@ -38,6 +38,10 @@ namespace ixvobex
             if (del_n == 0)
             {
                 del_n = clear_fns_files(db_conn, EFnsVolumeType.FNS_VOLUME_440, cur_req.dt_fns_440_del_period0, cur_req.dt_fns_440_del_period1, max_count);
+            }
+            if (del_n == 0)
+            {
+                del_n = clear_4512_files(db_conn, cur_req.dt_4512_del_period0, cur_req.dt_4512_del_period1, max_count);
             }
             deleted_count += del_n;
 
@@ -74,6 +78,37 @@ namespace ixvobex
             if (ids.Count > 0)
             {
                 new FnsDbFactory(db_conn, volume, EDocIOType.DOC_IN).remove_msg_files(ids);
+            }
+            return ids.Count;
+        }
+
+        /// <summary>
+        /// Удаляет не более max_count документов 4512-У (с их подфайлами) за диапазон дат (включительно)
+        /// тем же путем, что и окно (remove_docs_by_head_ids); временные документы не трогает.
+        /// </summary>
+        protected int clear_4512_files(PsDb db_conn, DateTime dt0, DateTime dt1, int max_count)
+        {
+            if (dt0 == DateTime.MinValue || dt1 == DateTime.MinValue)
+            {
+                return 0;
+            }
+
+            List<long> ids = new List<long>();
+            NpgsqlDataReader reader = null;
+            db_conn.do_exec_query_par("SELECT file_id FROM s_4512_files WHERE is_sub_file = false AND (doc_proc_status & CAST(:param01 AS integer)) = 0" +
+                " AND dt_create >= CAST(:param02 AS timestamp) AND dt_create < CAST(:param03 AS timestamp) ORDER BY file_id LIMIT CAST(:param04 AS integer)",
+                new string[] { CE4512DocProcStatus.DOC4512_IS_TEMPORARY.ToString(), dt0.Date.ToString("yyyy-MM-dd"), dt1.Date.AddDays(1).ToString("yyyy-MM-dd"), max_count.ToString() },
+                out reader, true, true);
+            while (reader.Read())
+            {
+                ids.Add(Convert.ToInt64(reader["file_id"]));
+            }
+            reader.Close();
+
+            if (ids.Count > 0)
+            {
+                string report_txt;
+                new Doc4512DbFactory(db_conn, EDocIOType.DOC_OUT).remove_docs_by_head_ids(ids, null, out report_txt);
             }
             return ids.Count;
         }
