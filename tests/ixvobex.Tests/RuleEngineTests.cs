@@ -155,10 +155,6 @@ namespace ixvobex.Tests
                     rule.add_op_back(new RCRuleOpBox(ops[i], i + 1, ops[i].get_op_name()));
                 }
                 rule.set_is_on(true);
-                // Under Mono Directory.GetFiles gives "dir\/name", and the backup of input files
-                // (RCFileRecoverer) then builds "<guid>_/name" in a folder that does not exist;
-                // the rules here run with the backup switched off, as the editor allows.
-                rule.set_use_file_backup(false);
                 fd.save_rule(rule);
                 return rule;
             }
@@ -376,7 +372,8 @@ namespace ixvobex.Tests
 
             Assert.Equal(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, work.get_last_rule_end_res());
             Assert.Contains("отчетная дата", work.get_last_rule_end_msg());
-            Assert.True(File.Exists(P("in/a.txt")));
+            // with the backup on (a rule's default) the source waits in the backup folder
+            Assert.Contains(Backups("a.txt"), f => File.ReadAllText(f) == "no report date here");
             Assert.True(!Directory.Exists(P("out")) || Directory.GetFiles(P("out")).Length == 0);
         }
 
@@ -474,7 +471,7 @@ namespace ixvobex.Tests
                 RCWorkContext work = RunInRules();
                 Assert.Equal(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, work.get_last_rule_end_res());
                 Assert.Contains("не поддерживаются ключом лицензии", work.get_last_rule_end_msg());
-                Assert.True(File.Exists(P("in/req.arj")));
+                Assert.Contains(Backups("req.arj"), f => File.ReadAllText(f) == "request");
                 Assert.False(Directory.Exists(P("out")));
 
                 // the op list of the editor keeps the notary steps out without key bit 1 of byte 3

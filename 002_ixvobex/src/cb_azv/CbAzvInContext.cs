@@ -116,7 +116,7 @@ internal class CbAzvInContext
                 arj.get_f_names(out err_files, true);
                 // Every entry path is resolved and must stay inside tmp_dir. Names that use .. or
                 // absolute paths are refused before anything is extracted.
-                string tmp_dir_full = Path.GetFullPath(tmp_dir).TrimEnd('\\') + "\\";
+                string tmp_dir_full = Path.GetFullPath(tmp_dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 for (int i = 0; i < arj.get_count(); i++)
                 {
                     // err_files holds the entry names first and is then rewritten with their full

@@ -333,9 +333,9 @@ namespace cb_workflow
         //путь извлекаемого из архива файла должен оставаться внутри временной папки
         private void check_path_in_tmp_dir(string full_path)
         {
-            // The trailing backslash makes the prefix test match folder boundaries, so a sibling
+            // The trailing separator makes the prefix test match folder boundaries, so a sibling
             // folder whose name only starts the same (for example "in2") does not pass.
-            string base_dir = Path.GetFullPath(arch_tmp_dir).TrimEnd('\\') + "\\";
+            string base_dir = Path.GetFullPath(arch_tmp_dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // This is called before every extraction: an archive entry name with ".." or a rooted
             // path would otherwise be written outside the temporary folder.
             if (!Path.GetFullPath(full_path).StartsWith(base_dir, StringComparison.OrdinalIgnoreCase))

@@ -355,7 +355,7 @@ namespace cb_workflow
             // below cannot match a sibling folder whose name merely starts with the same text, and
             // so entry names such as "..\x" that climb out of the temp folder are rejected before
             // anything is extracted.
-            string baseDir = Path.GetFullPath(arch_tmp_dir).TrimEnd('\\', '/') + "\\";
+            string baseDir = Path.GetFullPath(arch_tmp_dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(Path.Combine(baseDir, entryName));
             if (!fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {

@@ -544,11 +544,11 @@ namespace ixvobex
 
             for (int i=0; i<full_path.Length; i++)
             {
-                if (full_path[i] == '\\')
+                if (full_path[i] == '\\' || full_path[i] == Path.DirectorySeparatorChar)
                     split = i;
 
             }
-            // Throws when there is no backslash, because split stays -1. For "C:\a\b.txt" it
+            // Throws when there is no separator, because split stays -1. For "C:\a\b.txt" it
             // returns "C:\a".
             return full_path.Substring(0, split);
         }
@@ -559,11 +559,11 @@ namespace ixvobex
 
             for (int i = 0; i < full_path.Length; i++)
             {
-                if (full_path[i] == '\\')
+                if (full_path[i] == '\\' || full_path[i] == Path.DirectorySeparatorChar)
                     split = i;
 
             }
-            // With no backslash, split + 1 is 0 and the whole string is returned.
+            // With no separator, split + 1 is 0 and the whole string is returned.
             return full_path.Substring(split + 1);
         }
 

@@ -698,7 +698,7 @@ namespace ixvobex
             int ind = -1;
             for (int i = 0; i < full_f_name.Length; i++)
             {
-                if (full_f_name[i] == '\\')
+                if (full_f_name[i] == '\\' || full_f_name[i] == Path.DirectorySeparatorChar)
                     ind = i;
             }
             if (ind > -1)
@@ -712,7 +712,7 @@ namespace ixvobex
             int ind = -1;
             for (int i = 0; i < full_f_name.Length; i++)
             {
-                if (full_f_name[i] == '\\')
+                if (full_f_name[i] == '\\' || full_f_name[i] == Path.DirectorySeparatorChar)
                     ind = i;
             }
             if (ind > -1)

@@ -396,7 +396,7 @@ namespace lkcb_workflow
 
                     zip_reader.get_f_names(out inzipfanmes, true);
 
-                    string dir_guid_full = Path.GetFullPath(dir_guid).TrimEnd('\\') + "\\";
+                    string dir_guid_full = Path.GetFullPath(dir_guid).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     for (int zik = 0; zik < zip_reader.get_count(); zik++)
                     {
