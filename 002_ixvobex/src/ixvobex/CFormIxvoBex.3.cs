@@ -2072,9 +2072,7 @@ namespace ixvobex
                         CRMsgTreeElem new_filter = new CRMsgTreeElem(filter_names[i], CRMsgTreeElem.EnMsgTreeElem.TREE_NODE_TYPE_ELEMENT_FILTER,
                                                                     CRIntOptions.EnMainTabMode.TAB_MODE_5930_IN,
                                                                     new_check, false, i + 1);
-                        // This test asks the 1459 inbox filter, not the 5930 filter, whether the
-                        // name is a date filter.
-                        if (rfilter1459_inbox.is_date_filter(filter_names[i]))
+                        if (rfilter_5930_in.is_date_filter(filter_names[i]))
                         {
                             new_filter.set_date_filter();
                         }
