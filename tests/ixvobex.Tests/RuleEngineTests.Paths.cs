@@ -180,5 +180,21 @@ namespace ixvobex.Tests
             Assert.Contains(unpacked, m => m.Contains("second.zip") && m.Contains("three.txt") && m.Contains("four.txt"));
             Assert.Empty(Directory.GetFiles(P("in")));
         }
+
+        [Fact]
+        public void Fsfm407Out_PacksEachReportIntoATransportArchive()
+        {
+            // the settings' default ARJ (rc_loc_data), set as the worker sets it (CRWorkerTr)
+            CRMyArj.set_arj_dir(TrGlobal.StrExeDir + "\\ARJ\\arj.exe");
+            Put("in/DI_" + new string('1', 44) + ".xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><Файл/>");
+            Put("in/DI_" + new string('2', 44) + ".xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><Файл/>");
+            Directory.CreateDirectory(P("out"));
+            SaveRule(Op("FSFM_407_OUT", M("in\\*.xml"), M("out\\<RES_NAME>.<RES_EXT>"), "044525000/0001/0000", SignContact()));
+
+            AssertNoError(RunInRules());
+
+            Assert.Empty(Directory.GetFiles(P("in")));
+            Assert.Equal(2, Directory.GetFiles(P("out"), "*.arj").Length);
+        }
     }
 }
