@@ -196,5 +196,23 @@ namespace ixvobex.Tests
             Assert.Empty(Directory.GetFiles(P("in")));
             Assert.Equal(2, Directory.GetFiles(P("out"), "*.arj").Length);
         }
+
+        [Fact]
+        public void FKlikoParseOut_StoresEachReportUnderItsFileName()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            fx.Db.do_command_query_par("INSERT INTO s_tags(tag_name, okud) VALUES (:param01, :param02)", new[] { "Ф101", "0409101" }, true, true);
+            Put("in/g1" + tag + ".txt", "BEGIN_REPORT G\r\nBEGIN_FORM OED\r\n\"OKUD\",\"0409101\"\r\n\"DTMO\",\"20240201\"\r\nEND_FORM OED\r\n");
+            Put("in/g2" + tag + ".txt", "BEGIN_REPORT G\r\nBEGIN_FORM OED\r\n\"OKUD\",\"0409101\"\r\n\"DTMO\",\"20240301\"\r\nEND_FORM OED\r\n");
+            SaveRule(Op("FKLIKO_PARSE_OUT", M("in\\*.txt"), null));
+
+            AssertNoError(RunInRules());
+
+            Assert.Empty(Directory.GetFiles(P("in")));
+            foreach (string n in new[] { "g1" + tag + ".txt", "g2" + tag + ".txt" })
+            {
+                Assert.Equal(1L, fx.Db.do_scalar_query("SELECT COUNT(*) FROM s_files WHERE f_short_name = '" + n + "'", true, true));
+            }
+        }
     }
 }
