@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Npgsql;
 using Xunit;
@@ -116,12 +115,8 @@ namespace ixvobex.Tests
         public void MainWindow_LoadsEpvvTasks_AndOpEditorListsThem()
         {
             File.Copy(Path.Combine(fx.BinDir, "tasks_ref_p5.csv"), Path.Combine(fx.WorkDir, "tasks_ref_p5.csv"), true);
-            // the editor also lists the transport module's accounts (tr_nodes): its own schema script
-            RcTranCore.DbCaller.SetConfig(new RcTranCore.DbConfig { Address = WindowDbFixture.Host, Port = WindowDbFixture.Port,
-                User = WindowDbFixture.User, Password = WindowDbFixture.Pwd, DbName = fx.DbName, Node = "node1" });
-            RcTranCore.RctResult r;
-            RcTranCore.DbWorker.ExecuteScript((string)typeof(RcTranCore.DbUtil).GetField("BaseDbScript", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), true, out r);
-            Assert.True(r.IsOk(), r.ToString());
+            // the editor also lists the transport module's accounts (tr_nodes), read through 003
+            RcTranCore.DbCaller.SetConfig(ProgramDb.TranConfig(fx.DbName));
 
             PsDb db = new PsDb();
             db.connect(fx.DbConfig(fx.DbName), false, 1);
