@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using Npgsql;
@@ -474,6 +475,26 @@ namespace ixvobex.Tests
             {
                 fx.Db.do_command_query("UPDATE s_options SET opt_val=NULL WHERE opt_id=1", true, true);
             }
+        }
+
+        [Fact]
+        public void UnlicensedSmevAndVbk181Steps_KeepTheirInputFiles()
+        {
+            // no key stored: both steps refuse, and their inputs (backup on, inputs removed on) stay put
+            Put("in/z1.xml", "request 1");
+            Put("in/z2.xml", "request 2");
+            SaveRule(Op("FNS_ED_1_1468_OUT", M("in\\*.xml"), M("out\\<RES_NAME>.<RES_EXT>"), "BANK"));
+            RCWorkContext work = RunInRules();
+            Assert.Equal(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_NO_NEW_OP, work.get_last_rule_end_res());
+            Assert.Equal(new[] { "request 1", "request 2" }, new[] { "z1.xml", "z2.xml" }.Select(f => File.ReadAllText(P("in/" + f))));
+
+            fx.Db.do_command_query("DELETE FROM s_rules", true, true);
+            Put("in/VBK1.A01", "report 1");
+            Put("in/VBK2.A01", "report 2");
+            SaveRule(Op("VBK181_OUT", M("in\\*.A01"), M("out\\<RES_NAME>.<RES_EXT>"), "1234/0000", "", ""));
+            work = RunInRules();
+            Assert.Equal(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_NO_NEW_OP, work.get_last_rule_end_res());
+            Assert.Equal(new[] { "report 1", "report 2" }, new[] { "VBK1.A01", "VBK2.A01" }.Select(f => File.ReadAllText(P("in/" + f))));
         }
     }
 }

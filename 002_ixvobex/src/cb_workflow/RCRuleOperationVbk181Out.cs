@@ -473,6 +473,7 @@ namespace cb_workflow
 
             if (!all_license_is_ok)
             {
+                f_recvr.exclude_all_inputs();
                 // The warning is rate limited through the shared cache.
                 if (base_utils.add_cache_str(error_messages, "Поток не поддерживается данным типом лицензии!", ref errors_dt))
                 {

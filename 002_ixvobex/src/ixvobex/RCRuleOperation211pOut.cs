@@ -182,11 +182,13 @@ namespace ixvobex
             s_proc.fill_input_runtime_values(input_params, get_op_name(), flag_in_files_removed, flag_may_block_process, f_recvr, null, null, null);
             string[] f_mas = null;
             input_params[0].get_rt_values(out f_mas);
-            // Without a licence the input list is emptied after being filled, so no files are
-            // touched and the run reports that there was no new operation.
+            // Without a licence the input list is emptied after being filled and the inputs are
+            // excluded from the rule, so no files are touched and the run reports that there was
+            // no new operation.
             if (is_unlicensed)
             {
                 f_mas = new string[] { };
+                f_recvr.exclude_all_inputs();
                 if (show_lic_mess)
                 {
                     new REventContext(context, ELogLevel.UA_LOG_ERROR, "ФНС ЕД-1-14/68@ (СМЭВ) - нет соответствующего ключа лицензии!", "ФНС ЕД-1-14/68@ (СМЭВ) - нет соответствующего ключа лицензии!").log();
