@@ -618,7 +618,7 @@ namespace cb_workflow
                 if (arg_extention==".zip" && smev_zip_files_list.Count>0) {
                     //--при выкладке на СМЭВ - формируем zip без дополнительных подписей и упаковок
                     string err_msg="";
-                    make_out_zip_file(smev_zip_files_list,out_file_name,out err_msg);
+                    if (!make_out_zip_file(smev_zip_files_list,out_file_name,out err_msg)) {throw new SystemException(err_msg);}
                 } else {
                     arg_line=arg_line+"\""+out_file_name+"\"";
                     // The mask takes every file with a 3-character extension in the session "in"
@@ -977,7 +977,8 @@ namespace cb_workflow
                     //--создаём ДВЕ записи - 1 - запись по транспортному файлов (tran-файл, 2 - подтверждение файла)
                     if (!use_smev_zip_transfer) { //--если отправляем не tran-архив, то надо считать, что сообщение уже отправлено с окончательной записью в БД
                         //--формируем ACK-сообщение
-                        create_cba_out_envelope(full_res_arch_name,db_backup_dir,client_id,target_smev_req_id,out smev_out_msg_info);
+                        if (!create_cba_out_envelope(full_res_arch_name,db_backup_dir,client_id,target_smev_req_id,out smev_out_msg_info)) {
+                            throw new SystemException("Исходящий конверт для адаптера СМЭВ не сформирован: "+Path.GetFileName(full_res_arch_name));}
                         //--обновляем запись - отправляемый ЭА (отправляется не tran-архив, а его заменить сообщающий о системе)
                         db_factory.save_client_id_zapr_id(result_files_tran_id[result_files_index],client_id,target_smev_req_id,"",smev_out_msg_info.get_out_cba_path,System.DateTime.MinValue,false);
                     }
