@@ -1484,9 +1484,9 @@ namespace cb_workflow
 
                 List<RCFnsTempFile> _new_arch_files = new List<RCFnsTempFile>();
                 int arch_f_count = -1;
+                CRMyArj m_ex = null;
                 try
                 {
-                    CRMyArj m_ex;
                     if (volume == EFnsVolumeType.FNS_VOLUME_311)
                     {
                         // 311 SMEV transports are zip files; all other transports are opened with
@@ -1534,6 +1534,8 @@ namespace cb_workflow
                     // need_db_backup is true only on the first pass, so a retried archive is not
                     // backed up twice.
                     arch_file.set_err_msg(err_msg1, err_phaze == -1);
+                    if (m_ex != null)
+                        m_ex.dispose();
                     File.Move(act_tfn.real_file_path, arch_file.real_file_path);
                     source_files_list.RemoveAt(source_file_ind);
                     source_errors_list.Add(arch_file);
@@ -2024,9 +2026,9 @@ namespace cb_workflow
                 }//if (work_context.get_rule_is_temporary() == false)
                 List<RCFnsTempFile> _new_arch_files = new List<RCFnsTempFile>();
                 int arch_f_count = -1;
+                CRMyArj m_ex = null;
                 try
                 {
-                    CRMyArj m_ex;
                     m_ex = new CRMyArj(act_tfn.real_file_path, true);
                     List<string> arch_f;
                     m_ex.get_f_names(out arch_f, true);
@@ -2065,6 +2067,8 @@ namespace cb_workflow
                     arch_file.real_file_path += err_prefix_ + phaze.ToString() + Guid.NewGuid() + act_tfn.out_file_short;
 
                     arch_file.set_err_msg(err_msg1, err_phaze == -1);
+                    if (m_ex != null)
+                        m_ex.dispose();
                     File.Move(act_tfn.real_file_path, arch_file.real_file_path);
 
                     source_files_list.RemoveAt(source_file_ind);
