@@ -184,7 +184,7 @@ namespace cb_workflow
                 // formatted as the receipt time.
                 if (st_dt_poluch == "" & _mode_6952 && sd != DateTime.MinValue)
                 {
-                    st_dt_poluch = sd.ToString("yyyy.MM.dd hh:mm");
+                    st_dt_poluch = sd.ToString("yyyy.MM.dd HH:mm");
                 }
 
                 st_date_time_poluch = st_dt_poluch;
@@ -1863,9 +1863,9 @@ namespace cb_workflow
                                 {
                                     //архив запроса дублируется в корень входной папки и якобы готовится
                                     String res_zip_arch =
-                                        Path.GetFileNameWithoutExtension(curr_xml_msg.short_arch_name) +
+                                        Path.GetFileNameWithoutExtension(attach_files[0]) +
                                         "." + curr_att_sub_dir +
-                                        Path.GetExtension(curr_xml_msg.short_arch_name);
+                                        Path.GetExtension(attach_files[0]);
 
                                     //копирование архива
                                     string full_zip_path_copy = dir_in + res_zip_arch;
