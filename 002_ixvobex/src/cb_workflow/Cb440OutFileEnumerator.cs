@@ -407,7 +407,7 @@ namespace cb_workflow
                         dir_rel_files_items = dir_rel_files_items.OrderBy(p => p.Name.Substring(f_len + 1)).ToArray();
 
                         bool skip_bvd_fl = false;
-                        for (int fileIndex = 0; ((fileIndex < dir_rel_files_items.Length) && (!skip_bvd_fl)); fileIndex++)
+                        for (int fileIndex = 0; fileIndex < dir_rel_files_items.Length; fileIndex++)
                         {
                             string some_bvd_item = dir_rel_files_items[fileIndex].FullName;
 
@@ -497,7 +497,7 @@ namespace cb_workflow
                         dir_rel_files_items = dir_rel_files_items.OrderBy(p => p.Name.Substring(f_len + 1)).ToArray();
 
                         bool skip_bdd_fl = false;
-                        for (int fileIndex = 0; ((fileIndex < dir_rel_files_items.Length) && (!skip_bdd_fl)); fileIndex++)
+                        for (int fileIndex = 0; fileIndex < dir_rel_files_items.Length; fileIndex++)
                         {
                             string some_bdd_item = dir_rel_files_items[fileIndex].FullName;
 
