@@ -879,11 +879,10 @@ namespace cb_workflow {
 				s_comm = "a -e ";
 
 				s_comm = s_comm + "\"" + a_file_name + "\"";
-				// The ARJ argument adds every file with a three-character extension from
-				// arch_tmp_dir. This works because arch_tmp_dir holds only this batch; the copies
-				// are deleted right after the archiver runs. ".SIGN" and ".TIFF" copies have
-				// four-character extensions and do not match this mask.
-				s_comm = s_comm + " \"" + arch_tmp_dir + "\\*.???\"";
+				// The ARJ argument adds every file from arch_tmp_dir. This works because
+				// arch_tmp_dir holds only this batch; the copies are deleted right after the
+				// archiver runs.
+				s_comm = s_comm + " \"" + arch_tmp_dir + "\\*.*\"";
 
 				_run_proc(arh_path, s_comm);
 
@@ -1023,9 +1022,12 @@ namespace cb_workflow {
 				System.IO.File.Move(fname, full_res_arch_name);
 			} catch (SystemException e) {
 				new REvent(e).log();
+				set_global_err_state(e.Message);
+				full_res_arch_name = "";
+				return false;
 			}
 
-			// The slot is updated to the new path even if the move failed and was only logged.
+			// The slot is updated to the new path once the move has succeeded.
 			result_files[result_files_index++] = full_res_arch_name;
 
 			return true;
