@@ -629,13 +629,14 @@ namespace cb_workflow
             max_arch_fsize *= 1048576;
             // The buffers hold twice the file limit because one archive can go over
             // max_arch_count. A signature pair is forced in first, and in reform mode every file
-            // is taken at once. The factor of two sets how far that overrun can go before an index
-            // goes out of range.
-            string[] tmp_fnames = new string[max_arch_count * 2];
-            string[] arch_fpathes = new string[max_arch_count * 2];
-            string[] arch_fpathes_uncrypted = new string[max_arch_count * 2];
-            string[] arch_fexts = new string[max_arch_count * 2];
-            Int64[] arch_f_ids = new long[max_arch_count * 2];
+            // is taken at once. The buffers are never shorter than the file list, so a mapped
+            // archive of any size also fits.
+            int buf_len = Math.Max(max_arch_count * 2, iter_files.Length);
+            string[] tmp_fnames = new string[buf_len];
+            string[] arch_fpathes = new string[buf_len];
+            string[] arch_fpathes_uncrypted = new string[buf_len];
+            string[] arch_fexts = new string[buf_len];
+            Int64[] arch_f_ids = new long[buf_len];
             int arch_files_count = 0;
 
             long tmp_arch_size = 0;
@@ -714,6 +715,7 @@ namespace cb_workflow
                         // lie inside that prefix. If the pair ran past fit_file_index, this loop
                         // adds nothing. After continue, the next pass finds arch_files_count != 0
                         // and closes the archive.
+                        if (arch_files_count == 0 && fit_file_index == iter_f_index) ++fit_file_index;
                         while (iter_f_index < fit_file_index)
                         {
                             tmp_arch_size += iter_files[iter_f_index].f_size;
