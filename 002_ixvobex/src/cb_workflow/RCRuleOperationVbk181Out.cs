@@ -396,8 +396,8 @@ namespace cb_workflow
             if (f_operreg != lkcb_workflow.EDocRFoivWorkFlowType.str_flow_name(0))
             {
                 bool to_srvc_bur = false;
-                // This compares the recipient contact with a send mode name.
-                if (input_params[3].get_filled_text() == lkcb_workflow.EDocRFoivWorkFlowType.str_flow_name(2))
+                // The test EPVV send mode checks the nodes of the test route.
+                if (f_operreg == lkcb_workflow.EDocRFoivWorkFlowType.str_flow_name(2))
                     to_srvc_bur = true;
 
 
