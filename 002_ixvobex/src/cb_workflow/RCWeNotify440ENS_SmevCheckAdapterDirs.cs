@@ -171,7 +171,7 @@ namespace cb_workflow
                 if (not_avail_dir != "" && !lo_level_check_dir(not_avail_dir, out exc_error))
                     return false;
                 not_avail_dir = cur_440_311_fns.smev_ens403_cba_out_msg_dir;
-                if (not_avail_dir != "" && !lo_level_check_dir(not_avail_dir, out exc_error))
+                if (check_internal_msg_dir && not_avail_dir != "" && !lo_level_check_dir(not_avail_dir, out exc_error))
                     return false;
             }
 
