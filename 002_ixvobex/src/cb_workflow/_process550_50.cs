@@ -787,13 +787,14 @@ namespace cb_workflow
                             }
                             mess.Add(er_txt);
                             source_path = source_errors_list[j].att_file_full;
+                            if (source_path == "") source_path = source_errors_list[j].real_file_path;
                             trans_file = source_errors_list[j].trasn_file_short;
                             fnlist.Add(source_errors_list[j].out_file_short);
                             source_errors_list.RemoveAt(j);
                         }
                     }
-                    // Nothing is reported for an input id unless an error with a source archive
-                    // path was found.
+                    // Nothing is reported for an input id unless an error with a file path was
+                    // found.
                     if ((er_txt != "") && (source_path != ""))
                     {
                         foreach (RCNotifyCb550 cb550Not in notifies)
