@@ -503,10 +503,8 @@ namespace cb_workflow
                     //всегда уведомляем о недоставленых через почту
                     if (list_err_files1.Count > 0 && noter_cfg.noter_on)
                     {
-                        // The mail text names source_files[0] here, not the archive being
-                        // processed, so it relies on source_files having at least one entry; if it
-                        // is empty, the exception is handled by the catch below.
-                        String str_tmp = "При обработке трансп. архива " + Path.GetFileName(source_files[0]) +
+                        // The mail text names the archive element being processed.
+                        String str_tmp = "При обработке трансп. архива " + Path.GetFileName(arch_elem.arch_short_f_name) +
                             " следующие файлы не были обработаны из за ошибок проверки подписи либо проверки формата:\r\n";
                         for (int i = 0; i < list_err_files1.Count; i++)
                         {
@@ -520,7 +518,7 @@ namespace cb_workflow
                             {
                                 RCNotifyFns4512 saved_notyf = new RCNotifyFns4512(notif_work);
                                 saved_notyf.backup_files_list(list_err_files1, str_tmp, 
-                                    Path.GetFileNameWithoutExtension(source_files[0]), "");
+                                    Path.GetFileNameWithoutExtension(arch_elem.arch_short_f_name), "");
                                 rt_saved_notifyes.Add(saved_notyf);
                             }
                         }
