@@ -477,8 +477,13 @@ namespace epvv_workflow
             if (inc_msgs != null)
             {
                 // Removes the files the message describes from files_to_send. Anything left over
-                // is treated as an error further down.
+                // is treated as an error before the message is registered.
                 inc_msgs.exclude_own_files_from_list(files_to_send);
+                if (files_to_send.Count > 0)
+                {
+                    err_msg = "Часть входных файлов остались не обработанными в результате отправки сообщения!";
+                    return false;
+                }
 
                 string st_msg_subj = inc_msgs.get_recommended_subject();
                 string st_task_name = inc_msgs.get_recommended_task_name();
