@@ -45,7 +45,7 @@ namespace ixvobex
         }
 
         //---------------------------------------------------------------------
-        public  RexBaseException(Exception exc)
+        public  RexBaseException(Exception exc) : base( exc.Message, exc )
         {
             was_flushed     = false;
             write_on_disk   = true;
