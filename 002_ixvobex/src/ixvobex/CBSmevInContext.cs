@@ -263,6 +263,7 @@ namespace ixvobex
             critical_msg = "";
             this.xml_msg_list = new SortedList<string, BaseSmevIncMessageInfo>();
             this.new_msg_list = new List<BaseSmevIncMessageInfo>();
+            this.new_msg_list_idx = 0;
             string dest_path = "";
             string dest_mask = "";
 
@@ -473,7 +474,7 @@ namespace ixvobex
 
         /// <summary>
         /// Returns each found envelope once, in the order found, and null after the last. The index
-        /// is never reset, including when the lists are rebuilt.
+        /// is reset when process_es_in_dir rebuilds the lists.
         /// </summary>
         public BaseSmevIncMessageInfo get_next_processed_es(
             out BaseSmevIncMessageInfo new_es_info)
