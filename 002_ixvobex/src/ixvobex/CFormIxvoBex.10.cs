@@ -105,6 +105,7 @@ namespace ixvobex
                     if (id_list_kesdt.Count > 1)
                     {
                         base_utils.ShowInfoWarnMessage("Переотправка нескольких архивов - не разрешена, процесс следует запустить по очереди для каждого архива");
+                        return;
                     }
                     Doc1459DbFactory fact_1459_db = new Doc1459DbFactory(db_conn, EDocIOType.DOC_OUT);
                     string first_msg = "";
