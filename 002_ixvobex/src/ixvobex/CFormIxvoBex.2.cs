@@ -118,16 +118,16 @@ namespace ixvobex
 				return;
 			}
 			this.rule_selected.rule.set_schedule(rcschedule);
-			// The new-rule flag is cleared before the database write. If the write fails, a later
-			// save goes down the update path and never calls add_new_rule.
+			// The new-rule flag is cleared right after add_new_rule, so a save that fails before it
+			// keeps the rule on the add_new_rule path and one that fails after it adds no second copy.
 			bool flag = this.rule_selected.get_is_new_rule();
-			this.rule_selected.set_is_new_rule(false);
 			PsDb pgDb = TrGlobal.get_int_db_conn();
 			if (pgDb == null)
 			{
 				return;
 			}
 			bool flag2 = false;
+			string err_msg = null;
 			// Database work on the shared data runs under the global lock. try_end_db_work in
 			// finally runs even after end_db_work has succeeded.
 			lock (TrGlobal.f_data_global_locker)
@@ -139,19 +139,25 @@ namespace ixvobex
 					if (flag)
 					{
 						TrGlobal.f_data_global.add_new_rule(this.rule_selected.rule);
+						this.rule_selected.set_is_new_rule(false);
 						is_update = false;
 					}
 					TrGlobal.f_data_global.save_rule(this.rule_selected.rule, is_update);
 					TrGlobal.f_data_global.end_db_work();
 					flag2 = true;
 				}
-				catch (RexBaseException)
+				catch (RexBaseException ex)
 				{
+					err_msg = ex.get_long_message();
 				}
 				finally
 				{
 					TrGlobal.f_data_global.try_end_db_work();
 				}
+			}
+			if (err_msg != null)
+			{
+				base_utils.ShowErrorMessage(err_msg, "Ошибка сохранения правила!");
 			}
 			if (flag2)
 			{
