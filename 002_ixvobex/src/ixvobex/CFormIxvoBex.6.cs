@@ -557,9 +557,9 @@ f.get_filter_base_type() == EFilterBaseType.MSG_FILTER_5930_OUT)
             }
             RCMFilterBase f = TrGlobal.global_options.get_actual_msg_list_filter();
             if (f != null && f.text_search_is_using_now()) ok_to_select_all = false;
-            // The selected indices are copied into a fixed buffer of 10000 slots, and only that
-            // many are examined further below.
-            int[] selected_list_items = new int[10000];
+            // The selected indices are copied into a buffer of at least 10000 slots, and at most
+            // 10000 of them are examined further below.
+            int[] selected_list_items = new int[Math.Max(10000, MsgListOut.SelectedIndices.Count)];
             MsgListOut.SelectedIndices.CopyTo(selected_list_items, 0);
             int count_selected = MsgListOut.SelectedIndices.Count;
             // When more than 10000 rows are selected, only the first 10000 are checked, and
