@@ -321,8 +321,8 @@ namespace ixvobex
                 return;
             }
 
-            // flt is dereferenced here without a null check, unlike the text-search test above.
-            if (flt.get_filter_base_type() != EFilterBaseType.MSG_FILTER_1459_ABS_OUT)
+            // With no active filter, or a filter of another type, the action does nothing.
+            if (flt == null || flt.get_filter_base_type() != EFilterBaseType.MSG_FILTER_1459_ABS_OUT)
             {
                 return;
             }
