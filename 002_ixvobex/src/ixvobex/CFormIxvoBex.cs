@@ -579,6 +579,7 @@ namespace ixvobex
                         "Ошибка CFormRuleEdit_Load()!", "")).log();
                     base_utils.ShowErrorMessage("Внутренняя ошибка!", "");
                     Close();
+                    return;
                 }
 
                 btn_rule_save.Visible = true;
