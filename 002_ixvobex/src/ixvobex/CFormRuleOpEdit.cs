@@ -739,9 +739,12 @@ namespace ixvobex
                         else if (cc != null)
                         {
                             RCCryptoConf cconf = TrGlobal.f_data_global.get_crypto_conf_by_id(cc.get_parent_conf_id());
-                            String text = cc.get_alias(cconf.get_name(), true);
-                            edit_inp_ctrl.Text = text;
-                            what_fill = true;
+                            if (cconf != null)
+                            {
+                                String text = cc.get_alias(cconf.get_name(), true);
+                                edit_inp_ctrl.Text = text;
+                                what_fill = true;
+                            }
                         }
                     }//if (init_var != "")
                 }//lock(TrGlobal.f_data_global_locker)
@@ -915,7 +918,7 @@ namespace ixvobex
                 // For optional parameters, visibility follows whether the stored value is
                 // non-empty. Unlike the contact case, it is not trimmed first, so a value of
                 // spaces counts as set.
-                if (complex_edit_inp_ctrl != null & optional_param)
+                if (complex_edit_inp_ctrl != null & tmp != null & optional_param)
                 {
                     // если он есть, то заполняем его и делаем выбор видимости
                     if (arg_descr.get_is_filled() == true && 
