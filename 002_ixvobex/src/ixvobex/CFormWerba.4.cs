@@ -426,9 +426,10 @@ namespace ixvobex
                     nbki_workflow.RCNotifyNbki nbki = selected_not_as_not as nbki_workflow.RCNotifyNbki;
                     edtNotNbkiSubType.Text = nbki_workflow.RCNotifyNbki.sub_type_to_str(nbki.not_sub_type);
 
-                    // cfg is dereferenced here without a null check, so this line needs db_conn
-                    // and a current NBKI config.
-                    edtNbkiStatusDelayMin.Value = cfg.status_update_delay_min;
+                    // The delay field is filled only when db_conn and a current NBKI config
+                    // exist.
+                    if (cfg != null)
+                        edtNbkiStatusDelayMin.Value = cfg.status_update_delay_min;
 
                     if (nbki.not_sub_type == nbki_workflow.RCNotifyNbkiType.NOTIFY_NBKI_OUT_ERR)
                     {
