@@ -536,13 +536,13 @@ namespace ixvobex {
             res.autogen_last_prev_work_day = cb1459AutoGenIncPrevWorkDay.Checked;
 
             string ctxt = tb1459AutogenTime.Text;
-            // Only a five-character "HH:MM" text is parsed. int.Parse throws on a non-digit part,
-            // and for any other length the hour and minute keep their defaults, which the range
-            // check below then judges.
-            if (ctxt.Length == 5)
+            // Only a five-character "HH:MM" text whose parts are numbers is taken. For any other
+            // text the hour and minute keep their defaults, which the range check below then judges.
+            int hh, mm;
+            if (ctxt.Length == 5 && int.TryParse(ctxt.Substring(0, 2), out hh) && int.TryParse(ctxt.Substring(3, 2), out mm))
             {
-                res.autogen_curr_day_hh = int.Parse(ctxt.Substring(0, 2));
-                res.autogen_curr_day_mm = int.Parse(ctxt.Substring(3, 2));
+                res.autogen_curr_day_hh = hh;
+                res.autogen_curr_day_mm = mm;
             }
 
             res.check_in_es_spaces = this.cb1459CheckInEsSpaces.Checked;
