@@ -90,15 +90,23 @@ namespace ixvobex
 
 			if( cbSaveIncoming311Trans.Checked )
 				 fns_conf.arch_in_backup_311_path = edt311InArchPath.Text;
+			else
+				fns_conf.arch_in_backup_311_path = "";
 			
 			if( cbSaveOutgoing311Trans.Checked )
 				fns_conf.arch_out_backup_311_path = edt311OutArchPath.Text;
+			else
+				fns_conf.arch_out_backup_311_path = "";
 			
 			if( cbSaveIncoming440Trans.Checked )
 				fns_conf.arch_in_backup_440_path = edt440InArchPath.Text;
+			else
+				fns_conf.arch_in_backup_440_path = "";
 			
 			if( cbSaveOutgoing440Trans.Checked )
 				fns_conf.arch_out_backup_440_path = edt440OutArchPath.Text;
+			else
+				fns_conf.arch_out_backup_440_path = "";
 
 			if( smevCbFns311BackupInArchPath.Checked )
 				smev_311_conf.set_arch_in_backup_fns_path( smevFns311EdtBackupInArchPath.Text );
@@ -116,18 +124,28 @@ namespace ixvobex
 
 			if( smevCbFns6952BackupInArchPath.Checked )
 				fns_conf.set_smev_6952_arch_in_backup_path( smevFns6952EdtBackupInArchPath.Text );
+			else
+				fns_conf.set_smev_6952_arch_in_backup_path( "" );
 
 			if( smevCbFns6952BackupOutArchPath.Checked )
 				fns_conf.set_smev_6952_arch_out_backup_path( smevFns6952EdtBackupOutArchPath.Text );
+			else
+				fns_conf.set_smev_6952_arch_out_backup_path( "" );
 
 			if( smevCbBackupInArchKvitPath.Checked  )
 			     fns_conf.save_izvtub_smev_path = smevEdtBackupInArchKvitPath.Text;
+			else
+				fns_conf.save_izvtub_smev_path = "";
 
 			if( smevCbBackupInArchPath.Checked )
 				fns_conf.arch_in_backup_smev_path = smevEdtBackupInArchPath.Text;
+			else
+				fns_conf.arch_in_backup_smev_path = "";
 			
 			if( smevCbBackupOutArchPath.Checked )
 				fns_conf.arch_out_backup_smev_path = smevEdtBackupOutArchPath.Text;
+			else
+				fns_conf.arch_out_backup_smev_path = "";
 			
 			if( cb440UseDailyCntr.Checked  )
 				fns_conf.min_daily_440p_counter = (int)edt440MinCntrVal.Value;
@@ -136,9 +154,13 @@ namespace ixvobex
 				
 			if( cbSaveIncoming311Uv.Checked  )
 				fns_conf.save_uv_311_path = edt311InUvPath.Text;
+			else
+				fns_conf.save_uv_311_path = "";
 
 			if( cbSaveIncoming440Izvtub.Checked  )
 				fns_conf.save_izvtub_440_path = edt440InIzvtubPath.Text;
+			else
+				fns_conf.save_izvtub_440_path = "";
 
 			fns_conf.max_arch_size_311_mb = (int)edtMax311ArchMb.Value;
 			fns_conf.set_max_arch_size_440_mb( (int)edtMax440ArchMb.Value );
@@ -168,14 +190,11 @@ namespace ixvobex
 
 			fns_conf.set_smev_6952_zip_transfer( cbSmevFns6952ZipThrough.Checked );
 
-			if( cbCheck440_300_out.Checked )
-				fns_conf.xsd_out_440_300_check = true;
+			fns_conf.xsd_out_440_300_check = cbCheck440_300_out.Checked;
 
-			if( cbCheck440_401_out.Checked )
-				fns_conf.xsd_out_440_401_check = true;
+			fns_conf.xsd_out_440_401_check = cbCheck440_401_out.Checked;
 
-			if( cbCheck440_400_out.Checked )
-				fns_conf.xsd_out_440_400_check = true;
+			fns_conf.xsd_out_440_400_check = cbCheck440_400_out.Checked;
 
 			fns_conf.check_in311_tu_kvit_sign = cb311CheckUvTuSign.Checked;
 			fns_conf.xsd_out_311_512_check = cbCheck311_512_out.Checked;
@@ -409,8 +428,9 @@ namespace ixvobex
 
 			if( fRecovertfolderBrowserDialog.ShowDialog() == DialogResult.OK )
 			{
-				frc.recovery_dir = fRecovertfolderBrowserDialog.SelectedPath ;
-				edtRecoveryDir.Text = frc.recovery_dir;
+				if( frc != null )
+					frc.recovery_dir = fRecovertfolderBrowserDialog.SelectedPath ;
+				edtRecoveryDir.Text = fRecovertfolderBrowserDialog.SelectedPath;
 			}
 		}
 
