@@ -82,7 +82,17 @@ namespace ixvobex
             }
             if (TrGlobal.get_user_data().is_5930_avail())
             {
-                RC5930Config c5 = ctrls_to_5930_config();
+                RC5930Config c5;
+                try
+                {
+                    c5 = ctrls_to_5930_config();
+                }
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentOutOfRangeException || ex is OverflowException)
+                {
+                    base_utils.ShowErrorMessage("Время ограничения отправки должно быть указано в формате ЧЧ:ММ", "Ошибка ввода настроек 5930-У");
+                    e.Cancel = true;
+                    return;
+                }
                 ldb.set_new_5930_config(c5);
             }
             if (TrGlobal.get_user_data().is_azv_avail())
