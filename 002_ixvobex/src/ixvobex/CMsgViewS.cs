@@ -118,8 +118,8 @@ namespace ixvobex
             return;
           } // if(null == conn)
 
-          // With full_mode but no object id, nothing is written, yet the still-missing temp path
-          // is passed to Process.Start.
+          // With full_mode but no object id, nothing is written, and the missing temp file is
+          // reported instead of being opened.
           if (true == conv_by_oid)
           {
             if (conv_oid > 0)
@@ -131,6 +131,12 @@ namespace ixvobex
               }
             } // if(conv_oid > 0)
           } // if(true == conv_by_oid)
+
+          if (File.Exists(proc_f_name) == false)
+          {
+            base_utils.ShowErrorMessage(@"Файл имеет нулевую длину либо не загружен!", "");
+            return;
+          }
         } // if((true == full_mode))
         else
         {
