@@ -329,8 +329,7 @@ namespace ixvobex
             bool vpbr_enabled = epvv_svk_config.check_out_chapter_enabled("xz");
 
             // A non-short-circuit OR; both sides are already plain booleans. The gateway zip is
-            // built whenever sending is on or the xz chapter is enabled, and the zip result is not
-            // checked.
+            // built whenever sending is on or the xz chapter is enabled, and a zip failure throws.
             if (epvv_mode != 0 | vpbr_enabled)
             {
                 string err_msg_create = "";
@@ -338,7 +337,10 @@ namespace ixvobex
 
                 cache_tr_arch_path = Path.Combine(cache_base_dir, next_transp_arch_name);
 
-                make_out_zip_file(cache_arch_path, cache_tr_arch_path, out err_msg_create);
+                if (!make_out_zip_file(cache_arch_path, cache_tr_arch_path, out err_msg_create))
+                {
+                    throw new SystemException(err_msg_create);
+                }
             }
             else
             {
@@ -583,7 +585,10 @@ namespace ixvobex
 
                 cache_tr_arch_path = Path.Combine(cache_base_et, next_transp_arch_name);
 
-                make_out_zip_file(cache_arch_path, cache_tr_arch_path, out err_msg_create);
+                if (!make_out_zip_file(cache_arch_path, cache_tr_arch_path, out err_msg_create))
+                {
+                    throw new SystemException(err_msg_create);
+                }
             }
             else
             {
