@@ -40,8 +40,8 @@ namespace ixvobex
         }
 
         /// <summary>
-        /// Unlike the short-name variant, this does not upper-case the name, so it only matches
-        /// keys that are already upper-case.
+        /// Like the short-name variant, this upper-cases the name, so it matches the stored
+        /// upper-case keys.
         /// </summary>
         public string get_arch_by_full_f_name(string full_f_name)
         {
@@ -50,6 +50,7 @@ namespace ixvobex
                 search_name = Path.GetFileNameWithoutExtension(search_name);
             if (Path.GetExtension(search_name) != "")
                 search_name = Path.GetFileNameWithoutExtension(search_name);
+            search_name = search_name.ToUpper();
             return get_arch_by_native_UK_name(search_name);
         }
 
