@@ -95,9 +95,9 @@ namespace ixvobex
                     bvs_f_short = bvs_f_short.Replace("BVS", "BVD");
                     int f_len = bvs_f_short.Length;
                     FileInfo[] bvd_files = new DirectoryInfo(Path.GetDirectoryName(bvs_f)).GetFiles( bvs_f_short + "*.xml");
-                    // Substring(f_len + 1) skips the prefix plus one separator character. The
-                    // ordering is a string comparison, not a numeric one.
-                    bvd_files = bvd_files.OrderBy(p => p.Name.Substring(f_len + 1)).ToArray(); // сортировка по числовому значению, это важно при дальнейшем объединении
+                    // Substring(f_len + 1) skips the prefix plus one separator character. Shorter
+                    // names come first, so numeric parts are ordered by value.
+                    bvd_files = bvd_files.OrderBy(p => p.Name.Length).ThenBy(p => p.Name.Substring(f_len + 1)).ToArray(); // сортировка по числовому значению, это важно при дальнейшем объединении
                     bool found_error = false;
                     for( int k2 = 0; k2 < bvd_files.Length; k2++)
                     {
