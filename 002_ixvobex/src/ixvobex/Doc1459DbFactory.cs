@@ -429,7 +429,7 @@ namespace ixvobex
                 db_conn.do_command_query("DELETE FROM s_1459_files WHERE file_id=" + doc_ids[i].ToString(), true, true);
             }
             // After files are removed, each touched archive gets its count recalculated, or is
-            // deleted when no DT files remain.
+            // deleted when no DT/SF files remain.
             for (int i = 0; i < chek_arc_set.Count; i++)
             {
                 check_and_correct_fts_arch_doc_count(chek_arc_set.ElementAt(i));
@@ -474,12 +474,13 @@ namespace ixvobex
         protected void check_and_correct_fts_arch_doc_count(Int64 fts_id)
         {
             Int64 files_count = db_conn.do_scalar_query(
-                "SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + fts_id.ToString() + " AND doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString()
+                "SELECT COUNT(*) FROM s_1459_files WHERE tr_fts_id=" + fts_id.ToString() + " AND (doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC).ToString()
+                + " OR doc_type=" + ((int)EDoc1459InternalType.DOC_TYPE_1459_IN_DOC_SF).ToString() + ")"
                 , true, true);
 
-            // Only DOC_TYPE_1459_IN_DOC rows are counted. When none remain, all rows of the
-            // archive (including lists and SF files) are deleted, together with the archive
-            // record.
+            // Only DOC_TYPE_1459_IN_DOC and DOC_TYPE_1459_IN_DOC_SF rows are counted. When none
+            // remain, all rows of the archive (including lists) are deleted, together with the
+            // archive record.
             if (files_count == 0)
             {
                 db_conn.do_command_query("DELETE FROM s_1459_files WHERE tr_fts_id= " + fts_id.ToString(), true, true);
@@ -567,7 +568,7 @@ namespace ixvobex
 
                 //сбор архивов выбранных элементов
                 db_conn.do_exec_query("SELECT tr_fts_id FROM s_1459_files WHERE file_id =" + all_ids[i], out tReader, true, true);
-                if (tReader.Read())
+                if (tReader.Read() && tReader["tr_fts_id"] != System.DBNull.Value)
                 {
                     Int64 t_fts_id = (Int32)tReader["tr_fts_id"];
                     if (!fts_ids.Contains(t_fts_id))
