@@ -924,8 +924,8 @@ namespace ixvobex
                             if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FTS_FE)
                                 doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FTS_DOC_STATUS_BAD;
                         }
-                        // The leading space keeps "не принято" from also matching as accepted.
-                        if (node_value.IndexOf(" принято") >= 0)
+                        // A text containing "не прин" is never read as accepted.
+                        if (node_value.IndexOf(" принято") >= 0 && node_value.IndexOf("не прин") < 0)
                         {
                             if (kvit_type == EDoc4512InternalType.DOC_TYPE_4512_KVIT_FNS_FE)
                                 doc_proc_status = (uint)CE4512DocProcStatus.DOC4512_FNS_DOC_STATUS_OK;
@@ -1259,11 +1259,12 @@ namespace ixvobex
                 req.dt_doc = _get_doc_date(req._actual_location);
                 // The date check runs regardless of earlier errors. A document date that cannot be
                 // read is always an error. A date that is not today is an error only when business
-                // rules are checked; otherwise was_err is reset to false.
+                // rules are checked; otherwise was_err keeps its earlier value.
+                bool was_err_prev = was_err;
                 if (req.dt_doc.Date != this.get_reference_date())//проверка соотв.даты документа и системной
                 {
-                // Resetting was_err at 1154 also clears a signature, size or extension error found
-                // earlier, while str_err keeps its text.
+                // Restoring was_err keeps a signature, size or extension error found earlier,
+                // along with its str_err text.
                 was_err = true;
                     if (req.dt_doc == DateTime.MinValue)
                     {
@@ -1289,7 +1290,7 @@ namespace ixvobex
                             str_err_long = str_err_long + ";\r\nВ файлe " + file_group[0].f_name_short + " стоит дата формирования - не текущ.днем (" + req.dt_doc.ToShortDateString() + ")!";
                     }
                     else
-                        was_err = false;
+                        was_err = was_err_prev;
                 }
             
             for (int u = 0; u < req.sub_files.Count; u++)
@@ -1918,10 +1919,10 @@ namespace ixvobex
                     dt_times.Insert(0,(DateTime)reader["dt_create"]);
                     if (reader["tr_short_name"] != DBNull.Value)
                     {
-                        archs.Add(reader["tr_short_name"] as string);
+                        archs.Insert(0, reader["tr_short_name"] as string);
                     }
                     else
-                        archs.Add("");
+                        archs.Insert(0, "");
                 }
 
             }
