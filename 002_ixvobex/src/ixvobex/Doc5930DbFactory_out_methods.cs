@@ -28,6 +28,8 @@ namespace ixvobex
                         m.set_p5_msg_date_time(doc_req.get_dt_create());
                         string backupDir = file_utils.get_directory_name(RCStrProcessor.fill_res_value_mini_n_x(backParam, m));
                         if (!System.IO.Directory.Exists(backupDir))
+                            System.IO.Directory.CreateDirectory(backupDir);
+                        if (!System.IO.Directory.Exists(backupDir))
                         {
                             new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, @"Ошибка создания директории:" + backupDir, "").log();
                             return;
