@@ -287,6 +287,7 @@ namespace ixvobex
             {
                 is_kvit_ok = true;
                 kvit_result = "Доставлен в ФНС (" + kvit_21.st_date_time_poluch + ")";
+                signal_kvit_time_update(DateTime.Now);
             }
             else
             {
