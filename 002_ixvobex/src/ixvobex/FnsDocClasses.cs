@@ -252,9 +252,9 @@ namespace ixvobex
                     // FNS120202012301710737338K0000000000
                     if ((_pref3 == "UBS") || (_pref3 == "UNS") || (_pref3 == "BNK"))
                     {
-                        // UBS, UNS and BNK archives are read from offset 9; shorter names than 18
+                        // UBS, UNS and BNK archives are read from offset 3; shorter names than 18
                         // skip these prefix checks entirely and fall through to offset 20.
-                        return get_date_from_yyyymmdd(file_name, 9);
+                        return get_date_from_yyyymmdd(file_name, 3);
                     }
                     else if ((_pref4 == "FNS1") || (_pref4 == "FNS2"))
                     {
