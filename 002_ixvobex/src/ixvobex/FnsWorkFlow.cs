@@ -324,6 +324,10 @@ namespace ixvobex
                 return EFns440OptArchModeSMEV.FNS_IN_ARCH_MODE_SMEV_ZIP;
             else if (EFns440OptArchModeSMEVToStr(EFns440OptArchModeSMEV.FNS_OUT_ARCH_MODE_SMEV_ARJ) == st_val)
                 return EFns440OptArchModeSMEV.FNS_OUT_ARCH_MODE_SMEV_ARJ;
+            else if (EFns440OptArchModeSMEVToStr(EFns440OptArchModeSMEV.FNS_OUT_ARCH_MODE_SMEV_ZIP) == st_val)
+                return EFns440OptArchModeSMEV.FNS_OUT_ARCH_MODE_SMEV_ZIP;
+            else if (EFns440OptArchModeSMEVToStr(EFns440OptArchModeSMEV.FNS_OUT_ARCH_MODE_SMEV_CBA) == st_val)
+                return EFns440OptArchModeSMEV.FNS_OUT_ARCH_MODE_SMEV_CBA;
 
             // Text that none of the checks above match, including null and empty input, falls back
             // to incoming ARJ.
