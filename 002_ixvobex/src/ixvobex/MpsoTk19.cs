@@ -395,6 +395,7 @@ namespace ixvobex {
         // Numbering of ИдДанныхТК runs on across all parts and attachments of one container; it
         // does not restart in each part.
         int dataNum = 1;
+        bool attachCompressed = false;
 
         foreach (int partNum in _attachFiles.Select(f => f.PartNum).Distinct()) {
           // This query is deferred and runs again on each use, including files.Count() after the
@@ -498,7 +499,8 @@ namespace ixvobex {
                 // The report attachments are written after each main file in the part, as separate
                 // ДанныеТК entries. They reuse that file's organisation and ЭС codes.
                 for (int i = 0; i < rep_attachments.Count; i++) {
-                  CompressOnly(rep_attachments[i].FileName);
+                  if (!attachCompressed)
+                    CompressOnly(rep_attachments[i].FileName);
 
                   string fShortName2 = Path.GetFileName(rep_attachments[i].FileName);
                   string fExt2 = Path.GetExtension(fShortName2).ToUpper().Trim(new char[] { '.' });
@@ -537,13 +539,12 @@ namespace ixvobex {
 
                   outputXml.WriteEndElement();
                 }
+                attachCompressed = true;
               }
               finally {
                 // The source files are deleted whether writing succeeds or fails, so a failed run
                 // cannot be repeated from the same inputs.
                 TryDeleteFile(f.FileName);
-                for (int i = 0; i < rep_attachments.Count; i++)
-                  TryDeleteFile(rep_attachments[i].FileName);
               }
             }
 
@@ -566,6 +567,10 @@ namespace ixvobex {
         // Every failure is rethrown as SystemException with the message only, and parts already
         // written stay on disk.
         throw new SystemException(ex.Message);
+      }
+      finally {
+        for (int i = 0; i < rep_attachments.Count; i++)
+          TryDeleteFile(rep_attachments[i].FileName);
       }
     }
     /// <param name="out_files">Список результирующих файлов на выходе</param>
@@ -594,6 +599,7 @@ namespace ixvobex {
 
           string uniqPakageId = Guid.NewGuid().ToString();
           int dataNum = 1;
+          bool attachSigned = false;
 
           foreach (int partNum in _attachFiles.Select(f => f.PartNum).Distinct()) {
             var files = _attachFiles.Where(f => f.PartNum == partNum);
@@ -683,7 +689,8 @@ namespace ixvobex {
                   outputXml.WriteEndElement();
 
                   for (int i = 0; i < rep_attachments.Count; i++) {
-                    SignFile(rep_attachments[i].FileName, skzi_to);
+                    if (!attachSigned)
+                      SignFile(rep_attachments[i].FileName, skzi_to);
 
                     string fShortName2 = Path.GetFileName(rep_attachments[i].FileName);
                     string fExt2 = Path.GetExtension(fShortName2).ToUpper().Trim(new char[] { '.' });
@@ -714,16 +721,12 @@ namespace ixvobex {
 
                     outputXml.WriteEndElement();
                   }
+                  attachSigned = true;
                 }
                 finally {
-                  // The signed file and its .ca signature are removed in every case, together with
-                  // the attachments and their signatures.
+                  // The signed file and its .ca signature are removed in every case.
                   TryDeleteFile(f.FileName);
                   TryDeleteFile(f.FileName + ".ca");
-                  for (int i = 0; i < rep_attachments.Count; i++) {
-                    TryDeleteFile(rep_attachments[i].FileName);
-                    TryDeleteFile(rep_attachments[i].FileName + ".ca");
-                  }
                 }
               }
 
@@ -747,6 +750,12 @@ namespace ixvobex {
           // Every failure is rethrown as SystemException with the message only, and parts already
           // written stay on disk.
           throw new SystemException(ex.Message);
+        }
+        finally {
+          for (int i = 0; i < rep_attachments.Count; i++) {
+            TryDeleteFile(rep_attachments[i].FileName);
+            TryDeleteFile(rep_attachments[i].FileName + ".ca");
+          }
         }
       }
     }
