@@ -363,7 +363,7 @@ namespace ixvobex
                     if (user_filters_no_rt.Contains(sfn))
                     {
                         xml_stuff += "\r\n<filter_name>";
-                        xml_stuff += sfn;
+                        xml_stuff += System.Security.SecurityElement.Escape(sfn);
                         xml_stuff += "</filter_name>";
                     }
                 }
