@@ -264,15 +264,15 @@ namespace ixvobex
 			}
 
 			// рисуем
+			all_nodes.Clear();
 			_tree.Nodes.Clear();
 			for (int i = 0; i < roots.Count; i++)
 			{
 				_tree.Nodes.Add(_create_node_by_elem(roots[i]));
 			}
 
-			// all_nodes is filled by _create_node_by_elem and is cleared only by clear_all, so
-			// after repeated reloads it also holds nodes from earlier builds; the first match by
-			// reference wins.
+			// all_nodes is filled by _create_node_by_elem and is cleared before each rebuild, so
+			// it holds only the current tree's nodes; the first match by reference wins.
 			for (int i = 0; i < all_nodes.Count; i++)
 			{
 				if (all_nodes[i].Tag as R5930ListElem == selected_elem)
