@@ -130,7 +130,7 @@ namespace ixvobex
 			string xml = $"<RCBackupedFile crtime=\"" + DateTime.Now.ToString("yyyy.MM.dd HH.mm") + "\">\r\n"
 			+ "<short_name>" + sql_utils.str_to_b64(short_new_name) + "</short_name>\r\n"
 			+ "<source_name>" + sql_utils.str_to_b64(source_full_name) + "</source_name>\r\n"
-			+ "<context>" + sql_utils.str_to_b64(p_rule_context.get_xml()) + "</context>\r\n"
+			+ "<context>" + sql_utils.str_to_b64(p_rule_context != null ? p_rule_context.get_xml() : "") + "</context>\r\n"
 			+ "</RCBackupedFile>\r\n";
 			return xml;
 		}
