@@ -528,8 +528,8 @@ namespace ixvobex
         }
 
         /// <summary>
-        /// is_event_filter and is_msg_filter are not written here, so a round trip through this XML
-        /// leaves both false.
+        /// is_event_filter and is_msg_filter are written as "true" or "false", so a round trip
+        /// through this XML keeps both.
         /// </summary>
         public string pack_to_xml()
         {
@@ -538,6 +538,8 @@ namespace ixvobex
                          "\r\n<dlg_type>" + ((int)dlg_type).ToString() + "</dlg_type>" +
                          "\r\n<str_val>" + xml_utils.str_to_xml(str_val) + "</str_val>" +
                          "\r\n<int_val>" + int_val.ToString() + "</int_val>" +
+                         "\r\n<is_event_filter>" + (is_event_filter ? "true" : "false") + "</is_event_filter>" +
+                         "\r\n<is_msg_filter>" + (is_msg_filter ? "true" : "false") + "</is_msg_filter>" +
                          "\r\n</RCConditionItem>\r\n";
 
 
