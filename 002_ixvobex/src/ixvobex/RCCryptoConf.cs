@@ -212,9 +212,8 @@ namespace ixvobex
 		protected string save_to_xml()
 		{
 			string w_val = "";
-			// The name is put into the attribute without escaping, so quotes or angle brackets in
-			// it make the saved XML unreadable.
-			w_val += "<" + RCCryptoConf.xml_class_name + " id=\"" + id.ToString() + "\" name=\"" + name + "\">";
+			// The name is escaped before it is put into the attribute.
+			w_val += "<" + RCCryptoConf.xml_class_name + " id=\"" + id.ToString() + "\" name=\"" + System.Security.SecurityElement.Escape(name) + "\">";
 			w_val += xml_utils.form_child_elem_value("crypt_cp_path", crypc_cp_path);
 			w_val += xml_utils.form_child_elem_value("tsp_url", tsp_url);
 			w_val += "</" + RCCryptoConf.xml_class_name + ">";
