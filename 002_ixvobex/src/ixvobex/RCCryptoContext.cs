@@ -485,6 +485,8 @@ namespace ixvobex
             Process p = null;
             StreamReader standart_std = null;
             StreamReader err_std = null;
+            System.Threading.Tasks.Task<string> std_task = null;
+            System.Threading.Tasks.Task<string> err_task = null;
             if(log_dir_path != "")
             {
                 p = new Process();
@@ -496,6 +498,8 @@ namespace ixvobex
                 if(p.Start())
                 {
                     standart_std = p.StandardOutput;
+                    std_task = p.StandardOutput.ReadToEndAsync();
+                    err_task = p.StandardError.ReadToEndAsync();
                     err_std = p.StandardError;                                        
                 }
                 else
@@ -529,7 +533,7 @@ namespace ixvobex
                 }                
                 if (standart_std != null)
                 {
-                    string res_o = standart_std.ReadToEnd();                    
+                    string res_o = std_task.Result;                    
                     if (res_o != "")
                     {
                         logCryptCp = Path.Combine(log_dir_path, "crypt_cp_log.txt");
@@ -540,7 +544,7 @@ namespace ixvobex
                 }
                 if (err_std != null)
                 {
-                    string res_o = err_std.ReadToEnd();
+                    string res_o = err_task.Result;
                     if (res_o != "")
                     {
                         errLogCryptCp = Path.Combine(log_dir_path, "crypt_cp_error_log.txt");
