@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
+using System.Security;
 using System.Collections.Generic;
 
 namespace ixvobex
@@ -119,6 +120,9 @@ namespace ixvobex
             }
 
 
+            // An empty name leaves an unnamed filter with no conditions.
+            if (default_name == "") return;
+
             string strXML = default_name;
 
             XmlDocument doc = new XmlDocument();
@@ -150,7 +154,7 @@ namespace ixvobex
         {
             string val = "\r\n<RCEvtUserFilter>\r\n";
             val += "<filter_name>";
-            val += filter_name;
+            val += SecurityElement.Escape(filter_name);
             val += "</filter_name>";
 
             for (int i = 0; i < conditions.Count; i++)
