@@ -94,11 +94,11 @@ namespace ixvobex
 		{
 			string res = "";
 
-			// recovery_dir is inserted without escaping, so a path containing XML special
-			// characters gives output that cannot be loaded back.
+			// recovery_dir is escaped, so a path containing XML special
+			// characters gives output that can be loaded back.
 			res = 
 			"<RCFileRecovererConfig>" + "\r\n" + 
-			"<recovery_dir>" + recovery_dir + "</recovery_dir>" + "\r\n" +
+			"<recovery_dir>" + System.Security.SecurityElement.Escape(recovery_dir) + "</recovery_dir>" + "\r\n" +
 			"</RCFileRecovererConfig>";
 
 			return res;
