@@ -422,9 +422,9 @@ namespace ixvobex
 					if (all_names.Contains(nm))
 					{
 						res += "\r\n<filter_name>";
-						// Filter names are inserted without escaping, so a name containing '<' or
-						// '&' makes XML that cannot be loaded back.
-						res += nm;
+						// Filter names are escaped so that a name containing '<' or '&' can be
+						// loaded back.
+						res += System.Security.SecurityElement.Escape(nm);
 						res += "</filter_name>";
 					}
 				}
