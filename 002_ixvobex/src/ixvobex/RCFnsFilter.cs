@@ -341,9 +341,9 @@ namespace ixvobex
                     if (uf_names.Contains(sflt))
                     {
                         str += "\r\n<filter_name>";
-                        // Filter names are inserted as raw text, so a name containing '<' or '&'
-                        // produces XML that the loading constructor cannot parse.
-                        str += sflt;
+                        // Filter names are XML-escaped, so a name containing '<' or '&'
+                        // is read back as it was by the loading constructor.
+                        str += System.Security.SecurityElement.Escape(sflt);
                         str += "</filter_name>";
                     }
                 }
@@ -645,11 +645,13 @@ namespace ixvobex
         /// </summary>
         protected string fill_sql_query()
         {
-            EDocIOType io_type = EDocIOType.DOC_IN;
+            EDocIOType io_type = (base_type == EFilterBaseType.MSG_FILTER_311_OUT ||
+                                  base_type == EFilterBaseType.MSG_FILTER_440_OUT)
+                                 ? EDocIOType.DOC_OUT : EDocIOType.DOC_IN;
             string where_condition = "";
             // The base io_type/volume_id condition is added only when no document type is
             // selected. A selected fns_tag_id is taken to already imply the regulation and
-            // direction, so io_type stays DOC_IN for the predicates of out-views in that case.
+            // direction; io_type still follows the view's direction for the predicates.
             if (user_docs_selected.Count == 0)
             {
                 // в 311-м - volume_id = 2, в 440-м - volume_id = 1
