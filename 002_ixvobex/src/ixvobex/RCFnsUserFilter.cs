@@ -270,9 +270,9 @@ namespace ixvobex
 		{
 			string res = "\r\n<RCFnsUserFilter>\r\n";
 			res += "<filter_name>";
-			// filter_name is written without escaping, so a name containing '<' or '&' gives XML
-			// that the string constructor can't load again.
-			res += filter_name;
+			// filter_name is written with XML escaping, so a name containing '<' or '&' gives XML
+			// that the string constructor can load again.
+			res += System.Security.SecurityElement.Escape(filter_name);
 			res += "</filter_name>";
 
 			for (int i = 0; i < conditions.Count; i++)
