@@ -97,6 +97,7 @@ namespace ixvobex
                 }
             }
             _tree.Nodes.Clear();
+            this.all_nodes.Clear();
             for (int i=0; i<root_elems.Count; i++)
             {
                 _tree.Nodes.Add(_create_node_by_elem(root_elems[i]));
