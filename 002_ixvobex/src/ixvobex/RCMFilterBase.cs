@@ -99,9 +99,9 @@ namespace ixvobex
                 {
                     RCColumn col = (RCColumn)columns[list[i]];
                     
-                    if (col.is_on == true)
+                    if (col.is_on == true && col.col_pos >= cnt)
                     {
-                        cnt++; 
+                        cnt = col.col_pos + 1; 
                     }
                 }
 
@@ -116,9 +116,8 @@ namespace ixvobex
                     RCColumn col = (RCColumn)columns[list[i]];
                     if (col.is_on == true)
                     {
-                        // col_pos is used directly as the array index, so visible columns must
-                        // have positions 0..cnt-1 with no gaps; a hidden column with a lower
-                        // position than a visible one leaves the index past the array end.
+                        // col_pos is used directly as the array index, as the list items put
+                        // each cell at its column's col_pos.
                         position = col.col_pos; 
                         header_col_array[position] = new System.Windows.Forms.ColumnHeader();
                         header_col_array[position].Text = col.get_header_column_name();
@@ -127,6 +126,17 @@ namespace ixvobex
                         // The name uses the index in the key-sorted list, not the display
                         // position, so it stays stable when the column order changes.
                         header_col_array[position].Name = "col" + i.ToString();
+                    }
+                }
+
+                // A hidden column below a visible one keeps its slot with an empty header of
+                // zero width.
+                for (int i = 0; i < cnt; i++)
+                {
+                    if (header_col_array[i] == null)
+                    {
+                        header_col_array[i] = new System.Windows.Forms.ColumnHeader();
+                        header_col_array[i].Width = 0;
                     }
                 }
 
