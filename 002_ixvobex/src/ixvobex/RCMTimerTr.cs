@@ -410,9 +410,8 @@ namespace ixvobex
 
 						if (!b)
 						{
-							// This call passes update_options as an extra argument, unlike the
-							// other error calls.
-							CFormIxvoBex.pFormIxvoBex.Invoke(d_update_msg_error, "", fns_440_out_filter, update_options);
+							// This call passes the same two arguments as the other error calls.
+							CFormIxvoBex.pFormIxvoBex.Invoke(d_update_msg_error, "", fns_440_out_filter);
 						}
 						else if (!b_not_changed)
 						{
