@@ -24,6 +24,7 @@ namespace ixvobex
         public RCNotify4936(RCNotify4936 _other): base(_other)
         {
             not_sub_type = _other.not_sub_type;
+            delay_period_min = _other.delay_period_min;
         }
 
         /// <summary>
@@ -45,6 +46,10 @@ namespace ixvobex
             ret += "<not_sub_type>";
             ret += ((int)not_sub_type).ToString();
             ret += "</not_sub_type>\r\n";
+
+            ret += "<delay_period_min>";
+            ret += delay_period_min.ToString();
+            ret += "</delay_period_min>\r\n";
 
             // Empty or blank recipients and subject are not written, and on load the fields then
             // keep the values they had. The delivery code then falls back to the SMTP config
