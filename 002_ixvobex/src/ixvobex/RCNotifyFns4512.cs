@@ -132,8 +132,9 @@ namespace ixvobex
       // here.
       backup_dir = "";
       not_sub_type = RCNotify4512Type.NOTIFY_FNS_4512_OUT_ERR;
-      // Input equal to this literal leaves the defaults set above and skips XML parsing.
-      if (_xml_data == "aaaaaaaaa")
+      // Empty input or input equal to this literal leaves the defaults set above and skips XML
+      // parsing.
+      if (_xml_data == "aaaaaaaaa" || _xml_data == "")
       {
         return;
       }
@@ -1028,9 +1029,8 @@ namespace ixvobex
         RexBaseException bse = new RexBaseException(ex.Message, ex.Message, true);
       } finally
       {
-        // In move mode the source files are deleted here even when the copy above failed part way
-        // through.
-        if (move_flag)
+        // In move mode the source files are deleted here only when the backup above completed.
+        if (move_flag && is_ok)
         {
           for (int i = 0; i < in_files.Count; i++)
           {
