@@ -196,6 +196,8 @@ namespace ixvobex
             while (is_xml == false)
             {
                 string xml_line = sr.ReadLine();
+                if (xml_line == null)
+                    break;
                 xml_line = xml_line.Trim();
                 if (xml_line != "")
                 {
@@ -419,6 +421,8 @@ namespace ixvobex
                 while (is_xml == false)
                 {
                     String xml_line = sr.ReadLine();
+                    if (xml_line == null)
+                        break;
 
                     xml_line = xml_line.Trim();
                     if (xml_line != "")
@@ -593,6 +597,12 @@ namespace ixvobex
 
             byte[] data = br.ReadBytes(7);
 
+            // Пустой файл
+            if (data.Length == 0)
+            {
+                f.Close();
+                return false;
+            }
 
             // Архивы
             // Формат RAR
@@ -635,6 +645,8 @@ namespace ixvobex
                 while (is_xml == false)
                 {
                     String xml_line = sr.ReadLine();
+                    if (xml_line == null)
+                        break;
 
                     xml_line = xml_line.Trim();
                     if (xml_line != "")
