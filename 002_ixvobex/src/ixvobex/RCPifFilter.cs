@@ -300,16 +300,16 @@ namespace ixvobex
                     if (user_f_names.Contains(u_f_name))
                     {
                         res_xml += "\r\n<filter_name>";
-                        // Filter names and doc ids are written without XML escaping, so a name
-                        // containing '<' or '&' produces XML that fails to load.
-                        res_xml += u_f_name;
+                        // Filter names and doc ids are escaped with xml_utils.str_to_xml and read
+                        // back through InnerText when loading.
+                        res_xml += xml_utils.str_to_xml(u_f_name);
                         res_xml += "</filter_name>";
                     }
                 }
                 for (int i = 0; i < user_docs_selected.Count; i++)
                 {
                     res_xml += "\r\n<doc_id>";
-                    res_xml += user_docs_selected[i];
+                    res_xml += xml_utils.str_to_xml(user_docs_selected[i]);
                     res_xml += "</doc_id>";
                 }
                 res_xml += "\r\n</selected_filters>";
