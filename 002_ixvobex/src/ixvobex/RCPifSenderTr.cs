@@ -636,13 +636,12 @@ namespace ixvobex
                             // установка времен в таблицу их квитанций  - это, на самом деле, нам не нужно - ебо мы ориентируемся на их последнюю информацию 
                             last_it_status = DateTime.MinValue;
                             if (r.ReceiveTime != DateTime.MinValue) last_it_status = (DateTime)r.ReceiveTime;
-                            // The service times are converted to local time, so a MinValue input
-                            // can no longer be detected after this line; the checks below may miss
-                            // it.
-                            last_it_status = last_it_status.ToLocalTime();
+                            // The service times are converted to local time; a MinValue input is
+                            // left as is, so the checks below still detect it.
+                            if (last_it_status != DateTime.MinValue) last_it_status = last_it_status.ToLocalTime();
                             last_it_status_status = DateTime.MinValue;
                             if (r.StatusTime != DateTime.MinValue) last_it_status_status = (DateTime)r.StatusTime;
-                            last_it_status_status = last_it_status_status.ToLocalTime();
+                            if (last_it_status_status != DateTime.MinValue) last_it_status_status = last_it_status_status.ToLocalTime();
 
                             // The file's last-status time is the status time, or the receive time
                             // if that is missing, or now if both are missing.
@@ -678,7 +677,7 @@ namespace ixvobex
                                                      ((int)last_status_key).ToString() +
                                                      ", status_txt_short = :param01,status_txt_long= :param02, flag_readed = false, "+
                                                      " was_new_qvit=true, regn=:param03 WHERE file_guid='" +
-                                                     sql_esc(msg_guid) + "'", new string[3] { last_short_status, last_status_txt, new_regn}, true, true);
+                                                     sql_esc(msg_guid) + "'", new string[3] { last_short_status, last_status_txt, flag_set_new_regn ? new_regn : old_regn}, true, true);
                         new REventTraceDisk("Date last status 1");
 
                         is_need_check = true;// считаем, что квитанции обновлены под уведомление (даты оновлены)
