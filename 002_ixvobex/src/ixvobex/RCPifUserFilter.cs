@@ -184,9 +184,8 @@ namespace ixvobex
             string outs = "\r\n<RCPifUserFilter>\r\n";
 
             outs += "<filter_name>";
-            // The name is written without XML escaping, so a name containing < or & makes XML that
-            // the constructor cannot load again.
-            outs += filter_name;
+            // The name is written with XML escaping, so the constructor can load it again.
+            outs += System.Security.SecurityElement.Escape(filter_name);
             outs += "</filter_name>";
 
             for (int i = 0; i < conditions.Count; i++)
