@@ -619,10 +619,20 @@ namespace ixvobex
 
          try
          {
+            if (!string.IsNullOrEmpty(local_err))
+            {
+               err_msg = local_err;
+               return res;
+            }
             for (int i = 0; i < tmp_files.Count; i++)
             {
                // Signing writes over the copy in place. The sources passed in are never changed.
                sign_ctx.sign_file(out local_err, tmp_files[i], tmp_files[i], s_conf, false);
+               if (!string.IsNullOrEmpty(local_err))
+               {
+                  err_msg = local_err;
+                  return res;
+               }
             }
 
             tran_woe = get_next_ko_arch_fname(bk_code, pr101, pr201, digit3_cntr, str_proc, preffered_arch_name);
@@ -647,7 +657,15 @@ namespace ixvobex
             {
                gzip_pack(_in_arch_result[i]);
                sign_ctx.encrypt_file(out err_msg, _in_arch_result[i], _in_arch_result[i], sc_to);
+               if (!string.IsNullOrEmpty(err_msg))
+               {
+                  return res;
+               }
                sign_ctx.sign_file(out err_msg, _in_arch_result[i], _in_arch_result[i], s_conf, false);
+               if (!string.IsNullOrEmpty(err_msg))
+               {
+                  return res;
+               }
 
                string local_out_arch_path = "";
                if (enclose_arch || epvv_mode != lkcb_workflow.EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_SVK)
