@@ -263,6 +263,7 @@ namespace ixvobex
 				try
 				{
 					List<string> strs_to_del = new List<string>();
+					bool b_copy_failed = false;
 					context.inc_succ_op_count();
 					context.flush_virtual_events();
 
@@ -329,9 +330,8 @@ namespace ixvobex
 						b_res = false;
 						try
 						{
-							// Copying a file onto itself is only logged. The file is still added
-							// to the delete list below, so with input removal on, that path is
-							// deleted afterwards.
+							// Copying a file onto itself is only logged, and the file is kept off
+							// the delete list below, so the only copy is never removed.
 							if (file_names[i] != st_paths_res[i])
 							{
 								System.IO.File.Copy(file_names[i], st_paths_res[i], true);
@@ -370,6 +370,7 @@ namespace ixvobex
 							else
 							{
 								context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, st_err1);
+								b_copy_failed = true;
 								break;
 							}
 						}
@@ -379,7 +380,8 @@ namespace ixvobex
 						ee1.log();
 						// Only files that were copied reach the delete list, so a failed copy
 						// never costs the original.
-						strs_to_del.Add(file_names[i]);
+						if (file_names[i] != st_paths_res[i])
+							strs_to_del.Add(file_names[i]);
 
 						s_proc.add_result_stat(st_paths_res[i]);
 					}
@@ -412,7 +414,7 @@ namespace ixvobex
 
 
 
-					b_res = true;
+					b_res = !b_copy_failed;
 				}
 				catch (System.SystemException a)
 				{
