@@ -880,15 +880,13 @@ namespace ixvobex
             if (RCP5UpdaterTr.is_rc_tran_module_exists_for_gui(db_conn))
             {
                 string v_pbr_in_name = RCRuleOperationEPVVIn.get_vpbr_in_rule_name(rule_id);
-                // The transport rule is switched off first when an existing rule no longer holds
-                // the EPVV step, but the next block sets its flag again from is_on, so the final
-                // value always follows is_on.
+                // The transport rule is switched off when an existing rule no longer holds
+                // the EPVV step; otherwise its flag follows is_on.
                 if (rule_exists && !is_epvv_in_compatible())
                 {
                     db_conn.do_command_query("UPDATE tr_rules SET active = false WHERE name =" + sql_utils.StrVal(v_pbr_in_name), true, true);
                 }
-
-                if (this.get_is_on())
+                else if (this.get_is_on())
                 {
                     db_conn.do_command_query("UPDATE tr_rules SET active = true WHERE name =" + sql_utils.StrVal(v_pbr_in_name), true, true);
 
