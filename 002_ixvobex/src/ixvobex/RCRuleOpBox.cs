@@ -79,9 +79,9 @@ namespace ixvobex
                     if (op_descr == null)
                     {
                         base_utils.ShowErrorMessage("Данная версия RCollector не может загрузить процедуру " + op_name_loaded + "\r\nОбновите версию программы до актуальной.", "");
+                        continue;
                     }
-                    // Reached even after the error message above, when create_op_by_name returned
-                    // null.
+                    // Reached only when create_op_by_name returned an operation.
                     op_descr.load_from_xml(elem.OuterXml);
                     // post_load_xml runs after the generic load so a subclass can upgrade older
                     // layouts, such as adding missing parameters.
