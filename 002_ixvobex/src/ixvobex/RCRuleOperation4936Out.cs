@@ -309,6 +309,7 @@ namespace ixvobex
                             f_recvr.exclude_from_inputs(item);
                         }
                     }
+                    run_res = true;
                 }
                 catch (SystemException excep)
                 {
