@@ -351,8 +351,10 @@ namespace ixvobex
 
                 // Инициализация СКЗИ
                 sc_context = new RCSignaContext();
-                // A failed init only fills err_txt; err_txt is not checked here.
+                // A failed init fills err_txt, which ends the run as an error.
                 sc_context.init_sign_local(s_conf, out err_txt);
+                if (!String.IsNullOrEmpty(err_txt))
+                    throw new SystemException(err_txt);
 
                 // The operation is counted as successful once the crypto context has been started,
                 // before any file is processed.
