@@ -701,8 +701,14 @@ namespace ixvobex
                                         err_copy_res_files = "ошибка копирования файла по пути - " + dst_file_names_zip[0];
                                         // This break leaves the ipk loop, not an inner loop, so
                                         // the remaining messages in this run are skipped. The
-                                        // input files of this message are not removed and no error
-                                        // notice is sent for it.
+                                        // input files of this message are not removed, the run
+                                        // ends with an error and an error notice is sent for it.
+                                        new REventRuleFileError(f_recvr, context, err_copy_res_files, msg_files).log();
+                                        msg_info.add_proc_error_msg(err_copy_res_files);
+                                        msg_info.was_error_backuped = true;
+                                        send_notify_error_warning(msg_info, err_notifyes, pgdb);
+                                        res = false;
+                                        context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, msg_info.proc_error_msg);
                                         break;
                                     }
 
