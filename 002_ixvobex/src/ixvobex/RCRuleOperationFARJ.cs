@@ -336,27 +336,28 @@ class RCRuleOperationFARJ : RCRuleOperationBase
                         {
                             new REventRuleFileError(f_recvr, context, res_msg, serie_process_files).log();
                             // With file backup on, a failed batch is logged, dropped and skipped,
-                            // and the loop goes on to the next file. Without backup the whole step
+                            // and the current file starts a new batch. Without backup the whole step
                             // stops at the first failure.
                             if (context.get_rule_use_file_backup())
                             {
                                 is_op_success = true;
                                 serie_process_files.Clear();
                                 cur_volume_sum_kb = 0;
-                                // This continue skips adding the current file, so in backup mode
-                                // the file that triggered the split is never archived.
-                                continue;
+                                // The current file is then added below as the first of a new batch.
                             }
-                            context.set_last_rule_end_res(
-                                RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, res_msg);
-                            break;
+                            else
+                            {
+                                context.set_last_rule_end_res(
+                                    RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, res_msg);
+                                break;
+                            }
                         }
                         else
                         {
                             new REventFARJOp(context, this, serie_process_files, dest_name, null).log();
+                            s_proc.add_result_stat(dest_name);
                         }
                         serie_process_files.Clear();
-                        s_proc.add_result_stat(dest_name);
                         cur_volume_sum_kb = 0;
                     }
 
