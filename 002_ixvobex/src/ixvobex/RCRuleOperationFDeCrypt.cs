@@ -247,6 +247,11 @@ namespace ixvobex
                         fc_dest_c = f_data.get_crypto_contact_by_strcode(input_params[1].get_filled_text());
 
                         string msg = "";
+                        if (fc_dest_w == null && fc_dest_s == null && fc_dest_c == null)
+                        {
+                            res = false;
+                            msg = "Получатель не найден";
+                        }
                         // The Werba and Signa branches are separate ifs, so a code that resolves
                         // to both runs both decryptions on the same paths. CryptoPro is tried only
                         // when there is no Signa contact.
