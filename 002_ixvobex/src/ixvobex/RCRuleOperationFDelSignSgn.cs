@@ -152,16 +152,16 @@ namespace ixvobex
 			// An empty archive is an error, so callers always get at least one file back.
 			if (f_names.Count == 0)
 			{
-				throw new Exception("архив не содержит файлов");
+				throw new SystemException("архив не содержит файлов");
 			}
 			return f_names;
 		}
 
 		/// <summary>
 		/// Runs an external program with a hidden window, waits up to 3600000 ms (one hour) and
-		/// kills it if it is still running.
+		/// kills it if it is still running; returns its exit code, or -1 when it was killed.
 		/// </summary>
-		protected static void _run_proc(string exe_path, string args)
+		protected static int _run_proc(string exe_path, string args)
 		{
 			Process process = Process.Start(new ProcessStartInfo
 			{
@@ -173,12 +173,14 @@ namespace ixvobex
 			if (!process.HasExited)
 			{
 				process.Kill();
+				return -1;
 			}
+			return process.ExitCode;
 		}
 
 		/// <summary>
 		/// Rebuilds arj_file from every file with a three-character extension in the folder of the
-		/// first entry; the old archive is deleted first.
+		/// first entry; the old archive is replaced only when the new one was built.
 		/// </summary>
 		protected void arch_files(string arj_file, List<string> in_files)
 		{
@@ -193,12 +195,25 @@ namespace ixvobex
 				return;
 			}
 			string directoryName = Path.GetDirectoryName(in_files[0]);
-			string text = arj_file;
+			string text = arj_file + ".new.arj";
+			if (File.Exists(text))
+			{
+				File.Delete(text);
+			}
 			string text2 = "a -e ";
 			text2 = text2 + "\"" + text + "\"";
 			text2 = text2 + " \"" + directoryName + "\\*.???\"";
+			int exit_code = _run_proc(arj_dir, text2);
+			if (exit_code != 0 || !File.Exists(text))
+			{
+				if (File.Exists(text))
+				{
+					File.Delete(text);
+				}
+				throw new SystemException("Ошибка архивации файла \"" + arj_file + "\"");
+			}
 			File.Delete(arj_file);
-			_run_proc(arj_dir, text2);
+			File.Move(text, arj_file);
 		}
 
 		/// <summary>
