@@ -579,9 +579,15 @@ namespace ixvobex
                             {
                                 ass_null = true;
                             }
+                            int slot_idx = 3;
                             for (int cidx = 1; cidx < (exr_ctcs_count + 1); cidx++)
                             {
-                                ctss[cidx] = f_data.get_scontact_by_strcode(input_params[cidx + 2].get_filled_text());
+                                while (input_params[slot_idx].get_filled_text() == "")
+                                {
+                                    slot_idx++;
+                                }
+                                ctss[cidx] = f_data.get_scontact_by_strcode(input_params[slot_idx].get_filled_text());
+                                slot_idx++;
                                 if (ctss[cidx] != null)
                                 {
                                     ctss[cidx].cache_s_conf(f_data);
