@@ -456,7 +456,7 @@ namespace ixvobex
                             db_con.get_seq_and_incr("files_state_seq");  // пока игнорирую
 
                         // The input file is deleted only after its rows and events exist.
-                        if (flag_in_files_removed == true)
+                        if (flag_in_files_removed == true && out_files[0] != in_files[i])
                         {
                             if (context.get_rule_use_file_backup() == true)
                             {
