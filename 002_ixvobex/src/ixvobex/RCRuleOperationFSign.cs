@@ -534,6 +534,11 @@ namespace ixvobex
                             curr_ccontact.get_sign_mode());
                         } //else (this.detached_mode==true)
                     } //else if(curr_ccontact!=null)
+                    else
+                    {
+                        rval = false;
+                        err_txt = "Ключ подписи не найден";
+                    }
 
                     // On failure with backup on, the file is logged and skipped and the step still
                     // returns true; without backup, the error is recorded and the remaining files
