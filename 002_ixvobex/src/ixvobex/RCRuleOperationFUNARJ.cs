@@ -423,12 +423,12 @@ namespace ixvobex{
 
                         new REventFUNARJOp(context, this, sub_res_list, in_names[i]).log();
                     }
-                    // Inputs are deleted here whether or not unpacking succeeded, including after
-                    // a break on error. The volume parts removed from the list earlier are never
+                    // Inputs are deleted here only when unpacking succeeded, so nothing is deleted
+                    // after a break on error. The volume parts removed from the list earlier are never
                     // deleted.
                     for (int i = 0; i < in_names.Length; ++i)
                     {
-                        if (flag_in_files_removed && System.IO.File.Exists(in_names[i]))
+                        if (flag_in_files_removed && is_op_success && System.IO.File.Exists(in_names[i]))
                         {
                             if (context.get_rule_use_file_backup())
                             {
@@ -440,7 +440,7 @@ namespace ixvobex{
                             }
                         }
                     }
-                    if (flag_in_files_removed)
+                    if (flag_in_files_removed && is_op_success)
                     {
                         REventFileDel.REventFileDel_generate(in_names, context);
                     }
