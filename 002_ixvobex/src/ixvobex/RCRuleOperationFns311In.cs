@@ -117,13 +117,13 @@ internal class RCRuleOperationFns311In : RCRuleOperationBase
   // считать запись из XML файла (в конфиге системы)
   public override void load_from_xml(string xml_str)
    {
+    // An empty record keeps the constructor defaults, so the check comes before the parameters
+    // are cleared.
+    if(xml_str.Trim()=="") return; // для новых версий класса в config файле может не быть записей, тогда просто оставляем значения параметров по умолчанию
+
     // очищаем параметры
     result=null;
     input_params=null;
-
-    // An empty record keeps the constructor defaults. Note that result and input_params have
-    // already been set to null just above.
-    if(xml_str.Trim()=="") return; // для новых версий класса в config файле может не быть записей, тогда просто оставляем значения параметров по умолчанию
 
     //
     // считываем из переданного XML пакета
@@ -557,6 +557,7 @@ internal class RCRuleOperationFns311In : RCRuleOperationBase
        }
 
       // цикл добавления файлов по 311П в контекст распознавания
+      if(source_files==null) source_files=new string[0];
       for(int i=0;i<source_files.Length;i++)
        {
         string err_log;
