@@ -324,6 +324,8 @@ namespace ixvobex
 
             string[] files_to_scr;//исходные файлы - 440-П
             input_params[0].get_rt_values(out files_to_scr);
+            if (files_to_scr == null)
+                files_to_scr = new string[0];
             
             RCfData f_data = context.get_f_data();
             RCSignaContact abs_contact = null;
