@@ -224,7 +224,8 @@ namespace ixvobex
 								continue;
 							}
 							context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, failure_reason);
-							break;
+							s_proc.end_op();
+							return false;
 						}
 						REventOp rEventOp = new REventOp(context, this, REventOp.EOpEvenType.Op1on1);
 						rEventOp.set_step_num(j);
