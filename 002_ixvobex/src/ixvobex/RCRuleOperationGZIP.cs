@@ -140,6 +140,7 @@ namespace ixvobex
 					{
 						throw new SystemException("Внутрення ошибка выполнения правила");
 					}
+					bool stopped_on_error = false;
 					for (int j = 0; j < values2.Length; j++)
 					{
 						flag = false;
@@ -166,6 +167,7 @@ namespace ixvobex
 								continue;
 							}
 							context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, failure_reason);
+							stopped_on_error = true;
 							break;
 						}
 						REventOp rEventOp = new REventOp(context, this, REventOp.EOpEvenType.Op1on1);
@@ -187,7 +189,7 @@ namespace ixvobex
 						}
 						s_proc.add_result_stat(values2[j]);
 					}
-					flag = true;
+					flag = !stopped_on_error;
 				}
 				catch (SystemException ex3)
 				{
