@@ -498,9 +498,9 @@ namespace ixvobex
                             // file_guid2.
                             if(file_in_id_lst.Count == 0)
                             {
-                                db_conn.do_exec_query("SELECT file_id " +
-                                    "  FROM s_files WHERE "+
-"  file_guid2 = '"+
+                                db_conn.do_exec_query("SELECT s_files.file_id, s_files2tr.tr_file_id " +
+                                    "  FROM s_files LEFT JOIN s_files2tr ON s_files.file_id = s_files2tr.file_id WHERE "+
+"  s_files.file_guid2 = '"+
                                     resStrSql + "'" ,
                                  out data_reader2, true);
                                 while (data_reader2.Read())
@@ -509,9 +509,10 @@ namespace ixvobex
                                     // записана квитанция в file_id
                                     if (docType == EDocType.DOC_TYPE_TK_KVIT)
                                     {
-                                        // This query selects only file_id, so reading tr_file_id
-                                        // here depends on that column being in the result.
-                                        file_in_id_lst.Add((int)data_reader2["tr_file_id"]);
+                                        // The transport file comes from s_files2tr; a document
+                                        // without one gives no link.
+                                        if (data_reader2["tr_file_id"] != DBNull.Value)
+                                            file_in_id_lst.Add((int)data_reader2["tr_file_id"]);
                                     }
                                     else
                                     {
