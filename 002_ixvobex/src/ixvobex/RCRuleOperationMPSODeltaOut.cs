@@ -459,6 +459,7 @@ namespace ixvobex
 
             s_proc.fill_res_value(result, RCStrProcessor.EnStrProcType.STR_PROC_TYPE_N_ON_X,
                                       cur_res_number, r_data, false);
+            cur_res_number++;
             result.get_rt_values(out s_dv);
             // The result mask must resolve to exactly one path for each document. Anything else
             // aborts the run through the catch block.
