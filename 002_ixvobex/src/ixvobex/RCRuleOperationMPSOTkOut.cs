@@ -268,16 +268,21 @@ namespace ixvobex {
                             new REventRuleFileError(f_recvr, context, err_text, files[j]).log();
                             if (context.get_rule_use_file_backup()) {
                                 rc = true;
-                                continue;
+                                if (j < input_const - 1 || files_in_set.Count == 0) {
+                                    continue;
+                                }
                             } else {
                                 rc = false;
                                 context.set_last_rule_end_res(
                                     RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, err_text);
                                 break;
                             }
-                        } else {
-                            files_in_set.Add(files[j]);
-                            tags_in_set.Add(rule_tag_id);
+                        }
+                        {
+                            if (do_cont_flag) {
+                                files_in_set.Add(files[j]);
+                                tags_in_set.Add(rule_tag_id);
+                            }
 
                             bool pack_doc = false;
                             if (null != att_files[j]) {
