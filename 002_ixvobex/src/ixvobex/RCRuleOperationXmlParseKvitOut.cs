@@ -420,12 +420,10 @@ namespace ixvobex
                                     {
                                         // устанавливаем статус транспортного файла - важно !!
                                         ERexDelivStatus deliv_status=ERexDelivStatus.DOC_REX_DLV_OK;
-                                        // A TKVIT receipt marks the transport file as failed only
-                                        // when in_code equals exactly 512. The base-document
-                                        // update below tests bit 512 instead, so a code of 512
-                                        // combined with other bits gives delivery OK while the
-                                        // error bit is still spread to the documents.
-                                        if (in_code == 512)
+                                        // A TKVIT receipt marks the transport file as failed
+                                        // when in_code has bit 512 set, the same bit that the
+                                        // base-document update below tests.
+                                        if ((in_code & 512) != 0)
                                         {
                                             deliv_status=ERexDelivStatus.DOC_REX_DLV_ERROR;
                                         }
