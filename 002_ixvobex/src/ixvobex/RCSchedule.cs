@@ -506,7 +506,7 @@ namespace ixvobex
                     tm.Add(DateTime.Now.Date);
                     tm[i0] = tm[i0].Add(new TimeSpan(this.day_hh[i0], this.day_mm[i0], 0));
 
-                    if (DateTime.Now >= tm[i0])
+                    if (DateTime.Now >= tm[i0] && (last_cfind < 0 || tm[i0] > tm[last_cfind]))
                         last_cfind = i0;
                 }
 
