@@ -427,9 +427,9 @@ namespace ixvobex
 			string ret = "";
 
 
-			// The name is written into the attribute unescaped, so a quote or & in it breaks the
-			// XML that load_from_xml reads. The other fields are base64-encoded.
-			ret += "<RCSignaContact id=\"" + this.id.ToString() + "\" name=\"" + this.name + "\" " +
+			// The name is XML-escaped for the attribute, so load_from_xml reads it back as is.
+			// The other fields are base64-encoded.
+			ret += "<RCSignaContact id=\"" + this.id.ToString() + "\" name=\"" + System.Security.SecurityElement.Escape(this.name) + "\" " +
 				"sCert=\"" + sql_utils.str_to_b64(this.sCert) + "\" " +
 				"sRegN=\"" + sql_utils.str_to_b64(this.sRegN) + "\" " +
 				"sKeyId=\"" + sql_utils.str_to_b64(this.sKeyId) + "\" " +
