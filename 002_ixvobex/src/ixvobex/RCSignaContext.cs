@@ -288,9 +288,9 @@ namespace ixvobex
 						_vcert.EncryptFile(encryptParams, aSrcFile, aDestFile);
 					}
 
-					// The library call can finish without creating the output, so a missing file
-					// is turned into an error.
-					if (!File.Exists(aDestFile))
+					// The library call can finish without creating the output, so a missing or
+					// empty file is turned into an error.
+					if (!File.Exists(aDestFile) || new FileInfo(aDestFile).Length == 0)
 					{
 						throw new Exception("файл не создан");
 					}
