@@ -283,9 +283,8 @@ namespace ixvobex
         {
             if (this.tags != null)
             {
-                // With one or no tags the table becomes an empty array whatever the id, including
-                // a lone tag with a different id.
-                if (this.tags.Length <= 1)
+                // An empty table stays an empty array whatever the id.
+                if (this.tags.Length == 0)
                 {
                     this.tags = new RCFormTag[0];
                     return;
