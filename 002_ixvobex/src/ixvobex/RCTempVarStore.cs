@@ -82,8 +82,8 @@ namespace ixvobex
             if (p_index >= 0) short_name = short_name.Remove(0, p_index + 1);
             p_index = -1;
             for (int t = 0; t < short_name.Length; t++) if (short_name[t] == '.') p_index = t;
-            // Unlike set_input_full_name, an entry without a dot clears both name and ext, so
-            // "README" yields an empty name.
+            // Like set_input_full_name, an entry without a dot keeps its name whole and clears ext, so
+            // "README" yields the name "README".
             if (p_index > -1)
             {
                 res_ext = short_name.Substring(p_index + 1);
@@ -92,7 +92,7 @@ namespace ixvobex
             else
             {
                 res_ext = "";
-                res_name = "";
+                res_name = short_name;
             }
         }
 
