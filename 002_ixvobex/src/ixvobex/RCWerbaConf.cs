@@ -237,8 +237,8 @@ namespace ixvobex
             // id, name and serie go into attributes. load_from_xml rejects the result when id is 0
             // or name or serie is empty.
             xml_res += "<RCWerbaConf id=\"" + id.ToString()
-                + "\" name=\"" + name
-                + "\" serie=\"" + ser_numb_st + "\">";
+                + "\" name=\"" + System.Security.SecurityElement.Escape(name)
+                + "\" serie=\"" + System.Security.SecurityElement.Escape(ser_numb_st) + "\">";
             xml_res += " <path_to_base>" + xml_utils.str_to_xml(path_to_base) + "</path_to_base>";
             xml_res += " <path_to_secret>" + xml_utils.str_to_xml(path_to_secret) + "</path_to_secret>";
             xml_res += "</RCWerbaConf>";
