@@ -45,6 +45,13 @@ namespace ixvobex
             // with get_id.
             int wconf_id = (int)(long)reader[ "wconf_id" ];
 
+            // load_from_xml calls clear_all, which resets id, name and parent_conf_id. The row
+            // values read above are replaced by the ones stored inside xml_val, so parent_conf_id
+            // has to be set after this call.
+            load_from_xml( sql_xml_str );
+            update_fields();
+            parent_conf_id = wconf_id;
+
             for( int j = 0; j < w_confs_list.Length; j++ )
             {
                 if( w_confs_list[ j ].get_id() == wconf_id )
@@ -52,13 +59,6 @@ namespace ixvobex
                     w_confs_list[ j ].internal_add_contact( this );
                 }
             }
-
-            // load_from_xml calls clear_all, which resets id, name and parent_conf_id. The row
-            // values read above are replaced by the ones stored inside xml_val, so parent_conf_id
-            // has to be set after this call.
-            load_from_xml( sql_xml_str );
-            update_fields();
-            parent_conf_id = wconf_id;
         }
         public void update_fields()
         {
@@ -187,6 +187,7 @@ namespace ixvobex
             }
 
             load_from_xml( inner_xml );
+            update_fields();
 
             id = long.Parse( node_in.Attributes[ "id" ].Value );
             parent_conf_id = long.Parse( node_in.Attributes[ "wconf_id" ].Value );
