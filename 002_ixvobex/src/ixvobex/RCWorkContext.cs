@@ -144,7 +144,10 @@ namespace ixvobex
                     return;
                 }
 
-                TrGlobal.temporary_rules.Add(wt_level);
+                lock (TrGlobal.temp_rules_locker)
+                {
+                    TrGlobal.temporary_rules.Add(wt_level);
+                }
             }
         }
 
@@ -186,6 +189,7 @@ namespace ixvobex
             catch (Exception e)
             {
                 new REvent(e).log();
+                try { if ((fls != null) && (fls.Length > 0)) File.Delete(fls[0]); } catch (Exception) { }
                 return null;
             }
 
@@ -770,9 +774,9 @@ namespace ixvobex
 
 
             // When object or procedure indexes differ from the snapshot taken at construction, the
-            // result is NEXT_STEP, the same as when rules remain.
+            // result is NEXT_ITERATION, so the context is rebuilt with the new settings.
             if ((!initial_indexes.is_equal(indexes)) || (!initial_windexes.is_equal(w_indexes)))
-                return EContWhatNext.STEP_RES_NEXT_STEP;
+                return EContWhatNext.STEP_RES_NEXT_ITERATION;
 
             if (current_pos < rule_count)
                 return EContWhatNext.STEP_RES_NEXT_STEP;
