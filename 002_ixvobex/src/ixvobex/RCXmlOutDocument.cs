@@ -246,6 +246,18 @@ namespace ixvobex
 
 
 
+        // убирает вложения, добавленные начиная с позиции start, и их временные копии
+        private void drop_attachments_from(int start)
+        {
+            for (int i = rep_attachments.Count - 1; i >= start; i--)
+            {
+                String fn = rep_attachments[i].FileName;
+                rep_attachments.RemoveAt(i);
+                if (!rep_attachments.Exists(a => a.FileName == fn))
+                    File.Delete(fn);
+            }
+        }
+
         //добавляет исходный документ, заранее проверив его, вложения подбирает в каталоге исходном
         public bool add_source_doc(String full_path_source_doc, out String err_msg, out String _out_kod_form, //вытаскиваем для ТФОМС-44
             PsDb db, bool att_flag)
@@ -255,6 +267,7 @@ namespace ixvobex
             bool rc = false;
             String tempPath = "";
             _out_kod_form = "";
+            int att_start = rep_attachments.Count;
 
 
             try
@@ -341,9 +354,11 @@ namespace ixvobex
                         err_msg += tmp_s;
 
 
-                        // The rejection returns before anything is added to the lists. The
-                        // temporary copies of the report and its attachments stay in xml_tmp_dir,
-                        // and the attachments stay in rep_attachments.
+                        // The rejection returns before the report is added to the lists. The
+                        // temporary copies of the report and its attachments are removed, and the
+                        // attachments are taken out of rep_attachments.
+                        drop_attachments_from(att_start);
+                        File.Delete(tempPath);
                         return false;
                     }
 
@@ -388,11 +403,12 @@ namespace ixvobex
             catch (SystemException ex)
             {
                 // Only SystemException is caught here, and this catch deletes the temporary report
-                // copy. Attachments that were already copied are not removed.
+                // copy. Attachments that were already read for this report are removed as well.
                 err_msg = ex.Message;
                 rc = false;
                 //Удаляет файл с временной директории
                 File.Delete(tempPath);
+                drop_attachments_from(att_start);
             }
 
             // возвращаем признак записи
@@ -1034,13 +1050,13 @@ namespace ixvobex
         {
             bool val_rc = true;
             _err_txt = "";
-            _val_warn_msg = "";
-            _val_err_msg = "";
 
 
             //без локера не может выполнять проверку по схемам
             lock (_locker)
             {
+                _val_warn_msg = "";
+                _val_err_msg = "";
                 XmlDocument xd = new XmlDocument();
                 //проверка файла отчетности по XSD-схеме
                 try
