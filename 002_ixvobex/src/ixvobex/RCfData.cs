@@ -240,13 +240,14 @@ namespace ixvobex
             }
 
             //проверка конфигурации - входящие правила
+            RCfData_Indexes new_in_rules = null;
             if (indexes_in_rules != null)
             {
                 RCfData_Indexes new_rfi = new RCfData_Indexes(EnRuleType.RULE_TYPE_IN);
                 new_rfi.reload(db_conn);
                 if (new_rfi.is_greater(indexes_in_rules))
                 {
-                    indexes_in_rules = new_rfi;
+                    new_in_rules = new_rfi;
                 }
                 else
                     do_reload_indexes_i = false;
@@ -328,6 +329,7 @@ namespace ixvobex
                     rules_in_list[i3].load_tag_db_info(dr2);
                     dr2.Close();
                 }
+                if (new_in_rules != null) indexes_in_rules = new_in_rules;
             }
 
             if (do_reload_indexes_o)
