@@ -192,6 +192,8 @@ namespace ixvobex
             for (int i = 0; i < long_file_names.Count(); i++)
             {
                 string file_name = Path.GetFileName(long_file_names[i]);
+                if (long_file_names.Take(i).Any(n => Path.GetFileName(n) == file_name))
+                    throw new Exception("В списке на отправку несколько файлов с именем " + file_name + "!");
                 NpgsqlDataReader rdr = null;
                 db_conn.do_exec_query_par("SELECT rc_tag_file_id FROM s_blobs_files_tags WHERE f_name = :param01", new string [] { file_name }, out rdr);
                 Boolean found_same_name = false;
