@@ -190,14 +190,16 @@ namespace ixvobex
         }
 
         /// <summary>
-        /// Stores only the file name, dropping the directory. pb_codes and pd_descriptions are not
-        /// extended here, so they are shorter than the other lists for files added this way.
+        /// Stores only the file name, dropping the directory. pb_codes and pd_descriptions start
+        /// unset at -1 with an empty description for files added this way.
         /// </summary>
         public void add_err_file_info(String f_name, bool is_arch_file, String err_msg)
         {
             arch_flags.Add(is_arch_file);
             f_names.Add(Path.GetFileName(f_name));
             err_msgs.Add(err_msg);
+            pb_codes.Add(-1);
+            pd_descriptions.Add("");
         }
 
         public void add_smev_in_msg_params(String source_cl_id, String zapr_id)
