@@ -870,6 +870,8 @@ namespace ixvobex
             File.Delete(dest_file);
             FileStream fsOut = new FileStream(dest_file, System.IO.FileMode.Create, System.IO.FileAccess.Write, FileShare.Read);
             ZipOutputStream rr = new ZipOutputStream((Stream)fsOut);
+            try
+            {
             rr.UseZip64 = UseZip64.Off;
             for (int i = 0; i < files.Count; i++)
             {
@@ -880,9 +882,13 @@ namespace ixvobex
                 rr.CloseEntry();
             }
             fsOut.Flush();
+            }
+            finally
+            {
             // Closing the zip stream writes the central directory and also closes fsOut. The Flush
             // just before does not replace this step.
             rr.Close();
+            }
         }
         /// <summary>
         /// The destination is deleted first because File.Move will not overwrite. After one failure
