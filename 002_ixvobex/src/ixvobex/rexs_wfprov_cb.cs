@@ -773,6 +773,7 @@ namespace ixvobex
                             catch (System.Exception ee)
                             {
                                 new REvent(ee).log();
+                                throw new System.SystemException(ee.Message, ee);
                             }
                             // Secondary receipts are excluded from the result statistics.
                             if (out_path != "" && !proc_as_secondary)
