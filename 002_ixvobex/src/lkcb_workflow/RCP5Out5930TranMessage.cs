@@ -266,12 +266,19 @@ namespace lkcb_workflow
 			// root message values.
 			string full_res = RCStrProcessor.fill_res_value_mini_n_x(dest_dir, runtime_store);
 			string full_d_path = file_utils.get_directory_name(full_res);
-			// The directory is not created here. If it is missing, "" is returned and the caller
+			// A missing directory is created here. If that fails, "" is returned and the caller
 			// throws.
 			if (!Directory.Exists(full_d_path))
 			{
-				new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "Ошибка создания директории:" + full_d_path, "").log();
-				return "";
+				try
+				{
+					Directory.CreateDirectory(full_d_path);
+				}
+				catch (System.Exception)
+				{
+					new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "Ошибка создания директории:" + full_d_path, "").log();
+					return "";
+				}
 			}
 			string full_path = Path.Combine(full_d_path, source_short_f_name);
 			// в случае елси файл уже есть - то его не надо перезаписывать - просто выходим-считаем скопированных файлов по факту нет
