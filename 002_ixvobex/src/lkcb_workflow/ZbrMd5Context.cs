@@ -662,7 +662,7 @@ namespace lkcb_workflow
                     // All four names must reduce to the same base. For example, "x.y.xml.sig.md5"
                     // gives "x.y.xml.sig", strips two extensions to "x.y", and becomes "x_y". The
                     // reduced name then names the result subfolder.
-                    out_dn_base = base_fname;
+                    out_dn_base = (Path.GetExtension(full_es_pathes[i]).ToLower() == ".md5") ? base_fname : lfname;
 
                     corrected_fbase_name = out_dn_base;
 
