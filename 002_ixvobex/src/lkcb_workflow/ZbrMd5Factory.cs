@@ -89,7 +89,7 @@ namespace lkcb_workflow
             if (f.Length == 0)
                 throw new Exception("Невозможно вычислить md5 от файла нулевого размера!");
 
-            using (FileStream stream = f.Open(FileMode.Open))
+            using (FileStream stream = f.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 stream.Position = 0;
                 MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
