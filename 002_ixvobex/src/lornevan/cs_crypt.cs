@@ -71,6 +71,7 @@ namespace lornevan
         {
             FileStream inFile = null;
             FileStream outFile = null;
+            bool is_input_deleted = false;
             try
             {
                 bool is_outfile_temp = false;
@@ -93,6 +94,7 @@ namespace lornevan
 					outFile.Close();
 					outFile = null;
 					File.Delete(inFileName);
+					is_input_deleted = true;
 					File.Move(outFileName, inFileName);
 				}
 			}
@@ -102,7 +104,8 @@ namespace lornevan
 				{
 					outFile.Close();
 				}
-				File.Delete(outFileName);
+				if (!is_input_deleted)
+					File.Delete(outFileName);
 				outFile = null;
 				throw new Exception("RCCryptoPortal5::EncryptFile #" + msgException.Message, msgException);
 			}
@@ -210,6 +213,7 @@ namespace lornevan
 			GCHandle hBufferHandle = new GCHandle();
 			GCHandle aWKHandle = new GCHandle();
 			GCHandle issuer_handle = new GCHandle();
+			CMSWin32.StreamOutputCallbackDelegate callback = null;
             try
             {
                 if(certColl.Count == 0)
@@ -235,7 +239,8 @@ namespace lornevan
                 m_callbackFile = outFile;
                 struct_stream_info = new CMSWin32.CMSG_STREAM_INFO();
                 struct_stream_info.cbContent = size;
-				struct_stream_info.pfnStreamOutput = new CMSWin32.StreamOutputCallbackDelegate(this.StreamOutputCallback);
+				callback = new CMSWin32.StreamOutputCallbackDelegate(this.StreamOutputCallback);
+				struct_stream_info.pfnStreamOutput = callback;
 
                 hMsg = CMSWin32.CryptMsgOpenToDecode(CMSWin32.MY_HEADERS_PKCS_7_ASN_ENCODING, 0, 0, IntPtr.Zero, IntPtr.Zero, ref struct_stream_info);
                 if (hMsg.Equals(IntPtr.Zero))
@@ -359,6 +364,7 @@ namespace lornevan
                     br.Close();
                 if (!hMsg.Equals(IntPtr.Zero))
                     CMSWin32.CryptMsgClose(hMsg);
+                GC.KeepAlive(callback);
             }
         }
         /// <summary>
@@ -375,6 +381,7 @@ namespace lornevan
 			GCHandle pvDataHandle = new GCHandle(); 
             IntPtr hMsg = IntPtr.Zero;
             IntPtr pbEncoded = IntPtr.Zero;
+            CMSWin32.StreamOutputCallbackDelegate callback = null;
             try
             {
                 long length = inFile.Length;
@@ -399,7 +406,8 @@ namespace lornevan
 				
                 struct_stream_info = new CMSWin32.CMSG_STREAM_INFO();
                 struct_stream_info.cbContent = -1;
-				struct_stream_info.pfnStreamOutput = new CMSWin32.StreamOutputCallbackDelegate(this.StreamOutputCallback);
+				callback = new CMSWin32.StreamOutputCallbackDelegate(this.StreamOutputCallback);
+				struct_stream_info.pfnStreamOutput = callback;
                 int flags = 0;
                 hMsg = CMSWin32.CryptMsgOpenToEncode(CMSWin32.MY_HEADERS_PKCS_7_ASN_ENCODING, flags, CMSG_ENVELOPED, ref envelop_encode_info, null, ref struct_stream_info);
                 if (hMsg.Equals(IntPtr.Zero))
@@ -441,6 +449,7 @@ namespace lornevan
 					Marshal.FreeHGlobal(pbEncoded);
                 if (IntPtr.Zero != hMsg)
                     CMSWin32.CryptMsgClose(hMsg);
+                GC.KeepAlive(callback);
             }
         }
 
