@@ -91,10 +91,10 @@ namespace nbki_workflow
                     new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "RCNotifyNbki - source_es_dir = null!", "").log();
                     return false;
                 }
-                if (source_dir_additional_filter.StartsWith("*") && source_dir_additional_filter.EndsWith("*"))
+                if (source_dir_additional_filter.Length > 1 && source_dir_additional_filter.StartsWith("*") && source_dir_additional_filter.EndsWith("*"))
                 {
-                    // A filter of "*" alone also satisfies both StartsWith and EndsWith. Length -
-                    // 2 is then -1, and Substring throws.
+                    // A filter of "*" alone goes to the branch below instead, where it matches
+                    // every folder.
                     string corr_fil = source_dir_additional_filter.Substring(1, source_dir_additional_filter.Length - 2);
                     if (!source_es_dir.Contains(corr_fil))
                         return false;
