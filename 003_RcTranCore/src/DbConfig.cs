@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -51,12 +52,16 @@ namespace RcTranCore
 
         public string GetConnString()
         {
-            return "Server=" + Address +
-                   ";Username=" + User +
-                   ";Password=" + Password +
-                   ";Database=" + DbName +
-                   ";Port=" + (string.IsNullOrEmpty(Port) ? DefaultPort : Port) +
-                   ";Encoding=" + (string.IsNullOrEmpty(DbEncoding) ? DefaultEncoding : DbEncoding);
+            var builder = new DbConnectionStringBuilder
+            {
+                {"Server", Address},
+                {"Username", User},
+                {"Password", Password},
+                {"Database", DbName},
+                {"Port", string.IsNullOrEmpty(Port) ? DefaultPort : Port},
+                {"Encoding", string.IsNullOrEmpty(DbEncoding) ? DefaultEncoding : DbEncoding}
+            };
+            return builder.ConnectionString;
         }
 
         public string GetShortStr()
