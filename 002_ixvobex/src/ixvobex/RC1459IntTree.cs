@@ -147,6 +147,7 @@ namespace ixvobex
 
             //перестроение дерева
             _tree.Nodes.Clear();
+            all_nodes.Clear();
             for (int j = 0; j < new_items.Count; j++)
             {
                 _tree.Nodes.Add(this._create_node_by_elem(new_items[j]));
