@@ -378,9 +378,7 @@ namespace ixvobex
 					 if(static_filter_names.Contains(f_name))
 					 {
 						 _retval += "\r\n<filter_name>";
-                        // Names go into the XML without escaping, so a name containing characters
-                        // like < or & would break loading in the constructor.
-                        _retval += f_name;
+                        _retval += System.Security.SecurityElement.Escape(f_name);
                         _retval += "</filter_name>";
 					 }
 				 }
