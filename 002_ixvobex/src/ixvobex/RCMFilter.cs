@@ -347,9 +347,7 @@ namespace ixvobex
                     if (existing_filters.Contains(f_name))
                     {                       
                         ret_val += "\r\n<filter_name>";
-                        // Names and values are joined into the XML without escaping, so a name
-                        // holding '<' or '&' yields XML that the loader cannot read back.
-                        ret_val += f_name;
+                        ret_val += System.Security.SecurityElement.Escape(f_name);
                         ret_val += "</filter_name>";                        
                     }
                 }
