@@ -279,7 +279,7 @@ namespace ixvobex
           if (non_runtime_names.Contains(f_name))
           {
             res += "\r\n<filter_name>";
-            res += f_name;
+            res += System.Security.SecurityElement.Escape(f_name);
             res += "</filter_name>";
           }
         }
