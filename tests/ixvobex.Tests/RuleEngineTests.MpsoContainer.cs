@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using Xunit;
+
+namespace ixvobex.Tests
+{
+    public partial class RuleEngineTests
+    {
+        /// <summary>
+        /// The MPSO step (RCXmlOutDocument) puts its reports into one transport container with
+        /// SaveToFile; a 0409055 report's attachment is written after each report of the part.
+        /// </summary>
+        [Fact]
+        public void MpsoContainer_TwoReportsWithAnAttachment_AreSavedInOnePart()
+        {
+            string report = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
+                "<ОЭС КодФормы=\"0409055\" ОтчДата=\"2025-01-01\" УникИдОЭС=\"{0}\"><Составитель ВидОрг=\"1\" КодОрг=\"1234\"/></ОЭС>";
+            Put("in/a.xml", string.Format(report, Guid.NewGuid()));
+            Put("in/b.xml", string.Format(report, Guid.NewGuid()));
+            Put("in/att.pdf", "attachment");
+            Directory.CreateDirectory(P("out"));
+
+            MpsoTk19 tk = new MpsoTk19("1234", "ТУ.45", DateTime.Now.ToString("s"), Guid.NewGuid().ToString(), "МПСО");
+            tk.AddFile(P("in/a.xml"));
+            tk.AddFile(P("in/b.xml"));
+            List<MpsoDataBlock> blocks = new List<MpsoDataBlock> { new MpsoDataBlock(P("in/a.xml")), new MpsoDataBlock(P("in/b.xml")) };
+            List<RepAttachment> atts = new List<RepAttachment> { new RepAttachment(P("in/att.pdf"), 10, P("in/att.pdf")) };
+            List<string> files = new List<string>();
+
+            tk.SaveToFile(P("out"), null, files, new List<DateTime>(), new List<string>(), blocks, atts);
+
+            string part = Assert.Single(files);
+            XmlDocument container = new XmlDocument();
+            container.Load(part);
+            // each report and, after it, the attachment
+            Assert.Equal(4, container.GetElementsByTagName("ДанныеТК", "urn:cbr-ru:tk:v1.3").Count);
+            Assert.False(File.Exists(P("in/att.pdf")));
+        }
+    }
+}
