@@ -257,13 +257,14 @@ namespace ixvobex
             }
              
             //проверка конфигурации - исходящие правила
+            RCfData_Indexes new_out_rules = null;
             if (indexes_out_rules != null)
             {
                 RCfData_Indexes new_rfi = new RCfData_Indexes(EnRuleType.RULE_TYPE_OUT);
                 new_rfi.reload(db_conn);
                 if (new_rfi.is_greater(indexes_out_rules))
                 {
-                    indexes_out_rules = new_rfi;
+                    new_out_rules = new_rfi;
                 }
                 else
                     do_reload_indexes_o = false;
@@ -358,6 +359,7 @@ namespace ixvobex
                     rules_out_list[i3].load_tag_db_info(dr2);
                     dr2.Close();
                 }
+                if (new_out_rules != null) indexes_out_rules = new_out_rules;
             }
             
             if (do_reload_indexes_i || do_reload_indexes_o)
