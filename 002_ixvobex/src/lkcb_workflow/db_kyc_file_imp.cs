@@ -297,8 +297,7 @@ namespace lkcb_workflow
         }
         /// <summary>
         /// The destination folder is built from a path mask filled with the message and receipt
-        /// values. The folder must already exist, since this method never creates it, even though
-        /// its log text says creation failed.
+        /// values. A missing folder is created; if that fails, false is returned.
         /// </summary>
         protected bool copy_kvit_file_to_dest(string dest_dir,  string source_full_path,
                                                                  string source_short_f_name,      string kyc_arch_fname, DateTime kyc_root_date,
@@ -312,8 +311,15 @@ namespace lkcb_workflow
             string dest_dir2 = file_utils.get_directory_name(mask);
             if (!System.IO.Directory.Exists(dest_dir2))
             {
-                new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "Ошибка создания директории:" + dest_dir2, "").log();
-                return false;
+                try
+                {
+                    System.IO.Directory.CreateDirectory(dest_dir2);
+                }
+                catch (System.Exception)
+                {
+                    new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "Ошибка создания директории:" + dest_dir2, "").log();
+                    return false;
+                }
             }
             string dest_path = System.IO.Path.Combine(dest_dir2, source_short_f_name);
             // The third argument 3 goes to safe_copy_file as is.
