@@ -382,6 +382,8 @@ namespace lkcb_workflow
         {
             FileStream out_fs = new FileStream(dest_file, FileMode.Create, FileAccess.Write, FileShare.Read);
             ZipOutputStream s = new ZipOutputStream(out_fs);
+            try
+            {
 
             // Zip64 is off, so an entry or archive over the classic 4 GB or 65535-entry limits
             // makes SharpZipLib throw rather than write Zip64 records.
@@ -399,9 +401,13 @@ namespace lkcb_workflow
                 s.CloseEntry();
             }
 
-            // Closing the ZipOutputStream writes the central directory and closes out_fs as well.
             out_fs.Flush();
+            }
+            finally
+            {
+            // Closing the ZipOutputStream writes the central directory and closes out_fs as well.
             s.Close();
+            }
         }
 
         // ------------------------------------------------
