@@ -248,18 +248,15 @@ namespace ixvobex
 			// wconf_id is unboxed as Int64 and then narrowed to Int32. Ids above Int32.MaxValue
 			// wrap around.
 			Int32 parent_conf_id = (Int32)(Int64)reader["wconf_id"];
-            for (int ci = 0; ci < s_confs_list.Length; ci++)
-            {
-                // The contact registers with its container before load_from_xml runs. If that load
-                // throws, the container still holds a half-initialised contact.
-                if (s_confs_list[ci].get_id() == parent_conf_id)
-                    s_confs_list[ci].internal_add_contact(this);
-            }
-
             // load_from_xml calls clear_all, which resets parent_conf_id to -1. That is why
             // parent_conf_id is assigned after it and not before.
             this.load_from_xml(xml_val);
 			this.parent_conf_id = parent_conf_id;
+            for (int ci = 0; ci < s_confs_list.Length; ci++)
+            {
+                if (s_confs_list[ci].get_id() == parent_conf_id)
+                    s_confs_list[ci].internal_add_contact(this);
+            }
 		}
 		/// <summary>
 		/// Сохранить данные контекста в базе данных
