@@ -203,15 +203,15 @@ public class RCCryptoContact
             string xml_val = reader["xml_val"] as string;
             int using_wconf_id = (int)((long)reader["wconf_id"]);
 
+            // load_from_xml calls clear_all, which resets parent_conf_id to -1, so the parent id
+            // is assigned only after loading.
+            load_from_xml(xml_val);
+            parent_conf_id = using_wconf_id;
             //если загружаю по конфе сразу добавляю к выбранной
             if (cr_conf!=null && cr_conf.get_id() == using_wconf_id)
             {
                 cr_conf.internal_add_contact(this);
             }
-            // load_from_xml calls clear_all, which resets parent_conf_id to -1, so the parent id
-            // is assigned only after loading.
-            load_from_xml(xml_val);
-            parent_conf_id = using_wconf_id;
         }
 
         /// <summary>
