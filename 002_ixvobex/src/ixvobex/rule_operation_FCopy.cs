@@ -434,6 +434,7 @@ namespace ixvobex
             List<string> passed_src = new List<string>();
             List<string> passed_dest = new List<string>();
             List<string> failed_src = new List<string>();
+            bool copy_failed = false;
 
             if ((in_files != null) && (in_files.Length > 0))
             {
@@ -551,14 +552,15 @@ namespace ixvobex
                             else
                             {
                                 context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, err_msg);
+                                copy_failed = true;
                                 break;
                             }
                         }
 
-                        // The source is removed only after a successful copy or a self-copy.
-                        // Failed files reach this point only in delay mode, and there they skip it
-                        // because of the continue.
-                        if (flag_in_files_removed)
+                        // The source is removed only after a successful copy; a self-copy keeps
+                        // it. Failed files reach this point only in delay mode, and there they
+                        // skip it because of the continue.
+                        if (flag_in_files_removed && in_files[_f_i] != out_files[_f_i])
                         {
                             if (context.get_rule_use_file_backup())
                             {
@@ -594,7 +596,7 @@ namespace ixvobex
                         errors_and_times_last_dt_update = DateTime.Now;
                     }
 
-                    ret = true;
+                    ret = !copy_failed;
                 }
                 catch (System.SystemException ex)
                 {
