@@ -50,7 +50,7 @@ namespace ixvobex.Tests
             RcTranCore.DbConfig tc = new RcTranCore.DbConfig
             {
                 Address = db.Config.ip_str.Split(':')[0], Port = db.Config.port_str, User = db.Config.user_str,
-                Password = db.Config.pwd_str, DbName = "slips1_" + Guid.NewGuid().ToString("N").Substring(0, 12), Node = "n1"
+                Password = db.Config.pwd_str, DbName = "p5scan_" + Guid.NewGuid().ToString("N").Substring(0, 12), Node = "n1"
             };
             RcTranCore.RctResult r;
             RcTranCore.DbUtil.CreateDb(tc, out r, info => { });
