@@ -16,8 +16,8 @@ namespace ixvobex.Tests
     /// error path calls Application.Exit, which closes every open form of the process; so these
     /// tests run alone, after the parallel ones.
     /// </summary>
-    [CollectionDefinition("htestC windows", DisableParallelization = true)]
-    public class HtestCWindowsCollection
+    [CollectionDefinition("ixvobex.Windows", DisableParallelization = true)]
+    public class WindowsCollection
     {
     }
 
@@ -28,11 +28,11 @@ namespace ixvobex.Tests
     /// </summary>
     public sealed class WindowDbFixture : IDisposable
     {
-        public readonly string DbName = "htestc_" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        public readonly string DbName = "ixvobex_win_" + Guid.NewGuid().ToString("N").Substring(0, 10);
         public readonly string WorkDir;
         public readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
-        public const string RuleIn = "Входящее правило htestC";
-        public const string RuleOut = "Исходящее правило htestC";
+        public const string RuleIn = "Входящее правило окна";
+        public const string RuleOut = "Исходящее правило окна";
 
         static string Env(string name, string def)
         {
@@ -100,7 +100,7 @@ namespace ixvobex.Tests
         }
     }
 
-    [Collection("htestC windows")]
+    [Collection("ixvobex.Windows")]
     public partial class WindowTests : IClassFixture<WindowDbFixture>
     {
         readonly WindowDbFixture fx;
