@@ -510,7 +510,7 @@ namespace ixvobex.Tests
             PsDb c = Connect();
             try
             {
-                // as the 1459 "send to ABS" menu queues it (CFormIxvoBex.8.cs)
+                // as the 1459 "send to ABS" menu queues it (CFormIxvoBex.Tools1459.cs)
                 DateTime proc = new DateTime(2026, 3, 5);
                 RCUserReq req = new RCUserReq("Выгрузка в АБС", new RCUserReq1459ToAbs(77, 3, proc, true));
                 req.save_db(c);

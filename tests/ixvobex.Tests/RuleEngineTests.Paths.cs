@@ -119,7 +119,7 @@ namespace ixvobex.Tests
             long evt_id = evt.write_to_db(fx.Db);
             Assert.Equal("no report date here", File.ReadAllText(Backups("a" + tag + ".txt").Single()));
             Assert.Equal("nor here", File.ReadAllText(Backups("b" + tag + ".txt").Single()));
-            // the event's files as the events pane reads them (CFormIxvoBex.12.cs)
+            // the event's files as the events pane reads them (CFormIxvoBex.Reload.cs)
             List<string> names = new List<string>();
             NpgsqlDataReader rdr;
             fx.Db.do_exec_query("SELECT * FROM s_events_files WHERE evt_id = " + evt_id + " ORDER BY short_name", out rdr, true, true);
