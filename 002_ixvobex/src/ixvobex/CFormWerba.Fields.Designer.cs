@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace ixvobex
 {
     // Fields of the controls that InitializeComponent and its parts (CFormWerba.2/3/4/5.Designer.cs,
-    // CFormWerba.13.cs, CFormWerba.14.cs) create.
+    // CFormWerba.ComponentPart2.cs, CFormWerba.ComponentPart4.cs) create.
     internal partial class CFormWerba : Form
     {
         private ColumnHeader columnHeader1;
