@@ -626,11 +626,11 @@ namespace cb_workflow {
 			if (!f_conf.get_dir_backup_out_arch_no_ko_flag(gen_dt_mode, gen_sf_mode)) no_ko_arch_backup_path = source_arch_full;
 			no_ko_arch_backup_path = backup_source_arch(no_ko_arch_backup_path, cproc_dt);
 			//
-			string no_ko_arch_to_get_svk_id_signature = "";
+			string arch_sign_err = "";
 			//
 			if (sc_conf != null)
 			{
-				sgn_context.sign_file(out no_ko_arch_to_get_svk_id_signature, source_arch_full, source_arch_full, sc_conf, false); // del_if_ok=false
+				sgn_context.sign_file(out arch_sign_err, source_arch_full, source_arch_full, sc_conf, false); // del_if_ok=false
 			}
 			//
 			long no_ko_arch_to_get_svk_file_length = (new FileInfo(source_arch_full)).Length;
