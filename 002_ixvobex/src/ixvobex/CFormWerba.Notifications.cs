@@ -128,7 +128,7 @@ namespace ixvobex
                     selected_cont.cache_s_conf(fdata);
                 }
 
-                string shx_path = "";
+                string encrypt_err = "";
                 
                 string test_file = create_test_file();
                 is_ok = false;
@@ -138,9 +138,9 @@ namespace ixvobex
                 {
                     new REvent(ELogLevel.UA_LOG_INFO, ELogType.UA_LOGT_USER, "Тестирование конфигурации '" + sconf.get_name() + "' СКЗИ процедуры шифрования...", "").log();
                     RCSignaContext sig_cnt = new RCSignaContext();
-                    // On failure encrypt_file returns the error text in shx_path, which is shown
+                    // On failure encrypt_file returns the error text in encrypt_err, which is shown
                     // below.
-                    is_ok = sig_cnt.encrypt_file(out shx_path, test_file, test_file, selected_cont);
+                    is_ok = sig_cnt.encrypt_file(out encrypt_err, test_file, test_file, selected_cont);
                     if (is_ok)
                     {
                         erm = "Тестирование конфигурации '" + sconf.get_name() + "' СКЗИ процедуры шифрования завершилось успешно (см журнал).";
@@ -152,7 +152,7 @@ namespace ixvobex
                     }
                     else
                     {
-                        erm = shx_path;
+                        erm = encrypt_err;
                         new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_USER, "Тестирование конфигурации '" + sconf.get_name() + "' СКЗИ процедуры шифрования завершилось неудачно!", erm).log();
                     }
                 }
