@@ -277,7 +277,7 @@ namespace cb_workflow
                     need_es_decr_unzip = true;
                 }
 
-                string arch_path_in = "";
+                string err_in_file = "";
 
                 //////// decrypt
                 ///
@@ -285,10 +285,10 @@ namespace cb_workflow
                     need_es_decr_unzip = false;
                 if (need_es_decr_unzip)
                 {
-                    if (!sgn_context.decrypt_file_sconf_no_exc(out arch_path_in, es_pathes[i], es_pathes[i], s_conf))
+                    if (!sgn_context.decrypt_file_sconf_no_exc(out err_in_file, es_pathes[i], es_pathes[i], s_conf))
                     {
                         string msg = "В процессе обработки файла " + Path.GetFileName(es_pathes[i]) + " из архивного файла " + src_arch_fn + " произошла ошибка";
-                        string msg_long_in_file = msg + ": " + arch_path_in;
+                        string msg_long_in_file = msg + ": " + err_in_file;
                         tr_errors.Add(msg_long_in_file);
                         new_events.Add(new REvent(ELogLevel.UA_LOG_ERROR, ELogType.UA_LOGT_SYSTEM, msg, msg_long_in_file));
                         es_pathes.RemoveAt(i--);
@@ -297,10 +297,10 @@ namespace cb_workflow
 
                     ///////// unpack GZIP
                     ///
-                    if (!RCRuleOperationGUNZIP.gzip_unpack_msg(es_pathes[i], es_pathes[i], ref arch_path_in))
+                    if (!RCRuleOperationGUNZIP.gzip_unpack_msg(es_pathes[i], es_pathes[i], ref err_in_file))
                     {
                         string msg = "В процессе обработки файла " + Path.GetFileName(es_pathes[i]) + " из архивного файла " + src_arch_fn + " произошла ошибка";
-                        string msg_long_in_file = msg + ": " + arch_path_in;
+                        string msg_long_in_file = msg + ": " + err_in_file;
                         tr_errors.Add(msg_long_in_file);
                         new_events.Add(new REvent(ELogLevel.UA_LOG_ERROR, ELogType.UA_LOGT_SYSTEM, msg, msg_long_in_file));
                         es_pathes.RemoveAt(i--);
@@ -320,12 +320,12 @@ namespace cb_workflow
                     need_es_decr_check = false;
                 }
 
-                if (need_es_decr_check && !sgn_context.check_file_KA_no_exc(out arch_path_in, es_pathes[i], es_pathes[i], s_conf))
+                if (need_es_decr_check && !sgn_context.check_file_KA_no_exc(out err_in_file, es_pathes[i], es_pathes[i], s_conf))
                 {
                     if (!es_short_name.StartsWith("RES"))    //// Хак для кривой sign RES
                     {
                         string msg = "В процессе обработки файла " + Path.GetFileName(es_pathes[i]) + " из архивного файла " + src_arch_fn + " произошла ошибка";
-                        string msg_long_in_file = msg + ": " + arch_path_in;
+                        string msg_long_in_file = msg + ": " + err_in_file;
                         tr_errors.Add(msg_long_in_file);
                         new_events.Add(new REvent(ELogLevel.UA_LOG_ERROR, ELogType.UA_LOGT_SYSTEM, msg, msg_long_in_file));
                         es_pathes.RemoveAt(i--);
