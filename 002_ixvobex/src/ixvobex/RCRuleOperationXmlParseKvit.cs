@@ -235,8 +235,8 @@ class RCRuleOperationXmlParseKvit : RCRuleOperationBase
                         string tmp_f_name = Path.Combine(RCXmlOutDocument.xml_tmp_dir, Path.GetFileName(short_doc_fname));
                         File.WriteAllBytes(tmp_f_name,tk_bytes2);
                         RCSignaContext sig_ctx = new RCSignaContext();
-                        string out_f_name = "";
-                        sig_ctx.decrypt_file_sconf(out out_f_name, tmp_f_name, tmp_f_name, sgn_conf);
+                        string decrypt_err = "";
+                        sig_ctx.decrypt_file_sconf(out decrypt_err, tmp_f_name, tmp_f_name, sgn_conf);
                         tk_bytes2 = File.ReadAllBytes(tmp_f_name);
                         File.Delete(tmp_f_name);
                     }
@@ -281,8 +281,8 @@ class RCRuleOperationXmlParseKvit : RCRuleOperationBase
                         string tmp_f_name = Path.Combine(RCXmlOutDocument.xml_tmp_dir, Path.GetFileName(short_doc_fname));
                         File.WriteAllBytes(tmp_f_name,tk_bytes2);
                         RCSignaContext sig_ctx = new RCSignaContext();
-                        string out_f_name = "";
-                        sig_ctx.decrypt_file_sconf(out out_f_name, tmp_f_name, tmp_f_name, sgn_conf);
+                        string decrypt_err = "";
+                        sig_ctx.decrypt_file_sconf(out decrypt_err, tmp_f_name, tmp_f_name, sgn_conf);
                         tk_bytes2 = File.ReadAllBytes(tmp_f_name);
                         File.Delete(tmp_f_name);
                     }
