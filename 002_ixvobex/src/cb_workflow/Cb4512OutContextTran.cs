@@ -748,7 +748,7 @@ namespace cb_workflow
             else if(tran_out_type == ETran4512Type.TRAN_TYPE_4512_PSKR) v_eskr_f_index +=arch_files_count;
             else if(tran_out_type == ETran4512Type.TRAN_TYPE_4512_DCKR) v_ekkr_f_index +=arch_files_count;
 
-            string              tmp_pwd = "";
+            string              sign_err = "";
             RCSignaContext      sign_cont = null;
 
             if (rc_sign_conf_item != null)
@@ -757,7 +757,7 @@ namespace cb_workflow
 
                 if (!is_directory_prepared)
                 {
-                    sign_cont.init_sign_local(rc_sign_conf_item, out tmp_pwd);
+                    sign_cont.init_sign_local(rc_sign_conf_item, out sign_err);
                 }
             }
 
@@ -813,11 +813,11 @@ namespace cb_workflow
 
                         if (epvv_send_mode != (uint)EDocRFoivWorkFlowType.P5_RFOIV_WORKFLOW_TYPE_EPVV_TEST)
                         {
-                            sign_cont.encrypt_file(out tmp_pwd, tmp_fnames[i], tmp_fnames[i], sc_to);
+                            sign_cont.encrypt_file(out sign_err, tmp_fnames[i], tmp_fnames[i], sc_to);
                         }
                         else
                         {
-                            sign_cont.encrypt_file(out tmp_pwd, tmp_fnames[i], tmp_fnames[i], sc_to_test);
+                            sign_cont.encrypt_file(out sign_err, tmp_fnames[i], tmp_fnames[i], sc_to_test);
                         }
                     }
                     else
@@ -872,7 +872,7 @@ namespace cb_workflow
                     {
                         // The signed output goes to a side file. It then replaces the archive,
                         // because signing cannot write over its own input.
-                        sign_cont.sign_file(out tmp_pwd, arch_file_name, arch_file_name + "_", rc_sign_conf_item, false);
+                        sign_cont.sign_file(out sign_err, arch_file_name, arch_file_name + "_", rc_sign_conf_item, false);
                         file_utils.del_file_delay(arch_file_name);
                         File.Move(arch_file_name + "_", arch_file_name);
                     }
