@@ -284,11 +284,11 @@ namespace ixvobex
 
             //  1.Подписывается тем ключом, который есть у контрагента (не учитывается).
             //  2.Зашифровывается тем ключом, который есть у контрагента.
-            string code_short = "";
+            string sign_err = "";
             RCSignaContext sign_context = new RCSignaContext();
             if (!debug_dont_use_signature)
             {
-                sign_context.init_sign_local(s_conf, out code_short);
+                sign_context.init_sign_local(s_conf, out sign_err);
             }
 
             string out_msg = "";
@@ -301,12 +301,12 @@ namespace ixvobex
                     // longer shrinks.
                     gzip_pack(cache_arch_path);
 
-                    sign_context.encrypt_file(out code_short,
+                    sign_context.encrypt_file(out sign_err,
                                         cache_arch_path,
                                         cache_arch_path,
                                         sc_to
                                         );
-                    sign_context.sign_file(out code_short,
+                    sign_context.sign_file(out sign_err,
                                          cache_arch_path,
                                          cache_arch_path,
                                          s_conf, false);
@@ -512,11 +512,11 @@ namespace ixvobex
             {
                 throw new SystemException("arch_tran_tmp - NULL pointer SC-conf");
             }
-            string code_short = "";
+            string sign_err = "";
             RCSignaContext sign_context = new RCSignaContext();
             if (!debug_dont_use_signature)
             {
-                sign_context.init_sign_local(s_conf, out code_short);
+                sign_context.init_sign_local(s_conf, out sign_err);
             }
             string next_arch_name = "";
             try
@@ -551,12 +551,12 @@ namespace ixvobex
                 { 
                     gzip_pack(cache_arch_path);
 
-                    sign_context.encrypt_file(out code_short,
+                    sign_context.encrypt_file(out sign_err,
                                         cache_arch_path,
                                         cache_arch_path,
                                         sc_to
                                         );
-                    sign_context.sign_file(out code_short,
+                    sign_context.sign_file(out sign_err,
                         cache_arch_path,
                         cache_arch_path,
                         s_conf, false
