@@ -46,19 +46,19 @@ namespace lkcb_workflow
 
             // Each tran_type code maps to one subclass; any code not listed, including 0, yields
             // null rather than an exception.
-            if (tran_pack_type == 1001)
+            if (tran_pack_type == EDocP5TranType.P5_TRAN_KYC_OUT)
                 result = new RCP5OutKycTranMessage(db_conn, _tr_file_id);
 
-            if (tran_pack_type == 2002 || tran_pack_type == 3002)
+            if (tran_pack_type == EDocP5TranType.P5_TRAN_DELTA_KLIKO_OUT || tran_pack_type == EDocP5TranType.P5_TRAN_DELTA_F310_OUT)
                 result = new RCP5OutDeltaTranMessage(db_conn, _tr_file_id);
 
-            if (tran_pack_type == 4002)
+            if (tran_pack_type == EDocP5TranType.P5_TRAN_CB5930_OUT)
                 result = new RCP5Out5930TranMessage(db_conn, _tr_file_id);
 
-            if (tran_pack_type == 5002)
+            if (tran_pack_type == EDocP5TranType.P5_TRAN_CBAZV_OUT)
                 result = new RCP5OutAzvTranMessage(db_conn, _tr_file_id);
 
-            if (tran_pack_type == 6002)
+            if (tran_pack_type == EDocP5TranType.P5_TRAN_RFOIV_OUT)
                 result = new epvv_workflow.RCP5OutRFoivMessage(db_conn, _tr_file_id);
 
             // A subclass whose constructor could not read its s_p5_tr_files row is dropped here,
