@@ -108,7 +108,7 @@ namespace ixvobex
 		{
 			string name = base_utils.create_file_guid();
 			string path = _prog_data_dir + "\\fdel_sign_sgn";
-			string text = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_");
+			string time_prefix = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_");
 			if (!Directory.Exists(path))
 			{
 				Directory.CreateDirectory(path);
@@ -117,11 +117,11 @@ namespace ixvobex
 					throw new SystemException("Не удалось инициализировать папку \"" + path + "\"");
 				}
 			}
-			string text2 = path + "\\" + text + name;
-			Directory.CreateDirectory(text2);
-			if (!Directory.Exists(text2))
+			string tmp_dir = path + "\\" + time_prefix + name;
+			Directory.CreateDirectory(tmp_dir);
+			if (!Directory.Exists(tmp_dir))
 			{
-				throw new SystemException("Не удалось инициализировать папку \"" + text2 + "\"");
+				throw new SystemException("Не удалось инициализировать папку \"" + tmp_dir + "\"");
 			}
 			string err_msg = "";
 			// Old subfolders from earlier runs are pruned here; a failure only logs a warning and
@@ -131,23 +131,23 @@ namespace ixvobex
 			{
 				new REvent(ELogLevel.UA_LOG_WARN, ELogType.UA_LOGT_SYSTEM, "Ошибка очистки временной папки для FDEL_SIGN", err_msg);
 			}
-			CRMyArj cRMyArj = new CRMyArj(source_full_arch_fname, true);
+			CRMyArj arch = new CRMyArj(source_full_arch_fname, true);
 			List<string> f_names = new List<string>();
-			cRMyArj.get_f_names(out f_names, true);
+			arch.get_f_names(out f_names, true);
 			// The trailing backslash makes the prefix test below match only paths inside this
 			// folder and not a sibling that starts with the same name.
-			string base_full_dir = Path.GetFullPath(text2 + "\\");
-			for (int i = 0; i < cRMyArj.get_count(); i++)
+			string base_full_dir = Path.GetFullPath(tmp_dir + "\\");
+			for (int i = 0; i < arch.get_count(); i++)
 			{
 				string entry_name = f_names[i];
-				f_names[i] = text2 + "\\" + entry_name;
+				f_names[i] = tmp_dir + "\\" + entry_name;
 				// An entry name that resolves outside the temp folder, for example with "..\",
 				// aborts the whole archive before anything is written for it.
 				if (!Path.GetFullPath(f_names[i]).StartsWith(base_full_dir, StringComparison.OrdinalIgnoreCase))
 				{
 					throw new SystemException("Недопустимое имя файла в архиве: \"" + entry_name + "\"");
 				}
-				cRMyArj.extract_file_by_num(i, f_names[i]);
+				arch.extract_file_by_num(i, f_names[i]);
 			}
 			// An empty archive is an error, so callers always get at least one file back.
 			if (f_names.Count == 0)
@@ -222,7 +222,7 @@ namespace ixvobex
 		/// </summary>
 		public override bool try_run(RCWorkContext context, RCStrProcessor s_proc, RCFileRecoverer f_recvr, bool is_background_mode)
 		{
-			bool flag = false;
+			bool res = false;
 			s_proc.reset_for_new_op();
 			s_proc.fill_input_runtime_values(input_params, get_op_name(), flag_in_files_removed, flag_may_block_process, f_recvr);
 			string[] values = null;
@@ -231,28 +231,28 @@ namespace ixvobex
 			{
 				try
 				{
-					flag = true;
+					res = true;
 					for (int i = 0; i < values.Length; i++)
 					{
-						List<string> list = new List<string>();
+						List<string> files = new List<string>();
 						string arg_in_file = "";
 						// Only inputs with the .ARJ extension, in any case, are unpacked, and only
 						// in del_in_arj_mode; all other inputs are handled as one file.
 						if (Path.GetExtension(values[i]).ToUpper() == ".ARJ" && del_in_arj_mode)
 						{
 							arg_in_file = values[i];
-							list = unarj_files_to_temp_dir(TrGlobal.ProgDataAppDir, arg_in_file);
+							files = unarj_files_to_temp_dir(TrGlobal.ProgDataAppDir, arg_in_file);
 						}
 						else
 						{
-							list.Add(values[i]);
+							files.Add(values[i]);
 						}
 						RCfData dataContainer = context.get_f_data();
 						string err_msg = "";
 						RCCryptoContact crypto_contact_by_strcode = dataContainer.get_crypto_contact_by_strcode(input_params[1].get_filled_text());
 						RCSignaConf s_conf_ptr = null;
 						RCSignaContact contact_by_strcode = dataContainer.get_scontact_by_strcode(input_params[1].get_filled_text());
-						for (int j = 0; j < list.Count && flag; j++)
+						for (int j = 0; j < files.Count && res; j++)
 						{
 							// A signature contact takes priority over a crypto contact when both
 							// match the same code.
@@ -260,76 +260,76 @@ namespace ixvobex
 							{
 								contact_by_strcode.cache_s_conf(dataContainer);
 								s_conf_ptr = contact_by_strcode.get_s_conf_ptr();
-								RCSignaContext rCSignaContext = new RCSignaContext();
-								flag = rCSignaContext.check_file_KA_proxy(out err_msg, list[j], list[j], s_conf_ptr, out string _, out string _, out DateTime _);
+								RCSignaContext sign_context = new RCSignaContext();
+								res = sign_context.check_file_KA_proxy(out err_msg, files[j], files[j], s_conf_ptr, out string _, out string _, out DateTime _);
 							}
 							else if (crypto_contact_by_strcode != null)
 							{
 								crypto_contact_by_strcode.cache_s_conf(dataContainer);
-								string extension = Path.GetExtension(list[j]).ToLower();
-								bool flag2 = false;
+								string extension = Path.GetExtension(files[j]).ToLower();
+								bool check_attached = false;
 								// A detached signature file whose data file sits beside it is
 								// skipped, since it is handled when the data file comes up.
 								// Example: "a.txt.sign" with "a.txt" present.
 								if (extension == ".sign" || extension == ".sig")
 								{
-									string text = list[j];
+									string data_file = files[j];
 									if (extension == ".sign")
 									{
-										text = text.Substring(0, text.Length - 5);
+										data_file = data_file.Substring(0, data_file.Length - 5);
 									}
 									else
 									{
-										text = text.Substring(0, text.Length - 4);
+										data_file = data_file.Substring(0, data_file.Length - 4);
 									}
-									if (File.Exists(text))
+									if (File.Exists(data_file))
 									{
 										continue;
 									}
-									flag2 = true;
+									check_attached = true;
 								}
-								if (!flag2)
+								if (!check_attached)
 								{
 									// Looks for a detached signature, trying ".sign" before
 									// ".sig"; with neither, the file is taken as carrying an
 									// attached signature.
-									string text2 = list[j] + ".sign";
-									if (!File.Exists(text2))
+									string sign_file_name = files[j] + ".sign";
+									if (!File.Exists(sign_file_name))
 									{
-										text2 = list[j] + ".sig";
-										if (!File.Exists(text2))
+										sign_file_name = files[j] + ".sig";
+										if (!File.Exists(sign_file_name))
 										{
-											text2 = "";
+											sign_file_name = "";
 										}
 									}
-									if (text2 != "")
+									if (sign_file_name != "")
 									{
-										flag = RCCryptoContext.VerifySignFile_no_exc(text2, out err_msg);
-										if (flag)
+										res = RCCryptoContext.VerifySignFile_no_exc(sign_file_name, out err_msg);
+										if (res)
 										{
-											s_proc.add_result_stat(text2);
+											s_proc.add_result_stat(sign_file_name);
 										}
 									}
 									else
 									{
-										flag2 = true;
+										check_attached = true;
 									}
 								}
-								if (flag2)
+								if (check_attached)
 								{
 									// The signed file is replaced by the unsigned content only
 									// when verification succeeds and the result file was written.
 									string tempFileName = Path.GetTempFileName();
-									flag = RCCryptoContext.VerifySignFile_no_exc_attached(list[j], tempFileName, out err_msg);
-									if (flag)
+									res = RCCryptoContext.VerifySignFile_no_exc_attached(files[j], tempFileName, out err_msg);
+									if (res)
 									{
 										if (File.Exists(tempFileName))
 										{
-											file_utils.safely_move_file(tempFileName, list[j]);
+											file_utils.safely_move_file(tempFileName, files[j]);
 										}
 										else
 										{
-											flag = false;
+											res = false;
 											err_msg = "Ошибка выполнения - не найден файл результата";
 										}
 									}
@@ -337,18 +337,18 @@ namespace ixvobex
 							}
 							else
 							{
-								flag = false;
+								res = false;
 								err_msg = "Не могу найти связанного абонента в настройках СКЗИ RCollector!";
 							}
 						}
-						if (!flag)
+						if (!res)
 						{
 							new REventRuleFileError(f_recvr, context, err_msg, values[i]).log();
 							// With file backup on, a failed input is logged and skipped, and the
 							// run continues with the next one.
 							if (context.get_rule_use_file_backup())
 							{
-								flag = true;
+								res = true;
 								continue;
 							}
 							context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, err_msg);
@@ -356,13 +356,13 @@ namespace ixvobex
 						}
 						// The archive is repacked only after all its files have been processed
 						// without error.
-						if (arg_in_file != "" && list.Count > 0)
+						if (arg_in_file != "" && files.Count > 0)
 						{
-							arch_files(arg_in_file, list);
+							arch_files(arg_in_file, files);
 						}
-						REventOp rEventOp = new REventOp(context, this, REventOp.EOpEvenType.Op1on1);
-						rEventOp.set_step_num(i);
-						rEventOp.log();
+						REventOp op_event = new REventOp(context, this, REventOp.EOpEvenType.Op1on1);
+						op_event.set_step_num(i);
+						op_event.log();
 						if (flag_in_files_removed)
 						{
 							if (context.get_rule_use_file_backup())
@@ -380,22 +380,22 @@ namespace ixvobex
 				catch (SystemException ex)
 				{
 					new RexBaseException(ex);
-					flag = false;
+					res = false;
 					f_recvr.set_input_rule_files_reason_text(ex.Message);
 					context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_WAS_ERROR, ex.Message);
 				}
 			}
 			else if (flag_may_block_process)
 			{
-				flag = false;
+				res = false;
 				context.set_last_rule_end_res(RCWorkContext.ELastRuleEndRes.LAST_RULE_RES_NO_NEW_OP, "");
 			}
 			else
 			{
-				flag = true;
+				res = true;
 			}
 			s_proc.end_op();
-			return flag;
+			return res;
 		}
 	}
 }
