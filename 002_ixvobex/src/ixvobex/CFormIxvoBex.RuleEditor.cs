@@ -335,29 +335,29 @@ namespace ixvobex
 		{
 			this.cbRuleTimeList.Items.Clear();
 			this.edtRuleHolydays.Text = "";
-			int num = 0;
-			string text = "";
+			int holidays_found = 0;
+			string holidays_text = "";
 			RCWorkCalendar work_calendar = TrGlobal.get_work_calendar();
 			DateTime today = DateTime.Now.Date;
-			bool flag = false;
+			bool calendar_err = false;
 			// Collects the next 10 holidays from today onward. The loop only ends once 10 are
 			// found, so a calendar that reports no holidays at all would never stop.
-			while (num < 10)
+			while (holidays_found < 10)
 			{
-				// is_holiday_prec may set flag to report a calendar load problem. The flag is
+				// is_holiday_prec may set calendar_err to report a calendar load problem. It is
 				// checked once, after the scan.
-				if (work_calendar.is_holiday_prec(today, ref flag))
+				if (work_calendar.is_holiday_prec(today, ref calendar_err))
 				{
-					text = text + today.ToShortDateString() + "\r\n";
-					num++;
+					holidays_text = holidays_text + today.ToShortDateString() + "\r\n";
+					holidays_found++;
 				}
 				today = today.AddDays(1.0);
 			}
-			if (flag)
+			if (calendar_err)
 			{
-				text = "Ошибка загрузки календаря!\r\n\r\n" + text;
+				holidays_text = "Ошибка загрузки календаря!\r\n\r\n" + holidays_text;
 			}
-			this.edtRuleHolydays.Text = text;
+			this.edtRuleHolydays.Text = holidays_text;
 			if (shd == null)
 			{
 				this.cbUseRuleTime.Checked = false;
@@ -407,32 +407,32 @@ namespace ixvobex
 				{
 					// Weekday numbers run 1 = Monday to 7 = Sunday. sched_panel_get_new_schedule
 					// writes the same numbering, and any other value is ignored.
-					int num2 = shd.week_days[i];
-					if (num2 == 1)
+					int week_day = shd.week_days[i];
+					if (week_day == 1)
 					{
 						this.cbDayPon.Checked = true;
 					}
-					if (num2 == 2)
+					if (week_day == 2)
 					{
 						this.cbDayVtor.Checked = true;
 					}
-					if (num2 == 3)
+					if (week_day == 3)
 					{
 						this.cbDaySred.Checked = true;
 					}
-					if (num2 == 4)
+					if (week_day == 4)
 					{
 						this.cbDayChet.Checked = true;
 					}
-					if (num2 == 5)
+					if (week_day == 5)
 					{
 						this.cbDayPiatn.Checked = true;
 					}
-					if (num2 == 6)
+					if (week_day == 6)
 					{
 						this.cbDaySubb.Checked = true;
 					}
-					if (num2 == 7)
+					if (week_day == 7)
 					{
 						this.cbDayVoskr.Checked = true;
 					}
@@ -451,16 +451,16 @@ namespace ixvobex
 				{
 					this.cbUseWorkDays.Checked = false;
 				}
-				string text2 = "";
+				string month_days_text = "";
 				for (int j = 0; j < shd.month_days.Count; j++)
 				{
 					if (j > 0)
 					{
-						text2 += ", ";
+						month_days_text += ", ";
 					}
-					text2 += shd.month_days[j].ToString();
+					month_days_text += shd.month_days[j].ToString();
 				}
-				this.edtMonthDays.Text = text2;
+				this.edtMonthDays.Text = month_days_text;
 			}
 			// Intervals take priority over single times. When any interval list is non-empty,
 			// day_hh and day_mm are not shown.
@@ -487,10 +487,10 @@ namespace ixvobex
 				{
 					// day_hh and day_mm are read at the same index, so day_mm must have at least
 					// as many items as day_hh. For example, 9 and 5 display as "09:05".
-					string text3 = shd.day_hh[n].ToString("D2");
-					text3 += ":";
-					text3 += shd.day_mm[n].ToString("D2");
-					this.cbRuleTimeList.Items.Add(text3);
+					string time_text = shd.day_hh[n].ToString("D2");
+					time_text += ":";
+					time_text += shd.day_mm[n].ToString("D2");
+					this.cbRuleTimeList.Items.Add(time_text);
 				}
 			}
 			else
