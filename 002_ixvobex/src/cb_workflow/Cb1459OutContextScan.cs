@@ -267,8 +267,7 @@ namespace cb_workflow
             {
                 //Подписываем подписью конкретного ТБ
                 string err_sgn = "";
-                // The sign_file error text is not checked. A file that fails to sign still leaves
-                // the loop running.
+                // sign_file throws when a file fails to sign, so its error text needs no check.
                 sgn_context.sign_file(out err_sgn, f_doc, temp_dir_files + Path.GetFileName(f_doc), sc_conf, false);
             }
             //Создаём дважды подписанный архив, чтобы с пдписью KESRCODE

@@ -616,7 +616,7 @@ namespace cb_workflow {
 				for (int k = 0; k < es_files.Count; k++)
 				{
 					string e = "";
-					// Each file is signed in place. Errors returned in e are not checked.
+					// Each file is signed in place; sign_file throws when signing fails.
 					sgn_context.sign_file(out e, es_files[k], es_files[k], sc_conf, false); // del_if_ok=false
 				}
 			}

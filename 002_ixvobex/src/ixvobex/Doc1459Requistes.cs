@@ -34,7 +34,8 @@ namespace ixvobex
 		/// </summary>
 		public const uint PROC_STATUS_MASK = 0x0FFFFFFF;
 		/// <summary>
-		/// This mask selects TRAN_ALL (0x40) and the two CB processing flags (0x400 and 0x800).
+		/// This mask selects TRAN_ALL (0x40), the two CB processing flags (0x400 and 0x800) and the
+		/// archive precheck error bit (0x4).
 		/// </summary>
 		public const uint PROC_TRAN_STATUS_ONLY_MASK = 0x00000C44;
 
