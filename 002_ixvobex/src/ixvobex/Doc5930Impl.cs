@@ -636,12 +636,12 @@ namespace ixvobex
             try
             {
                 RCP5AccMapConfig acc_map = new RCLocalDbConfig(db_conn).get_current_p5_acc_map_config();
-                bool is_found = false;
+                bool was_error = false;
                 bool has_only_prod_nodes = false;
                 // The last argument true asks for the test node. has_only_prod_nodes being set
                 // means no test account is mapped to this flow.
-                string tr_node_id = acc_map.get_node_id_for_otch_type(db_conn, 4001u, out has_only_prod_nodes, out is_found, true);
-                if (is_found)
+                string tr_node_id = acc_map.get_node_id_for_otch_type(db_conn, 4001u, out has_only_prod_nodes, out was_error, true);
+                if (was_error)
                 {
                     err_msg = "В ВПБР клиенте не настроены учетные записи для работы с порталом ЕПВВ!";
                     return;
@@ -719,12 +719,12 @@ namespace ixvobex
                     string tr_node_id = "";
 
                     RCP5AccMapConfig acc_map = new RCLocalDbConfig(db_conn).get_current_p5_acc_map_config();
-                    bool is_found = false;
+                    bool was_error = false;
                     bool has_only_prod_nodes = false;
                     // Unlike the test variant, the node is looked up only when the rule row is
                     // missing, and with the production flag false.
-                    tr_node_id = acc_map.get_node_id_for_otch_type(db_conn, 4001u, out has_only_prod_nodes, out is_found, false);
-                    if (is_found)
+                    tr_node_id = acc_map.get_node_id_for_otch_type(db_conn, 4001u, out has_only_prod_nodes, out was_error, false);
+                    if (was_error)
                     {
                         err_msg = "В ВПБР клиенте не настроены учетные записи для работы с порталом ЕПВВ!";
                         return;

@@ -119,12 +119,12 @@ namespace ixvobex
                 // если фоаг тестового потока, то проверим, есть ли настройки назначения соответствия потоков
                 RCLocalDbConfig local_db = new RCLocalDbConfig(db_conn);
                 RCP5AccMapConfig acc_map_config = local_db.get_current_p5_acc_map_config();
-                bool is_test_stream_acc_found = false;
-                bool is_normal_stream_acc_found_by_uzep = false;
+                bool was_warn = false;
+                bool was_error = false;
                 // The final argument is true here, while check_after_select passes false for the
                 // same lookup.
-                acc_map_config.get_node_id_for_otch_type(db_conn, 5002u, out is_test_stream_acc_found, out is_normal_stream_acc_found_by_uzep, true);
-                if (is_normal_stream_acc_found_by_uzep || is_test_stream_acc_found)
+                acc_map_config.get_node_id_for_otch_type(db_conn, 5002u, out was_warn, out was_error, true);
+                if (was_error || was_warn)
                 {
                     err_msg = "Необходимо назначить соответствие потока ЦБ-АЗВ и УЗ ЕПВВ в настройках RCollector!";
                 }
@@ -189,11 +189,11 @@ namespace ixvobex
                     }
                     RCLocalDbConfig local_db = new RCLocalDbConfig(db);
                     RCP5AccMapConfig acc_map_config = local_db.get_current_p5_acc_map_config();
-                    bool is_test_stream_acc_found = false;
-                    bool is_normal_stream_acc_found_by_uzep = false;
-                    acc_map_config.get_node_id_for_otch_type(db, 5002u, out is_test_stream_acc_found, out is_normal_stream_acc_found_by_uzep, false);
+                    bool was_warn = false;
+                    bool was_error = false;
+                    acc_map_config.get_node_id_for_otch_type(db, 5002u, out was_warn, out was_error, false);
                     // если неважно какой поток, достаточно просто наличие любой настройки
-                    if (is_normal_stream_acc_found_by_uzep)
+                    if (was_error)
                     {
                         err_msg = "Необходимо настроить учетные записи ВПБР-клиента!";
                         return false;

@@ -101,12 +101,12 @@ namespace ixvobex
                 string action_params = "";
                 string node_param= "";
                 lkcb_workflow.RCP5AccMapConfig cfg = (new RCLocalDbConfig(db_conn)).get_current_p5_acc_map_config();
-                bool bret = false;
-                bool is_gost=false;
-                node_param= cfg.get_node_id_for_otch_type(db_conn, 1002u, out is_gost, out bret, false);
+                bool was_error = false;
+                bool was_warn=false;
+                node_param= cfg.get_node_id_for_otch_type(db_conn, 1002u, out was_warn, out was_error, false);
                 // The out flag set here means no node could be found for report type 1002, so no
                 // rule is inserted and the message is returned to the caller.
-                if (bret)
+                if (was_error)
                 {
                     err_msg = "В ВПБР клиенте не настроены учетные записи для работы с порталом ЕПВВ!";
                     return;

@@ -135,12 +135,12 @@ namespace ixvobex
                     }
                     RCLocalDbConfig local_db = new RCLocalDbConfig(db);
                     RCP5AccMapConfig acc_map_config = local_db.get_current_p5_acc_map_config();
-                    bool is_normal_stream_acc_found_by_uzep = false;
-                    bool is_test_stream_acc_found = false;
+                    bool was_warn = false;
+                    bool was_error = false;
                     // KYC_CLASS = 1001
-                    acc_map_config.get_node_id_for_otch_type(db, 1001, out is_normal_stream_acc_found_by_uzep, out is_test_stream_acc_found, false);
+                    acc_map_config.get_node_id_for_otch_type(db, 1001, out was_warn, out was_error, false);
                     // если неважно какой поток, достаточно просто наличие любой настройки
-                    if (is_test_stream_acc_found)
+                    if (was_error)
                     {
                         err_msg = "Необходимо настроить учетные записи ВПБР-клиента!";
                         return false;

@@ -117,14 +117,14 @@ namespace ixvobex
 
                     RCLocalDbConfig localConfig = new RCLocalDbConfig(db_conn);
                     lkcb_workflow.RCP5AccMapConfig accMapConfig = localConfig.get_current_p5_acc_map_config();
-                    bool canCreateOperationNode = false;
-                    bool nnopEx = false;
+                    bool was_error = false;
+                    bool was_warn = false;
 
-                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EDocP5TranType.P5_TRAN_DELTA_KLIKO_IN, out nnopEx, out canCreateOperationNode, false);
+                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EDocP5TranType.P5_TRAN_DELTA_KLIKO_IN, out was_warn, out was_error, false);
 
                     // The flag returned by the mapping lookup is treated as a sign that the portal
                     // accounts are missing, and then no rule is inserted.
-                    if ( canCreateOperationNode )
+                    if ( was_error )
                     {
                         err_msg = "В ВПБР клиенте не настроены учетные записи для работы с порталом ЕПВВ!";
 
@@ -164,12 +164,12 @@ namespace ixvobex
 
                     RCLocalDbConfig localConfig = new RCLocalDbConfig(db_conn);
                     lkcb_workflow.RCP5AccMapConfig accMapConfig = localConfig.get_current_p5_acc_map_config();
-                    bool canCreateOperationNode = false;
-                    bool nnopEx = false;
+                    bool was_error = false;
+                    bool was_warn = false;
 
-                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EDocP5TranType.P5_TRAN_DELTA_F310_IN, out nnopEx, out canCreateOperationNode, false);
+                    nodeIdEsod = accMapConfig.get_node_id_for_otch_type(db_conn, (uint)lkcb_workflow.EDocP5TranType.P5_TRAN_DELTA_F310_IN, out was_warn, out was_error, false);
 
-                    if (canCreateOperationNode)
+                    if (was_error)
                     {
                         err_msg = "В ВПБР клиенте не настроены учетные записи для работы с порталом ЕПВВ!";
 

@@ -643,21 +643,21 @@ namespace lkcb_workflow
             String node_id = "";
             RCP5AccMapConfig acc_map = new RCLocalDbConfig(db_conn).get_current_p5_acc_map_config();
             bool settings_missing = false;
-            bool is_test = false;
+            bool was_warn = false;
             uint tran_type = 0;
 
             if (db_req_doc.key_okud == "0409310")
             {
                 struc.Title = "Отправка на основе Представление формы 0409310";
                 struc.TaskName = "Zadacha_113";
-                node_id = acc_map.get_node_id_for_otch_type(db_conn, 3002, out is_test, out settings_missing, false);
+                node_id = acc_map.get_node_id_for_otch_type(db_conn, 3002, out was_warn, out settings_missing, false);
                 tran_type = 3002;
             }
             else
             {
                 struc.Title = "Отправка на основе Представление отчетности КО в Банк России";
                 struc.TaskName = "Zadacha_155";
-                node_id = acc_map.get_node_id_for_otch_type(db_conn, 2002, out is_test, out settings_missing, false);
+                node_id = acc_map.get_node_id_for_otch_type(db_conn, 2002, out was_warn, out settings_missing, false);
                 tran_type = 2002;
             }
 
