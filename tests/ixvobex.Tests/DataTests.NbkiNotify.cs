@@ -13,15 +13,7 @@ namespace ixvobex.Tests
             SmtpOneMessage smtp_srv = new SmtpOneMessage("НБКИ: ошибки");
             try
             {
-                RCSmtpNoterConfig smtp = new RCSmtpNoterConfig();
-                smtp.smtp_host = "127.0.0.1";
-                smtp.smtp_port = smtp_srv.Port;
-                smtp.user_from = "rcollector@bank.test";
-                smtp.user_to = "duty@bank.test";
-                smtp.user_name_login = "rcollector";
-                smtp.user_name_pwd = "smtp-pwd";
-                smtp.time_out_ms = 10000;
-                smtp.noter_on = true;
+                RCSmtpNoterConfig smtp = smtp_srv.Config("duty@bank.test");
                 RCNotifyNbki n = new RCNotifyNbki("ошибки НБКИ", 1, RCNotifyNbkiType.NOTIFY_NBKI_OUT_ERR);
                 n.to_subj = "НБКИ: ошибки";
                 // "*" in the settings: every folder

@@ -17,15 +17,7 @@ namespace ixvobex.Tests
             SmtpOneMessage smtp_srv = new SmtpOneMessage("файл появился");
             try
             {
-                RCSmtpNoterConfig smtp = new RCSmtpNoterConfig();
-                smtp.smtp_host = "127.0.0.1";
-                smtp.smtp_port = smtp_srv.Port;
-                smtp.user_from = "rcollector@bank.test";
-                smtp.user_to = "duty@bank.test";
-                smtp.user_name_login = "rcollector";
-                smtp.user_name_pwd = "smtp-pwd";
-                smtp.time_out_ms = 10000;
-                smtp.noter_on = true;
+                RCSmtpNoterConfig smtp = smtp_srv.Config("duty@bank.test");
                 cb_workflow.RCWeNotifyOther_CheckFileDir we = new cb_workflow.RCWeNotifyOther_CheckFileDir("появление файла", 1);
                 we.search_file_path_mask = dir + "\\*.txt";
                 we.user_body_text = "Получен файл <RES_NAME><RES_EXT> (<dd.MM.yyyy>)";

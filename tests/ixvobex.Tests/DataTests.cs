@@ -566,16 +566,7 @@ namespace ixvobex.Tests
             PsDb c = Connect();
             try
             {
-                RCSmtpNoterConfig smtp = new RCSmtpNoterConfig();
-                smtp.smtp_host = "127.0.0.1";
-                smtp.smtp_port = smtp_srv.Port;
-                smtp.user_from = "rcollector@bank.test";
-                smtp.user_to = "default@bank.test";
-                // a login: with none the client asks for default credentials, which Mono does not have
-                smtp.user_name_login = "rcollector";
-                smtp.user_name_pwd = "smtp-pwd";
-                smtp.time_out_ms = 10000;
-                smtp.noter_on = true;
+                RCSmtpNoterConfig smtp = smtp_srv.Config("default@bank.test");
                 new RCLocalDbConfig(c).set_new_smtp_noter_config(smtp);
 
                 // added in the settings window: create, fill from the controls, try_add_notif
@@ -817,6 +808,24 @@ namespace ixvobex.Tests
             thread = new Thread(Serve);
             thread.IsBackground = true;
             thread.Start();
+        }
+
+        /// <summary>
+        /// Settings that send to this listener. A login is set: with none the client asks for
+        /// default credentials, which Mono does not have.
+        /// </summary>
+        public RCSmtpNoterConfig Config(string user_to)
+        {
+            RCSmtpNoterConfig smtp = new RCSmtpNoterConfig();
+            smtp.smtp_host = "127.0.0.1";
+            smtp.smtp_port = Port;
+            smtp.user_from = "rcollector@bank.test";
+            smtp.user_to = user_to;
+            smtp.user_name_login = "rcollector";
+            smtp.user_name_pwd = "smtp-pwd";
+            smtp.time_out_ms = 10000;
+            smtp.noter_on = true;
+            return smtp;
         }
 
         public bool Wait(int ms)
