@@ -345,7 +345,8 @@ namespace cb_workflow
                 // The state is changed before the backups and the channel send. A failure after
                 // this point does not undo the handover.
                 db_conn.do_command_query("UPDATE s_4512_files SET doc_proc_status = doc_proc_status & " + doc_proc_mask.ToString()
-                    + ", doc_internal_state= " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_OUT).ToString()
+                    + ", doc_internal_state= CASE WHEN doc_internal_state = " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_CREATED).ToString()
+                    + " THEN " + ((uint)CE4512DocState.DOC_PROC_STATE_TR_OUT).ToString() + " ELSE doc_internal_state END"
                     + " WHERE _4512_tr_file_id = " + tran_file_id.ToString(), true, true);
 
                 string tr_f_req_name = "";
