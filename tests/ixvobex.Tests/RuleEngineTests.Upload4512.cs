@@ -31,7 +31,10 @@ namespace ixvobex.Tests
 
         private void Clean4512()
         {
-            fx.Db.do_command_query("DELETE FROM s_user_reqs; DELETE FROM s_4512_files; DELETE FROM s_4512_tr_files", true, true);
+            fx.Db.do_command_query("DELETE FROM s_user_reqs WHERE req_id_type = " + (int)RCUserReqType.RC_USER_REQ_4512_UPLOAD_ARCH +
+                "; DELETE FROM s_4512_files WHERE _4512_tr_file_id = 300; DELETE FROM s_4512_tr_files WHERE tr_file_id = 300; " +
+                "DELETE FROM s_p5_tr_files WHERE f_short_name = 'TZ_1234.arj'; " +
+                "DELETE FROM tr_requests WHERE tr_node_id = 'n4512'; DELETE FROM tr_nodes WHERE id = 'n4512'; DELETE FROM s_options WHERE opt_id = 600", true, true);
         }
 
         [Fact]
@@ -43,6 +46,26 @@ namespace ixvobex.Tests
 
                 Assert.Equal(1L, fx.Db.do_scalar_query("SELECT COUNT(*) FROM s_4512_files WHERE file_id = 301 AND doc_internal_state = " + CE4512DocState.DOC_PROC_STATE_TR_OUT, true, true));
                 Assert.Equal(1L, fx.Db.do_scalar_query("SELECT COUNT(*) FROM s_4512_files WHERE file_id = 302 AND doc_internal_state = " + CE4512DocState.DOC_PROC_STATE_CLOSED, true, true));
+            }
+            finally
+            {
+                Clean4512();
+            }
+        }
+
+        [Fact]
+        public void Upload4512_ThroughTheExchangeChannel_SendsTheArchiveReportDate()
+        {
+            // the exchange account that the production flow of 4512 (6002) goes out through
+            fx.Db.do_command_query("INSERT INTO tr_nodes(id, node_val) VALUES('n4512', '')", true, true);
+            lkcb_workflow.RCP5AccMapConfig map = new RCLocalDbConfig(fx.Db).get_current_p5_acc_map_config();
+            map.add_item(new lkcb_workflow.RCP5AccMapItem(6002, "n4512"));
+            new RCLocalDbConfig(fx.Db).set_new_p5_acc_map_config(map, false);
+            try
+            {
+                Upload4512(1, CE4512DocState.DOC_PROC_STATE_TR_CREATED);
+
+                Assert.Equal(1L, fx.Db.do_scalar_query("SELECT COUNT(*) FROM s_p5_rfoiv_out_files WHERE doc_date = '2026-03-15'", true, true));
             }
             finally
             {

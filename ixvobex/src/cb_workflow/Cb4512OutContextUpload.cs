@@ -295,13 +295,14 @@ namespace cb_workflow
 
             try
             {
-                db_conn.do_exec_query("SELECT f_short_name,f_path_cache,epvv_tr_file_name FROM s_4512_tr_files WHERE tr_file_id =" + tran_file_id.ToString(), out dr,true,true);
+                db_conn.do_exec_query("SELECT f_short_name,f_path_cache,epvv_tr_file_name,otch_date FROM s_4512_tr_files WHERE tr_file_id =" + tran_file_id.ToString(), out dr,true,true);
 
                 string epvv_tr_file_name = "";
                 while (dr.Read())
                 {
                     f_short_name = dr["f_short_name"] as string;
                     f_path_cache = dr["f_path_cache"] as string;
+                    send_extract_time = (DateTime)dr["otch_date"];
                     if (dr["epvv_tr_file_name"] != DBNull.Value)
                     {
                         epvv_tr_file_name= dr["epvv_tr_file_name"] as string;
