@@ -386,14 +386,13 @@ namespace cb_workflow //127_ixvobexService
                 if (scanned_kvits.ContainsKey(_keyID))
                 {
                     Cb311InSmevFileEnumerator.CbaKvit311Response disk_scan = scanned_kvits[_keyID];
-                    // Only a change in the processing code counts. An unchanged or repeated reply
-                    // writes nothing, sends no e-mail and does not bump the state counter.
-                    if (k.st_kod_obr != disk_scan.st_kod_obr)
+                    // Only a change in the processing code as stored below counts. An unchanged or
+                    // repeated reply writes nothing, sends no e-mail and does not bump the state
+                    // counter.
+                    if (k.st_kod_obr != disk_scan.st_kod_obr && k.st_kod_obr != (disk_scan.st_kod_obr == "1" ? "1" : "0"))
                     {
                         short st_short = 0;
-                        // The 311 flow stores 1 only for code "1" and 0 for every other code, so
-                        // later scans of a non-"1" reply that differs from "0" see a change again
-                        // and repeat the update and the e-mail.
+                        // The 311 flow stores 1 only for code "1" and 0 for every other code.
                         if (disk_scan.st_kod_obr == "1")
                         {
                             st_short = 1;
