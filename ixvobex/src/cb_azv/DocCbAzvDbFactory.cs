@@ -629,9 +629,7 @@ namespace cb_azv
                         {
                             return false;
                         }
-                        // Unlike the outer document, this stores the folder, not the full file
-                        // path.
-                        embedded_doc.set_abs_actual_path(dest_dir);
+                        embedded_doc.set_abs_actual_path(Path.Combine(dest_dir, embedded_doc.get_short_f_name));
                     }
                 }
                 req_doc.race_info_evt_on_in_proc(sended_arch_f_name);
