@@ -242,9 +242,8 @@ namespace ixvobex
 				if (key_name != "")
 					xml_str += " p_name=\"" + key_name + "\" ";
 				xml_str += ">";
-				// Values are written without XML escaping. A string containing < or & produces
-				// text that the loading constructor cannot parse.
-				xml_str += values[vi].Value.ToString();
+				// Values are escaped as XML text, so a string containing < or & reads back as it was.
+				xml_str += xml_utils.str_to_xml(values[vi].Value.ToString());
 				xml_str += "</param>\r\n";
 			}
 			xml_str += "</RCSer>\r\n";
