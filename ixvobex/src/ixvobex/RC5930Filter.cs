@@ -252,9 +252,9 @@ namespace ixvobex
 
     
     /// <summary>
-    /// Runtime filters are left out of the saved selection. Names and ids are inserted without XML
-    /// escaping, so a name containing "&lt;" or "&amp;" will not parse back. The selected_filters
-    /// element is written only when there is something inside it.
+    /// Runtime filters are left out of the saved selection. Names are escaped for XML, so a name
+    /// containing "&lt;" or "&amp;" parses back. The selected_filters element is written only when
+    /// there is something inside it.
     /// </summary>
     public string pack_to_xml()
     {
