@@ -509,7 +509,7 @@ namespace ixvobex
 
                             bool has_set_error = true;
                             // если у старшего/канцелирующего погружения есть обработанные файлы, то проставить ошибку на этот архив
-                            if (canceled_tag != null && check_tr_inbox_state(canceled_tag))
+                            if (canceled_tag != null && !check_tr_inbox_state(canceled_tag))
                             {
                                 set_hi_num_miss_flag(canceled_tag);
                                 has_set_error = false;
