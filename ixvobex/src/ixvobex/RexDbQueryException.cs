@@ -9,7 +9,7 @@ namespace ixvobex
         /// Always passes reset_s as true, so every query failure marks the database off.
         /// </summary>
         public RexDbQueryException(string q_str, PsDb db, Exception ex)
-            : base(true, ex.Message, "")
+            : base(true, ex.Message)
         {
             string err_code = "";
 
