@@ -23,7 +23,7 @@ namespace lkcb_workflow
 
 		public RC5930Document(EDoc5930InternalType _doc_int_type)
 		{
-			doc_int_type = EDoc5930InternalType.DOC_TYPE_5930_C199;
+			doc_int_type = _doc_int_type;
 		}
 		public string get_ed_file_name()
 		{
