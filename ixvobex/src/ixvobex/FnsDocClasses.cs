@@ -475,8 +475,8 @@ namespace ixvobex
 
         /// <summary>
         /// Reads eight digits at i_from_left as yyyyMMdd and returns DateTime.MinValue when the
-        /// name is too short or a part is not numeric; for "UNS20210214..." with offset 3 the
-        /// result is 2021-02-14.
+        /// name is too short or the digits are no calendar date; for "UNS20210214..." with offset 3
+        /// the result is 2021-02-14.
         /// </summary>
         public static DateTime get_date_from_yyyymmdd(string file_name, int i_from_left)
         {
@@ -493,11 +493,10 @@ namespace ixvobex
 
                 if (Int32.TryParse(s_year, out n_year)
                     && Int32.TryParse(s_month, out n_month)
-                    && Int32.TryParse(s_day, out n_day))
+                    && Int32.TryParse(s_day, out n_day)
+                    && n_year >= 1 && n_month >= 1 && n_month <= 12
+                    && n_day >= 1 && n_day <= DateTime.DaysInMonth(n_year, n_month))
                 {
-                    // TryParse accepts any integers, so a month of 13 or day of 00 still reaches
-                    // the DateTime constructor and throws ArgumentOutOfRangeException rather than
-                    // returning MinValue.
                     return new DateTime(n_year, n_month, n_day);
                 }
             }
