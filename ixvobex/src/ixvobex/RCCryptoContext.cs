@@ -259,6 +259,11 @@ namespace ixvobex
                         throw new Exception("В папке с файлом открепленной подписи не найден подписанный файл - " + Path.GetFileName(orig_name_sig));
                     return VerifySignBytes(File.ReadAllBytes(orig_name_sig), orig_bytes, out outBytes, out errString);
                 }
+                else
+                {
+                    errString = "Не распознан тип файла подписи - " + Path.GetFileName(inFileSig);
+                    return false;
+                }
             }
             catch (Exception ex)
             {
