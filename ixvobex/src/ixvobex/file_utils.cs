@@ -1206,10 +1206,11 @@ namespace ixvobex
             pattern = pattern.Replace(@"\", @"\\");
             pattern = pattern.Replace(@".", @"\.");
             pattern = pattern.Replace(@"?", @".");
-            // The pattern has no '$' anchor, so a match may stop before the end of text. For
-            // example, "a*.xml" also matches "a1.xml.bak".
             pattern = pattern.Replace(@"*", @".*?");
             pattern = pattern.Replace(@" ", @"\s");
+            // The '$' anchor makes a match run to the end of text, so "a*.xml" does not match
+            // "a1.xml.bak".
+            pattern += "$";
             Regex reg = new Regex(pattern,
          caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
             return reg.IsMatch(text);
