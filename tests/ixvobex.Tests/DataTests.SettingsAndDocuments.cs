@@ -141,45 +141,19 @@ namespace ixvobex.Tests
         }
 
         /// <summary>
-        /// AZV incoming (DocCbAzvDbFactory.ProcessIncomingEsDoc, as CbAzvInContext.process_es_in
-        /// calls it): with "Сохранять ZKZ" off, an IESr2 protocol goes to the receipts folder
-        /// and the ZKZ embedded in it does not; both are registered.
+        /// AZV incoming: with "Сохранять ZKZ" off, an IESr2 protocol goes to the receipts folder and
+        /// the ZKZ embedded in it does not; both are registered.
         /// </summary>
         [Fact]
         public void AzvIn_Iesr2WithEmbeddedZkz_ZkzNotCopiedWhenSwitchedOff()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "azv_in_" + Guid.NewGuid().ToString("N"));
-            string kvit = Path.Combine(dir, "kvit");
-            Directory.CreateDirectory(Path.Combine(dir, "cache"));
-            Directory.CreateDirectory(kvit);
-            string saved_kvit = cb_azv.DocCbAzvDbFactory.dir_azv_in_kvit_path;
-            PsDb c = Connect();
-            try
+            AzvInIesr2WithEmbeddedZkz(false, (c, kvit, docs) =>
             {
-                cb_azv.RCAzvConfig conf = new cb_azv.RCAzvConfig();
-                conf.save_kvit_zkz = false;
-                new RCLocalDbConfig(c).set_new_azv_config(conf);
-                cb_azv.DocCbAzvDbFactory.dir_azv_in_kvit_path = kvit;
-                string zkz = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Файл><РезультатыПроверки ИмяФайлаЗапроса=\"ZBR_REQ1.xml\"/></Файл>";
-                string ies = Path.Combine(dir, "cache", "IESR2PROTOCOL_1.xml");
-                File.WriteAllText(ies, "<?xml version=\"1.0\" encoding=\"utf-8\"?><IESr2><ControlProtocol><Result Code=\"1\" Message=\"" +
-                    Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(zkz)) + "\"/></ControlProtocol></IESr2>");
-
-                string err;
-                System.Collections.Generic.List<cb_azv.CbAzvReq> docs;
-                Assert.True(new cb_azv.DocCbAzvDbFactory(c, false).ProcessIncomingEsDoc(ies, null, 0, out err, "", DateTime.MinValue, "", out docs, ""), err);
-
                 Assert.Equal(2, docs.Count);
                 Assert.StartsWith("ZKZ_ZBR_REQ1_", docs[1].get_short_f_name);
                 Assert.Equal(new[] { "IESR2PROTOCOL_1.xml" }, Array.ConvertAll(Directory.GetFiles(kvit), Path.GetFileName));
                 Assert.Equal(2, c.do_scalar_query("SELECT COUNT(*) FROM s_azv_files", true, true));
-            }
-            finally
-            {
-                cb_azv.DocCbAzvDbFactory.dir_azv_in_kvit_path = saved_kvit;
-                c.disconnect();
-                Directory.Delete(dir, true);
-            }
+            });
         }
 
         /// <summary>
