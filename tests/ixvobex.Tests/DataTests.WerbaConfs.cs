@@ -38,5 +38,23 @@ namespace ixvobex.Tests
                 c.disconnect();
             }
         }
+
+        /// <summary>
+        /// The checks the Verba edit dialogs run (RCfData.create_checker). -1, the default, is no
+        /// record's id, so a name or series already in use is refused.
+        /// </summary>
+        [Fact]
+        public void WerbaChecks_WithNoRecordToSkip_RefuseANameOrSeriesInUse()
+        {
+            RCWerbaConf wc = new RCWerbaConf(7, "ЦБ");
+            wc.set_ser_name("014512");
+            RCfDataChecker checker = new RCfDataChecker(null, null, new[] { new RCWerbaContact(9, "Банк", 7) },
+                new[] { wc }, null, null);
+
+            Assert.False(checker.check_wcontact_name("Банк"));
+            Assert.False(checker.check_wconf_serie_name("ЦБ"));
+            Assert.False(checker.check_wconf_serie_number("014512", -1));
+            Assert.True(checker.check_wcontact_name("Банк", 9));
+        }
     }
 }

@@ -89,9 +89,8 @@ namespace ixvobex
 
         #region WCONF
         /// <summary>
-        /// The length is checked even when except_id is negative, but duplicate detection only runs
-        /// for except_id &gt; -1. With -1 only the length is checked, so "12345" fails and "123456"
-        /// passes regardless of existing entries.
+        /// The length is checked first, then every configuration other than except_id is compared.
+        /// With -1, which no configuration has, all of them are compared.
         /// </summary>
         public bool check_wconf_serie_number(string ser_numb, long except_id)
         {
@@ -102,21 +101,18 @@ namespace ixvobex
                 set_last_error_st("серия должна состоять из 6 цифр");
                 return false;
             }
-            // w_confs is indexed without a null check, so this branch needs a non-null list.
-            if (except_id > -1)
+            // w_confs is indexed without a null check, so the list must not be null.
+            for (int i = 0; i < w_confs.Length; ++i)
             {
-                for (int i = 0; i < w_confs.Length; ++i)
-                {
-                    // Every entry is scanned, with no early exit. The result is the same, and
-                    // last_error is set once after the loop.
-                    if (w_confs[i].get_id() != except_id && w_confs[i].get_ser_number_st() == ser_numb)
-                        ret = false;
-                }
-                if (!ret)
-                {
-                    set_last_error_st("конфигурация СКЗИ с аналогичным номером серии уже существует с системе");
-                    return false;
-                }
+                // Every entry is scanned, with no early exit. The result is the same, and
+                // last_error is set once after the loop.
+                if (w_confs[i].get_id() != except_id && w_confs[i].get_ser_number_st() == ser_numb)
+                    ret = false;
+            }
+            if (!ret)
+            {
+                set_last_error_st("конфигурация СКЗИ с аналогичным номером серии уже существует с системе");
+                return false;
             }
             return ret;
         }
@@ -126,24 +122,21 @@ namespace ixvobex
 
         /// <summary>
         /// The name comparison is ordinal and case-sensitive, unlike the signa checks. With the
-        /// default except_id of -1 the method always returns true.
+        /// default except_id of -1, which no contact has, every contact is compared.
         /// </summary>
         public bool check_wcontact_name(string c_name, long except_id = -1)
         {
             bool ret = true;
 
-            if (except_id > -1)
+            for (int i = 0; i < w_contacts.Length; ++i)
             {
-                for (int i = 0; i < w_contacts.Length; ++i)
-                {
-                    if (w_contacts[i].get_id() != except_id && w_contacts[i].get_name() == c_name)
-                        ret = false;
-                }
-                if (!ret)
-                {
-                    set_last_error_st("Контакт с аналогичным псевдонимом уже существует с системе");
-                    return false;
-                }
+                if (w_contacts[i].get_id() != except_id && w_contacts[i].get_name() == c_name)
+                    ret = false;
+            }
+            if (!ret)
+            {
+                set_last_error_st("Контакт с аналогичным псевдонимом уже существует с системе");
+                return false;
             }
             return ret;
         }
@@ -250,24 +243,21 @@ namespace ixvobex
         #endregion
 
         /// <summary>
-        /// Same pattern as check_wcontact_name. The comparison is case-sensitive, and there is no
-        /// check at all when except_id is -1.
+        /// Same pattern as check_wcontact_name. The comparison is case-sensitive, and with -1 every
+        /// configuration is compared.
         /// </summary>
         public bool check_wconf_serie_name(string ser_name, long except_id = -1)
         {
             bool ret = true;
-            if (except_id > -1)
+            for (int i = 0; i < w_confs.Length; ++i)
             {
-                for (int i = 0; i < w_confs.Length; ++i)
-                {
-                    if (w_confs[i].get_id() != except_id && w_confs[i].get_name() == ser_name)
-                        ret = false;
-                }
-                if (!ret)
-                {
-                    set_last_error_st("конфигурация СКЗИ с аналогичным псевдонимом уже существует с системе");
-                    return false;
-                }
+                if (w_confs[i].get_id() != except_id && w_confs[i].get_name() == ser_name)
+                    ret = false;
+            }
+            if (!ret)
+            {
+                set_last_error_st("конфигурация СКЗИ с аналогичным псевдонимом уже существует с системе");
+                return false;
             }
             return ret;
         }
