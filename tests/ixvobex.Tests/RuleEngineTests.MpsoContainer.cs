@@ -38,5 +38,38 @@ namespace ixvobex.Tests
             Assert.Equal(4, container.GetElementsByTagName("ДанныеТК", "urn:cbr-ru:tk:v1.3").Count);
             Assert.False(File.Exists(P("in/att.pdf")));
         }
+
+        /// <summary>
+        /// The MPSO_TK_OUT and MPSO_DELTA_OUT steps add a report with its attachments (ИнфФайл) as
+        /// their rules do. The container names an attachment by its file name alone, so two different
+        /// files of one name can't both go in: the report is refused, not packed with one file's
+        /// content twice.
+        /// </summary>
+        [Fact]
+        public void MpsoReport_TwoAttachmentsOfOneNameFromDifferentFolders_IsRefused()
+        {
+            Directory.CreateDirectory(P("in/d1"));
+            Directory.CreateDirectory(P("in/d2"));
+            Put("in/d1/scan.pdf", "first");
+            Put("in/d2/scan.pdf", "second!");
+            Put("in/rep.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
+                "<ОЭС КодФормы=\"0409055\" ОтчДата=\"2025-01-01\" УникИдОЭС=\"" + Guid.NewGuid() + "\">" +
+                "<Составитель ВидОрг=\"1\" КодОрг=\"1234\"/>" +
+                "<ИнфФайл ИмяФайла=\"d1/scan.pdf\" КолБайт=\"5\"/><ИнфФайл ИмяФайла=\"d2/scan.pdf\" КолБайт=\"7\"/></ОЭС>");
+            RCXmlOutDocument.init_dirs(TrGlobal.StrExeDir); // as the worker (CRWorkerTr) does
+
+            string err, okud;
+            bool added = new RCXmlOutDocument(null).add_source_doc(P("in/rep.xml"), out err, out okud, fx.Db, true);
+
+            Assert.False(added);
+            Assert.Contains("scan.pdf", err);
+
+            lkcb_workflow.CbMpsoDeltaOutContext delta = new lkcb_workflow.CbMpsoDeltaOutContext(fx.Db, TrGlobal.ProgDataAppDir, null);
+            added = delta.add_source_doc(P("in/rep.xml"), out err, out okud, true);
+            delta.clear_tmp_dirs();
+
+            Assert.False(added);
+            Assert.Contains("scan.pdf", err);
+        }
     }
 }

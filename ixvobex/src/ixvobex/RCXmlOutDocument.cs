@@ -220,6 +220,12 @@ namespace ixvobex
 
                             // копируем в темповый каталог
                             String full_att_temp = Path.Combine(xml_tmp_dir, Path.GetFileName(fnm));
+                            // в ТК вложение идет под одним именем: другой файл с тем же именем затер бы копию
+                            if (rp_atts.Exists(a => String.Equals(a.FileName, full_att_temp, StringComparison.OrdinalIgnoreCase)
+                                && !String.Equals(Path.GetFullPath(a.orig_FileName), Path.GetFullPath(full_att), StringComparison.OrdinalIgnoreCase)))
+                            {
+                                throw new SystemException("файлы вложений для ОЭС с одним именем '" + Path.GetFileName(fnm) + "' находятся в разных папках!");
+                            }
                             File.Copy(full_att, full_att_temp, true);
                             // добавляем в список найденных
                             rp_atts.Add(new RepAttachment(full_att_temp, filesize, full_att));

@@ -290,9 +290,15 @@ namespace lkcb_workflow
                         throw new SystemException("Реальный размер прикрепленного файла -'" + att_f_name +"' не равен " + att_size.ToString());
                     }
 
-                    // Only the bare file name is kept, so attachments with the same name in
-                    // different subfolders overwrite each other in dir_tmp.
+                    // Only the bare file name is kept, as the container names the attachment. A
+                    // second file of the same name from another subfolder is refused, so it can't
+                    // overwrite the first copy in dir_tmp.
                     String INTERNAL_ATT_FILENAME = Path.Combine(dir_tmp, Path.GetFileName(att_f_name));
+                    if (rep_attachments.Exists(a => String.Equals(a.FileName, INTERNAL_ATT_FILENAME, StringComparison.OrdinalIgnoreCase)
+                        && !String.Equals(Path.GetFullPath(a.orig_FileName), Path.GetFullPath(src_att_full_file_name), StringComparison.OrdinalIgnoreCase)))
+                    {
+                        throw new SystemException("файлы вложений для ОЭС с одним именем '" + Path.GetFileName(att_f_name) + "' находятся в разных папках!");
+                    }
 
                     File.Copy(src_att_full_file_name, INTERNAL_ATT_FILENAME, true);
 
